@@ -1,0 +1,6 @@
+namespace App.Effects;
+
+public readonly record struct TextMetrics(float LargeurDuTexte)
+{
+    public float Largeur => LargeurDuTexte;
+}

@@ -1,0 +1,4 @@
+namespace App.Effects
+{
+    public readonly record struct WindowState(double Ciel, bool PageSurLaFenetre);
+}

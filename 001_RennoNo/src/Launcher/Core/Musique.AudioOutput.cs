@@ -1,0 +1,28 @@
+using NAudio.Wave;
+using NAudio.Wave.SampleProviders;
+
+namespace Launcher.Core;
+
+/// <summary>
+/// Adapte un fournisseur audio au format accepte par les sorties physiques.
+/// </summary>
+public static class SampleProviderNormalizer
+{
+    /// <summary>
+    /// Reechantillonne a 48 kHz et passe en stereo une source mono ou stereo.
+    /// </summary>
+    public static ISampleProvider Normalize(ISampleProvider source)
+    {
+        ArgumentNullException.ThrowIfNull(source);
+        int canaux = source.WaveFormat.Channels;
+        if (canaux < 1 || canaux > 2)
+            throw new NotSupportedException($"Nombre de canaux non pris en charge : {canaux}.");
+
+        ISampleProvider resultat = source;
+        if (resultat.WaveFormat.SampleRate != 48000)
+            resultat = new WdlResamplingSampleProvider(resultat, 48000);
+        if (canaux == 1)
+            resultat = new MonoToStereoSampleProvider(resultat);
+        return resultat;
+    }
+}

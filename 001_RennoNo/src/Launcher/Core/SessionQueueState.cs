@@ -1,0 +1,7 @@
+namespace Launcher.Core;
+
+public sealed record SessionQueueState(
+    IReadOnlyList<string> Deplaces,
+    IReadOnlyList<string> Restes,
+    string JeuEnAttente,
+    bool AncienRetire);

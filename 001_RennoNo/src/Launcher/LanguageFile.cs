@@ -1,0 +1,98 @@
+using Launcher.Core;
+using Localization;
+using RennoNo.Localization;
+using System;
+using System.IO;
+using System.Text;
+
+namespace Launcher;
+
+public sealed class LanguageFile
+{
+    public const string LanguageFileName = "langue.txt";
+
+    public const int MaxLanguageFileBytes = 64;
+
+    private readonly string dossierValue;
+
+    private readonly string cheminValue;
+
+    public string Dossier => dossierValue;
+
+    public string Chemin => cheminValue;
+
+    public LanguageFile(string dossier)
+    {
+        ArgumentException.ThrowIfNullOrWhiteSpace(dossier, "dossier");
+        dossierValue = dossier;
+        cheminValue = Path.Combine(dossier, "langue.txt");
+    }
+
+    public static LanguageFile CreateDefault()
+    {
+        return new LanguageFile(ProfileFolders.CreateForCurrentUser().ChooseExistingFolder("langue.txt"));
+    }
+
+    public PreferenceDeLangue ReadLanguagePreference()
+    {
+        try
+        {
+            using FileStream fileStream = new FileStream(Chemin, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Write | FileShare.Delete);
+            if (fileStream.Length > 64)
+            {
+                Logger.Courant.A($"{"langue.txt"} depasse {64} octets; preference automatique appliquee.", null);
+                return PreferenceDeLangue.Automatique;
+            }
+
+            byte[] array = new byte[64];
+            int i;
+            int num;
+            for (i = 0; i < array.Length; i += num)
+            {
+                num = fileStream.Read(array, i, array.Length - i);
+                if (num <= 0)
+                {
+                    break;
+                }
+            }
+
+            return LanguagePreference.ParsePreference(Encoding.UTF8.GetString(array, 0, i));
+        }
+        catch (Exception ex) when (ex is FileNotFoundException || ex is DirectoryNotFoundException)
+        {
+            return PreferenceDeLangue.Automatique;
+        }
+        catch (Exception ex2) when (ex2 is IOException || ex2 is UnauthorizedAccessException)
+        {
+            Logger.Courant.A("Unable to read the saved language preference. Automatic preference applied.", ex2);
+            return PreferenceDeLangue.Automatique;
+        }
+    }
+
+    public bool WriteLanguagePreference(PreferenceDeLangue preference)
+    {
+        string dossier = Dossier;
+        string text = Path.Combine(dossier, "." + "langue.txt" + "." + Guid.NewGuid().ToString("N") + ".tmp");
+        try
+        {
+            Directory.CreateDirectory(Dossier);
+            File.WriteAllText(text, LanguagePreference.ToCode(preference), new UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
+            File.Move(text, Chemin, overwrite: true);
+            Logger.Courant.a($"Language preference recorded: {LanguagePreference.ToCode(preference)} to {"langue.txt"}.");
+            return true;
+        }
+        catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+        {
+            Logger.Courant.A("Unable to save the language preference.", ex);
+            try
+            {
+                File.Delete(text);
+            }
+            catch (Exception ex2) when (ex2 is IOException || ex2 is UnauthorizedAccessException)
+            {
+            }
+
+            return false;
+        }
+    }
+}

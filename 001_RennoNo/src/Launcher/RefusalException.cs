@@ -1,0 +1,59 @@
+using RennoNo.Services;
+using Resources;
+
+namespace Launcher;
+
+/// <summary>
+/// Motif structuré d'un refus, accompagné des paramètres nécessaires au reste du message.
+/// </summary>
+/// <param name="Motif">Motif du refus.</param>
+/// <param name="Arguments">Paramètres du message.</param>
+public sealed record RefusalRecord2(
+    MotifDeRefus Motif,
+    IReadOnlyList<string> Arguments)
+{
+    public static RefusalRecord2 Create(MotifDeRefus motif, params string[] arguments)
+    {
+        return new RefusalRecord2(motif, arguments);
+    }
+
+    /// <inheritdoc />
+    public override string ToString()
+    {
+        if (Arguments.Count == 0)
+        {
+            return Motif.ToString();
+        }
+
+        return $"{Motif}{StringTable.CachedString68()}{string.Join(StringTable.CachedString160(), Arguments)}{StringTable.StringSlot877()}";
+    }
+}
+
+/// <summary>
+/// Exception levée quand un fichier du lanceur ne peut pas être lu tel qu'il est, avec un motif
+/// structuré et les paramètres nécessaires au reste de la phrase.
+/// </summary>
+public sealed partial class RefusalException : IOException
+{
+    private readonly RefusalRecord2 _refus;
+
+    public RefusalException() : this(RefusalRecord2.Create(MotifDeRefus.Illisible, Array.Empty<string>()))
+    {
+    }
+
+    public RefusalException(string message) : base(message)
+    {
+        _refus = RefusalRecord2.Create(MotifDeRefus.Illisible, Array.Empty<string>());
+    }
+
+    public RefusalException(string message, Exception innerException) : base(message, innerException)
+    {
+        _refus = RefusalRecord2.Create(MotifDeRefus.Illisible, Array.Empty<string>());
+    }
+
+    public RefusalException(MotifDeRefus motif, params string[] arguments) : this(RefusalRecord2.Create(motif, arguments))
+    {
+    }
+
+    public RefusalRecord2 Refus => _refus;
+}

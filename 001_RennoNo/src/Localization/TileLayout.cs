@@ -1,0 +1,151 @@
+using Avalonia;
+using RennoNo.Effets;
+using SkiaSharp;
+
+namespace Localization;
+
+/// <summary>
+/// Le placement de la toile d'une carte et les dimensions de son cadre.
+/// </summary>
+public readonly record struct TileLayout(double ToileX, double ToileY, double Toile)
+{
+	/// <summary>Abscisse du coin haut-gauche de la toile.</summary>
+	public double ToileX { get; init; } = ToileX;
+
+	/// <summary>Ordonnée du coin haut-gauche de la toile.</summary>
+	public double ToileY { get; init; } = ToileY;
+
+	/// <summary>Dimension du carré qui reçoit l'illustration.</summary>
+	public double Toile { get; init; } = Toile;
+
+	public const double MaxCanvasWidth = 3053.0;
+
+	public const double MidCanvasWidth = 1577.0;
+
+	public const double MaxFitHeight = 1024.0;
+
+	public const double UnitDivisor = 204.0;
+
+	public const double SmallCanvasWidth = 190.0;
+
+	public const double LargeFrameHeight = 620.0;
+
+	public const double MinGap = 4.0;
+
+	public const double ColumnWidth = 75.0;
+
+	public const double WideCanvasWidth = 913.0;
+
+	public const double BarOffsetRatio = 0.1915;
+
+	public const double OffsetXRatio = 0.5074;
+
+	public const double ThresholdWidth = 710.5;
+
+	public const double BaseSpacing = 5.368421052631579;
+
+	public const double HeightStep = 113.8;
+
+	public const double HeightOffset = 124.5;
+
+	public const double SmallPad = 4.0;
+
+	public const double EdgeMargin = 16.0;
+
+	public const double ScaleFactor = 0.7;
+
+	public const double ScaleOffset = 12.0;
+
+	public const double FrameInsetX = 92.0;
+
+	public const double FrameInsetY = 62.0;
+
+	public const double FrameLargeHeight = 118.0;
+
+	/// <summary>Une unité d'origine rapportée à la toile.</summary>
+	public System.Double Unite => Toile / UnitDivisor;
+
+	/// <summary>Le sommet de la bande, 69,384766 % de la base en descendant.</summary>
+	public System.Double BarreY => ToileY + 0.69384765625 * Toile;
+
+	/// <summary>Le centre horizontal de la toile.</summary>
+	public System.Double CentreX => ToileX + Toile / 2d;
+
+	/// <summary>Le bord gauche de la carte.</summary>
+	public System.Double CadreX => ToileX - FrameInsetX * Unite;
+
+	/// <summary>Le bord haut de la carte.</summary>
+	public System.Double CadreY => ToileY - FrameInsetY * Unite;
+
+	/// <summary>La largeur totale de la carte.</summary>
+	public System.Double CadreLargeur => Toile + 184d * Unite;
+
+	/// <summary>La hauteur totale de la carte.</summary>
+	public System.Double CadreHauteur => Toile + (FrameInsetY + FrameLargeHeight) * Unite;
+
+	/// <summary>La dimension de la toile augmentée de 32 unités.</summary>
+	public double Passage => Toile + 32;
+
+	/// <summary>Indique si la toile est vide.</summary>
+	public bool Vide => Toile <= 0;
+
+	/// <summary>Retourne le retrait correspondant à une largeur.</summary>
+	public static double InsetFor(double d) => ScaleFactor * d + ScaleOffset;
+
+	/// <summary>Le point de fuite de la perspective, à partir des bords de la toile.</summary>
+	public static (double, double) ComputeOffset(double d, double e)
+	{
+		Viewport f = Viewport.Fit(d, e);
+		if (f.Vide)
+		{
+			return (HalfOrZero(d), HalfOrZero(e));
+		}
+		return (f.X + 0.5074 * f.Largeur, f.Y + 0.1915 * f.Hauteur);
+	}
+
+	/// <summary>
+	/// Ajuste la toile à la surface donnée.
+	/// </summary>
+	public static TileLayout Fit(double d, double e, double f)
+	{
+		Viewport g = Viewport.Fit(d, e);
+		if (g.Vide)
+		{
+			return default;
+		}
+		double h = g.Hauteur;
+		double r = g.Y;
+		double i = 0.3064516129032258 * h;
+		double j = r + 0.0064516129032258064 * h;
+		double k = i;
+		if (f > 0.0)
+		{
+			k = System.Math.Min(k, MaxFitHeight / f);
+		}
+		double l = 0.9509803921568627;
+		double m = (InsetFor(d) - 16.0 - d / 2.0) / l;
+		if (m > 0.0 && m < k)
+		{
+			k = m;
+		}
+		double s = r + 0.1915 * h;
+		double t = s - (s - j) / i * k;
+		double n = k / 204.0;
+		double o = 0.0732421875 * k;
+		double p = System.Math.Max(t, 4.0 + 5.368421052631579 * n - o);
+
+		return new TileLayout((d - k) / 2.0, p, k);
+	}
+
+	/// <summary>
+	/// Retourne la moitié d'une valeur positive et finie, sinon zéro.
+	/// </summary>
+	internal static double HalfOrZero(double d)
+	{
+		if (!(d > 0) || !double.IsFinite(d))
+		{
+			return 0;
+		}
+		return d / 2;
+	}
+}

@@ -1,0 +1,12 @@
+namespace RennoNo.Controls;
+
+public enum HudVariant {
+    Panel,
+    Band,
+}
+
+public enum PlaceDansLaBarre {
+    Gauche,
+    Milieu,
+    Droite,
+}

@@ -1,0 +1,8 @@
+namespace RennoNo.Controls.Rendara;
+
+public enum AspectDuLogo {
+    Or,
+    Grise,
+    OrApaise,
+    Ombre,
+}

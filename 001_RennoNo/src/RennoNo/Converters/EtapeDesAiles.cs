@@ -1,0 +1,8 @@
+namespace RennoNo.Converters;
+
+public enum EtapeDesAiles {
+    Identifiants,
+    CodeDeLApplication,
+    CodeDeSecours,
+    Continuer,
+}

@@ -1,0 +1,13 @@
+namespace RennoNo.Effets.Rendara;
+
+public enum EcranDuRendara {
+    TableauDeBord,
+    Connexion,
+    Code,
+}
+
+public enum EtatDeLAnneau {
+    Piste,
+    Chrono,
+    Allume,
+}

@@ -1,0 +1,28 @@
+namespace RennoNo;
+
+public enum EtatJeu {
+    NonInstalle,
+    AJour,
+    MajOptionnelle,
+    MajObligatoire,
+    Telechargement,
+    Erreur,
+    AccesRequis,
+    EnJeu,
+    DossierIntrouvable,
+}
+
+public enum RangJoueur {
+    Pilote,
+    AlphaTesteur,
+    Dev,
+    Admin,
+    SuperAdmin,
+}
+
+public enum TonStatut {
+    Neutre,
+    Succes,
+    Avertissement,
+    Erreur,
+}

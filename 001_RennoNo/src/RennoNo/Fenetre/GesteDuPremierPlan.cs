@@ -1,0 +1,8 @@
+namespace RennoNo.Fenetre;
+
+public enum GesteDuPremierPlan {
+    Restaurer,
+    PasserDessus,
+    Activer,
+    ForcerSiRefuse,
+}

@@ -1,0 +1,7 @@
+namespace RennoNo.Localization;
+
+public enum PreferenceDeLangue {
+    Automatique,
+    Francais,
+    Anglais,
+}

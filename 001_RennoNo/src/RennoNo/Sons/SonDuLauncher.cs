@@ -1,0 +1,6 @@
+namespace RennoNo.Sons;
+
+public enum SonDuLauncher {
+    Survol,
+    Clic,
+}

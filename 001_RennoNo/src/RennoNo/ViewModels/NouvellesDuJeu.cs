@@ -1,0 +1,31 @@
+using System.Collections.Generic;
+using Localization;
+using Resources;
+
+namespace RennoNo.ViewModels;
+
+public sealed record NouvelleDuJeu(System.DateOnly Date, string Titre, string Ligne)
+{
+    public string DateLue => Localizer.TranslateFormat(StringTable.StringSlot801(), Date);
+}
+
+public static class NouvellesDuJeu
+{
+    public static IReadOnlyList<NouvelleDuJeu> Exemples()
+    {
+        return [
+            new NouvelleDuJeu(
+                new System.DateOnly(2026, 10, 18),
+                Localizer.Translate(StringTable.StringSlot807()),
+                Localizer.Translate(StringTable.StringSlot808())),
+            new NouvelleDuJeu(
+                new System.DateOnly(2026, 10, 11),
+                Localizer.Translate(StringTable.StringSlot809()),
+                Localizer.Translate(StringTable.StringSlot810())),
+            new NouvelleDuJeu(
+                new System.DateOnly(2026, 10, 4),
+                Localizer.Translate(StringTable.StringSlot811()),
+                Localizer.Translate(StringTable.StringSlot812()))
+        ];
+    }
+}

@@ -1,0 +1,10 @@
+using Avalonia.Controls;
+using Avalonia.Input;
+using RennoNo.ViewModels.Rendara;
+
+namespace RennoNo.Views.Rendara;
+
+public partial class EcranDuSupportView : UserControl
+{
+    public EcranDuSupportView() => InitializeComponent();
+}

@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace RennoNo.Views.Rendara;
+
+public partial class ForgotPasswordView : UserControl
+{
+    public ForgotPasswordView()
+    {
+        InitializeComponent();
+    }
+}

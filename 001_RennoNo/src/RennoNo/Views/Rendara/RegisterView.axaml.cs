@@ -1,0 +1,14 @@
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using RennoNo.ViewModels.Rendara;
+
+namespace RennoNo.Views.Rendara;
+
+public partial class RegisterView : UserControl
+{
+    public RegisterView()
+    {
+        InitializeComponent();
+    }
+}

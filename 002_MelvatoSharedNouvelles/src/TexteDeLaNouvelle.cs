@@ -1,0 +1,3 @@
+namespace Melvato.Shared.Nouvelles;
+
+public sealed record TexteDeLaNouvelle(string Titre, string Phrase);
