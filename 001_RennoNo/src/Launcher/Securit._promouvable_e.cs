@@ -18,7 +18,7 @@ namespace Launcher;
 public static class ContentReader
 {
     /// Timeout du client généraliste.
-    public static readonly TimeSpan DefaultTimeout = TimeSpan.FromSeconds(20);
+    public static readonly TimeSpan DelaiParDefaut = TimeSpan.FromSeconds(20);
 
     /// Timeout du client intermédiaire.
     public static readonly TimeSpan MediumTimeout = TimeSpan.FromSeconds(10);
@@ -45,48 +45,53 @@ public static class ContentReader
     /// <summary>Options JSON « Web » (noms en camelCase, casse ignorée).</summary>
     private static readonly JsonSerializerOptions options = new JsonSerializerOptions(JsonSerializerDefaults.Web);
 
-    /// Client généraliste.
-    public static HttpClient DefaultClient()
+    /// Client généraliste : serveur d'authentification.
+    public static HttpClient ForAuth()
     {
-        // Every factory except FallbackClient uses this same base address string; FallbackClient
+        // Every factory except ForLauncher uses this same base address string; ForLauncher
         // is the only one with a different address.
-        return Creer(StringTable.StringSlot1107(), DefaultTimeout);
+        return Creer(StringTable.StringSlot1107(), DelaiParDefaut);
     }
 
-    /// Client à timeout intermédiaire.
-    public static HttpClient MediumTimeoutClient()
+    /// Client à timeout intermédiaire : jeu de clés publiques.
+    public static HttpClient ForFileStore()
     {
         return Creer(StringTable.StringSlot1107(), MediumTimeout);
     }
 
-    /// Client de repli, sur la seconde adresse de base.
-    public static HttpClient FallbackClient()
+    /// Client de repli, sur la seconde adresse de base : launcher et nouvelles.
+    public static HttpClient ForLauncher()
     {
         return Creer(StringTable.StringSlot1108(), FallbackTimeout);
     }
 
-    /// Client à timeout court.
-    public static HttpClient ShortTimeoutClient()
+    /// Client à timeout court : rapports.
+    public static HttpClient ForReports()
     {
         return Creer(StringTable.StringSlot1107(), ShortTimeout);
     }
 
-    /// Client à timeout rapide.
-    public static HttpClient QuickClient()
+    /// Client à timeout rapide : catalogue.
+    public static HttpClient ForCatalog()
     {
         return Creer(StringTable.StringSlot1107(), QuickTimeout);
     }
 
-    /// Client sans timeout.
-    public static HttpClient InfiniteClient()
+    /// Client sans timeout : installation du jeu.
+    public static HttpClient ForInstaller()
     {
         // With an infinite overall timeout, a stalled request ends only through the token passed
         // to each call, or through ConnectTimeout while the connection is being established.
         return Creer(StringTable.StringSlot1107(), Timeout.InfiniteTimeSpan);
     }
 
+    /// <summary>Réglage de l'adresse de base (serveur de remplacement) : prime sur l'adresse cachée.</summary>
+    public const string VariableDAdresse = "RENNONO_BASE_ADDRESS";
+
     private static HttpClient Creer(string adresse, TimeSpan delai)
     {
+        string? reglage = Environment.GetEnvironmentVariable(VariableDAdresse);
+        if (!string.IsNullOrEmpty(reglage)) adresse = reglage;
         // Because the handler is not disposed with the client, disposing any client leaves the
         // shared handler and its connection pool usable by every other client.
         return new HttpClient(gestionnaire.Value, disposeHandler: false)
@@ -154,6 +159,17 @@ public static class ContentReader
 
         return accumulation.ToArray();
     }
+
+    /// <summary>Nom des appelants pour <see cref="DownloadBytesAsync"/>.</summary>
+    public static Task<byte[]> LireBorneeAsync(HttpClient client, string chemin, int plafondOctets, CancellationToken jeton)
+        => DownloadBytesAsync(client, chemin, plafondOctets, jeton);
+
+    /// <summary>Nom des appelants pour <see cref="ReadContentAsync"/>.</summary>
+    public static Task<byte[]> LireSansDepasserAsync(HttpContent contenu, string contexte, int plafondOctets, CancellationToken jeton)
+        => ReadContentAsync(contenu, contexte, plafondOctets, jeton);
+
+    /// <summary>Nom des appelants pour <see cref="DeserializeJson{T}"/>.</summary>
+    public static T? Lire<T>(byte[] octets) => DeserializeJson<T>(octets);
 
     /// <summary>
     /// Désérialisation JSON : retire le BOM UTF-8 s'il existe, puis lit le document
