@@ -69,7 +69,7 @@ public sealed record LauncherContext(
             new CatalogClient(ContentReader.ForCatalog()),
             rapporteur,
             LanguageFile.CreateDefault(),
-            AcceptanceStore.Create())
+            AcceptanceStore.CreateDefault())
         {
             AvisDInstallation = Program.AvisDInstallation,
             Musique = musique,

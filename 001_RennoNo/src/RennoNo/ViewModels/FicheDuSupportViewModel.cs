@@ -250,7 +250,7 @@ public sealed partial class FicheDuSupportViewModel : ViewModelBase
 
     public bool ReponseExigee =>
         FormulaireDuSupport.JugerLAdresse(Adresse) == RefusDuFormulaire.Aucun
-        && FormulaireDuSupport.JugerLaReponse(Adresse, null, default) == RefusDuFormulaire.LaReponseEstExigee;
+        && FormulaireDuSupport.JugerLaReponse(Adresse, null, default) == RefusDuFormulaire.AdresseDeReponseRequise;
 
     public bool ChampDeLaReponseVisible => AutreAdresse || ReponseExigee;
 
@@ -307,7 +307,7 @@ public sealed partial class FicheDuSupportViewModel : ViewModelBase
     {
         get => _tentative && FormulaireDuSupport.JugerLePseudo(Pseudo) != RefusDuFormulaire.Aucun
             || _refusDuServeur.ContainsKey(ChampDeLaFiche.Pseudo)
-            ? MessageDuRefus(RefusDuFormulaire.LePseudoEstInvalide)
+            ? MessageDuRefus(RefusDuFormulaire.PseudoInvalide)
             : string.Empty;
     }
 
@@ -317,7 +317,7 @@ public sealed partial class FicheDuSupportViewModel : ViewModelBase
     {
         get => _tentative && FormulaireDuSupport.JugerLIdentifiantDuCompte(IdentifiantDuCompte) != RefusDuFormulaire.Aucun
             || _refusDuServeur.ContainsKey(ChampDeLaFiche.Identifiant)
-            ? MessageDuRefus(RefusDuFormulaire.LIdentifiantEstInvalide)
+            ? MessageDuRefus(RefusDuFormulaire.IdentifiantDuCompteInvalide)
             : string.Empty;
     }
 
@@ -510,7 +510,7 @@ public sealed partial class FicheDuSupportViewModel : ViewModelBase
         var identifiant = FormulaireDuSupport.IdentifiantDuCompteLisible(IdentifiantDuCompte);
 
         var demande = new DemandeAuSupport(
-            _brouillon.Empreinte(Sujet, Adresse, reponse, pseudo, identifiant, TexteDuMessage).ToString(), Sujet, Adresse,
+            _brouillon.RegisterRequest(Sujet, Adresse, reponse, pseudo, identifiant, TexteDuMessage).ToString(), Sujet, Adresse,
             reponse, pseudo, TexteDuMessage,
             Localizer.Langue, StringTable.CachedString67(), _versionDuJeu, identifiant);
 
@@ -587,7 +587,7 @@ public sealed partial class FicheDuSupportViewModel : ViewModelBase
     [RelayCommand]
     public async Task CopierMonMessageAsync()
     {
-        bool ecrit = await CopierLeTexte(_brouillon.EnTexte(StringTable.CachedString67(), _versionDuJeu, ReponseQuiPart())).ConfigureAwait(true);
+        bool ecrit = await CopierLeTexte(_brouillon.BuildMessage(StringTable.CachedString67(), _versionDuJeu, ReponseQuiPart())).ConfigureAwait(true);
         MessageCopie = ecrit;
         CopieDuMessageRefusee = !ecrit;
     }
@@ -647,7 +647,7 @@ public sealed partial class FicheDuSupportViewModel : ViewModelBase
             case NatureDeLIssue.Recue:
                 _recueLe = issue.RecueLe ?? _horloge.GetUtcNow();
                 _adresseDeLaReponse = adresseDeLaReponse;
-                _brouillon.Epuiser();
+                _brouillon.Reset();
                 _tentative = false;
                 _refusDuServeur.Clear();
                 NotifierLesChamps();
@@ -758,31 +758,31 @@ public sealed partial class FicheDuSupportViewModel : ViewModelBase
     private static (ChampDeLaFiche champ, RefusDuFormulaire refus)? ChampDuCode(string? code) => code switch
     {
         null => null,
-        _ when code == StringTable.StringSlot954() => (ChampDeLaFiche.Adresse, RefusDuFormulaire.RapportDAlias),
-        _ when code == StringTable.StringSlot955() => (ChampDeLaFiche.Reponse, RefusDuFormulaire.AdresseChargeRefusee),
-        _ when code == StringTable.StringSlot956() => (ChampDeLaFiche.Reponse, RefusDuFormulaire.CritereAbsent),
-        _ when code == StringTable.StringSlot957() => (ChampDeLaFiche.Reponse, RefusDuFormulaire.LaReponseEstExigee),
-        _ when code == StringTable.StringSlot958() => (ChampDeLaFiche.Pseudo, RefusDuFormulaire.LePseudoEstInvalide),
-        _ when code == StringTable.StringSlot959() => (ChampDeLaFiche.Identifiant, RefusDuFormulaire.LIdentifiantEstInvalide),
-        _ when code == StringTable.StringSlot960() => (ChampDeLaFiche.Message, RefusDuFormulaire.MessageVide),
+        _ when code == StringTable.StringSlot954() => (ChampDeLaFiche.Adresse, RefusDuFormulaire.AdresseInvalide),
+        _ when code == StringTable.StringSlot955() => (ChampDeLaFiche.Reponse, RefusDuFormulaire.AdresseDeReponseInvalide),
+        _ when code == StringTable.StringSlot956() => (ChampDeLaFiche.Reponse, RefusDuFormulaire.AdresseDeReponseDeNosDomaines),
+        _ when code == StringTable.StringSlot957() => (ChampDeLaFiche.Reponse, RefusDuFormulaire.AdresseDeReponseRequise),
+        _ when code == StringTable.StringSlot958() => (ChampDeLaFiche.Pseudo, RefusDuFormulaire.PseudoInvalide),
+        _ when code == StringTable.StringSlot959() => (ChampDeLaFiche.Identifiant, RefusDuFormulaire.IdentifiantDuCompteInvalide),
+        _ when code == StringTable.StringSlot960() => (ChampDeLaFiche.Message, RefusDuFormulaire.MessageTropCourt),
         _ when code == StringTable.StringSlot961() => (ChampDeLaFiche.Message, RefusDuFormulaire.MessageTropLong),
-        _ when code == StringTable.StringSlot962() => (ChampDeLaFiche.Message, RefusDuFormulaire.TapageExcessif),
+        _ when code == StringTable.StringSlot962() => (ChampDeLaFiche.Message, RefusDuFormulaire.MessageTropDeLignes),
         _ => null,
     };
 
     private string MessageDuRefus(RefusDuFormulaire refus) => refus switch
     {
-        RefusDuFormulaire.RapportDAlias => Localizer.Translate("demandes-support-erreur-adresse-invalide"),
-        RefusDuFormulaire.AdresseChargeRefusee => Localizer.Translate("demandes-support-erreur-reponse-chargee-refusee"),
-        RefusDuFormulaire.CritereAbsent => Localizer.Translate("demandes-support-erreur-reponse-critere-absent"),
-        RefusDuFormulaire.LaReponseEstExigee => PourquoiLaReponseEstExigee(),
-        RefusDuFormulaire.LePseudoEstInvalide => Localizer.TranslateFormat(Loc.DemandesSupportErreurPseudoInvalide,
+        RefusDuFormulaire.AdresseInvalide => Localizer.Translate("demandes-support-erreur-adresse-invalide"),
+        RefusDuFormulaire.AdresseDeReponseInvalide => Localizer.Translate("demandes-support-erreur-reponse-chargee-refusee"),
+        RefusDuFormulaire.AdresseDeReponseDeNosDomaines => Localizer.Translate("demandes-support-erreur-reponse-critere-absent"),
+        RefusDuFormulaire.AdresseDeReponseRequise => PourquoiLaReponseEstExigee(),
+        RefusDuFormulaire.PseudoInvalide => Localizer.TranslateFormat(Loc.DemandesSupportErreurPseudoInvalide,
             new object[] { 3, 20 }),
-        RefusDuFormulaire.LIdentifiantEstInvalide => Localizer.TranslateFormat(Loc.DemandesSupportErreurIdentifiantInvalide,
+        RefusDuFormulaire.IdentifiantDuCompteInvalide => Localizer.TranslateFormat(Loc.DemandesSupportErreurIdentifiantInvalide,
             new object[] { 8 }),
-        RefusDuFormulaire.MessageVide => Localizer.TranslateFormat("demandes-support-erreur-message-manquant", new object[] { 20 }),
+        RefusDuFormulaire.MessageTropCourt => Localizer.TranslateFormat("demandes-support-erreur-message-manquant", new object[] { 20 }),
         RefusDuFormulaire.MessageTropLong => Localizer.TranslateFormat(Loc.DemandesSupportErreurMessageTropLong, new object[] { 2000 }),
-        RefusDuFormulaire.TapageExcessif => Localizer.TranslateFormat(Loc.DemandesSupportErreurMessageTapage, new object[] { 60 }),
+        RefusDuFormulaire.MessageTropDeLignes => Localizer.TranslateFormat(Loc.DemandesSupportErreurMessageTapage, new object[] { 60 }),
         _ => string.Empty,
     };
 

@@ -198,7 +198,7 @@ public partial class MainWindowViewModel : ViewModelBase
             AvertirAuDemarrage(_avisDInstallation);
         }
 
-        if (!_textes.Accepte())
+        if (!_textes.IsEmpty())
         {
             MontrerLesTextes();
         }
@@ -217,7 +217,7 @@ public partial class MainWindowViewModel : ViewModelBase
         ContentVm = new TextesAAccepterViewModel(
             _textes,
             garde => ApresLesTextesAsync(garde),
-            quitter: () => Quitter());
+            onQuitter: () => Quitter());
     }
 
     private async Task ApresLesTextesAsync(bool garde)
@@ -454,7 +454,7 @@ public partial class MainWindowViewModel : ViewModelBase
             Accord = _accord,
             OuvrirLAccord = OuvrirLEcranDeLAccordAsync,
             Brouillon = _brouillonDuSupport,
-            TextesAcceptes = _textes.Accepte,
+            TextesAcceptes = _textes.IsEmpty,
             DemanderUnDossier = depart => SelecteurDeDossier?.Invoke(depart) ?? Task.FromResult<string?>(null),
             QuandLeJeuPart = Musique.MuteByGame,
             QuandLeLancementCommence = AuDebutDuLancement,
@@ -532,7 +532,7 @@ public partial class MainWindowViewModel : ViewModelBase
     private void ApresLaDeconnexion()
     {
         _accord.Reinitialiser();
-        _brouillonDuSupport.Vider();
+        _brouillonDuSupport.Reset();
         _ficheFermeePendantLEnvoi = null;
         ShowLogin();
     }
@@ -573,7 +573,7 @@ public partial class MainWindowViewModel : ViewModelBase
         _tokenStore.DeleteAllTokens();
         _session.Clear();
         _accord.Reinitialiser();
-        _brouillonDuSupport.Vider();
+        _brouillonDuSupport.Reset();
         _ficheFermeePendantLEnvoi = null;
         ShowLogin(Localizer.Translate("auth.logged_out"));
     }
@@ -666,10 +666,10 @@ public partial class MainWindowViewModel : ViewModelBase
         ContentVm = new AccordDeTestViewModel(
             _accord,
             texte,
-            onAccepte: ShowDashboard,
-            onRefusAvecTrace: ShowDashboard,
-            onRelire: RelireLAccordAsync,
-            onSessionExpiree: ApresUneSessionExpiree,
+            apresLAcceptation: ShowDashboard,
+            plusTard: ShowDashboard,
+            relire: RelireLAccordAsync,
+            sessionExpiree: ApresUneSessionExpiree,
             message: message);
     }
 

@@ -94,7 +94,7 @@ public sealed partial class TexteAffiche : ObservableObject
         _langue = langue;
 
         // Le texte n’est redécoupé que s’il a changé.
-        LegalDocument texte = _acceptation.GetDocument(Id, langue);
+        LegalDocument texte = _acceptation.Find(Id, langue);
         IReadOnlyList<MarkdownBlock> blocs = ReferenceEquals(texte, Texte) && Blocs is not null
             ? Blocs
             : MarkdownParser.Parse(texte.Contenu);
@@ -132,9 +132,9 @@ public sealed partial class TextesAAccepterViewModel : ViewModelBase
 
         _langue = Localizer.Langue;
 
-        var aAccepter = acceptation.GetPending();
+        var aAccepter = acceptation.GetUnacceptedTexts();
 
-        NouvelleVersion = acceptation.IsNewVersion();
+        NouvelleVersion = acceptation.HasAcceptances();
 
         Textes = acceptation.Documents
             .Select(id => new TexteAffiche(
@@ -185,7 +185,7 @@ public sealed partial class TextesAAccepterViewModel : ViewModelBase
 
         try
         {
-            _onAccepte(_acceptation.Accept(_langue));
+            _onAccepte(_acceptation.TrySave(_langue));
         }
         catch
         {
