@@ -51,6 +51,11 @@ public sealed partial class RefusalException : IOException
         _refus = RefusalRecord2.Create(MotifDeRefus.Illisible, Array.Empty<string>());
     }
 
+    public RefusalException(RefusalRecord2 refus) : base(refus.ToString())
+    {
+        _refus = refus;
+    }
+
     public RefusalException(MotifDeRefus motif, params string[] arguments) : this(RefusalRecord2.Create(motif, arguments))
     {
     }
