@@ -359,7 +359,7 @@ public partial class MainWindowViewModel : ViewModelBase
         ContentVm = new RegisterViewModel(
             _auth,
             onBackToLogin: () => ShowLogin(),
-            onSuccess: (email, alreadyActive) =>
+            onRegistered: (email, alreadyActive) =>
             {
                 // Compte existant déjà actif : on bypasse l'écran d'attente d'email et on retourne au
                 // login directement.
@@ -541,7 +541,7 @@ public partial class MainWindowViewModel : ViewModelBase
     public void ShowAccountSettings()
     {
         Message = string.Empty;
-        ContentVm = new AccountSettingsViewModel(_auth, _session, _rafraichissement, ShowDashboard, ShowTotpEnroll, onTokenLost: ApresPerteDeJeton)
+        ContentVm = new AccountSettingsViewModel(_auth, _session, _rafraichissement, ShowDashboard, ShowTotpEnroll, onAccountDeleted: ApresPerteDeJeton)
         {
             CheminDuJeu = _installation.InstallDirectory,
             Pointeur = Pointeur,

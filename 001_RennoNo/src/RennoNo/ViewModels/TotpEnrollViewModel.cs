@@ -223,7 +223,7 @@ public partial class TotpEnrollViewModel : ViewModelBase
                 _onSuccess();
                 return;
             }
-            CodesDeSecours = RecoveryCodeFormatter.Format(issue.Codes);
+            CodesDeSecours = RecoveryCodeFormatter.Join(issue.Codes);
             InfoMessage = Localizer.Translate("TotpRecoveryReadAndConfirm");
         }
         catch (Exception ex)

@@ -1,7 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media;
-using RennoNo.ViewModels.Rendara;
+using RennoNo.ViewModels;
 using RennoNo.Controls;
 using Avalonia.Markup.Xaml;
 using Avalonia.Data.Converters;

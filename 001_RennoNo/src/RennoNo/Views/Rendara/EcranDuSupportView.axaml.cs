@@ -1,6 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Input;
-using RennoNo.ViewModels.Rendara;
+using RennoNo.ViewModels;
 
 namespace RennoNo.Views.Rendara;
 

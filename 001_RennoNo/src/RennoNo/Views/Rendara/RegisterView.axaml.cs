@@ -1,7 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
-using RennoNo.ViewModels.Rendara;
+using RennoNo.ViewModels;
 
 namespace RennoNo.Views.Rendara;
 
