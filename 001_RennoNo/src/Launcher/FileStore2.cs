@@ -65,6 +65,28 @@ public sealed class FileStore2 : IDisposable
     public Task<bool> VerifyAsync(string payload, string signatureBase64, CancellationToken ct = default)
         => VerifyAsync(Encoding.UTF8.GetBytes(payload), signatureBase64, ct);
 
+    /// <summary>
+    /// Checks a signature envelope {"signatures":[{"kid","alg","sig"}]} over the payload: true as
+    /// soon as one RS256 signature verifies. A malformed envelope, or one without an RS256
+    /// signature, returns false without any network access.
+    /// </summary>
+    public async Task<bool> VerifyEnvelopeAsync(byte[] payload, string envelope, CancellationToken ct = default)
+    {
+        EnvelopeDocument? document;
+        try { document = System.Text.Json.JsonSerializer.Deserialize<EnvelopeDocument>(envelope); }
+        catch (System.Text.Json.JsonException) { return false; }
+
+        foreach (var signature in document?.Signatures ?? [])
+        {
+            if (string.Equals(signature?.Algorithm, "RS256", StringComparison.Ordinal)
+                && await VerifyAsync(payload, signature.Signature ?? string.Empty, ct).ConfigureAwait(false))
+            {
+                return true;
+            }
+        }
+        return false;
+    }
+
     private async Task<RSA> GetPublicKeyAsync(CancellationToken ct)
     {
         RSA? publicKey;
@@ -168,6 +190,21 @@ public sealed class FileStore2 : IDisposable
     {
         [JsonPropertyName("keys")]
         public List<JsonWebKey>? Keys { get; init; }
+    }
+
+    private sealed class EnvelopeDocument
+    {
+        [JsonPropertyName("signatures")]
+        public List<EnvelopeSignature?>? Signatures { get; init; }
+    }
+
+    private sealed class EnvelopeSignature
+    {
+        [JsonPropertyName("alg")]
+        public string? Algorithm { get; init; }
+
+        [JsonPropertyName("sig")]
+        public string? Signature { get; init; }
     }
 
     /// <summary>

@@ -60,5 +60,10 @@ public sealed partial class RefusalException : IOException
     {
     }
 
+    public RefusalException(RefusalRecord2 refus) : base(refus.ToString())
+    {
+        _refus = refus;
+    }
+
     public RefusalRecord2 Refus => _refus;
 }

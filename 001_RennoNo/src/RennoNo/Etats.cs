@@ -10,6 +10,9 @@ public enum EtatJeu {
     AccesRequis,
     EnJeu,
     DossierIntrouvable,
+    Extraction,
+    Verification,
+    LancementEnCours,
 }
 
 public enum RangJoueur {

@@ -34,7 +34,7 @@ public enum EtatDesNatives {
 
 public enum EtatDuDossier {
     ParDefaut,
-    Pret,
+    Valide,
     ARecreer,
     Introuvable,
     NonReconnu,
@@ -200,7 +200,7 @@ public enum PlaceDuLauncher {
 public enum RaisonDuBlocage {
     JeuOuvert,
     EchangeAnnule,
-    EchangeInterrompu,
+    EchangeInacheve,
 }
 
 public enum RaisonDuRefusDEffacement {
@@ -209,6 +209,8 @@ public enum RaisonDuRefusDEffacement {
     LienDedans,
     TropDEntrees,
     InventaireIncomplet,
+    HandleOuvert,
+    ProcessusActif,
 }
 
 public enum ResultatCleAlpha {

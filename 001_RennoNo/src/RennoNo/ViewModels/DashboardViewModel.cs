@@ -16,6 +16,7 @@ using RennoNo.Converters;
 using RennoNo.Effets;
 using RennoNo.Services;
 using Melvato.Shared.Juridique.Support;
+using Melvato.Shared.Nouvelles;
 using Auth;
 using Launcher;
 using Launcher.Core;
@@ -652,7 +653,7 @@ public partial class DashboardViewModel : ViewModelBase, IDisposable, IActionDeL
     /// <summary>
     /// Raw bilingual news. Nouvelles projects it into the current language on every read.
     /// </summary>
-    private IReadOnlyList<BilingualNews> _nouvellesLues = Array.Empty<BilingualNews>();
+    private IReadOnlyList<NouvelleDuFichier> _nouvellesLues = Array.Empty<NouvelleDuFichier>();
 
     public IReadOnlyList<NewsArticle> News { get; private set; } = Array.Empty<NewsArticle>();
 

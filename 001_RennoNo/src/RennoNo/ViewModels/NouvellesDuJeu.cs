@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Localization;
+using Melvato.Shared.Nouvelles;
 using Resources;
 
 namespace RennoNo.ViewModels;
@@ -11,6 +12,13 @@ public sealed record NouvelleDuJeu(System.DateOnly Date, string Titre, string Li
 
 public static class NouvellesDuJeu
 {
+    /// <summary>La nouvelle du fichier dans la langue donnée.</summary>
+    public static NouvelleDuJeu ToGameNews(this NouvelleDuFichier nouvelle, string langue)
+    {
+        var texte = nouvelle.Dans(langue);
+        return new NouvelleDuJeu(nouvelle.Date, texte.Titre, texte.Phrase);
+    }
+
     public static IReadOnlyList<NouvelleDuJeu> Exemples()
     {
         return [
