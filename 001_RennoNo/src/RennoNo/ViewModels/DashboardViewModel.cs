@@ -1388,6 +1388,77 @@ public partial class DashboardViewModel : ViewModelBase, IDisposable, IActionDeL
     }
 
     /// <summary>
+    /// Installs or updates through the installer, with a fresh token for each request. Progress
+    /// feeds the percentage, both sizes and the throughput. On success the versions and the
+    /// manifest are taken from the installer. A 403 marks access as refused, a folder refusal posts
+    /// its phrase, a cancellation goes back to the previous state, and any other failure posts its
+    /// message as an error, which keeps the progress in its error form when bytes were received.
+    /// </summary>
+    private async Task InstallOrUpdateAsync()
+    {
+        if (_apercu is not null || IsWorking)
+        {
+            return;
+        }
+
+        _downloadCts?.Dispose();
+        _downloadCts = new CancellationTokenSource();
+        var ct = _downloadCts.Token;
+        Debit.Reset();
+        _tailleRecue = string.Empty;
+        _tailleTotale = string.Empty;
+        DownloadProgress = 0;
+        IsWorking = true;
+        var progression = new Progress<DownloadProgress>(p =>
+        {
+            Debit.RecordSample(p.BytesReceived, p.TotalBytes);
+            _tailleRecue = ByteSizeText.Format(p.BytesReceived);
+            _tailleTotale = ByteSizeText.Format(p.TotalBytes);
+            DownloadProgress = p.Percent;
+            NotifierLaProgression();
+        });
+
+        try
+        {
+            var manifest = await _installation.InstallOrUpdateAsync(
+                async c => await _rafraichissement.GetAccessTokenAsync(c).ConfigureAwait(false) ?? string.Empty,
+                progression, ct).ConfigureAwait(true);
+            _accesRefuse = false;
+            IsWorking = false;
+            DownloadProgress = 0;
+            SetLatestManifest(manifest);
+            LatestVersion = manifest.Version;
+            InstalledVersion = _installation.LocalVersion;
+            UpdateAvailable = GameInstaller.IsNewerVersion(manifest.Version, _installation.LocalVersion);
+            _derniereVerification = _horloge.GetUtcNow();
+            RegarderLeDossier();
+            SetStatus(Localizer.Translate(StringTable.UpToDateStatus()), StatusKind.Success);
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
+        {
+            IsWorking = false;
+            DownloadProgress = 0;
+            SetStatus(string.Empty, StatusKind.Info);
+        }
+        catch (HttpRequestException ex) when (ex.StatusCode == HttpStatusCode.Forbidden)
+        {
+            IsWorking = false;
+            DownloadProgress = 0;
+            MarquerAccesRefuse();
+        }
+        catch (RefusalException ex)
+        {
+            IsWorking = false;
+            SignalerUnRefusDuDossier(ex);
+        }
+        catch (Exception ex)
+        {
+            IsWorking = false;
+            SetStatus(ErrorClassifier.LogAndGetDisplayMessage(ex, nameof(InstallOrUpdateAsync)), StatusKind.Error);
+        }
+    }
+
+    /// <summary>
     /// Maps each key result to its translated refusal. An unlisted result falls back to a generic
     /// formatted text.
     /// </summary>

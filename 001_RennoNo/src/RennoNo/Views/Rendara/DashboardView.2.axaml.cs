@@ -9,6 +9,7 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
+using Path = Avalonia.Controls.Shapes.Path;
 namespace RennoNo.Views.Rendara
 {
     public partial class DashboardView : UserControl

@@ -14,7 +14,7 @@ namespace RennoNo.Views.Rendara;
 
 public partial class DashboardView : UserControl
 {
-    private class DashboardBuilders
+    private partial class DashboardBuilders
     {
         /// <summary>Carte d'actualité : date de lecture, titre et résumé borné à deux lignes.</summary>
         public static object BuildDashboardLayout(IServiceProvider serviceProvider)

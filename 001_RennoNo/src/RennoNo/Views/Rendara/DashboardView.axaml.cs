@@ -12,6 +12,59 @@ namespace RennoNo.Views.Rendara;
 
 public partial class DashboardView : UserControl
 {
+    internal Canvas? Plan;
+    internal Grid? ColonneGauche;
+    internal ContentControl? CarteDuPilote;
+    internal Border? ConfirmationDeLaDeconnexion;
+    internal Panel? PlaceDuSoutien;
+    internal ContentControl? CarteDuSoutien;
+    internal StackPanel? PieceDuSoutien;
+    internal CheckBox? CaseDuMajeur;
+    internal Grid? ColonneDroite;
+    internal ContentControl? CarteDeLAlpha;
+    internal Button? LireLAccordDeTest;
+    internal ContentControl? CarteDuDossier;
+    internal Button? ChoisirLeDossierDeLaCarte;
+    internal ContentControl? CarteDuJournal;
+    internal TextBlock? CompteDesEntrees;
+    internal ItemsControl? ActualitesDuJournal;
+    internal ItemsControl? NotesDuJournal;
+    internal Button? RouvrirLesCartesDeGauche;
+    internal Button? ReplierLesCartesDeGauche;
+    internal Button? RouvrirLesCartesDeDroite;
+    internal Border? PastilleDuJournal;
+    internal TextBlock? CompteDeLaLanguette;
+    internal Button? ReplierLesCartesDeDroite;
+    internal Panel? PlaceDeLaLigneDesPoids;
+    internal StackPanel? LigneDesPoids;
+    internal Button? AnnulerLeTelechargement;
+    internal Panel? PlaceDeLaLigneDeLaVersion;
+    internal StackPanel? LigneDeLaVersion;
+    internal Button? BoutonSecondDeLaVersion;
+    internal Button? ReinstallerEnJeu;
+    internal Panel? PlaceDeLaSecondeLigne;
+    internal StackPanel? SecondeLigne;
+    internal Panel? PlaceDeLaLigneDeLaCle;
+    internal StackPanel? LigneDeLaCle;
+    internal UnderlineTextBox? ChampDeLaCle;
+    internal Panel? PlaceDuBlocDuDossierIntrouvable;
+    internal StackPanel? BlocDuDossierIntrouvable;
+    internal Button? ChoisirLeDossierIntrouvable;
+    internal Panel? PlaceDuBandeauDesNouvelles;
+    internal Grid? BandeauDesNouvelles;
+    internal ContentControl? FicheDuSupport;
+    internal Panel? PiecesDesBarres;
+    internal StackPanel? PostesDuTableau;
+    internal Button? PosteDuJeu;
+    internal Button? PosteDuSupport;
+    internal Button? PosteDuDossier;
+    internal StackPanel? LiensDuSite;
+
+    public DashboardView()
+    {
+        InitializeComponent();
+    }
+
     public void InitializeComponent(bool loadXaml = true)
     {
         if (loadXaml)
