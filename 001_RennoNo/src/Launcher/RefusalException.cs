@@ -60,10 +60,5 @@ public sealed partial class RefusalException : IOException
     {
     }
 
-    public RefusalException(RefusalRecord2 refus) : base(refus.ToString())
-    {
-        _refus = refus;
-    }
-
     public RefusalRecord2 Refus => _refus;
 }
