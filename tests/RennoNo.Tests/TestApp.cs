@@ -1,0 +1,37 @@
+// The headless application every view test runs in: Fluent, dark, and the launcher's own
+// resources and styles loaded through AppStyleFactory in App's order.
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Markup.Xaml.XamlIl.Runtime;
+using Avalonia.Styling;
+using Avalonia.Themes.Fluent;
+using CompiledAvaloniaXaml;
+
+[assembly: AvaloniaTestApplication(typeof(RennoNo.Tests.TestApp))]
+
+namespace RennoNo.Tests;
+
+public class TestApp : Application
+{
+    public static AppBuilder BuildAvaloniaApp()
+        => AppBuilder.Configure<TestApp>()
+            .UseSkia()
+            .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+
+    public override void Initialize()
+    {
+        var services = XamlIlRuntimeHelpers.CreateRootServiceProviderV3(null);
+        RequestedThemeVariant = ThemeVariant.Dark;
+        var resources = new ResourceDictionary();
+        resources.MergedDictionaries.Add((IResourceProvider)AppStyleFactory.LoadResourceDictionary1(services));
+        resources.MergedDictionaries.Add((IResourceProvider)AppStyleFactory.LoadResourceDictionary2(services));
+        resources.MergedDictionaries.Add((IResourceProvider)AppStyleFactory.LoadResourceDictionary3(services));
+        Resources = resources;
+        Styles.Add(new FluentTheme(services));
+        Styles.Add((IStyle)AppStyleFactory.LoadStyles1(services));
+        Styles.Add((IStyle)AppStyleFactory.LoadStyles2(services));
+        Styles.Add((IStyle)AppStyleFactory.LoadStyles3(services));
+        Styles.Add((IStyle)AppStyleFactory.LoadStyles4(services));
+    }
+}
