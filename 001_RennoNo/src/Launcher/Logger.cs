@@ -36,7 +36,7 @@ public sealed class Logger
 
     public void Log(string message, Exception? exception = null) => Ecrire("INFO", message, exception);
     public void Info(string message, Exception? exception = null) => Ecrire("INFO", message, exception);
-    public void a(string message) => Ecrire("INFO", message, null);
+    public void a(string message, Exception? exception = null) => Ecrire("INFO", message, exception);
     public void Debug(string message, Exception? exception = null) => Ecrire("DEBUG", message, exception);
     public void Warn(string message, Exception? exception = null) => Ecrire("WARN", message, exception);
     public void Warning(string message, Exception? exception = null) => Ecrire("WARN", message, exception);

@@ -2,6 +2,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Security.Cryptography;
 using Buffers;
+using RennoNo.Services;
 using Resources;
 
 namespace Launcher.Core;
@@ -36,6 +37,44 @@ public sealed class ExecutableReplacer
     public TimeSpan DelaiDeDemarrage { get; init; } = TimeSpan.FromSeconds(60);
     public TimeSpan IntervalleDObservation { get; init; } = TimeSpan.FromMilliseconds(250);
     private bool aRemplacementTermine;
+
+    /// <summary>
+    /// Met <see cref="Nouveau"/> à la place de <see cref="Executable"/> (l'ancien gardé en <see cref="Ancien"/>),
+    /// vérifie son empreinte, lui cède la place et le lance ; s'il est refusé ou s'arrête en erreur,
+    /// l'ancien est remis et la place reprise.
+    /// </summary>
+    public async Task<IssueDuRemplacement> ReplaceAsync(CancellationToken jeton = default)
+    {
+        if (!await AttendreAncienExecutableAsync(jeton).ConfigureAwait(false)) return IssueDuRemplacement.RemplacementImpossible;
+        if (!await EstConformeOuAbsentAsync().ConfigureAwait(false))
+        {
+            await RepristinerAncienExecutableAsync(jeton).ConfigureAwait(false);
+            return IssueDuRemplacement.EmpreinteFausse;
+        }
+
+        LibererLaPlace?.Invoke();
+        IProcessExit? processus;
+        try { processus = lancer(CreateStartInfo(Executable)); }
+        catch (Exception exception) when (exception is Win32Exception or InvalidOperationException or IOException or UnauthorizedAccessException)
+        {
+            processus = null;
+        }
+
+        var issue = IssueDuRemplacement.LancementRefuse;
+        if (processus is not null)
+        {
+            using (processus)
+            {
+                issue = await ObserveAsync(processus, horloge, DelaiDeDemarrage, IntervalleDObservation).ConfigureAwait(false)
+                    == Observation.ArreteeEnErreur ? IssueDuRemplacement.NouvelleVersionArretee : IssueDuRemplacement.NouvelleVersionLancee;
+            }
+        }
+        if (issue == IssueDuRemplacement.NouvelleVersionLancee) return issue;
+
+        ReprendreLaPlace?.Invoke();
+        await RepristinerAncienExecutableAsync(jeton).ConfigureAwait(false);
+        return issue;
+    }
 
     private async Task<bool> AttendreAncienExecutableAsync(CancellationToken jeton)
     {

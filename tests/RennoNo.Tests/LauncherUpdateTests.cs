@@ -1,0 +1,94 @@
+using System.Security.Cryptography;
+using System.Text.Json;
+using Auth;
+using Launcher;
+using Launcher.Core;
+using Microsoft.Extensions.DependencyInjection;
+using RennoNo.Services;
+using RennoNo.StandIn;
+using Xunit;
+
+namespace RennoNo.Tests;
+
+public sealed class LauncherUpdateTests : IDisposable
+{
+    private readonly string dossier = Directory.CreateTempSubdirectory("rennono-maj-").FullName;
+
+    public void Dispose() => Directory.Delete(dossier, recursive: true);
+
+    private string LauncherEnPlace(byte[] octets)
+    {
+        string executable = Path.Combine(dossier, Path.GetFileName(Environment.ProcessPath!));
+        File.WriteAllBytes(executable, octets);
+        return executable;
+    }
+
+    [Fact]
+    public async Task WithAnUnreadableRing_ANewerPublishedLauncherIsRefused_AndTheRunningOneStays()
+    {
+        var serveur = await StandInServer.Shared();
+        var publication = serveur.Services.GetRequiredService<LauncherPublication>();
+        publication.Version = "9.9.9";
+        publication.Executable = "RennoNo 9.9.9"u8.ToArray();
+        string executable = LauncherEnPlace("RennoNo en place"u8.ToArray());
+        // The test's own key set, in the JWKS form the servers publish: not the pinned form, so the ring is unreadable.
+        using var cle = RSA.Create(2048);
+        RSAParameters publique = cle.ExportParameters(false);
+        KeyRing trousseau = KeyRing.ParseJson(JsonSerializer.SerializeToUtf8Bytes(new
+        {
+            keys = new[] { new { kty = "RSA", use = "sig", n = KeyRing.ToBase64Url(publique.Modulus), e = KeyRing.ToBase64Url(publique.Exponent) } }
+        }));
+        var service = new UpdateService(ContentReader.ForLauncher(), new FileStore2(ContentReader.ForFileStore()), trousseau)
+        {
+            DossierDuLauncher = dossier
+        };
+
+        Launcher.UpdateResult resultat = await service.ApplyUpdateAsync();
+
+        Assert.Equal(EtatDesCles.Illisible, trousseau.Etat);
+        Assert.Equal(UpdateStatus.ShaMismatch, resultat.Status);
+        Assert.Equal("9.9.9", resultat.Manifest?.Version);
+        Assert.Equal("RennoNo en place"u8.ToArray(), File.ReadAllBytes(executable));
+        Assert.Single(Directory.GetFiles(dossier));
+    }
+
+    private sealed class Processus(bool sortie, int code) : IProcessExit
+    {
+        public bool EstSortie => sortie;
+        public int CodeDeSortie => code;
+        public bool MontreUneFenetre => !sortie;
+        public void Dispose() { }
+    }
+
+    [Fact]
+    public async Task TheReplacer_RefusesAWrongHash_AndTakesItsPlaceBackWhenTheNewLauncherFailsOrStarts()
+    {
+        byte[] octets = "RennoNo 9.9.9"u8.ToArray();
+        string executable = LauncherEnPlace(octets);
+        string empreinte = Convert.ToHexString(SHA256.HashData(octets));
+        var journal = new List<string>();
+        ExecutableReplacer Remplacant(string attendue, IProcessExit? processus) => new(executable, attendue)
+        {
+            LibererLaPlace = () => journal.Add("libere"),
+            ReprendreLaPlace = () => journal.Add("reprise"),
+            Lancer = info => { journal.Add("lance " + Path.GetFileName(info.FileName)); return processus; },
+            Tentatives = 1,
+            IntervalleDObservation = TimeSpan.FromMilliseconds(1)
+        };
+
+        Assert.Equal(IssueDuRemplacement.EmpreinteFausse, await Remplacant(new string('0', 64), new Processus(false, 0)).ReplaceAsync());
+        Assert.Empty(journal);
+
+        Assert.Equal(IssueDuRemplacement.NouvelleVersionArretee, await Remplacant(empreinte, new Processus(true, 1)).ReplaceAsync());
+        Assert.Equal(["libere", "lance " + Path.GetFileName(executable), "reprise"], journal);
+
+        journal.Clear();
+        Assert.Equal(IssueDuRemplacement.LancementRefuse, await Remplacant(empreinte, null).ReplaceAsync());
+        Assert.Equal("reprise", journal[^1]);
+
+        journal.Clear();
+        Assert.Equal(IssueDuRemplacement.NouvelleVersionLancee, await Remplacant(empreinte, new Processus(false, 0)).ReplaceAsync());
+        Assert.DoesNotContain("reprise", journal);
+        Assert.Equal(octets, File.ReadAllBytes(executable));
+    }
+}
