@@ -96,6 +96,9 @@ public partial class AccountSettingsViewModel : ViewModelBase
         var n => Localizer.TranslateFormat(StringTable.GetString2135(), new object[] { n }),
     };
 
+    /// <summary>Vrai quand le serveur a donné le nombre de codes de secours restants.</summary>
+    public bool ServeurDitLesCodes => CodesDeSecoursRestants is not null;
+
     /// <summary>Vrai quand des codes de secours neufs sont à afficher.</summary>
     public bool AfficheLesCodes => !string.IsNullOrEmpty(CodesAffiches);
 

@@ -47,6 +47,9 @@ public partial class TotpEnrollViewModel : ViewModelBase
     /// <summary>Vrai quand un code peut etre confirme.</summary>
     public bool PeutConfirmer => EnrolementEnAttente && !IsBusy;
 
+    /// <summary>Vrai apres un echec du chargement de l'enrolement.</summary>
+    public bool EnrolementEchoue => _echec is not null;
+
     /// <summary>
     /// Offert seulement apres un echec de chargement qui en vaut la peine.
     /// </summary>
@@ -180,6 +183,7 @@ public partial class TotpEnrollViewModel : ViewModelBase
         _echec = echec;
         _reessaiUtile = reessaiUtile;
         OnPropertyChanged(nameof(EchecDuQr));
+        OnPropertyChanged(nameof(EnrolementEchoue));
         OnPropertyChanged(nameof(SecretSansQr));
         OnPropertyChanged(nameof(ReessayerOffert));
         OnPropertyChanged(nameof(PeutReessayer));

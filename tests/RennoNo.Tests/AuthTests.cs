@@ -1,0 +1,207 @@
+using Auth;
+using Launcher;
+using Launcher.Core;
+using Microsoft.Extensions.DependencyInjection;
+using OtpNet;
+using RennoNo.Services;
+using RennoNo.StandIn;
+using RennoNo.ViewModels;
+using Xunit;
+
+namespace RennoNo.Tests;
+
+/// <summary>Sign-in and account jobs, through the program's view models, against the stand-in server.</summary>
+public class AuthTests
+{
+    private sealed class Poste
+    {
+        public readonly AuthService Auth = new(ContentReader.ForAuth());
+        public readonly LastEmailStore Magasin = new(Directory.CreateTempSubdirectory().FullName);
+        public readonly UserSession Session = new();
+    }
+
+    private static async Task<ComptesDuServeur> ServeurAsync() =>
+        (await StandInServer.Shared()).Services.GetRequiredService<ComptesDuServeur>();
+
+    private static string Courriel() => $"pilote-{Guid.NewGuid():N}@exemple.test";
+
+    private static string CodeTotp(ComptesDuServeur.Compte c) =>
+        new Totp(Base32Encoding.ToBytes(c.SecretTotp)).ComputeTotp();
+
+    private static LoginViewModel Connexion(Poste p, Action? succes = null, Action<string>? inactif = null) =>
+        new(p.Auth, p.Magasin, p.Session, succes ?? (() => { }), () => { }, () => { }, inactif ?? (_ => { }));
+
+    private static async Task<Poste> ConnecteAsync(string email, string motDePasse)
+    {
+        var p = new Poste();
+        var login = Connexion(p);
+        login.Email = email;
+        login.Password = motDePasse;
+        await login.LoginAsync();
+        Assert.True(p.Session.IsLoggedIn, login.ErrorMessage);
+        return p;
+    }
+
+    [Fact]
+    public async Task Resume_OpensWithStoredToken_AndDropsARefusedOne()
+    {
+        var serveur = await ServeurAsync();
+        string email = Courriel();
+        serveur.Creer(email, "mot-de-passe", verifie: true);
+        var ancien = await ConnecteAsync(email, "mot-de-passe");
+
+        var p = new Poste();
+        p.Magasin.TryWriteToken(ancien.Session.RefreshToken!);
+        Assert.Equal(IssueDeReprise.Ouverte, await new SessionResumeService(p.Auth, p.Magasin, p.Session).ResumeAsync());
+        Assert.Equal(email, p.Session.Email);
+        Assert.True(p.Magasin.TryReadToken(out var tourne) && tourne == p.Session.RefreshToken);
+
+        // The first token was rotated away: the server refuses it and the store forgets it.
+        var refuse = new Poste();
+        refuse.Magasin.TryWriteToken(ancien.Session.RefreshToken!);
+        Assert.Equal(IssueDeReprise.Refusee, await new SessionResumeService(refuse.Auth, refuse.Magasin, refuse.Session).ResumeAsync());
+        Assert.False(refuse.Magasin.TryReadToken(out _));
+        Assert.False(refuse.Session.IsLoggedIn);
+    }
+
+    [Fact]
+    public async Task Login_WithPassword_ThenTotp_ThenRecoveryCode_AndWrongPassword()
+    {
+        var serveur = await ServeurAsync();
+        string email = Courriel();
+        var compte = serveur.Creer(email, "secret-1", verifie: true);
+
+        var p = new Poste();
+        int entrees = 0;
+        var login = Connexion(p, () => entrees++);
+        login.Email = email;
+        login.Password = "faux";
+        await login.LoginAsync();
+        Assert.True(login.IdentifiantsEnErreur);
+        Assert.Equal(TonStatut.Erreur, login.Ton);
+        Assert.False(p.Session.IsLoggedIn);
+
+        login.Password = "secret-1";
+        await login.LoginAsync();
+        Assert.Equal(1, entrees);
+        Assert.Equal(email, p.Session.Email);
+        Assert.Equal(email, p.Magasin.ReadLastEmail());
+
+        // With two-factor sign-in on: the TOTP step, then a recovery code with its notice and "continue".
+        compte.SecretTotp = Base32Encoding.ToString(KeyGeneration.GenerateRandomKey(20));
+        compte.TotpActif = true;
+        var codes = ComptesDuServeur.NouveauxCodesDeSecours(compte);
+
+        login = Connexion(p, () => entrees++);
+        login.Password = "secret-1";
+        Assert.Equal(email, login.Email);
+        await login.LoginAsync();
+        Assert.True(login.RequiresTotpCode);
+        login.TotpCode = CodeTotp(compte);
+        login.CommandeDeLEmbleme.Execute(null);
+        await Task.Run(async () => { while (login.IsBusy || entrees < 2) await Task.Delay(10); }).WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal(2, entrees);
+
+        login = Connexion(p, () => entrees++);
+        login.Password = "secret-1";
+        await login.LoginAsync();
+        login.BasculerLeCodeDeSecours();
+        login.CodeDeSecours = codes[0];
+        await login.SubmitTotpCodeAsync();
+        Assert.True(login.ConnecteParUnCodeDeSecours);
+        Assert.Equal(CodesDeSecoursAuLauncher.AvisApresUnCode(codes.Count - 1), login.InfoMessage);
+        Assert.Equal(2, entrees);
+        login.ContinuerApresLeCodeDeSecours();
+        Assert.Equal(3, entrees);
+    }
+
+    [Fact]
+    public async Task Register_ThenVerifyEmail_WithTheMailedCode()
+    {
+        var serveur = await ServeurAsync();
+        var p = new Poste();
+        string email = Courriel();
+        string? inscrit = null;
+        var inscription = new RegisterViewModel(p.Auth, () => { }, (e, _) => inscrit = e)
+        {
+            Email = email,
+            Password = "mot-de-passe",
+            ConfirmationDuMotDePasse = "mot-de-pass",
+            TermsAccepted = true,
+        };
+        Assert.True(inscription.ConfirmationFausse);
+        Assert.False(inscription.RegisterCommand.CanExecute(null));
+
+        inscription.ConfirmationDuMotDePasse = "mot-de-passe";
+        inscription.Email = " ";
+        await inscription.RegisterAsync();
+        Assert.Null(inscrit);
+
+        inscription.Email = email;
+        await inscription.RegisterAsync();
+        Assert.Equal(email, inscrit);
+
+        // An unverified account sends login to the verification screen.
+        string? aVerifier = null;
+        var login = Connexion(p, inactif: e => aVerifier = e);
+        login.Email = email;
+        login.Password = "mot-de-passe";
+        await login.LoginAsync();
+        Assert.Equal(email, aVerifier);
+
+        string? verifie = null;
+        var verification = new VerifyEmailViewModel(p.Auth, email, () => { }, e => verifie = e)
+        {
+            Code = serveur.BoiteAuxLettres(email)!,
+        };
+        await verification.VerifyAsync();
+        Assert.Equal(email, verifie);
+        await ConnecteAsync(email, "mot-de-passe");
+    }
+
+    [Fact]
+    public async Task ForgotPassword_RequestsThenConfirmsTheReset()
+    {
+        var serveur = await ServeurAsync();
+        string email = Courriel();
+        serveur.Creer(email, "ancien", verifie: true);
+        var p = new Poste();
+        string? retour = null;
+        var oubli = new ForgotPasswordViewModel(p.Auth, () => { }, m => retour = m) { Email = email };
+
+        await oubli.RequestResetAsync();
+        Assert.True(oubli.TokenSent);
+        oubli.Token = serveur.BoiteAuxLettres(email)!;
+        oubli.NewPassword = "nouveau";
+        oubli.ConfirmationDuNouveauMotDePasse = "nouveau";
+        await oubli.ConfirmResetAsync();
+
+        Assert.NotNull(retour);
+        await ConnecteAsync(email, "nouveau");
+    }
+
+    [Fact]
+    public async Task TotpEnrollment_ConfirmsWithACodeFromTheSecret_AndShowsRecoveryCodes()
+    {
+        var serveur = await ServeurAsync();
+        string email = Courriel();
+        var compte = serveur.Creer(email, "mot-de-passe", verifie: true);
+        var p = await ConnecteAsync(email, "mot-de-passe");
+        int fini = 0;
+        var enrolement = new TotpEnrollViewModel(p.Auth, p.Session, new RefreshService(p.Auth, p.Magasin, p.Session), () => fini++, () => { });
+
+        await Task.Run(async () => { while (string.IsNullOrEmpty(enrolement.ProvisioningUri)) await Task.Delay(10); }).WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal(compte.SecretTotp, enrolement.ManualSecret);
+        Assert.NotNull(QrCodeGenerator.Png(enrolement.ProvisioningUri));
+
+        enrolement.Code = new Totp(Base32Encoding.ToBytes(enrolement.ManualSecret)).ComputeTotp();
+        await enrolement.ConfirmAsync();
+        Assert.True(enrolement.EnrolledOnServer);
+        Assert.True(enrolement.AfficheLesCodes);
+        Assert.Equal(RecoveryCodeFormatter.Join(compte.CodesDeSecours), enrolement.CodesDeSecours);
+
+        enrolement.JaiNoteMesCodes();
+        Assert.Equal(1, fini);
+        Assert.False(enrolement.AfficheLesCodes);
+    }
+}
