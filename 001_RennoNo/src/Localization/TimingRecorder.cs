@@ -138,7 +138,7 @@ public sealed class TimingRecorder
     /// Consigne les six séjours de la visite en millisecondes fractionnaires ; un séjour absent –
     /// jalon jamais atteint ou visite sans jalon – reste nul.
     /// </summary>
-    public TimingSnapshot Snapshot()
+    public PhaseTimings Snapshot()
     {
         long? mark;
 
@@ -148,7 +148,7 @@ public sealed class TimingRecorder
 
             if (!mark.HasValue)
             {
-                return new TimingSnapshot(null, null, null, null, null, null);
+                return new PhaseTimings(null, null, null, null, null, null);
             }
 
             var start = mark.Value;
@@ -172,7 +172,7 @@ public sealed class TimingRecorder
                 animation = null;
             }
 
-            return new TimingSnapshot(dejaLite, decodage, cuisson, brulage, image, animation);
+            return new PhaseTimings(dejaLite, decodage, cuisson, brulage, image, animation);
         }
     }
 

@@ -174,7 +174,7 @@ public sealed class WindowTransitionController : IDisposable
         Reset(RennoNo.Effets.EffetDeLaFenetre.Fermeture, secondes, simplifie);
         closeCallback = quandDissipe;
 
-        var delai = TimeSpan.FromSeconds(FrameRules.A(RennoNo.Effets.EffetDeLaFenetre.Fermeture, simplifie) + 1);
+        var delai = TimeSpan.FromSeconds(FrameRules.GetEffectStrength(RennoNo.Effets.EffetDeLaFenetre.Fermeture, simplifie) + 1);
 
         closeTimer = timeProvider.CreateTimer(OnCloseTimer, null, delai, Timeout.InfiniteTimeSpan);
 
@@ -279,14 +279,14 @@ public sealed class WindowTransitionController : IDisposable
         switch (effect)
         {
             case RennoNo.Effets.EffetDeLaFenetre.Dissipation:
-                return FrameRules.A(frozenCurve, elapsed);
+                return FrameRules.ApplyFade(frozenCurve, elapsed);
             case RennoNo.Effets.EffetDeLaFenetre.Fermeture:
-                return FrameRules.A(effect, Math.Min(elapsed, FrameRules.A(effect, simplified)), simplified);
+                return FrameRules.BuildStateForEffect(effect, Math.Min(elapsed, FrameRules.GetEffectStrength(effect, simplified)), simplified);
             case RennoNo.Effets.EffetDeLaFenetre.Plongee:
             {
                 if (!releasePending)
                 {
-                    var curve = FrameRules.A(effect, elapsed, simplified);
+                    var curve = FrameRules.BuildStateForEffect(effect, elapsed, simplified);
                     curve.Message = 0;
 
                     return curve;
@@ -301,7 +301,7 @@ public sealed class WindowTransitionController : IDisposable
 
                 if (timing != null)
                 {
-                    return FrameRules.A(elapsed, timing, simplified);
+                    return FrameRules.BuildDecorState(elapsed, timing, simplified);
                 }
 
                 break;
@@ -313,14 +313,14 @@ public sealed class WindowTransitionController : IDisposable
 
                 if (timing != null)
                 {
-                    return FrameRules.a(elapsed, timing, simplified);
+                    return FrameRules.BuildNoirState(elapsed, timing, simplified);
                 }
 
                 break;
             }
         }
 
-        return FrameRules.A(effect, elapsed, simplified);
+        return FrameRules.BuildStateForEffect(effect, elapsed, simplified);
     }
 
     /// <summary>
@@ -376,7 +376,7 @@ public sealed class WindowTransitionController : IDisposable
         }
 
         var elapsed = secondes - startTime;
-        var duration = FrameRules.A(effect, simplified);
+        var duration = FrameRules.GetEffectStrength(effect, simplified);
 
         switch (effect)
         {
@@ -407,7 +407,7 @@ public sealed class WindowTransitionController : IDisposable
             {
                 var timing = sceneTiming;
 
-                if (timing != null && elapsed >= FrameRules.A(timing, simplified))
+                if (timing != null && elapsed >= FrameRules.GetNoirEnd(timing, simplified))
                 {
                     BeginResurface(secondes);
                 }
@@ -419,7 +419,7 @@ public sealed class WindowTransitionController : IDisposable
             {
                 var timing = sceneTiming;
 
-                if (timing == null || elapsed >= FrameRules.a(timing, simplified))
+                if (timing == null || elapsed >= FrameRules.GetExitDuration(timing, simplified))
                 {
                     Clear();
 
@@ -465,7 +465,7 @@ public sealed class WindowTransitionController : IDisposable
             case RennoNo.Effets.EffetDeLaFenetre.Plongee:
             {
                 var elapsed = secondes - startTime;
-                var duration = FrameRules.A(RennoNo.Effets.EffetDeLaFenetre.Plongee, simplified);
+                var duration = FrameRules.GetEffectStrength(RennoNo.Effets.EffetDeLaFenetre.Plongee, simplified);
 
                 if (diveSettled && elapsed < duration + 6)
                 {
@@ -488,7 +488,7 @@ public sealed class WindowTransitionController : IDisposable
             return double.PositiveInfinity;
         }
 
-        return startTime + FrameRules.A(RennoNo.Effets.EffetDeLaFenetre.Plongee, simplified) + 6;
+        return startTime + FrameRules.GetEffectStrength(RennoNo.Effets.EffetDeLaFenetre.Plongee, simplified) + 6;
     }
 
     /// <summary>

@@ -177,6 +177,43 @@ public sealed class EffectScheduler {
     RaiseWakeRequested();
   }
 
+  /// <summary>Un battement : chaque effet dû reçoit son image. Gelée, l'horloge fige une fois
+  /// les effets non exemptés et ne bat plus que les exemptés.</summary>
+  ///
+  /// <returns>Le délai avant le battement suivant, en millisecondes ; 0 pour se taire.</returns>
+  public int Battre() {
+    CompteBattements++;
+    var Instant = Maintenant;
+    var Gelee = !Vivante;
+    if (Gelee && !EffetsFiges) {
+      FreezeEffects(false);
+      EffetsFiges = true;
+    } else if (!Gelee) {
+      EffetsFiges = false;
+    }
+    var Cadence = 0;
+    var Prochain = double.PositiveInfinity;
+    foreach (var Effet in Fixés) {
+      if (Gelee && Effet is not ExemptEffect)
+        continue;
+      var Images = Effet.ImagesParSeconde(Instant);
+      if (Images > 0 || Effet.ProchaineImage(Instant) <= Instant) {
+        Effet.Battre(Instant);
+        CompteImages++;
+      }
+      Cadence = Math.Max(Cadence, Effet.ImagesParSeconde(Instant));
+      Prochain = Math.Min(Prochain, Effet.ProchaineImage(Instant));
+    }
+    ProchainReveil = Prochain;
+    if (Cadence > 0)
+      return Math.Max(1, 1000 / Math.Min(Cadence, DefaultFrameLimit));
+    var Delai = double.IsFinite(Prochain) ? Math.Max(1, (Prochain - Instant) * 1000) : double.PositiveInfinity;
+    if (TempsAvantLeGelInactif is { } AvantLeGel)
+      Delai = Math.Min(Delai, AvantLeGel.TotalMilliseconds + 1);
+    Endormi = double.IsPositiveInfinity(Delai);
+    return Endormi ? 0 : (int)Math.Min(int.MaxValue, Math.Ceiling(Delai));
+  }
+
   /// <summary>Fige les effets et oublie leur état conservé ; les effets
   /// exemptés seulement si demandé.</summary>
   private void FreezeEffects(bool AussiLesEffetsExemptes) {

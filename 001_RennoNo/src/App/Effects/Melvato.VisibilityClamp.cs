@@ -21,11 +21,11 @@ public sealed class EclipseRenderer : IDisposable
 
     public static readonly EclipseLayout DefaultLayout = new EclipseLayout(2f, 2f, 1f, 1f, 1f, 1f, 1f);
 
-    public static readonly RenderSettings DefaultSettings;
+    public static readonly EasingCurve DefaultSettings;
 
     static EclipseRenderer()
     {
-        RenderSettings settings = RenderSettings.Default;
+        EasingCurve settings = EasingCurve.le;
         settings.Scene = 0.00392156862745098;
         settings.EchelleX = 1.05;
         settings.EchelleY = 0.5;
@@ -44,7 +44,7 @@ public sealed class EclipseRenderer : IDisposable
         DefaultSettings = settings;
     }
 
-    public void DrawCorona(SKCanvas canvas, RenderSettings settings, EclipseLayout layout, SKImage scene)
+    public void DrawCorona(SKCanvas canvas, EasingCurve settings, EclipseLayout layout, SKImage scene)
     {
         ArgumentNullException.ThrowIfNull(canvas);
         int saveCount = canvas.Save();
@@ -181,7 +181,7 @@ public sealed class EclipseRenderer : IDisposable
         };
     }
 
-    private static void DrawTransformedScene(SKCanvas canvas, RenderSettings settings, SKImage scene, SKPoint center, SKPoint eye)
+    private static void DrawTransformedScene(SKCanvas canvas, EasingCurve settings, SKImage scene, SKPoint center, SKPoint eye)
     {
         using (SKColorFilter filter = Math.Abs(settings.Clarte - 1.0) > 0.001 || Math.Abs(settings.Saturation - 1.0) > 0.001
             ? SKColorFilter.CreateColorMatrix(BuildColorMatrix(settings.Clarte, settings.Saturation))
@@ -277,7 +277,7 @@ public sealed class EclipseRenderer : IDisposable
         canvas.DrawCircle(center, radius, paint);
     }
 
-    private static void DrawTrait(SKCanvas canvas, SKRect bounds, SKPoint center, RenderSettings settings, float scale)
+    private static void DrawTrait(SKCanvas canvas, SKRect bounds, SKPoint center, EasingCurve settings, float scale)
     {
         float halfWidth = (float)(bounds.Width * Math.Clamp(settings.LargeurDuTrait, 0.0, 1.0) / 2.0);
         float halfHeight = TraitThicknessScale * scale;
@@ -312,7 +312,7 @@ public sealed class EclipseRenderer : IDisposable
         }
     }
 
-    private static void DrawPoint(SKCanvas canvas, SKPoint center, RenderSettings settings, float scale)
+    private static void DrawPoint(SKCanvas canvas, SKPoint center, EasingCurve settings, float scale)
     {
         float size = (float)Math.Max(0.0, settings.TailleDuPoint) * scale;
         if (!(size <= 0f))

@@ -17,6 +17,34 @@ public static class RenderConstants
     public const float FadeRatio = 0.95f;
 
     public static readonly SKColor BackgroundColor = new(6, 5, 4);
+
+    /// <summary>
+    /// Le voile d'une carte : ses formes, pleines du fond à <see cref="FadeRatio"/>, composées une fois
+    /// à l'échelle dans une image de ses bornes.
+    /// </summary>
+    /// <returns>L'image et sa place à l'échelle ; <c>null</c> pour une carte vide ou hors de la fenêtre.</returns>
+    public static (SKImage, SKRect)? RenderShape(CardShapes carte, float largeur, float hauteur, float echelle)
+    {
+        ArgumentNullException.ThrowIfNull(carte);
+        SKRect bornes = SKRect.Intersect(carte.Bornes, new SKRect(0, 0, largeur, hauteur));
+        SKRectI place = new((int)Math.Floor(bornes.Left * echelle), (int)Math.Floor(bornes.Top * echelle),
+            (int)Math.Ceiling(bornes.Right * echelle), (int)Math.Ceiling(bornes.Bottom * echelle));
+        if (carte.Formes.Count == 0 || place.Width <= 0 || place.Height <= 0)
+            return null;
+
+        using SKSurface? surface = SKSurface.Create(new SKImageInfo(place.Width, place.Height, SKColorType.Rgba8888, SKAlphaType.Premul));
+        if (surface is null)
+            return null;
+        SKCanvas canvas = surface.Canvas;
+        canvas.Clear(SKColors.Transparent);
+        canvas.Translate(-place.Left, -place.Top);
+        canvas.Scale(echelle);
+        using SKPaint voile = new() { IsAntialias = true, Color = BackgroundColor.WithAlpha((byte)Math.Round(255 * FadeRatio)) };
+        foreach (SKRect forme in carte.Formes)
+            canvas.DrawRect(forme, voile);
+        canvas.Flush();
+        return (surface.Snapshot(), new SKRect(place.Left, place.Top, place.Right, place.Bottom));
+    }
 }
 
 public sealed class ImageDecodeCache
@@ -343,6 +371,89 @@ public sealed class SleepController
         ArgumentNullException.ThrowIfNull(temps);
         horloge = temps;
     }
+
+    /// <summary>La pression sur la mémoire du poste : le rendu s'allège dès qu'elle est haute.</summary>
+    public static readonly Func<bool> B = () =>
+    {
+        GCMemoryInfo memoire = GC.GetGCMemoryInfo();
+        return memoire.HighMemoryLoadThresholdBytes > 0 && memoire.MemoryLoadBytes >= memoire.HighMemoryLoadThresholdBytes;
+    };
+
+    private readonly Avalonia.Controls.Window? fenetre;
+    private readonly EffectScheduler? effets;
+    private readonly Func<bool>? dansLeJeu;
+    private readonly RennoNo.Controls.AllegementDuRendu? allegement;
+    private readonly ImageDecodeCache? reserve;
+    private readonly Func<bool>? pression;
+    private Avalonia.Threading.DispatcherTimer? minuteur;
+
+    /// <summary>
+    /// Le sommeil d'une fenêtre : quand le jeu tourne ou que la fenêtre est réduite ou cachée, le rendu
+    /// s'allège, puis s'endort (la réserve du fond se relâche) ; il se réveille au retour.
+    /// </summary>
+    public SleepController(Avalonia.Controls.Window fenetre, EffectScheduler effets, Func<bool> dansLeJeu,
+        RennoNo.Controls.AllegementDuRendu allegement, ImageDecodeCache reserve, Func<bool> pression)
+        : this(effets.Temps)
+    {
+        ArgumentNullException.ThrowIfNull(fenetre);
+        ArgumentNullException.ThrowIfNull(dansLeJeu);
+        ArgumentNullException.ThrowIfNull(allegement);
+        ArgumentNullException.ThrowIfNull(reserve);
+        ArgumentNullException.ThrowIfNull(pression);
+        this.fenetre = fenetre;
+        this.effets = effets;
+        this.dansLeJeu = dansLeJeu;
+        this.allegement = allegement;
+        this.reserve = reserve;
+        this.pression = pression;
+        fenetre.PropertyChanged += (_, e) =>
+        {
+            if (e.Property == Avalonia.Controls.Window.WindowStateProperty || e.Property == Avalonia.Visual.IsVisibleProperty)
+                A();
+        };
+        fenetre.Closed += (_, _) => minuteur?.Stop();
+    }
+
+    /// <summary>Réévalue le sommeil de la fenêtre et fait les gestes qui en découlent.</summary>
+    public void A()
+    {
+        if (fenetre is null || allegement is null || reserve is null || dansLeJeu is null || pression is null)
+            return;
+
+        bool sansEtat = dansLeJeu() || fenetre.WindowState == Avalonia.Controls.WindowState.Minimized || !fenetre.IsVisible;
+        GestesDuSommeil gestes = Evaluate(sansEtat, pression(), !allegement.EnAttente);
+
+        if ((gestes & GestesDuSommeil.Endormir) != 0)
+            allegement.Demander(new RennoNo.Controls.DemandeDAllegement(true, reserve, A, reserve.Reveils));
+        else if ((gestes & GestesDuSommeil.Alleger) != 0)
+            allegement.Demander(new RennoNo.Controls.DemandeDAllegement(false, null, A));
+        if ((gestes & GestesDuSommeil.Reveiller) != 0)
+        {
+            reserve.StartDecode();
+            effets?.RequestRedraw();
+            fenetre.InvalidateVisual();
+        }
+
+        minuteur?.Stop();
+        if (Delai is { } delai)
+        {
+            minuteur ??= new Avalonia.Threading.DispatcherTimer();
+            minuteur.Interval = delai > TimeSpan.Zero ? delai : TimeSpan.FromMilliseconds(1);
+            minuteur.Tick -= AuTerme;
+            minuteur.Tick += AuTerme;
+            minuteur.Start();
+        }
+    }
+
+    private void AuTerme(object? sender, EventArgs e)
+    {
+        minuteur?.Stop();
+        A();
+    }
+
+    /// <summary>L'état du sommeil, pour le journal.</summary>
+    public string DescribeState()
+        => $"sommeil {(Endormi ? "endormi" : Allege ? "allege" : "eveille")}, {Allegements} allegements, {Endormissements} endormissements, {Reveils} reveils";
 
     public bool Endormi => niveauCourant == Niveau.Endormi;
     public bool Allege => niveauCourant != Niveau.Eveille;

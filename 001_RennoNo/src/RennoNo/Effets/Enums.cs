@@ -22,6 +22,8 @@ public enum EffetDeLaFenetre {
     Dissipation,
     PlongeonDeLaConnexion,
     SortieDuTrou,
+    Minimisation,
+    Restauration,
 }
 
 public enum EtatDeLaScene {
@@ -59,6 +61,8 @@ public enum MouvementDUneColonne {
     Retaille,
     SeRetire,
     CedeSaPlace,
+    Repli,
+    RepliRetour,
 }
 
 public enum PhaseDeLOuverture {
@@ -74,6 +78,7 @@ public enum RaisonsDuGel {
     Cachee = 2,
     Inactive = 4,
     MouvementReduit = 8,
+    ModaleOuverte = 16,
 }
 
 [Flags]

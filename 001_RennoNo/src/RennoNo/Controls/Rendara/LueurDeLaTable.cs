@@ -137,7 +137,7 @@ public sealed class LueurDeLaTable : Control, IEffetVivant
 
         // A later change to Ecran therefore yields a result whose key no longer matches, and it is
         // composed again.
-        EcranDuRendara ecran = _ecran;
+        EcranDuRendara ecran = _ecran.GetValueOrDefault();
 
         // L'écran est tiré au lancement, sur le fil.
         if (!_composition.Lancer(() => Composer(taille, echelle, ecran)))
@@ -272,7 +272,7 @@ public sealed class LueurDeLaTable : Control, IEffetVivant
                     BlackHoleLayout.CreateLayout(
                         taille.Width,
                         taille.Height,
-                        _ecran));
+                        _ecran.GetValueOrDefault()));
 
                 if (place.Width <= 0 || place.Height <= 0)
                     return;
@@ -301,10 +301,10 @@ public sealed class LueurDeLaTable : Control, IEffetVivant
     private Size _tailleDeLImage;
     private double _echelleDeLImage;
     /// <summary>
-    /// Starts null despite its type; the DessinsFaits &gt; 0 test in EstCelleDe runs before it is
+    /// Starts at its default; the DessinsFaits &gt; 0 test in EstCelleDe runs before it is
     /// ever compared.
     /// </summary>
-    private EcranDuRendara _ecranDeLImage = null!;
+    private EcranDuRendara _ecranDeLImage;
     private Bitmap? _bitmap;
     /// <summary>
     /// Where the cached image is drawn, in the control's device-independent coordinates.

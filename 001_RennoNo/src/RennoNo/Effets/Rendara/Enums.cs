@@ -4,6 +4,8 @@ public enum EcranDuRendara {
     TableauDeBord,
     Connexion,
     Code,
+    Identifiants,
+    EnJeu,
 }
 
 public enum EtatDeLAnneau {

@@ -1,0 +1,57 @@
+using App.Effects;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Media;
+using RennoNo.Effets.Rendara;
+
+namespace RennoNo.Controls.Rendara;
+
+/// <summary>
+/// Le ciel du rendara, sur le paysage : une nuit qui s'assombrit vers les bords et s'ouvre autour
+/// du trou noir de l'écran courant (<see cref="BlackHoleLayout"/>).
+/// </summary>
+public sealed class CielDuRendara : Control
+{
+    private EcranDuRendara? _ecran;
+
+    static CielDuRendara()
+    {
+        IsHitTestVisibleProperty.OverrideDefaultValue<CielDuRendara>(false);
+        AffectsRender<CielDuRendara>(BoundsProperty);
+    }
+
+    public EcranDuRendara? Ecran
+    {
+        get => _ecran;
+        set
+        {
+            if (_ecran != value)
+            {
+                _ecran = value;
+                InvalidateVisual();
+            }
+        }
+    }
+
+    public override void Render(DrawingContext context)
+    {
+        if (Bounds.Width <= 0 || Bounds.Height <= 0)
+            return;
+        BlackHoleLayout place = BlackHoleLayout.CreateLayout(Bounds.Width, Bounds.Height, _ecran.GetValueOrDefault());
+        double etendue = System.Math.Max(Bounds.Width, Bounds.Height);
+        RadialGradientBrush nuit = new()
+        {
+            Center = new RelativePoint(place.CentreDeLAnneau, RelativeUnit.Absolute),
+            GradientOrigin = new RelativePoint(place.CentreDeLAnneau, RelativeUnit.Absolute),
+            RadiusX = new RelativeScalar(etendue, RelativeUnit.Absolute),
+            RadiusY = new RelativeScalar(etendue, RelativeUnit.Absolute),
+            GradientStops =
+            {
+                new GradientStop(Color.FromArgb(0, 6, 5, 4), 0),
+                new GradientStop(Color.FromArgb(90, 6, 5, 4), 0.45),
+                new GradientStop(Color.FromArgb(200, 6, 5, 4), 1),
+            },
+        };
+        context.FillRectangle(nuit, new Rect(Bounds.Size));
+    }
+}

@@ -1,0 +1,174 @@
+using System;
+using System.Globalization;
+using App.Effects;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Media;
+using RennoNo.Effets;
+
+namespace RennoNo.Controls;
+
+/// <summary>
+/// Le titre vivant du cockpit : le sous-titre de la marque et sa pastille, placés par
+/// <see cref="TitleLayout"/> et animés par <see cref="TitleAnimator"/> (apparition, halo, reflets,
+/// suivi du pointeur) aux battements de l'horloge.
+/// </summary>
+public sealed class TitreVivant : Control, IEffetVivant
+{
+    /// <summary>La hauteur du titre, en part de sa largeur.</summary>
+    public const double LongueurDesLiaisons = 0.22;
+
+    public static readonly StyledProperty<string?> SousTitreProperty =
+        AvaloniaProperty.Register<TitreVivant, string?>(nameof(SousTitre));
+
+    public static readonly StyledProperty<string?> PastilleProperty =
+        AvaloniaProperty.Register<TitreVivant, string?>(nameof(Pastille));
+
+    public static readonly StyledProperty<Rect> BandeDeLaPastilleProperty =
+        AvaloniaProperty.Register<TitreVivant, Rect>(nameof(BandeDeLaPastille));
+
+    private static readonly Color Or = Color.FromRgb(0xE2, 0xAC, 0x48);
+
+    private readonly TitleAnimator _animateur = new();
+    private TitleEffects _effets = TitleEffects.Finale;
+    private EffectScheduler? _horloge;
+    private LumiereDuCockpit? _lumiere;
+    private int _images;
+
+    static TitreVivant()
+    {
+        IsHitTestVisibleProperty.OverrideDefaultValue<TitreVivant>(false);
+        AffectsRender<TitreVivant>(SousTitreProperty, PastilleProperty);
+        AffectsArrange<TitreVivant>(PastilleProperty);
+    }
+
+    public string? SousTitre { get => GetValue(SousTitreProperty); set => SetValue(SousTitreProperty, value); }
+
+    public string? Pastille { get => GetValue(PastilleProperty); set => SetValue(PastilleProperty, value); }
+
+    /// <summary>La place de la pastille, dans les coordonnées de la fenêtre.</summary>
+    public Rect BandeDeLaPastille { get => GetValue(BandeDeLaPastilleProperty); private set => SetValue(BandeDeLaPastilleProperty, value); }
+
+    /// <summary>Les feux du cockpit : allumés, ils éclairent le titre.</summary>
+    public LumiereDuCockpit? Lumiere
+    {
+        get => _lumiere;
+        set
+        {
+            _lumiere = value;
+            _animateur.Lumiere = value is { Eteint: false };
+        }
+    }
+
+    /// <summary>Les effets de l'image courante.</summary>
+    public TitleEffects Effets => _effets;
+
+    /// <summary>La géométrie du titre pour une fenêtre de cette taille.</summary>
+    public static TitleLayout Disposition(Size fenetre)
+        => TitleLayout.Create(Fini(fenetre.Width), Fini(fenetre.Height), LongueurDesLiaisons, 0);
+
+    /// <summary>Le cadre que le titre prend dans une fenêtre de cette taille : la bande du haut.</summary>
+    public Rect Cadre(Size fenetre)
+    {
+        TitleLayout disposition = Disposition(fenetre);
+        double hauteur = disposition.TitreLargeur <= 0 ? 0 : disposition.Bottom + TitleLayout.BottomPadding;
+        return new Rect(0, 0, Fini(fenetre.Width), Math.Min(Fini(fenetre.Height), hauteur));
+    }
+
+    /// <summary>Le titre suit le pointeur de la fenêtre ; <c>null</c> quand il l'a quittée.</summary>
+    public void SuivreLePointeur(Point? pointeur, Size fenetre)
+    {
+        _animateur.Pointeur = pointeur is { } p && fenetre.Width > 0 ? Math.Clamp(p.X / fenetre.Width, 0, 1) : null;
+        _horloge?.RequestRedraw();
+    }
+
+    /// <summary>Un bilan court pour le journal.</summary>
+    public string Bilan() => $"titre {_images} images";
+
+    public int ImagesParSeconde(double maintenant)
+    {
+        _animateur.Logiciel = RenderContext.RenduLogiciel;
+        _animateur.Regime = RenderContext.Regime;
+        _animateur.Lumiere = _lumiere is { Eteint: false };
+        return _animateur.RefreshRate(maintenant);
+    }
+
+    public double ProchaineImage(double maintenant) => _animateur.NextWake(maintenant);
+
+    public void Battre(double maintenant)
+    {
+        _images++;
+        _effets = _animateur.Evaluate(maintenant);
+        InvalidateVisual();
+    }
+
+    public void Figer()
+    {
+        _effets = TitleEffects.Finale;
+        InvalidateVisual();
+    }
+
+    protected override void OnAttachedToVisualTree(VisualTreeAttachmentEventArgs e)
+    {
+        base.OnAttachedToVisualTree(e);
+        _horloge = RenderContext.Horloge;
+        _animateur.Anime = !_horloge.MouvementReduit;
+        _horloge.AddEffect(this);
+    }
+
+    protected override void OnDetachedFromVisualTree(VisualTreeAttachmentEventArgs e)
+    {
+        _horloge?.RemoveEffect(this);
+        _horloge = null;
+        base.OnDetachedFromVisualTree(e);
+    }
+
+    protected override Size ArrangeOverride(Size finalSize)
+    {
+        Size fenetre = Parent is Visual parent ? parent.Bounds.Size : finalSize;
+        TitleLayout disposition = Disposition(fenetre.Width > 0 ? fenetre : finalSize);
+        double corps = disposition.CorpsPastille;
+        double largeur = string.IsNullOrEmpty(Pastille) ? 0 : Texte(Pastille, corps).Width + corps;
+        BandeDeLaPastille = new Rect(disposition.TitreX + (disposition.TitreLargeur - largeur) / 2,
+            disposition.BasDeLaPastille - corps, largeur, corps + 4);
+        return finalSize;
+    }
+
+    public override void Render(DrawingContext context)
+    {
+        TitleLayout disposition = Disposition(Bounds.Size.Width > 0 ? new Size(Bounds.Width, Parent is Visual p ? p.Bounds.Height : Bounds.Height) : Bounds.Size);
+        if (disposition.TitreLargeur <= 0)
+            return;
+
+        double apparition = Math.Clamp(_effets.Apparition, 0, 1);
+        if (!string.IsNullOrEmpty(SousTitre))
+        {
+            FormattedText texte = Texte(SousTitre, disposition.CorpsSousTitre);
+            Point ou = new((Bounds.Width - texte.Width) / 2, disposition.SousTitreCentreY - texte.Height / 2);
+            using (context.PushOpacity(apparition * Math.Clamp(_effets.Halo, 0, 1)))
+            {
+                FormattedText halo = Texte(SousTitre, disposition.CorpsSousTitre, Color.FromArgb(120, 255, 170, 70));
+                context.DrawText(halo, ou + new Point(0, 1));
+            }
+            using (context.PushOpacity(apparition))
+                context.DrawText(texte, ou);
+        }
+
+        if (!string.IsNullOrEmpty(Pastille))
+        {
+            Rect bande = BandeDeLaPastille;
+            using (context.PushOpacity(apparition))
+            {
+                context.DrawRectangle(null, new Pen(new SolidColorBrush(Or), 1), bande, 3, 3);
+                FormattedText texte = Texte(Pastille, disposition.CorpsPastille);
+                context.DrawText(texte, new Point(bande.X + (bande.Width - texte.Width) / 2, bande.Y + (bande.Height - texte.Height) / 2));
+            }
+        }
+    }
+
+    private static FormattedText Texte(string texte, double corps, Color? couleur = null)
+        => new(texte, CultureInfo.CurrentUICulture, FlowDirection.LeftToRight, Typeface.Default, Math.Max(1, corps),
+            new SolidColorBrush(couleur ?? Or));
+
+    private static double Fini(double valeur) => double.IsFinite(valeur) ? valeur : 0;
+}
