@@ -4,6 +4,7 @@ using System.Collections.Concurrent;
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace RennoNo.StandIn;
 
@@ -11,6 +12,9 @@ public sealed class AuditRoutes : IRoutes
 {
     /// <summary>The reports received, as sent.</summary>
     public ConcurrentQueue<string> Rapports { get; } = new();
+
+    /// <summary>Tests reach this instance (and what it received) through the server's services.</summary>
+    public void AddServices(IServiceCollection services) => services.AddSingleton(this);
 
     public void Map(WebApplication app)
     {

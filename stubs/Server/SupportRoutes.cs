@@ -6,6 +6,7 @@ using System.Text.Json;
 using Melvato.Shared.Juridique.Support;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace RennoNo.StandIn;
 
@@ -13,6 +14,9 @@ public sealed class SupportRoutes : IRoutes
 {
     /// <summary>The accepted requests, by their sending id (a repeated id is taken once).</summary>
     public ConcurrentDictionary<Guid, DemandeNettoyee> Recues { get; } = new();
+
+    /// <summary>Tests reach this instance (and what it received) through the server's services.</summary>
+    public void AddServices(IServiceCollection services) => services.AddSingleton(this);
 
     public void Map(WebApplication app)
     {

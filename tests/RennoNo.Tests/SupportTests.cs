@@ -1,0 +1,60 @@
+using Auth;
+using Launcher;
+using Melvato.Shared.Juridique;
+using Melvato.Shared.Juridique.Support;
+using Microsoft.Extensions.DependencyInjection;
+using RennoNo.StandIn;
+using RennoNo.ViewModels;
+using Xunit;
+
+namespace RennoNo.Tests;
+
+public class SupportTests
+{
+    [Fact]
+    public async Task TheSupportForm_ProbesRefusesSendsCopiesAndStartsAnother()
+    {
+        var serveur = await StandInServer.Shared();
+        string? copie = null;
+        var fiche = new FicheDuSupportViewModel(new AuthService(ContentReader.ForAuth()), new SupportDraft(), null, null,
+            PorteDuSupport.Connexion, () => { })
+        {
+            CopierLeTexte = texte => { copie = texte; return Task.FromResult(true); },
+        };
+        var ecran = new EcranDuSupportViewModel(fiche);
+
+        await ecran.Fiche.SonderAsync();
+        Assert.True(fiche.EnSaisie);
+
+        fiche.Adresse = "joueur@exemple.fr";
+        fiche.Sujet = SujetsDuSupport.Bogue;
+        fiche.TexteDuMessage = "Trop court.";
+        await fiche.EnvoyerCommand.ExecuteAsync(null);
+        Assert.True(fiche.EnSaisie);
+        Assert.True(fiche.MessageEnErreur);
+        Assert.NotEmpty(fiche.ErreurDuMessage);
+
+        string message = $"Le jeu se ferme au chargement de la carte {Guid.NewGuid():N}.";
+        fiche.TexteDuMessage = message;
+        Assert.False(fiche.MessageEnErreur);
+        await fiche.CopierMonMessageCommand.ExecuteAsync(null);
+        Assert.True(fiche.MessageCopie);
+        Assert.EndsWith(message + Environment.NewLine, copie);
+
+        await fiche.EnvoyerCommand.ExecuteAsync(null);
+        Assert.True(fiche.Recue);
+        DemandeNettoyee recue = Assert.Single(serveur.Services.GetRequiredService<SupportRoutes>().Recues.Values,
+            d => d.Message == message);
+        Assert.Equal("joueur@exemple.fr", recue.AdresseOuRepondre);
+        Assert.Equal(SujetsDuSupport.Bogue, recue.Sujet);
+
+        await fiche.CopierLAdresseCommand.ExecuteAsync(null);
+        Assert.Equal(ContactsDeLEditeur.Support, copie);
+        Assert.True(fiche.AdresseCopiee);
+
+        fiche.EcrireUnAutreMessageCommand.Execute(null);
+        Assert.True(fiche.EnSaisie);
+        Assert.Equal(string.Empty, fiche.TexteDuMessage);
+        Assert.Null(fiche.Sujet);
+    }
+}
