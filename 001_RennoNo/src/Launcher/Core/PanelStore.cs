@@ -15,7 +15,7 @@ public sealed class PanelStore
     private readonly string? _fichier;
     private PanneauxDuTableau _panneaux;
 
-    private PanelStore(string? fichier)
+    internal PanelStore(string? fichier)
     {
         _fichier = fichier;
         try

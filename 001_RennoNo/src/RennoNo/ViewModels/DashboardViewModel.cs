@@ -1476,6 +1476,51 @@ public partial class DashboardViewModel : ViewModelBase, IDisposable, IActionDeL
     };
 
     /// <summary>
+    /// Activates the key typed in CleAlpha. An accepted key, or one the account already holds,
+    /// refreshes the session so the new access counts and then checks the access again. A refused
+    /// key posts its reason as a warning, and a failure posts its message as an error.
+    /// </summary>
+    private async Task ActiverCleAsync()
+    {
+        if (_apercu is not null || ActivationEnCours)
+        {
+            return;
+        }
+
+        var cle = CleAlpha.Trim();
+        if (cle.Length == 0)
+        {
+            SetStatus(MessageDeRefus(new KeyResult(ResultatCleAlpha.Inconnue)), StatusKind.Warning);
+            return;
+        }
+
+        ActivationEnCours = true;
+        try
+        {
+            var jeton = await _rafraichissement.GetAccessTokenAsync(default).ConfigureAwait(true) ?? string.Empty;
+            var issue = await _auth!.ActiverUneCleAsync(jeton, cle, default).ConfigureAwait(true);
+            if (issue.Resultat is ResultatCleAlpha.Acceptee or ResultatCleAlpha.DejaDetenue)
+            {
+                CleAlpha = string.Empty;
+                await RafraichirSessionAsync().ConfigureAwait(true);
+                await VerifierAccesApresCleAsync(string.Empty).ConfigureAwait(true);
+            }
+            else
+            {
+                SetStatus(MessageDeRefus(issue), StatusKind.Warning);
+            }
+        }
+        catch (Exception ex)
+        {
+            SetStatus(ErrorClassifier.LogAndGetDisplayMessage(ex, nameof(ActiverCleAsync)), StatusKind.Error);
+        }
+        finally
+        {
+            ActivationEnCours = false;
+        }
+    }
+
+    /// <summary>
     /// Clears the refused flag so the recheck decides again. If the server still refuses, a warning
     /// replaces the success text.
     /// </summary>
