@@ -14,7 +14,7 @@ namespace RennoNo.Views.Rendara
 {
     public partial class LoginView : UserControl
     {
-        private class LoginViewClosure
+        private static partial class LoginViewClosure
         {
             public static object CreateAccentGradientBrush(IServiceProvider serviceProvider)
             {

@@ -12,7 +12,7 @@ namespace RennoNo.Views.Rendara;
 
 public partial class LoginView : UserControl
 {
-	private static class LoginViewClosure
+	private static partial class LoginViewClosure
 	{
 		public static object BuildBorderedContent(IServiceProvider services)
 		{
