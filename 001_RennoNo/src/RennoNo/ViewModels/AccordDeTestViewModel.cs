@@ -9,7 +9,7 @@ using CommunityToolkit.Mvvm.Input;
 
 using Auth;
 using global::Launcher;
-using Localization;
+using global::Localization;
 using RennoNo.Services;
 using Melvato.Shared.Juridique.Acceptations;
 

@@ -1,0 +1,59 @@
+using Auth;
+using Launcher;
+using Launcher.Core;
+using Localization;
+using Melvato.Shared.Juridique.Acceptations;
+using Microsoft.Extensions.DependencyInjection;
+using RennoNo.Services;
+using RennoNo.StandIn;
+using RennoNo.ViewModels;
+using Xunit;
+
+namespace RennoNo.Tests;
+
+public class AccordDeTestTests
+{
+    [Fact]
+    public async Task TheTesterAgreement_IsRead_RefusesAForgedFingerprint_WaitsForTheBox_AndIsAccepted()
+    {
+        var serveur = await StandInServer.Shared();
+        var session = new UserSession();
+        session.StoreTokens(serveur.Services.GetRequiredService<JetonsDAcces>()
+            .Emettre(Guid.NewGuid().ToString(), "testeur@exemple.fr", "alpha"), "rafraichissement", 900);
+        var auth = new AuthService(ContentReader.ForAuth());
+        var dossier = Directory.CreateTempSubdirectory().FullName;
+        var accord = new AcceptationService(auth, new RefreshService(auth, new LastEmailStore(dossier), session));
+
+        AgreementReadResult lecture = await accord.LireAsync("fr");
+        Assert.Equal(EtatDeLAccord.AAccepter, lecture.Etat);
+        TexteAAccepter texte = Assert.IsType<TexteAAccepter>(lecture.Texte);
+
+        string? relu = null;
+        int acceptee = 0, plusTard = 0;
+        Uri? ouverte = null;
+        AccordDeTestViewModel Ecran(TexteAAccepter montre) => new(accord, montre, () => acceptee++, () => plusTard++,
+            message => { relu = message; return Task.CompletedTask; }, () => { })
+        {
+            OuvrirLaPage = page => { ouverte = page; return Task.FromResult(true); },
+        };
+
+        var falsifie = Ecran(texte with { Empreinte = new string('0', 64) });
+        falsifie.CaseCochee = true;
+        await falsifie.AccepterCommand.ExecuteAsync(null);
+        Assert.NotNull(relu);
+        Assert.Equal(0, acceptee);
+
+        var ecran = Ecran(texte);
+        Assert.False(ecran.AccepterCommand.CanExecute(null));
+        await ecran.LireSurLeSiteCommand.ExecuteAsync(null);
+        Assert.Equal(SitePages.PageUri(PageDuSite.AccordDesTesteurs, Localizer.Langue), ouverte);
+
+        ecran.CaseCochee = true;
+        await ecran.AccepterCommand.ExecuteAsync(null);
+        Assert.Equal(1, acceptee);
+        Assert.Equal(EtatDeLAccord.Accepte, (await accord.LireAsync("fr")).Etat);
+
+        Ecran(texte).PlusTardCommand.Execute(null);
+        Assert.Equal(1, plusTard);
+    }
+}
