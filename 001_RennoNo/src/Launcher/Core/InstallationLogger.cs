@@ -27,4 +27,24 @@ public static class InstallationLogger
             + (miseAJour.Error is { } erreur ? $" : {erreur}" : string.Empty));
 
     public static void LogFailure(Exception exception) => Logger.Courant.Erreur("Mise à jour du launcher en échec", exception);
+
+    public static void LogIntegrityWarnings(bool rattache, IReadOnlyList<string> avertissements)
+    {
+        if (rattache)
+        {
+            Logger.Courant.Info($"Répertoire de travail rattaché au dossier du launcher : {Environment.CurrentDirectory}");
+        }
+        foreach (string avertissement in avertissements)
+        {
+            Logger.Courant.Warn(avertissement);
+        }
+    }
+
+    public static void LogInstallIssue(RennoNo.Services.IssueDeLInstallation issue, string dossier) =>
+        Logger.Courant.Info($"Installation : {issue} (dossier {dossier})");
+
+    public static void LogNativeVerification(global::Auth.NativeCheckResult natives) => Logger.Courant.Info(natives.ToString());
+
+    public static void LogSummaryCounts(int? recues, int? aPreparer) =>
+        Logger.Courant.Info($"Natives : {recues} intactes, {aPreparer} à préparer.");
 }

@@ -74,10 +74,10 @@ public enum IssueDeLInstallation {
     ChezLui,
     PasUnPaquet,
     DeveloppementSansInstanceIsolee,
-    Installe,
+    Installee,
     Relance,
-    Remplace,
-    Repare,
+    MiseAJour,
+    Reparee,
     Echec,
 }
 
@@ -103,7 +103,7 @@ public enum IssueDuChoix {
 }
 
 public enum IssueDuRemplacement {
-    NouvelleVersionLancee,
+    Reussi,
     RemplacementImpossible,
     EmpreinteFausse,
     LancementRefuse,
@@ -232,7 +232,7 @@ public enum SorteDeRacine {
 }
 
 public enum SuiteDuDemarrage {
-    Demarrer,
+    Poursuivre,
     RelancerApresReparation,
     Refuser,
 }
