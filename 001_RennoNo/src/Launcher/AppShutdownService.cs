@@ -144,7 +144,10 @@ public sealed class AppShutdownService : IDisposable
             }
             catch (IOException ex)
             {
+                // Le canal d'avant n'est peut-être pas encore fermé : on réessaie un peu plus tard.
                 Logger.Courant.Warn("Canal du launcher interrompu", ex);
+                try { await Task.Delay(200, arret).ConfigureAwait(false); }
+                catch (OperationCanceledException) { return; }
             }
         }
     }

@@ -103,11 +103,12 @@ public enum IssueDuChoix {
 }
 
 public enum IssueDuRemplacement {
-    Reussi,
+    NouvelleVersionLancee,
     RemplacementImpossible,
     EmpreinteFausse,
     LancementRefuse,
     NouvelleVersionArretee,
+    Reussi = NouvelleVersionLancee,
 }
 
 public enum MajoriteDuCompte {

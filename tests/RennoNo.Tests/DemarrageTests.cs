@@ -1,0 +1,106 @@
+using Auth;
+using Launcher;
+using Launcher.Core;
+using RennoNo.Services;
+using Xunit;
+
+namespace RennoNo.Tests;
+
+public class DemarrageTests
+{
+    [Fact]
+    public void NativesCheck_RelaunchesAfterReextraction_ContinuesWhenIntact_RefusesWhenStillWrongAfterRelaunch()
+    {
+        string dossier = Directory.CreateTempSubdirectory().FullName;
+        try
+        {
+            var manifeste = NativeCheckResult.ReadManifest(typeof(DemarrageTests).Assembly);
+            string native = Path.Combine(dossier, "libessai.so");
+
+            var (suite, _, aPreparer) = NativeCheckResult.Verify(manifeste, dossier).Evaluate(false, null);
+            Assert.Equal(SuiteDuDemarrage.RelancerApresReparation, suite);
+            Assert.Equal(1, aPreparer);
+            Assert.Equal("native d essai\n", File.ReadAllText(native));
+
+            Assert.Equal((SuiteDuDemarrage.Poursuivre, (int?)1, (int?)0), NativeCheckResult.Verify(manifeste, dossier).Evaluate(true, null));
+
+            File.WriteAllText(native, "autre chose");
+            Assert.Equal(SuiteDuDemarrage.Refuser, NativeCheckResult.Verify(manifeste, dossier).Evaluate(true, null).Suite);
+
+            // Sans dossier donné par l'hôte, les natives se cherchent à côté de l'exécutable.
+            Assert.Equal(SuiteDuDemarrage.RelancerApresReparation, NativeCheckResult.Verify(manifeste, null).Evaluate(false, dossier).Suite);
+            Assert.Equal((SuiteDuDemarrage.Poursuivre, (int?)null, (int?)null),
+                NativeCheckResult.Verify(NativeCheckResult.ReadManifest(typeof(Launcher.Logger).Assembly), null).Evaluate(false, dossier));
+        }
+        finally
+        {
+            Directory.Delete(dossier, true);
+        }
+    }
+
+    [Fact]
+    public void SecondLockOnTheSameInstallation_IsNotFirst_AndItsSignalIsAnsweredByTheFirst()
+    {
+        string profil = "RennoNo.Tests-" + Guid.NewGuid().ToString("N");
+        try
+        {
+            using var premiere = AppShutdownService.Acquire(profil);
+            using (var seconde = AppShutdownService.Acquire(profil))
+            {
+                Assert.True(premiere.EstPremiere);
+                Assert.False(seconde.EstPremiere);
+                Assert.True(seconde.SignalPrimary(TimeSpan.FromSeconds(3)));
+            }
+
+            premiere.ReleaseSlot();
+            using (var pendantLaMiseAJour = AppShutdownService.Acquire(profil))
+            {
+                Assert.True(pendantLaMiseAJour.EstPremiere);
+                Assert.True(AppShutdownService.Acquire(profil).SignalPrimary(TimeSpan.FromSeconds(3)));
+            }
+            premiere.ResumeSlot();
+            using var apres = AppShutdownService.Acquire(profil);
+            Assert.False(apres.EstPremiere);
+        }
+        finally
+        {
+            Directory.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), profil), true);
+        }
+    }
+
+    [Fact]
+    public void InstallationCheck_LetsAnUnpackagedLauncherGoOn_AndAtHomeWritesOrMendsTheStartMenuShortcut()
+    {
+        string racine = Directory.CreateTempSubdirectory().FullName;
+        try
+        {
+            string dossier = Path.Combine(racine, "installe");
+            string menu = Path.Combine(racine, "menu");
+            string raccourci = Path.Combine(menu, InstallationContext.ShortcutFileName);
+            InstallationContext Contexte(string executable, bool paquet) => new(executable, dossier, "RennoNo.Tests-" + Guid.NewGuid().ToString("N"))
+            {
+                EstUnPaquet = paquet,
+            };
+
+            var pasUnPaquet = Contexte(Path.Combine(racine, "RennoNo.exe"), false);
+            Assert.Equal(IssueDeLInstallation.PasUnPaquet, pasUnPaquet.CheckInstallation());
+            Assert.False(InstallationContext.IsBlockingIssue(IssueDeLInstallation.PasUnPaquet));
+            Assert.Null(pasUnPaquet.HandleArguments(IssueDeLInstallation.PasUnPaquet, [InstallationContext.InstalledArgument], () => menu, ShortcutReader.IsShortcutTo));
+
+            var chezLui = Contexte(Path.Combine(dossier, InstallationContext.GameLauncherFileName), true);
+            IssueDeLInstallation issue = chezLui.CheckInstallation();
+            Assert.Equal(IssueDeLInstallation.ChezLui, issue);
+            Assert.NotNull(chezLui.HandleArguments(issue, [InstallationContext.InstalledArgument], () => menu, ShortcutReader.IsShortcutTo));
+            Assert.Equal(chezLui.ExecutableCourant, ShortcutReader.A(raccourci));
+
+            // Renamed from the relay: a shortcut still aiming at the relay is pointed at this launcher.
+            Assert.True(ShortcutReader.IsShortcutTo(raccourci, chezLui.ExecutableDuRelais, "relais"));
+            Assert.Null(chezLui.HandleArguments(issue, [InstallationContext.RenamedArgument], () => menu, ShortcutReader.IsShortcutTo));
+            Assert.Equal(chezLui.ExecutableCourant, ShortcutReader.A(raccourci));
+        }
+        finally
+        {
+            Directory.Delete(racine, true);
+        }
+    }
+}
