@@ -24,6 +24,7 @@ public sealed class AppShutdownService : IDisposable
     private readonly string nomDuCanal;
     private FileStream? serrure;
     private CancellationTokenSource? ecoute;
+    private Task? ecouteEnCours;
 
     private AppShutdownService(string cheminDeLaSerrure, string nomDuCanal)
     {
@@ -110,14 +111,17 @@ public sealed class AppShutdownService : IDisposable
             return false;
         }
         ecoute = new CancellationTokenSource();
-        _ = EcouterAsync(ecoute.Token);
+        ecouteEnCours = EcouterAsync(ecoute.Token);
         return true;
     }
 
+    /// <summary>Arrête l'écoute et attend que le canal soit fermé, pour qu'un autre puisse le rouvrir.</summary>
     private void CesserDEcouter()
     {
         ecoute?.Cancel();
+        ecouteEnCours?.Wait(TimeSpan.FromSeconds(2));
         ecoute = null;
+        ecouteEnCours = null;
     }
 
     private async Task EcouterAsync(CancellationToken arret)
