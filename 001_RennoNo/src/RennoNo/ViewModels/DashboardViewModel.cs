@@ -1409,7 +1409,7 @@ public partial class DashboardViewModel : ViewModelBase, IDisposable, IActionDeL
         _tailleTotale = string.Empty;
         DownloadProgress = 0;
         IsWorking = true;
-        var progression = new Progress<DownloadProgress>(p =>
+        var progression = new Progress<Launcher.DownloadProgress>(p =>
         {
             Debit.RecordSample(p.BytesReceived, p.TotalBytes);
             _tailleRecue = ByteSizeText.Format(p.BytesReceived);
