@@ -1,0 +1,257 @@
+using System.Security.Cryptography;
+using Auth;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Launcher;
+using Launcher.Core;
+using Localization;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Time.Testing;
+using RennoNo.Localization;
+using RennoNo.Services;
+using RennoNo.StandIn;
+using RennoNo.ViewModels;
+using RennoNo.Views.Rendara;
+using Xunit;
+
+namespace RennoNo.Tests;
+
+/// <summary>The dashboard's jobs, through its view model, against the stand-in server.</summary>
+public class DashboardTests
+{
+    /// <summary>One signed-in player's machine: data folder, session, installer and game watch.</summary>
+    private sealed class Poste : IDisposable
+    {
+        public readonly string Donnees = Directory.CreateTempSubdirectory("rennono-tableau-").FullName;
+        public readonly AuthService Auth = new(ContentReader.ForAuth());
+        public readonly UserSession Session = new();
+        public readonly FakeTimeProvider Horloge = new(DateTimeOffset.UtcNow);
+        public readonly LastEmailStore Magasin;
+        public readonly GameInstaller Installation;
+        public readonly GameMonitor Suivi;
+        public volatile bool JeuOuvert = true;
+        public int Deconnexions;
+        public int Reglages;
+
+        public Poste()
+        {
+            Magasin = new LastEmailStore(Path.Combine(Donnees, "profil"));
+            Installation = new GameInstaller(ContentReader.ForInstaller(), new FileStore2(ContentReader.ForFileStore()),
+                Path.Combine(Donnees, "jeu"));
+            Suivi = new GameMonitor(_ => JeuOuvert, Horloge, _ => Task.FromResult(true));
+        }
+
+        public static async Task<Poste> ConnecteAsync()
+        {
+            var comptes = (await StandInServer.Shared()).Services.GetRequiredService<ComptesDuServeur>();
+            string email = $"pilote-{Guid.NewGuid():N}@exemple.test";
+            comptes.Creer(email, "mot-de-passe", verifie: true);
+            var p = new Poste();
+            var reponse = await p.Auth.LoginAsync(email, "mot-de-passe");
+            p.Session.StoreTokens(reponse.AccessToken, reponse.RefreshToken, reponse.ExpiresInSeconds, reponse.Email);
+            p.Magasin.TryWriteToken(reponse.RefreshToken);
+            return p;
+        }
+
+        /// <summary>Installs a game host by hand: a script that writes the arguments it was given.</summary>
+        public string Installer()
+        {
+            var jeu = Installation.InstallDirectory;
+            Directory.CreateDirectory(jeu);
+            var exe = Path.Combine(jeu, "jeu.sh");
+            File.WriteAllText(exe, $"#!/bin/sh\nprintf '%s' \"$1\" > '{Path.Combine(Donnees, "ticket.txt")}'\n");
+            File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            var stockage = Path.Combine(Donnees, "jeu");
+            File.WriteAllText(Path.Combine(stockage, GameInstaller.ExecutablePathFileName), "jeu.sh");
+            File.WriteAllText(Path.Combine(stockage, GameInstaller.VersionFileName), "1.0.0");
+            File.WriteAllText(Path.Combine(stockage, GameInstaller.ExecutableShaFileName),
+                Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(exe))));
+            return exe;
+        }
+
+        public DashboardViewModel Tableau(PanelStore? panneaux = null, Func<string?, Task<string?>>? dossier = null,
+            Func<string, Task<bool>>? ouvrirUnDossier = null, Func<Uri, Task<bool>>? ouvrirLaPage = null) =>
+            new(Session, Magasin, Installation, Auth, new CatalogClient(ContentReader.ForCatalog()),
+                () => Deconnexions++, () => Reglages++, horloge: Horloge, suiviDuJeu: Suivi)
+            {
+                TextesAcceptes = () => true,
+                Panneaux = panneaux ?? PanelStore.CreateEmpty(),
+                DemanderUnDossier = dossier ?? (_ => Task.FromResult<string?>(null)),
+                OuvrirUnDossier = ouvrirUnDossier ?? (_ => Task.FromResult(false)),
+                OuvrirLaPage = ouvrirLaPage ?? (_ => Task.FromResult(false)),
+            };
+
+        public void Dispose() => Directory.Delete(Donnees, true);
+    }
+
+    private static async Task Attendre(Func<bool> condition)
+    {
+        for (var i = 0; i < 250 && !condition(); i++)
+        {
+            await Task.Delay(20);
+        }
+        Assert.True(condition());
+    }
+
+    [Fact]
+    public async Task Install_MainButtonStartsTheInstaller_WhichStopsAtTheBlankAuthorizationScheme()
+    {
+        using var p = await Poste.ConnecteAsync();
+        using var tableau = p.Tableau();
+        Assert.Equal(EtatJeu.NonInstalle, tableau.Etat);
+
+        await tableau.PrimaryActionCommand.ExecuteAsync(null);
+
+        // StringTable.SchemaDAutorisation() reads as "": the manifest request can't be built.
+        Assert.False(tableau.IsWorking);
+        Assert.Equal(TonStatut.Erreur, tableau.Ton);
+        Assert.Equal(EtatJeu.NonInstalle, tableau.Etat);
+        Assert.DoesNotContain(Directory.GetFiles(p.Installation.Dossier.Racine.Chemin, "*", SearchOption.AllDirectories),
+            f => !Path.GetFileName(f).StartsWith("game-", StringComparison.Ordinal));
+    }
+
+    [Fact]
+    public async Task Update_BackgroundCheckRunsAtStartAndEveryFiveMinutes_AndANewerVersionIsAnUpdate()
+    {
+        using var p = await Poste.ConnecteAsync();
+        var parent = Path.Combine(p.Donnees, "disque");
+        Directory.CreateDirectory(Path.Combine(parent, "racine"));
+        Assert.Equal(IssueDuChoix.Choisi, p.Installation.Dossier.Choose(Path.Combine(parent, "racine"), false, null, false).Issue);
+        // The check at start reads the folder before its first await, inside the constructor.
+        using var tableau = p.Tableau();
+
+        // The disk goes away: the screen learns it at the next check, five minutes on.
+        Directory.Delete(parent, true);
+        Assert.NotEqual(EtatJeu.DossierIntrouvable, tableau.Etat);
+        p.Horloge.Advance(TimeSpan.FromMinutes(4));
+        await Task.Delay(100);
+        Assert.NotEqual(EtatJeu.DossierIntrouvable, tableau.Etat);
+        p.Horloge.Advance(TimeSpan.FromMinutes(1));
+        await Attendre(() => tableau.Etat == EtatJeu.DossierIntrouvable);
+
+        Assert.True(GameInstaller.IsNewerVersion("1.2.0-beta.4+abc", "1.1.9"));
+        Assert.False(GameInstaller.IsNewerVersion("1.1.9", "1.1.9"));
+        Assert.True(GameInstaller.IsNewerVersion("nightly", "0"));
+    }
+
+    [Fact]
+    public async Task Play_VerifiesTheExecutable_StartsTheGameWithTheServersTicket_WatchesIt_AndAChangedExecutableBlocksIt()
+    {
+        using var p = await Poste.ConnecteAsync();
+        var exe = p.Installer();
+        using var tableau = p.Tableau();
+        Assert.Equal(EtatJeu.AJour, tableau.Etat);
+
+        await tableau.PrimaryActionCommand.ExecuteAsync(null);
+
+        Assert.Equal(EtatJeu.EnJeu, tableau.Etat);
+        var recu = Path.Combine(p.Donnees, "ticket.txt");
+        await Attendre(() => File.Exists(recu) && new FileInfo(recu).Length > 0);
+        Assert.Matches("^[0-9A-F]{32}$", File.ReadAllText(recu));
+
+        p.JeuOuvert = false;
+        p.Horloge.Advance(GameMonitor.PollInterval);
+        await Attendre(() => tableau.Etat == EtatJeu.AJour);
+
+        File.Delete(recu);
+        File.AppendAllText(exe, "# modifié\n");
+        await tableau.PrimaryActionCommand.ExecuteAsync(null);
+        Assert.Equal(TonStatut.Erreur, tableau.Ton);
+        Assert.True(tableau.UpdateAvailable);
+        Assert.NotEqual(EtatJeu.EnJeu, tableau.Etat);
+        Assert.False(File.Exists(recu));
+    }
+
+    [Fact]
+    public async Task News_TheDashboardShowsTheNewsFileInTheChosenLanguage()
+    {
+        using var p = await Poste.ConnecteAsync();
+        using var tableau = p.Tableau();
+        await tableau.LireLesNouvellesAsync(new NewsClient(ContentReader.ForLauncher()));
+        var avant = Localizer.Preference;
+        try
+        {
+            Localizer.SetPreference(PreferenceDeLangue.Anglais);
+            Assert.Equal(["Alpha server open", "New build"], tableau.Nouvelles.Select(n => n.Titre));
+            Localizer.SetPreference(PreferenceDeLangue.Francais);
+            Assert.Equal("Serveur alpha ouvert", tableau.Nouvelles[0].Titre);
+            Assert.Equal(new DateOnly(2026, 12, 15), tableau.Nouvelles[0].Date);
+            Assert.True(tableau.NouvellesVisibles);
+        }
+        finally
+        {
+            Localizer.SetPreference(avant);
+        }
+    }
+
+    [Fact]
+    public async Task GameFolder_ChooseResetRetryOpen_AndReclaimingArchives()
+    {
+        using var p = await Poste.ConnecteAsync();
+        var ailleurs = Directory.CreateDirectory(Path.Combine(p.Donnees, "ailleurs")).FullName;
+        string? ouvert = null;
+        using var tableau = p.Tableau(dossier: _ => Task.FromResult<string?>(ailleurs),
+            ouvrirUnDossier: d => { ouvert = d; return Task.FromResult(true); });
+        Assert.True(tableau.ChoixDuDossierVisible);
+
+        await tableau.ChoisirUnDossierCommand.ExecuteAsync(null);
+        Assert.True(p.Installation.Dossier.EstChoisi);
+        Assert.Equal(TonStatut.Succes, tableau.Ton);
+        Assert.StartsWith(ailleurs, tableau.CheminDuJeu);
+        Assert.True(tableau.DossierParDefautVisible);
+
+        await tableau.RevenirAuDossierParDefautCommand.ExecuteAsync(null);
+        Assert.False(p.Installation.Dossier.EstChoisi);
+        Assert.Equal(TonStatut.Succes, tableau.Ton);
+        await tableau.ReessayerLeDossierCommand.ExecuteAsync(null);
+        Assert.Equal(EtatJeu.NonInstalle, tableau.Etat);
+
+        p.Installer();
+        await tableau.ReessayerLeDossierCommand.ExecuteAsync(null);
+        Assert.Equal(EtatJeu.AJour, tableau.Etat);
+        await tableau.OuvrirLeDossierDuJeuCommand.ExecuteAsync(null);
+        Assert.Equal(p.Installation.InstallDirectory, ouvert);
+
+        var racine = p.Installation.Dossier.Racine.Chemin;
+        File.WriteAllBytes(Path.Combine(racine, "archive-0-9-0"), new byte[1000]);
+        File.WriteAllText(Path.Combine(racine, "notes.txt"), "garde");
+        Assert.Equal(1000, p.Installation.ReclaimDiskSpace("archive-1-0-0"));
+        Assert.True(File.Exists(Path.Combine(racine, "notes.txt")));
+    }
+
+    [Fact]
+    public async Task LinksPanelsMenuSettingsAndLogout()
+    {
+        using var p = await Poste.ConnecteAsync();
+        var fichier = Path.Combine(p.Donnees, "panneaux.txt");
+        Uri? page = null;
+        using var tableau = p.Tableau(panneaux: new PanelStore(fichier), ouvrirLaPage: u => { page = u; return Task.FromResult(true); });
+
+        await tableau.OuvrirUnePageDuSiteCommand.ExecuteAsync(PageDuSite.Confidentialite);
+        Assert.Equal(SitePages.PageUri(PageDuSite.Confidentialite, Localizer.Langue), page);
+        Assert.True(SitePages.IsSitePage(page));
+
+        // The donation links are hidden strings: no block, and no donation opens even with the box ticked.
+        tableau.CaseMajeurCochee = true;
+        Assert.False(tableau.SoutienVisible);
+        Assert.False(tableau.DonnerParPayPalCommand.CanExecute(null));
+
+        tableau.BasculerLePanneauCommand.Execute(PanneauxDuTableau.Journal);
+        Assert.True(tableau.JournalReplie);
+        Assert.True(new PanelStore(fichier).Has(PanneauxDuTableau.Journal));
+        tableau.BasculerLePanneauCommand.Execute(PanneauxDuTableau.Journal);
+        Assert.False(new PanelStore(fichier).Has(PanneauxDuTableau.Journal));
+
+        tableau.BasculerLeMenuCommand.Execute(null);
+        Assert.True(tableau.MenuOuvert);
+        tableau.OpenSettingsCommand.Execute(null);
+        Assert.False(tableau.MenuOuvert);
+        Assert.Equal(1, p.Reglages);
+
+        await tableau.LogoutCommand.ExecuteAsync(null);
+        Assert.Equal(1, p.Deconnexions);
+        Assert.False(p.Session.IsLoggedIn);
+        Assert.False(p.Magasin.TryReadToken(out _));
+    }
+}
