@@ -1,4 +1,9 @@
 using Auth;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using RennoNo.Controls;
 using Launcher;
 using Launcher.Core;
 using Microsoft.Extensions.DependencyInjection;
@@ -6,6 +11,7 @@ using OtpNet;
 using RennoNo.Services;
 using RennoNo.StandIn;
 using RennoNo.ViewModels;
+using RennoNo.Views.Rendara;
 using Xunit;
 
 namespace RennoNo.Tests;
@@ -30,6 +36,14 @@ public class AuthTests
 
     private static LoginViewModel Connexion(Poste p, Action? succes = null, Action<string>? inactif = null) =>
         new(p.Auth, p.Magasin, p.Session, succes ?? (() => { }), () => { }, () => { }, inactif ?? (_ => { }));
+
+    /// <summary>Shows the screen's view on its view model, as the main window would.</summary>
+    private static Window Montrer(Control vue, ViewModelBase modele)
+    {
+        var fenetre = new Window { Content = vue, DataContext = modele };
+        fenetre.Show();
+        return fenetre;
+    }
 
     private static async Task<Poste> ConnecteAsync(string email, string motDePasse)
     {
@@ -115,7 +129,7 @@ public class AuthTests
         Assert.Equal(3, entrees);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task Register_ThenVerifyEmail_WithTheMailedCode()
     {
         var serveur = await ServeurAsync();
@@ -129,6 +143,7 @@ public class AuthTests
             ConfirmationDuMotDePasse = "mot-de-pass",
             TermsAccepted = true,
         };
+        Montrer(new RegisterView(), inscription);
         Assert.True(inscription.ConfirmationFausse);
         Assert.False(inscription.RegisterCommand.CanExecute(null));
 
@@ -154,12 +169,13 @@ public class AuthTests
         {
             Code = serveur.BoiteAuxLettres(email)!,
         };
+        Montrer(new VerifyEmailView(), verification);
         await verification.VerifyAsync();
         Assert.Equal(email, verifie);
         await ConnecteAsync(email, "mot-de-passe");
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task ForgotPassword_RequestsThenConfirmsTheReset()
     {
         var serveur = await ServeurAsync();
@@ -168,6 +184,7 @@ public class AuthTests
         var p = new Poste();
         string? retour = null;
         var oubli = new ForgotPasswordViewModel(p.Auth, () => { }, m => retour = m) { Email = email };
+        Montrer(new ForgotPasswordView(), oubli);
 
         await oubli.RequestResetAsync();
         Assert.True(oubli.TokenSent);
@@ -180,7 +197,7 @@ public class AuthTests
         await ConnecteAsync(email, "nouveau");
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task TotpEnrollment_ConfirmsWithACodeFromTheSecret_AndShowsRecoveryCodes()
     {
         var serveur = await ServeurAsync();
@@ -189,14 +206,21 @@ public class AuthTests
         var p = await ConnecteAsync(email, "mot-de-passe");
         int fini = 0;
         var enrolement = new TotpEnrollViewModel(p.Auth, p.Session, new RefreshService(p.Auth, p.Magasin, p.Session), () => fini++, () => { });
+        var fenetre = Montrer(new TotpEnrollView(), enrolement);
 
-        await Task.Run(async () => { while (string.IsNullOrEmpty(enrolement.ProvisioningUri)) await Task.Delay(10); }).WaitAsync(TimeSpan.FromSeconds(10));
+        for (int i = 0; i < 500 && string.IsNullOrEmpty(enrolement.ProvisioningUri); i++) await Task.Delay(10);
         Assert.Equal(compte.SecretTotp, enrolement.ManualSecret);
-        Assert.NotNull(QrCodeGenerator.Png(enrolement.ProvisioningUri));
+        Assert.NotNull(enrolement.QrCode);
 
-        enrolement.Code = new Totp(Base32Encoding.ToBytes(enrolement.ManualSecret)).ComputeTotp();
+        // The code is typed (pasted) into the view's code boxes, as a player would.
+        Dispatcher.UIThread.RunJobs();
+        fenetre.UpdateLayout();
+        var saisie = fenetre.GetVisualDescendants().OfType<CodeEntry>().Single();
+        var premiereCase = saisie.GetVisualDescendants().OfType<TextBox>().First();
+        premiereCase.Text = new Totp(Base32Encoding.ToBytes(enrolement.ManualSecret)).ComputeTotp();
+        Dispatcher.UIThread.RunJobs();
         await enrolement.ConfirmAsync();
-        Assert.True(enrolement.EnrolledOnServer);
+        Assert.True(enrolement.EnrolledOnServer, enrolement.ErrorMessage);
         Assert.True(enrolement.AfficheLesCodes);
         Assert.Equal(RecoveryCodeFormatter.Join(compte.CodesDeSecours), enrolement.CodesDeSecours);
 
