@@ -61,6 +61,6 @@ public partial class MainWindow : Window
             return;
         }
 
-        PopulateMainWindow(XamlIlRuntimeHelpers.CreateRootServiceProviderV3(null), d);
+        Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(XamlIlRuntimeHelpers.CreateRootServiceProviderV3(null), d);
     }
 }

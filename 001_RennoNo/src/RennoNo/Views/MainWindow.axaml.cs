@@ -96,7 +96,7 @@ public partial class MainWindow : Window
             || visuel.FindAncestorOfType<ScrollBar>() is not null
             || visuel.FindAncestorOfType<ListBoxItem>() is not null;
 
-    private void AuClicReduire(object? sender, RoutedEventArgs e) => WindowState = WindowState.Minimized;
+    private void AuClicReduire(object? sender, RoutedEventArgs e) => WindowState = Avalonia.Controls.WindowState.Minimized;
 
     private void AuClicFermer(object? sender, RoutedEventArgs e) => Close();
 
@@ -135,7 +135,7 @@ public partial class MainWindow : Window
         if (e.Handled || !e.GetCurrentPoint(this).Properties.IsLeftButtonPressed)
             return;
 
-        double hauteur = Plateforme.Rendara ? 52 : Bounds.Height * FractionBandeDeDeplacement;
+        double hauteur = BuildFlags.Rendara ? 52 : Bounds.Height * FractionBandeDeDeplacement;
         if (e.GetPosition(this).Y > hauteur) return;
 
         if (e.Source is Visual visuel && EstInteractif(visuel))
@@ -299,20 +299,20 @@ public partial class MainWindow : Window
     private void RelancerLaMusique( object? d, EventArgs e )
     {
         // On ne prend pas la main pendant que l'ouverture et la scène inaugurale se montrent.
-        Dispatcher.UIThread.Post( () => Modele?.Musique.Jouer(), DispatcherPriority.Background );
+        Dispatcher.UIThread.Post( () => Modele?.Musique.Open(), DispatcherPriority.Background );
     }
 
     private void AuChangementEtatFenetre( object? d, AvaloniaPropertyChangedEventArgs e )
     {
         if ( e.Property == Window.WindowStateProperty || e.Property == Visual.IsVisibleProperty )
-            Modele?.Musique.Couper( WindowState == WindowState.Minimized || !IsVisible );
+            Modele?.Musique.SetWindowHidden( WindowState == Avalonia.Controls.WindowState.Minimized || !IsVisible );
     }
 
     private void LibererMusique( object? d, EventArgs e ) => Modele?.Musique.Dispose();
 
     private void MarquerFermee( object? d, EventArgs e ) => _fermee = true;
 
-    private void AuDemandeDeSons( object? d, EventArgs e ) => Modele?.Sons.Precharger();
+    private void AuDemandeDeSons( object? d, EventArgs e ) => Modele?.Sons.Prepare();
 
     private void LibererSons( object? d, EventArgs e ) => Modele?.Sons.Dispose();
 

@@ -52,6 +52,7 @@ public partial class MainWindow : Window
     private System.ComponentModel.INotifyPropertyChanged? _ecranSuivi;
     private bool _pageSurLaFenetre;
     private PlongeonDuRendara? _plongeon;
+    private (EmblemeDuRendara Embleme, AnneauDuRendara Anneau, TextBlock Phrase, TextBlock Pourcentage)? _piecesDeLEmbleme;
 
     public MainWindow()
     {
@@ -91,7 +92,7 @@ public partial class MainWindow : Window
             }
         }
 
-        if (G.Rendara)
+        if (BuildFlags.Rendara)
         {
             PoserLeRendara();
         }
@@ -153,21 +154,21 @@ public partial class MainWindow : Window
         _curseurs = new CursorOverlay(this, RenderContext.Horloge, () => Lumiere?.Eteint == true);
         Closed += (_, _) =>
         {
-            Logger.Courant.a($"images {RenderContext.Horloge.ImagesDonnees}, battements {RenderContext.Horloge.BattementsRecus} {Titre?.Bilan()} {Embleme?.Bilan()} {Cockpit?.Bilan()} {_curseurs.DescribeState()} {ImageDuFond.DeLaFenetre.Reserve.D()} {_sommeil?.a()}");
+            Logger.Courant.a($"images {RenderContext.Horloge.ImagesDonnees}, battements {RenderContext.Horloge.BattementsRecus} {Titre?.Bilan()} {Embleme?.Bilan()} {Cockpit?.Bilan()} {_curseurs.DescribeState()} {ImageDuFond.DeLaFenetre.Reserve.Describe()} {_sommeil?.DescribeState()}");
         };
         Closed += (_, _) => _curseurs.Dispose();
         Opened += (_, _) => Dispatcher.UIThread.Post(
-            () => Modele?.Musique.B(), DispatcherPriority.Background);
+            () => Modele?.Musique.Open(), DispatcherPriority.Background);
         PropertyChanged += (_, e) =>
         {
             if (e.Property == WindowStateProperty || e.Property == IsVisibleProperty)
             {
-                Modele?.Musique.A(WindowState == Avalonia.Controls.WindowState.Minimized || !IsVisible);
+                Modele?.Musique.SetWindowHidden(WindowState == Avalonia.Controls.WindowState.Minimized || !IsVisible);
             }
         };
         Closed += (_, _) => Modele?.Musique.Dispose();
         Closed += (_, _) => _fermee = true;
-        Opened += (_, _) => Modele?.Sons.a();
+        Opened += (_, _) => Modele?.Sons.Prepare();
         Closed += (_, _) => Modele?.Sons.Dispose();
     }
 
@@ -385,7 +386,7 @@ public partial class MainWindow : Window
             racine.Children.Remove(piece);
         }
         BarreDuHaut barreHaut = new() { VerticalAlignment = VerticalAlignment.Top, Height = 52 };
-        BarreDuBas barreBas = new() { VerticalAlignment = VerticalAlignment.Bottom, Height = 40 };
+        Rendara.BarreDuBas barreBas = new() { VerticalAlignment = VerticalAlignment.Bottom, Height = 40 };
         CadreDuRendara cadre = new();
         int indexSurface = racine.Children.IndexOf(surfaceTitlee) + 1;
         racine.Children.Insert(indexSurface, barreHaut);
@@ -425,7 +426,7 @@ public partial class MainWindow : Window
         Panel coucheDuRendara = new() { Children = { emblemeDuRendara, anneauDuRendara, melvatoAuRendara, logotypeAuRendara } };
         KeyboardNavigation.SetTabIndex(coucheDuRendara, 2);
         KeyboardNavigation.SetTabNavigation(coucheDuRendara, KeyboardNavigationMode.Local);
-        coucheDuRendara.Bind(DataContextProperty, new Binding("Emblème", BindingMode.Default));
+        coucheDuRendara.Bind(DataContextProperty, new Binding("Embleme", BindingMode.Default));
         coucheDuRendara.Bind(OpacityProperty, ecran.GetObservable(EcranDesEffets.OpaciteDuDecorProperty));
         LierALAction(emblemeDuRendara, anneauDuRendara, melvatoAuRendara, logotypeAuRendara);
         _piecesDeLEmbleme = (emblemeDuRendara, anneauDuRendara, melvatoAuRendara, logotypeAuRendara);
