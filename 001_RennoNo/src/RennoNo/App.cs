@@ -10,6 +10,7 @@
 using System;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Controls.Shapes;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
@@ -39,6 +40,39 @@ public class App : Application
         ImageDuFond.PreparerLeFondDeLaFenetre();
         BuildAppLayout();
         PoserLesFeuillesDuRendara();
+    }
+
+    /// <summary>
+    /// Creates the main window with its view model, and hooks the handlers that share them: resize,
+    /// scaling, close, folder picking, interface sounds and UI-thread crashes.
+    /// </summary>
+    public override void OnFrameworkInitializationCompleted()
+    {
+        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime bureau)
+        {
+            var handlers = new MainWindowHandlers
+            {
+                windowStateStore = global::Localization.WindowStateStore.CreateDefault(),
+                shutdownCoordinator = Program.Instance,
+            };
+            handlers.viewModel = new MainWindowViewModel(global::Launcher.Core.LauncherContext.Create())
+            {
+                Quitter = handlers.QueueWindowClose,
+            };
+            handlers.viewModel.SelecteurDeDossier = new global::Launcher.Core.FolderPicker(handlers.GetStorageProvider).PickFolderAsync;
+            handlers.mainWindow = new MainWindow { DataContext = handlers.viewModel };
+            if (handlers.windowStateStore.LoadSavedSize() is { } tailleGardee)
+            {
+                handlers.mainWindow.PoserLaTailleGardee(tailleGardee);
+            }
+            global::Auth.ControlFlags.Initialize(handlers.GetNavigationItems);
+            handlers.mainWindow.Resized += handlers.OnWindowResized;
+            handlers.mainWindow.ScalingChanged += handlers.QueueResizeHandling;
+            handlers.mainWindow.Closed += handlers.OnWindowClosed;
+            Dispatcher.UIThread.UnhandledException += handlers.OnUnhandledException;
+            bureau.MainWindow = handlers.mainWindow;
+        }
+        base.OnFrameworkInitializationCompleted();
     }
 
     private void PoserLesFeuillesDuRendara()
