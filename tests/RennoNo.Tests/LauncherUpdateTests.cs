@@ -23,33 +23,61 @@ public sealed class LauncherUpdateTests : IDisposable
         return executable;
     }
 
+    private static KeyRing TrousseauDuTest()
+    {
+        // The test's own key set, in the JWKS form the servers publish: KeyRing's parsing reads it as unreadable.
+        using var cle = RSA.Create(2048);
+        RSAParameters publique = cle.ExportParameters(false);
+        return KeyRing.ParseJson(JsonSerializer.SerializeToUtf8Bytes(new
+        {
+            keys = new[] { new { kty = "RSA", use = "sig", n = KeyRing.ToBase64Url(publique.Modulus), e = KeyRing.ToBase64Url(publique.Exponent) } }
+        }));
+    }
+
+    private async Task<LauncherUpdater> AuDemarrageAsync(KeyRing trousseau, Func<bool>? desactivee = null)
+    {
+        await StandInServer.Shared();
+        var cles = new FileStore2(ContentReader.ForFileStore());
+        var service = new UpdateService(ContentReader.ForLauncher(), cles, trousseau) { DossierDuLauncher = dossier };
+        return new LauncherUpdater(new GameInstaller(ContentReader.ForInstaller(), cles, Path.Combine(dossier, "donnees")), service, desactivee);
+    }
+
     [Fact]
-    public async Task WithAnUnreadableRing_ANewerPublishedLauncherIsRefused_AndTheRunningOneStays()
+    public async Task AtStart_WithAnUnreadableRing_ANewerLauncherIsRefused_TheRunningOneStays_AndAPreviousFailureIsAnnouncedOnce()
     {
         var serveur = await StandInServer.Shared();
         var publication = serveur.Services.GetRequiredService<LauncherPublication>();
         publication.Version = "9.9.9";
         publication.Executable = "RennoNo 9.9.9"u8.ToArray();
         string executable = LauncherEnPlace("RennoNo en place"u8.ToArray());
-        // The test's own key set, in the JWKS form the servers publish: not the pinned form, so the ring is unreadable.
-        using var cle = RSA.Create(2048);
-        RSAParameters publique = cle.ExportParameters(false);
-        KeyRing trousseau = KeyRing.ParseJson(JsonSerializer.SerializeToUtf8Bytes(new
-        {
-            keys = new[] { new { kty = "RSA", use = "sig", n = KeyRing.ToBase64Url(publique.Modulus), e = KeyRing.ToBase64Url(publique.Exponent) } }
-        }));
-        var service = new UpdateService(ContentReader.ForLauncher(), new FileStore2(ContentReader.ForFileStore()), trousseau)
-        {
-            DossierDuLauncher = dossier
-        };
+        string note = Path.Combine(dossier, UpdateService.FailureNoteName);
+        File.WriteAllText(note, "échec précédent");
+        KeyRing trousseau = TrousseauDuTest();
+        LauncherUpdater demarrage = await AuDemarrageAsync(trousseau);
 
-        Launcher.UpdateResult resultat = await service.ApplyUpdateAsync();
+        Launcher.Core.UpdateResult bilan = await demarrage.UpdateAsync(null);
+        await demarrage.NettoyageEnCours;
 
         Assert.Equal(EtatDesCles.Illisible, trousseau.Etat);
-        Assert.Equal(UpdateStatus.ShaMismatch, resultat.Status);
-        Assert.Equal("9.9.9", resultat.Manifest?.Version);
+        Assert.Equal("échec précédent", bilan.EchecPrecedent);
+        Assert.False(File.Exists(note));
+        Assert.Null(bilan.ErreurDeMiseAJour);
+        Assert.Equal(UpdateStatus.ShaMismatch, bilan.MiseAJour?.Status);
+        Assert.Equal("9.9.9", bilan.MiseAJour?.Manifest?.Version);
         Assert.Equal("RennoNo en place"u8.ToArray(), File.ReadAllBytes(executable));
-        Assert.Single(Directory.GetFiles(dossier));
+        Assert.Equal([executable], Directory.GetFiles(dossier));
+    }
+
+    [Fact]
+    public async Task AtStart_WithAutoUpdateOff_NothingIsFetchedOrApplied()
+    {
+        string executable = LauncherEnPlace("RennoNo en place"u8.ToArray());
+        LauncherUpdater demarrage = await AuDemarrageAsync(TrousseauDuTest(), () => true);
+
+        Launcher.Core.UpdateResult bilan = await demarrage.UpdateAsync(null);
+
+        Assert.Equal(new Launcher.Core.UpdateResult(null, null, null), bilan);
+        Assert.Equal("RennoNo en place"u8.ToArray(), File.ReadAllBytes(executable));
     }
 
     private sealed class Processus(bool sortie, int code) : IProcessExit
