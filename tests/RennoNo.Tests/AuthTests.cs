@@ -228,4 +228,39 @@ public class AuthTests
         Assert.Equal(1, fini);
         Assert.False(enrolement.AfficheLesCodes);
     }
+
+    [Fact]
+    public async Task Logout_WhileTheGameRuns_AsksFirst_CancelKeepsTheSession_ConfirmRevokesTheToken()
+    {
+        var serveur = await ServeurAsync();
+        string email = Courriel();
+        serveur.Creer(email, "mot-de-passe", verifie: true);
+        var p = await ConnecteAsync(email, "mot-de-passe");
+        string jeton = p.Session.RefreshToken!;
+        var suivi = new GameMonitor(_ => true, null, _ => Task.FromResult(true));
+        suivi.Launch("jeu");
+        int sorties = 0;
+        string racine = Directory.CreateTempSubdirectory().FullName;
+        using var tableau = new DashboardViewModel(p.Session, p.Magasin,
+            new GameInstaller(ContentReader.ForInstaller(), new FileStore2(ContentReader.ForFileStore()), racine),
+            p.Auth, new CatalogClient(ContentReader.ForCatalog()), () => sorties++, () => { }, suiviDuJeu: suivi)
+        {
+            TextesAcceptes = () => true,
+        };
+
+        await tableau.LogoutCommand.ExecuteAsync(null);
+        Assert.True(tableau.ConfirmationDeDeconnexionOuverte);
+        tableau.AnnulerLaDeconnexionCommand.Execute(null);
+        Assert.False(tableau.ConfirmationDeDeconnexionOuverte);
+        Assert.True(p.Session.IsLoggedIn);
+
+        await tableau.LogoutCommand.ExecuteAsync(null);
+        await tableau.ConfirmerLaDeconnexionCommand.ExecuteAsync(null);
+        Assert.Equal(1, sorties);
+        Assert.False(suivi.IsRunning);
+        Assert.False(p.Session.IsLoggedIn);
+        Assert.False(p.Magasin.TryReadToken(out _));
+        var refus = await Assert.ThrowsAsync<ApiException>(() => p.Auth.RefreshAsync(jeton));
+        Assert.Equal(System.Net.HttpStatusCode.Unauthorized, refus.StatusCode);
+    }
 }
