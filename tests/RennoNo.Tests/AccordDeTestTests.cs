@@ -1,4 +1,7 @@
 using Auth;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
 using Launcher;
 using Launcher.Core;
 using Localization;
@@ -7,13 +10,14 @@ using Microsoft.Extensions.DependencyInjection;
 using RennoNo.Services;
 using RennoNo.StandIn;
 using RennoNo.ViewModels;
+using RennoNo.Views.Rendara;
 using Xunit;
 
 namespace RennoNo.Tests;
 
 public class AccordDeTestTests
 {
-    [Fact]
+    [AvaloniaFact]
     public async Task TheTesterAgreement_IsRead_RefusesAForgedFingerprint_WaitsForTheBox_AndIsAccepted()
     {
         var serveur = await StandInServer.Shared();
@@ -44,12 +48,18 @@ public class AccordDeTestTests
         Assert.Equal(0, acceptee);
 
         var ecran = Ecran(texte);
-        Assert.False(ecran.AccepterCommand.CanExecute(null));
+        var fenetre = new Window { Content = new AccordDeTestView { DataContext = ecran } };
+        fenetre.Show();
+        CheckBox caseALire = fenetre.GetVisualDescendants().OfType<CheckBox>().Single();
+        Button accepter = fenetre.GetVisualDescendants().OfType<Button>().Single(b => b.Command == ecran.AccepterCommand);
+        Assert.False(accepter.IsEffectivelyEnabled);
         await ecran.LireSurLeSiteCommand.ExecuteAsync(null);
         Assert.Equal(SitePages.PageUri(PageDuSite.AccordDesTesteurs, Localizer.Langue), ouverte);
 
-        ecran.CaseCochee = true;
+        caseALire.IsChecked = true;
+        Assert.True(accepter.IsEffectivelyEnabled);
         await ecran.AccepterCommand.ExecuteAsync(null);
+        fenetre.Close();
         Assert.Equal(1, acceptee);
         Assert.Equal(EtatDeLAccord.Accepte, (await accord.LireAsync("fr")).Etat);
 
