@@ -1,5 +1,5 @@
-// The headless application every view test runs in: Fluent, dark, and the launcher's own
-// resources and styles loaded through AppStyleFactory in App's order.
+// The headless application every view test runs in: Fluent, dark, the ViewLocator, and the launcher's
+// own resources and styles loaded through AppStyleFactory in App's order.
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -23,6 +23,7 @@ public class TestApp : Application
     {
         var services = XamlIlRuntimeHelpers.CreateRootServiceProviderV3(null);
         RequestedThemeVariant = ThemeVariant.Dark;
+        DataTemplates.Add(new ViewLocator());
         var resources = new ResourceDictionary();
         resources.MergedDictionaries.Add((IResourceProvider)AppStyleFactory.LoadResourceDictionary1(services));
         resources.MergedDictionaries.Add((IResourceProvider)AppStyleFactory.LoadResourceDictionary2(services));
