@@ -254,4 +254,26 @@ public class DashboardTests
         Assert.False(p.Session.IsLoggedIn);
         Assert.False(p.Magasin.TryReadToken(out _));
     }
+
+    [AvaloniaFact]
+    public async Task View_ShowsTheDashboardsNamedPiecesBoundToItsViewModel()
+    {
+        using var p = await Poste.ConnecteAsync();
+        using var tableau = p.Tableau();
+        await tableau.LireLesNouvellesAsync(new NewsClient(ContentReader.ForLauncher()));
+        var vue = new DashboardView { DataContext = tableau };
+        var fenetre = new Window { Content = vue, Width = 1280, Height = 800 };
+        fenetre.Show();
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Same(tableau.ChoisirUnDossierCommand, vue.ChoisirLeDossierDeLaCarte!.Command);
+        Assert.True(vue.ChoisirLeDossierDeLaCarte.IsEffectivelyVisible);
+        Assert.True(vue.PlaceDuBandeauDesNouvelles!.IsEffectivelyVisible);
+        Assert.False(vue.PostesDuTableau!.IsEffectivelyVisible);
+
+        tableau.BasculerLeMenuCommand.Execute(null);
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(vue.PostesDuTableau.IsEffectivelyVisible);
+        fenetre.Close();
+    }
 }
