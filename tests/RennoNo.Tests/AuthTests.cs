@@ -45,6 +45,16 @@ public class AuthTests
         return fenetre;
     }
 
+    /// <summary>Types (pastes) a code into the visible code boxes of the view, as a player would.</summary>
+    private static void TaperLeCode(Window fenetre, string code)
+    {
+        Dispatcher.UIThread.RunJobs();
+        fenetre.UpdateLayout();
+        fenetre.GetVisualDescendants().OfType<CodeEntry>().Single(c => c.IsEffectivelyVisible)
+            .GetVisualDescendants().OfType<TextBox>().First().Text = code;
+        Dispatcher.UIThread.RunJobs();
+    }
+
     private static async Task<Poste> ConnecteAsync(string email, string motDePasse)
     {
         var p = new Poste();
@@ -212,13 +222,7 @@ public class AuthTests
         Assert.Equal(compte.SecretTotp, enrolement.ManualSecret);
         Assert.NotNull(enrolement.QrCode);
 
-        // The code is typed (pasted) into the view's code boxes, as a player would.
-        Dispatcher.UIThread.RunJobs();
-        fenetre.UpdateLayout();
-        var saisie = fenetre.GetVisualDescendants().OfType<CodeEntry>().Single();
-        var premiereCase = saisie.GetVisualDescendants().OfType<TextBox>().First();
-        premiereCase.Text = new Totp(Base32Encoding.ToBytes(enrolement.ManualSecret)).ComputeTotp();
-        Dispatcher.UIThread.RunJobs();
+        TaperLeCode(fenetre, new Totp(Base32Encoding.ToBytes(enrolement.ManualSecret)).ComputeTotp());
         await enrolement.ConfirmAsync();
         Assert.True(enrolement.EnrolledOnServer, enrolement.ErrorMessage);
         Assert.True(enrolement.AfficheLesCodes);
@@ -262,5 +266,57 @@ public class AuthTests
         Assert.False(p.Magasin.TryReadToken(out _));
         var refus = await Assert.ThrowsAsync<ApiException>(() => p.Auth.RefreshAsync(jeton));
         Assert.Equal(System.Net.HttpStatusCode.Unauthorized, refus.StatusCode);
+    }
+
+    [AvaloniaFact]
+    public async Task AccountSettings_ReadsState_RegeneratesCodes_DisablesTotp_DeletesTheAccount()
+    {
+        var serveur = await ServeurAsync();
+        string email = Courriel();
+        var compte = serveur.Creer(email, "mot-de-passe", verifie: true);
+        var p = await ConnecteAsync(email, "mot-de-passe");
+        compte.SecretTotp = Base32Encoding.ToString(KeyGeneration.GenerateRandomKey(20));
+        compte.TotpActif = true;
+        ComptesDuServeur.NouveauxCodesDeSecours(compte);
+        int support = 0, dossier = 0, efface = 0;
+        var reglages = new AccountSettingsViewModel(p.Auth, p.Session, new RefreshService(p.Auth, p.Magasin, p.Session),
+            () => { }, () => { }, () => efface++)
+        {
+            Pointeur = Buffers.PointerController.CreateEmpty(),
+            OuvrirLeSupport = () => support++,
+            OuvrirLeDossier = () => { dossier++; return Task.FromResult(true); },
+        };
+        var fenetre = Montrer(new AccountSettingsView(), reglages);
+
+        for (int i = 0; i < 500 && reglages.AccountStateUnknown; i++) await Task.Delay(10);
+        Assert.True(reglages.TwoFactorEnabled);
+        Assert.Equal(10, reglages.CodesDeSecoursRestants);
+
+        reglages.ToggleRegenererLesCodesCommand.Execute(null);
+        TaperLeCode(fenetre, CodeTotp(compte));
+        await reglages.RegenererLesCodesAsync();
+        Assert.Equal(RecoveryCodeFormatter.Join(compte.CodesDeSecours), reglages.CodesAffiches);
+        reglages.JaiNoteMesCodesCommand.Execute(null);
+        Assert.False(reglages.AfficheLesCodes);
+
+        reglages.ToggleDisableTotpConfirmCommand.Execute(null);
+        reglages.DisableTotpPassword = "mot-de-passe";
+        await reglages.DisableTotpAsync();
+        Assert.False(reglages.TwoFactorEnabled);
+        Assert.False(compte.TotpActif);
+
+        reglages.ContacterLeSupportCommand.Execute(null);
+        await reglages.OuvrirLeDossierDuJeuCommand.ExecuteAsync(null);
+        Assert.Equal((1, 1), (support, dossier));
+
+        reglages.ToggleDeleteConfirmCommand.Execute(null);
+        reglages.DeletePassword = "faux";
+        await reglages.DeleteAccountAsync();
+        Assert.Equal(0, efface);
+        Assert.NotNull(serveur.ParCourriel(email));
+        reglages.DeletePassword = "mot-de-passe";
+        await reglages.DeleteAccountAsync();
+        Assert.Equal(1, efface);
+        Assert.Null(serveur.ParCourriel(email));
     }
 }
