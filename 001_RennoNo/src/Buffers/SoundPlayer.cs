@@ -200,7 +200,7 @@ public sealed class SoundPlayer
     /// de l'interface, l'horloge du système, la panne signalée au lecteur et les tons intégrés
     /// </summary>
     /// <param name="d">Le lecteur qui porte le réglage des sons</param>
-    public static SoundPlayer Create(MusicPlayer d)
+    public static SoundPlayer Create(Launcher.Core.MusicPlayer d)
     {
         System.ArgumentNullException.ThrowIfNull(d);
         // The session source is created only on Windows; elsewhere it is null and Validate always

@@ -39,13 +39,13 @@ public sealed class PreferenceStore
 
     public bool IsActive()
     {
-        return !string.Equals(FileStore.ReadText(Chemin, HeaderLength, StringTable.PreferenceFallback()), StringTable.MutedText(), StringComparison.OrdinalIgnoreCase);
+        return !string.Equals(FileStore.ReadHead(Chemin, HeaderLength, StringTable.PreferenceFallback()), StringTable.MutedText(), StringComparison.OrdinalIgnoreCase);
     }
 
     public bool SaveState(bool ouverte)
     {
         string text = (ouverte ? StringTable.ActiveText() : StringTable.MutedText());
-        if (!FileStore.TryWrite(Dossier, StringTable.PreferenceFileName(), text, StringTable.PreferenceFileLabel()))
+        if (!FileStore.WriteAtomically(Dossier, StringTable.PreferenceFileName(), text, StringTable.PreferenceFileLabel()))
         {
             return false;
         }

@@ -24,7 +24,7 @@ public sealed record LauncherContext(
     public MusicPlayer Musique { get; init; } = MusicPlayer.CreateEmpty();
 
     /// <summary>Lecteur des sons de l'interface.</summary>
-    public SoundPlayer Sons { get; init; } = SoundPlayer.CreateEmpty();
+    public SoundPlayer Sons { get; init; } = SoundPlayer.CreateDefault();
 
     /// <summary>Suivi du processus du jeu.</summary>
     public GameMonitor SuiviDuJeu { get; init; } = new();

@@ -57,7 +57,7 @@ public sealed class MusicPlayer : IDisposable
         toInterface = versLInterface;
         settings = reglages;
         bool hasTracks = morceaux.Count > 0;
-        state = new MusicSessionState(hasTracks, hasTracks && moteur == null, indisponible: false, !(hasTracks || sonsDeLInterface) || (preference?.IsActive() ?? true), fenetreEnRetrait: false, ouverte: false, eteinteParLeJeu: false, sonsDeLInterface, plongee: false);
+        state = new MusicSessionState(Presente: hasTracks, Indisponible: hasTracks && moteur == null, SonsIndisponibles: false, PreferenceActive: !(hasTracks || sonsDeLInterface) || (preference?.IsActive() ?? true), FenetreEnRetrait: false, Ouverte: false, EteinteParLeJeu: false, SonsDeLInterface: sonsDeLInterface, Plongee: false);
     }
 
     public static MusicPlayer CreateEmpty()

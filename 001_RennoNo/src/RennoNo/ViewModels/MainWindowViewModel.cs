@@ -67,7 +67,7 @@ public partial class MainWindowViewModel : ViewModelBase
 
     private static readonly object HautParleur = new();
 
-    public MusicPlayer Musique { get; }
+    public Launcher.Core.MusicPlayer Musique { get; }
     public SoundPlayer Sons { get; }
     public PointerController Pointeur { get; }
 
@@ -90,7 +90,7 @@ public partial class MainWindowViewModel : ViewModelBase
     public void BasculerLaMusique()
     {
         Musique.Sync();
-        Sons.Jouer(SonDuLauncher.Clic, HautParleur);
+        Sons.Validate(SonDuLauncher.Clic, HautParleur);
     }
 
     /// <summary>Le bouton et son info-bulle se redessinent quand l'état de la musique change.</summary>

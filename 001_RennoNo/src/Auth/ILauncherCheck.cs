@@ -1,0 +1,9 @@
+using RennoNo.Sons;
+
+namespace Auth;
+
+/// <summary>Le service qui joue le son d'un geste sur un contrôle ; vrai si le son part.</summary>
+public interface ILauncherCheck
+{
+    bool Validate(SonDuLauncher son, object source);
+}
