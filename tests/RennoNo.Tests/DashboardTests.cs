@@ -71,8 +71,8 @@ public class DashboardTests
         }
 
         public DashboardViewModel Tableau(PanelStore? panneaux = null, Func<string?, Task<string?>>? dossier = null,
-            Func<string, Task<bool>>? ouvrirUnDossier = null, Func<Uri, Task<bool>>? ouvrirLaPage = null) =>
-            new(Session, Magasin, Installation, Auth, new CatalogClient(ContentReader.ForCatalog()),
+            Func<string, Task<bool>>? ouvrirUnDossier = null, Func<Uri, Task<bool>>? ouvrirLaPage = null, AuthService? auth = null) =>
+            new(Session, Magasin, Installation, auth ?? Auth, new CatalogClient(ContentReader.ForCatalog()),
                 () => Deconnexions++, () => Reglages++, horloge: Horloge, suiviDuJeu: Suivi)
             {
                 TextesAcceptes = () => true,
@@ -83,6 +83,15 @@ public class DashboardTests
             };
 
         public void Dispose() => Directory.Delete(Donnees, true);
+    }
+
+    /// <summary>Passes every request on to the stand-in, except the game ticket, which it refuses with a 403.</summary>
+    private sealed class TicketRefuse() : DelegatingHandler(new HttpClientHandler())
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+            => request.RequestUri!.AbsolutePath.EndsWith("/auth/ticket", StringComparison.Ordinal)
+                ? Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.Forbidden))
+                : base.SendAsync(request, cancellationToken);
     }
 
     private static async Task Attendre(Func<bool> condition)
@@ -161,6 +170,25 @@ public class DashboardTests
         Assert.True(tableau.UpdateAvailable);
         Assert.NotEqual(EtatJeu.EnJeu, tableau.Etat);
         Assert.False(File.Exists(recu));
+    }
+
+    [Fact]
+    public async Task Play_ATicketRefusedWith403ShowsTheAccessState_WhereAKeyTheServerNeverIssuedIsRefused()
+    {
+        using var p = await Poste.ConnecteAsync();
+        p.Installer();
+        var auth = new AuthService(new HttpClient(new TicketRefuse()) { BaseAddress = ContentReader.ForAuth().BaseAddress });
+        using var tableau = p.Tableau(auth: auth);
+
+        await tableau.PrimaryActionCommand.ExecuteAsync(null);
+        Assert.Equal(EtatJeu.AccesRequis, tableau.Etat);
+        Assert.True(tableau.SaisieCleVisible);
+
+        tableau.CleAlpha = "ALPHA-0000-0000";
+        await tableau.PrimaryActionCommand.ExecuteAsync(null);
+        Assert.Equal(TonStatut.Avertissement, tableau.Ton);
+        Assert.Equal(EtatJeu.AccesRequis, tableau.Etat);
+        Assert.False(tableau.ActivationEnCours);
     }
 
     [Fact]

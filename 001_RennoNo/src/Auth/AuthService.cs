@@ -99,8 +99,18 @@ public sealed partial class AuthService
     public async Task<FactionDuCompte?> GetFactionAsync(string accessToken, CancellationToken ct = default)
         => (await EnvoyerAsync<Account>(HttpMethod.Get, "auth/faction", accessToken, null, ct).ConfigureAwait(false)).FactionLue;
 
-    public Task<GameTicket> RequestTicketAsync(string accessToken, CancellationToken ct = default)
-        => EnvoyerAsync<GameTicket>(HttpMethod.Post, "auth/ticket", accessToken, null, ct);
+    /// <summary>Un ticket de jeu ; un 403 (accès au jeu refusé) lève une <see cref="ForbiddenRequestException"/>.</summary>
+    public async Task<GameTicket> RequestTicketAsync(string accessToken, CancellationToken ct = default)
+    {
+        try
+        {
+            return await EnvoyerAsync<GameTicket>(HttpMethod.Post, "auth/ticket", accessToken, null, ct).ConfigureAwait(false);
+        }
+        catch (ApiException refus) when (refus.StatusCode == HttpStatusCode.Forbidden)
+        {
+            throw new ForbiddenRequestException(refus.Message, refus);
+        }
+    }
 
     /// <summary>Un code soumis : les codes de secours rendus, ou le code du refus sur un 400.</summary>
     private async Task<VerificationResult> VerifierAsync(string chemin, string accessToken, string code, CancellationToken ct)
