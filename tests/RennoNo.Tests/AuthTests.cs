@@ -88,7 +88,7 @@ public class AuthTests
         Assert.False(refuse.Session.IsLoggedIn);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task Login_WithPassword_ThenTotp_ThenRecoveryCode_AndWrongPassword()
     {
         var serveur = await ServeurAsync();
@@ -117,13 +117,14 @@ public class AuthTests
         var codes = ComptesDuServeur.NouveauxCodesDeSecours(compte);
 
         login = Connexion(p, () => entrees++);
+        var fenetre = Montrer(new LoginView(), login);
         login.Password = "secret-1";
         Assert.Equal(email, login.Email);
         await login.LoginAsync();
         Assert.True(login.RequiresTotpCode);
-        login.TotpCode = CodeTotp(compte);
+        TaperLeCode(fenetre, CodeTotp(compte));
         login.CommandeDeLEmbleme.Execute(null);
-        await Task.Run(async () => { while (login.IsBusy || entrees < 2) await Task.Delay(10); }).WaitAsync(TimeSpan.FromSeconds(10));
+        for (int i = 0; i < 500 && entrees < 2; i++) await Task.Delay(10);
         Assert.Equal(2, entrees);
 
         login = Connexion(p, () => entrees++);
