@@ -111,6 +111,23 @@ public class AudioTests
     }
 
     [Fact]
+    public void AnOutputThatFailsToOpen_SilencesTheSoundPlayerForGood_AndIsReportedOnce()
+    {
+        var horloge = new Horloge();
+        int pannes = 0;
+        using var sons = new SoundPlayer(new SortieEnPanne(), () => true, action => action(), horloge, () => pannes++);
+        sons.Prepare();
+        horloge.Avancer(TimeSpan.FromSeconds(2));
+
+        Assert.False(sons.Validate(SonDuLauncher.Clic, new object()));
+        horloge.Avancer(TimeSpan.FromSeconds(1));
+        Assert.False(sons.Validate(SonDuLauncher.Clic, new object()));
+        Assert.True(sons.EnPanne);
+        Assert.Equal(1, pannes);
+        Assert.Equal(0, sons.SonsPartis);
+    }
+
+    [Fact]
     public void AFifthVoice_KeepsFourPlaying_AndFadesTheOldestOut()
     {
         var mixeur = new VoiceMixer();
@@ -267,6 +284,11 @@ public class AudioTests
                 Thread.Sleep(5);
             }
         }
+    }
+
+    private sealed class SortieEnPanne : ISessionSource
+    {
+        public IPlaybackSession Connect() => throw new InvalidOperationException("no device");
     }
 
     private sealed class Horloge : TimeProvider
