@@ -37,7 +37,7 @@ public sealed class PanelStore
 
     /// <summary>Le magasin du profil de l'utilisateur.</summary>
     public static PanelStore CreateDefault()
-        => new(ProfileFolders.CreateForCurrentUser().ChooseExistingFolder(NomDuFichier));
+        => new(Path.Combine(ProfileFolders.CreateForCurrentUser().ChooseExistingFolder(NomDuFichier), NomDuFichier));
 
     public bool Has(PanneauxDuTableau panneau) => panneau != PanneauxDuTableau.None && _panneaux.HasFlag(panneau);
 
@@ -52,6 +52,7 @@ public sealed class PanelStore
 
         try
         {
+            Directory.CreateDirectory(Path.GetDirectoryName(_fichier)!);
             File.WriteAllText(_fichier, ((int)_panneaux).ToString(CultureInfo.InvariantCulture));
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
