@@ -320,4 +320,35 @@ public class AuthTests
         Assert.Equal(1, efface);
         Assert.Null(serveur.ParCourriel(email));
     }
+
+    [Theory]
+    [InlineData(400, true)]
+    [InlineData(401, true)]
+    [InlineData(403, true)]
+    [InlineData(408, false)]
+    [InlineData(429, false)]
+    [InlineData(500, false)]
+    [InlineData(null, false)]
+    public void OnlyARefusal_NotAnOutage_IsPermanent(int? statut, bool permanent) =>
+        Assert.Equal(permanent, SessionResumeService.IsPermanentHttpFailure(
+            new HttpRequestException("", null, (System.Net.HttpStatusCode?)statut)));
+
+    [Fact]
+    public async Task Refresh_KeepsTheTokenThroughAnOutage_DropsItOnARefusal()
+    {
+        var p = new Poste();
+        p.Magasin.TryWriteToken("jeton-inconnu");
+        int perdue = 0;
+
+        // Nothing listens on port 1: the server cannot be reached, and the token stays for later.
+        var injoignable = new AuthService(new HttpClient { BaseAddress = new Uri("http://127.0.0.1:1/") });
+        Assert.False(await new RefreshService(injoignable, p.Magasin, p.Session, () => perdue++).TryRefreshAsync());
+        Assert.True(p.Magasin.TryReadToken(out _));
+
+        await ServeurAsync();
+        var refus = new RefreshService(p.Auth, p.Magasin, p.Session, () => perdue++);
+        Assert.Null(await refus.GetAccessTokenAsync());
+        Assert.False(p.Magasin.TryReadToken(out _));
+        Assert.Equal(1, perdue);
+    }
 }
