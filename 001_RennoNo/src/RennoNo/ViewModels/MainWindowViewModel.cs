@@ -411,7 +411,7 @@ public partial class MainWindowViewModel : ViewModelBase
             null,
             versionInstallee,
             porte: PorteDuSupport.Connexion,
-            revenir: RevenirDuSupport);
+            fermer: RevenirDuSupport);
         ContentVm = new EcranDuSupportViewModel(fiche);
 
         fiche.SonderAsync();
