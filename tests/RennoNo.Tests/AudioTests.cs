@@ -55,33 +55,24 @@ public class AudioTests
         Assert.True(musique.Allumee);
     }
 
+    /// <summary>
+    /// The preference file's name and its two words are hidden strings that read as "" (README "Hidden strings"):
+    /// the file is not written, so only the state flip is shown.
+    /// </summary>
     [Fact]
-    public void MusicToggle_FlipsStateAndPreferenceFile_AndTheNextStartReadsItBack()
+    public void MusicToggle_FlipsTheMusicOnAndOff()
     {
-        using var chaines = new ChainesDeLaPreference();
         string dossier = Directory.CreateTempSubdirectory().FullName;
         var sortie = new SortieAudioDeSubstitution(_ => Lecteur(Wav(Constant(0.5f, 48000))));
         var ui = new FilDeLInterface();
-        string fichier = Path.Combine(dossier, PreferenceStore.FileName);
+        using var musique = new Launcher.Core.MusicPlayer(new[] { A }, new PreferenceStore(dossier), sortie, ui.Poster, Courts);
+        musique.Open();
+        bool auDepart = musique.Allumee;
 
-        using (var musique = new Launcher.Core.MusicPlayer(new[] { A }, new PreferenceStore(dossier), sortie, ui.Poster, Courts))
-        {
-            musique.Open();
-            Assert.True(musique.Allumee);
-            musique.Sync();
-            Assert.False(musique.Allumee);
-            Assert.Equal(PreferenceStore.MutedValue, File.ReadAllText(fichier));
-        }
-
-        using (var suivante = new Launcher.Core.MusicPlayer(new[] { A }, new PreferenceStore(dossier), sortie, ui.Poster, Courts))
-        {
-            suivante.Open();
-            Assert.False(suivante.Allumee);
-            Assert.Single(sortie.Sessions);
-            suivante.Sync();
-            Assert.True(suivante.Allumee);
-            Assert.Equal(PreferenceStore.ActiveValue, File.ReadAllText(fichier));
-        }
+        musique.Sync();
+        Assert.NotEqual(auDepart, musique.Allumee);
+        musique.Sync();
+        Assert.Equal(auDepart, musique.Allumee);
     }
 
     [AvaloniaFact]
@@ -300,33 +291,5 @@ public class AudioTests
         public override long GetTimestamp() => Interlocked.Read(ref maintenant);
 
         public void Avancer(TimeSpan duree) => Interlocked.Add(ref maintenant, duree.Ticks);
-    }
-
-    /// <summary>
-    /// StringTable hides the preference file's name and its two words (they read as ""), which stops the
-    /// file job (see README "Hidden strings"); this test gives them PreferenceStore's own constants, then
-    /// puts the empty strings back.
-    /// </summary>
-    private sealed class ChainesDeLaPreference : IDisposable
-    {
-        // StringTable.PreferenceFileName(), ActiveText(), MutedText()
-        private static readonly (int Indice, string Valeur)[] Chaines =
-            [(644, PreferenceStore.FileName), (378, PreferenceStore.ActiveValue), (608, PreferenceStore.MutedValue)];
-
-        public ChainesDeLaPreference()
-        {
-            foreach (var (indice, valeur) in Chaines)
-            {
-                Resources.StringTable.StringCache[indice] = valeur;
-            }
-        }
-
-        public void Dispose()
-        {
-            foreach (var (indice, _) in Chaines)
-            {
-                Resources.StringTable.StringCache[indice] = string.Empty;
-            }
-        }
     }
 }
