@@ -1,0 +1,242 @@
+// The window-level jobs of the main window, each run in the program's own window (MainWindow with its
+// MainWindowViewModel) in the headless test application, on a clock the test moves by hand.
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using App.Effects;
+using Avalonia;
+using Avalonia.Automation.Peers;
+using Avalonia.Automation.Provider;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Localization;
+using Auth;
+using Launcher;
+using Launcher.Core;
+using RennoNo.Controls;
+using RennoNo.Controls.Rendara;
+using RennoNo.Localization;
+using RennoNo.StandIn;
+using RennoNo.Effets;
+using RennoNo.ViewModels;
+using RennoNo.Views;
+using Xunit;
+
+namespace RennoNo.Tests;
+
+public class MainWindowTests
+{
+    /// <summary>Un temps que le test avance lui-même.</summary>
+    private sealed class TempsALaMain : TimeProvider
+    {
+        private long _ticks;
+
+        public override long TimestampFrequency => TimeSpan.TicksPerSecond;
+
+        public override long GetTimestamp() => _ticks;
+
+        public void Avancer(double secondes) => _ticks += (long)(secondes * TimeSpan.TicksPerSecond);
+    }
+
+    /// <summary>
+    /// La fenêtre du programme avec son modèle, comme App les crée, sur un contexte dont les fichiers
+    /// vont dans un dossier du test et dont le serveur est la doublure ; la mise à jour automatique est coupée.
+    /// </summary>
+    private static async Task<(MainWindow Fenetre, MainWindowViewModel Modele, TempsALaMain Temps, string Dossier)> Ouvrir()
+    {
+        await StandInServer.Shared();
+        string dossier = Directory.CreateTempSubdirectory().FullName;
+        FileStore2 cles = new(ContentReader.ForFileStore());
+        GameInstaller installation = new(ContentReader.ForInstaller(), cles, Path.Combine(dossier, "donnees"));
+        LauncherUpdater demarrage = new(installation,
+            new UpdateService(ContentReader.ForLauncher(), cles, KeyRing.EnTransition) { DossierDuLauncher = dossier }, () => true);
+        UserSession session = new();
+        // Le catalogue réel ne passe pas la garde de sa langue de repli, une chaîne cachée (vide) :
+        // les textes à accepter se réduisent à un texte posé dans cette langue.
+        LegalDocument texte = LegalTextCatalog.Courants[0] with { Langue = Resources.StringTable.StringSlot819() };
+        LauncherContext contexte = new(new AuthService(ContentReader.ForAuth()), new LastEmailStore(dossier), session,
+            installation, demarrage, new CatalogClient(ContentReader.ForCatalog()), new ReportUploader(ContentReader.ForReports(), session),
+            new LanguageFile(dossier), new AcceptanceStore(dossier, [texte]));
+
+        TempsALaMain temps = new();
+        RenderContext.Horloge = new EffectScheduler(temps);
+        MainWindowViewModel modele = new(contexte);
+        MainWindow fenetre = new() { DataContext = modele };
+        fenetre.Show();
+        Dispatcher.UIThread.RunJobs();
+        return (fenetre, modele, temps, dossier);
+    }
+
+    /// <summary>Le temps passe, l'horloge bat, l'interface suit.</summary>
+    private static void Attendre(TempsALaMain temps, double secondes)
+    {
+        for (double fait = 0; fait < secondes; fait += 0.05)
+        {
+            temps.Avancer(0.05);
+            RenderContext.Horloge.Battre();
+            Dispatcher.UIThread.RunJobs();
+        }
+    }
+
+    private static T Trouver<T>(Visual racine, Func<T, bool> choix) where T : Visual
+        => racine.GetVisualDescendants().OfType<T>().First(choix);
+
+    [AvaloniaFact]
+    public async Task Les_transitions_menent_l_ecran_des_effets_de_l_ouverture_au_plongeon_de_connexion_puis_au_repos()
+    {
+        var (fenetre, _, temps, _) = await Ouvrir();
+        EcranDesEffets ecran = fenetre.Ecran!;
+        Assert.Equal(EffetDeLaFenetre.Ouverture, ecran.Effet);
+
+        Attendre(temps, FrameRules.OpeningEnd + 0.1);
+        Assert.Equal(EffetDeLaFenetre.Aucun, ecran.Effet);
+        Assert.Equal(1, ecran.OpaciteDesCartes);
+
+        int poses = 0, plonges = 0, ressortis = 0;
+        ecran.PlongerALaConnexion(new ConnectionPlunge(SceneTiming.ParDefaut, () => poses++, () => plonges++, () => ressortis++));
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(EffetDeLaFenetre.PlongeonDeLaConnexion, ecran.Effet);
+        Assert.Equal(1, plonges);
+
+        Attendre(temps, SceneTiming.ParDefaut.FinDuNoir + 0.1);
+        Assert.Equal(EffetDeLaFenetre.SortieDuTrou, ecran.Effet);
+        Assert.Equal((1, 1), (poses, ressortis));
+
+        Attendre(temps, SceneTiming.ParDefaut.DureeDeLaSortie + 0.1);
+        Assert.Equal(EffetDeLaFenetre.Aucun, ecran.Effet);
+        Assert.Equal(1, ecran.OpaciteDuDecor);
+        fenetre.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Reduire_puis_fermer_retient_la_fenetre_le_temps_de_la_dissipation()
+    {
+        var (fenetre, _, temps, _) = await Ouvrir();
+        Attendre(temps, FrameRules.OpeningEnd + 0.1);
+
+        Button reduire = Trouver<Button>(fenetre, b => Avalonia.Automation.AutomationProperties.GetName(b) == "MelvatoReduire");
+        reduire.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.Equal(Avalonia.Controls.WindowState.Minimized, fenetre.WindowState);
+        fenetre.WindowState = Avalonia.Controls.WindowState.Normal;
+        Dispatcher.UIThread.RunJobs();
+
+        bool fermee = false;
+        fenetre.Closed += (_, _) => fermee = true;
+        Button fermer = Trouver<Button>(fenetre, b => Avalonia.Automation.AutomationProperties.GetName(b) == "MelvatoFermer");
+        fermer.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        Assert.False(fermee);
+        Assert.Equal(EffetDeLaFenetre.Fermeture, fenetre.Ecran!.Effet);
+
+        Attendre(temps, FrameRules.ClosingEnd + 0.1);
+        Assert.True(fermee);
+    }
+
+    [AvaloniaFact]
+    public async Task La_taille_gardee_se_pose_a_l_ouverture_dans_l_ecran()
+    {
+        var (fenetre, _, _, _) = await Ouvrir();
+        Avalonia.Platform.Screen ecran = fenetre.Screens.ScreenFromWindow(fenetre) ?? fenetre.Screens.Primary!;
+        double largeurUtile = ecran.WorkingArea.Width / ecran.Scaling;
+
+        WindowPlacement? place = fenetre.PoserLaTailleGardee(WindowStateStore.ParseSize("1000 100")!.Value);
+        Assert.NotNull(place);
+        Assert.Equal((1000, fenetre.MinHeight), (fenetre.Width, fenetre.Height));
+
+        fenetre.PoserLaTailleGardee(new Dimensions(largeurUtile + 500, 700));
+        Assert.Equal(largeurUtile, fenetre.Width);
+        Assert.Equal(ecran.WorkingArea.X, fenetre.Position.X);
+
+        fenetre.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Le_pointeur_dore_choisi_change_les_curseurs_de_la_fenetre()
+    {
+        var (fenetre, modele, _, _) = await Ouvrir();
+        Assert.True(fenetre.Curseurs.Dore);
+        Avalonia.Input.Cursor? doree = fenetre.Cursor;
+
+        modele.Pointeur.SetGolden(false);
+        Assert.False(fenetre.Curseurs.Dore);
+        Assert.NotSame(doree, fenetre.Cursor);
+
+        modele.Pointeur.SetGolden(true);
+        Assert.True(fenetre.Curseurs.Dore);
+        fenetre.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task L_embleme_lance_la_commande_de_l_ecran_courant()
+    {
+        var (fenetre, modele, temps, _) = await Ouvrir();
+        Attendre(temps, FrameRules.OpeningEnd + 0.1);
+        LoginViewModel connexion = new(new AuthService(ContentReader.ForAuth()), new LastEmailStore(Directory.CreateTempSubdirectory().FullName), new UserSession(),
+            () => { }, () => { }, () => { }, _ => { });
+        modele.ContentVm = connexion;
+        Dispatcher.UIThread.RunJobs();
+
+        EmblemeDuRendara embleme = Trouver<EmblemeDuRendara>(fenetre, _ => true);
+        Assert.Same(connexion.CommandeDeLEmbleme, embleme.Command);
+        ((IInvokeProvider)ControlAutomationPeer.CreatePeerForElement(embleme)).Invoke();
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal("LoginErrorFieldsRequired", connexion.ErrorMessage);
+        fenetre.Close();
+    }
+
+    private static void Invoquer(Button bouton)
+    {
+        ((IInvokeProvider)ControlAutomationPeer.CreatePeerForElement(bouton)).Invoke();
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    [AvaloniaFact]
+    public async Task Le_voile_hors_ligne_et_l_avertissement_de_demarrage_se_levent_par_leurs_boutons()
+    {
+        var (fenetre, modele, temps, _) = await Ouvrir();
+        Attendre(temps, FrameRules.OpeningEnd + 0.1);
+
+        modele.BootWarning = "avertissement";
+        Dispatcher.UIThread.RunJobs();
+        Button ecarter = Trouver<Button>(fenetre, b => b.Command == modele.DismissBootWarningCommand && b.IsEffectivelyVisible);
+        Invoquer(ecarter);
+        Assert.Equal(string.Empty, modele.BootWarning);
+        Assert.False(ecarter.IsEffectivelyVisible);
+
+        modele.ReessaiPossible = true;
+        Dispatcher.UIThread.RunJobs();
+        Button reconnecter = Trouver<Button>(fenetre, b => b.Command == modele.SeReconnecterCommand && b.IsEffectivelyVisible);
+        Invoquer(reconnecter);
+        Assert.False(modele.ReessaiPossible);
+        Assert.IsType<LoginViewModel>(modele.ContentVm);
+        fenetre.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Le_menu_des_langues_change_la_langue_son_code_et_le_fichier_lu_au_demarrage_suivant()
+    {
+        var (fenetre, _, _, dossier) = await Ouvrir();
+        Button bouton = Trouver<Button>(fenetre, b => b.Name == "BoutonLangue");
+        MenuFlyout menu = Assert.IsType<MenuFlyout>(bouton.Flyout);
+        menu.ShowAt(bouton);
+        Dispatcher.UIThread.RunJobs();
+        TextBlock code = Trouver<Border>(bouton, b => b.Classes.Contains("MelvatoCodeDeLangue")).Child as TextBlock ?? throw new Xunit.Sdk.XunitException("code");
+
+        foreach ((PreferenceDeLangue choix, string langue) in new[] { (PreferenceDeLangue.Anglais, "en"), (PreferenceDeLangue.Francais, "fr") })
+        {
+            MenuItem entree = menu.Items.OfType<MenuItem>().Single(i => Equals(i.CommandParameter, choix));
+            entree.Command!.Execute(entree.CommandParameter);
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal(langue, Localizer.Langue);
+            Assert.Equal(langue.ToUpperInvariant(), code.Text);
+            Assert.Equal(choix, new LanguageFile(dossier).ReadLanguagePreference());
+        }
+        menu.Hide();
+        fenetre.Close();
+    }
+}
