@@ -21,7 +21,7 @@ namespace RennoNo.Tests;
 public class DashboardTests
 {
     /// <summary>One signed-in player's machine: data folder, session, installer and game watch.</summary>
-    private sealed class Poste : IDisposable
+    internal sealed class Poste : IDisposable
     {
         public readonly string Donnees = Directory.CreateTempSubdirectory("rennono-tableau-").FullName;
         public readonly AuthService Auth = new(ContentReader.ForAuth());
@@ -192,28 +192,6 @@ public class DashboardTests
     }
 
     [Fact]
-    public async Task News_TheDashboardShowsTheNewsFileInTheChosenLanguage()
-    {
-        using var p = await Poste.ConnecteAsync();
-        using var tableau = p.Tableau();
-        await tableau.LireLesNouvellesAsync(new NewsClient(ContentReader.ForLauncher()));
-        var avant = Localizer.Preference;
-        try
-        {
-            Localizer.SetPreference(PreferenceDeLangue.Anglais);
-            Assert.Equal(["Alpha server open", "New build"], tableau.Nouvelles.Select(n => n.Titre));
-            Localizer.SetPreference(PreferenceDeLangue.Francais);
-            Assert.Equal("Serveur alpha ouvert", tableau.Nouvelles[0].Titre);
-            Assert.Equal(new DateOnly(2026, 12, 15), tableau.Nouvelles[0].Date);
-            Assert.True(tableau.NouvellesVisibles);
-        }
-        finally
-        {
-            Localizer.SetPreference(avant);
-        }
-    }
-
-    [Fact]
     public async Task GameFolder_ChooseResetRetryOpen_AndReclaimingArchives()
     {
         using var p = await Poste.ConnecteAsync();
@@ -303,5 +281,33 @@ public class DashboardTests
         Dispatcher.UIThread.RunJobs();
         Assert.True(vue.PostesDuTableau.IsEffectivelyVisible);
         fenetre.Close();
+    }
+}
+
+/// <summary>Switches the launcher's language, so it runs alone, after the tests that run in parallel.</summary>
+[CollectionDefinition(nameof(DashboardLanguageTests), DisableParallelization = true)]
+[Collection(nameof(DashboardLanguageTests))]
+public class DashboardLanguageTests
+{
+    [Fact]
+    public async Task News_TheDashboardShowsTheNewsFileInTheChosenLanguage()
+    {
+        using var p = await DashboardTests.Poste.ConnecteAsync();
+        using var tableau = p.Tableau();
+        await tableau.LireLesNouvellesAsync(new NewsClient(ContentReader.ForLauncher()));
+        var avant = Localizer.Preference;
+        try
+        {
+            Localizer.SetPreference(PreferenceDeLangue.Anglais);
+            Assert.Equal(["Alpha server open", "New build"], tableau.Nouvelles.Select(n => n.Titre));
+            Localizer.SetPreference(PreferenceDeLangue.Francais);
+            Assert.Equal("Serveur alpha ouvert", tableau.Nouvelles[0].Titre);
+            Assert.Equal(new DateOnly(2026, 12, 15), tableau.Nouvelles[0].Date);
+            Assert.True(tableau.NouvellesVisibles);
+        }
+        finally
+        {
+            Localizer.SetPreference(avant);
+        }
     }
 }
