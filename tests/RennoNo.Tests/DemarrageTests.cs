@@ -1,6 +1,8 @@
 using Auth;
 using Launcher;
 using Launcher.Core;
+using Localization;
+using RennoNo.Localization;
 using RennoNo.Services;
 using Xunit;
 
@@ -101,6 +103,66 @@ public class DemarrageTests
         finally
         {
             Directory.Delete(racine, true);
+        }
+    }
+}
+
+/// <summary>Runs Program.Main as a second copy of the launcher (a first one holds the lock), in a data folder of its own.</summary>
+[CollectionDefinition(nameof(MainDuLauncher), DisableParallelization = true)]
+public class MainDuLauncherCollection;
+
+[Collection(nameof(MainDuLauncher))]
+public class MainDuLauncher
+{
+    [Fact]
+    public void Main_WritesItsStartLinesToTheLog()
+    {
+        CommeSecondeCopie(() =>
+        {
+            string journal = File.ReadAllText(Logger.GetDefaultPath());
+            Assert.Contains(Environment.OSVersion.ToString(), journal);
+            Assert.Contains("Installation : PasUnPaquet", journal);
+            Assert.Contains("Natives : aucun manifeste.", journal);
+        });
+    }
+
+    [Fact]
+    public void Main_ServesTheLanguagePreferenceReadAtStart()
+    {
+        CommeSecondeCopie(() =>
+        {
+            Assert.Equal(PreferenceDeLangue.Anglais, Localizer.Preference);
+            Assert.Equal(LanguagePreference.EnglishCode, Localizer.Langue);
+        }, PreferenceDeLangue.Anglais);
+    }
+
+    private static void CommeSecondeCopie(Action verifier, PreferenceDeLangue? preference = null)
+    {
+        string donnees = Directory.CreateTempSubdirectory().FullName;
+        string? xdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        Logger journalAvant = Logger.Courant;
+        PreferenceDeLangue preferenceAvant = Localizer.Preference;
+        string dossierAvant = Environment.CurrentDirectory;
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", donnees);
+        try
+        {
+            if (preference is { } p)
+            {
+                Assert.True(LanguageFile.CreateDefault().WriteLanguagePreference(p));
+            }
+            using (var premiere = AppShutdownService.Acquire(LauncherConstants.AppDataFolderName))
+            {
+                Program.Main([]);
+            }
+            verifier();
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", xdg);
+            Logger.Courant = journalAvant;
+            Localizer.SetPreference(preferenceAvant);
+            Environment.CurrentDirectory = dossierAvant;
+            Directory.Delete(donnees, true);
         }
     }
 }
