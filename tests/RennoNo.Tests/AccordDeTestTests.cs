@@ -66,4 +66,32 @@ public class AccordDeTestTests
         Ecran(texte).PlusTardCommand.Execute(null);
         Assert.Equal(1, plusTard);
     }
+
+    [Fact]
+    public async Task AnAcceptance_WithoutTheBox_WithoutSession_OrWithoutServer_IsNotKept()
+    {
+        var serveur = await StandInServer.Shared();
+        var session = new UserSession();
+        session.StoreTokens(serveur.Services.GetRequiredService<JetonsDAcces>()
+            .Emettre(Guid.NewGuid().ToString(), "testeuse@exemple.fr", "alpha"), "rafraichissement", 900);
+        var auth = new AuthService(ContentReader.ForAuth());
+        var magasin = new LastEmailStore(Directory.CreateTempSubdirectory().FullName);
+        var accord = new AcceptationService(auth, new RefreshService(auth, magasin, session));
+        TexteAAccepter texte = (await accord.LireAsync("en")).Texte!;
+        Assert.Equal("fr", texte.Langue);
+
+        Assert.Equal(IssueDeLAcceptation.CaseManquante, (await accord.AccepterAsync(texte, ecartsAcceptes: false)).Issue);
+        Assert.Equal(IssueDeLAcceptation.TexteChange, (await accord.AccepterAsync(texte with { Version = "0.9" }, true)).Issue);
+        Assert.Equal(EtatDeLAccord.Inconnu, accord.Etat);
+
+        var sansSession = new AcceptationService(auth, new RefreshService(auth, magasin, new UserSession()));
+        Assert.Equal(IssueDeLAcceptation.SessionExpiree, (await sansSession.AccepterAsync(texte, true)).Issue);
+
+        var horsLigne = new AuthService(new HttpClient { BaseAddress = new Uri("http://127.0.0.1:9/") });
+        var sansServeur = new AcceptationService(horsLigne, new RefreshService(horsLigne, magasin, session));
+        AcceptationResult nonEnvoyee = await sansServeur.AccepterAsync(texte, true);
+        Assert.Equal(IssueDeLAcceptation.NonEnvoyee, nonEnvoyee.Issue);
+        Assert.NotNull(nonEnvoyee.Echec);
+        Assert.Equal(EtatDeLAccord.Inconnu, (await sansServeur.LireAsync("fr")).Etat);
+    }
 }

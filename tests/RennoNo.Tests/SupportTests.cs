@@ -3,6 +3,7 @@ using Launcher;
 using Melvato.Shared.Juridique;
 using Melvato.Shared.Juridique.Support;
 using Microsoft.Extensions.DependencyInjection;
+using RennoNo.Services;
 using RennoNo.StandIn;
 using RennoNo.ViewModels;
 using Xunit;
@@ -56,5 +57,21 @@ public class SupportTests
         Assert.True(fiche.EnSaisie);
         Assert.Equal(string.Empty, fiche.TexteDuMessage);
         Assert.Null(fiche.Sujet);
+    }
+
+    [Fact]
+    public async Task TheSupportServer_RefusesWithTheSharedFormsCode()
+    {
+        await StandInServer.Shared();
+        var auth = new AuthService(ContentReader.ForAuth());
+        DemandeAuSupport Demande(string id, string reponse) => new(id, SujetsDuSupport.Autre, "joueur@exemple.fr", reponse,
+            "", "Un message assez long pour passer la borne.", "fr", "1.0.17", "", null);
+
+        SupportIssue sansId = await auth.EnvoyerUneDemandeAuSupportAsync(Demande("pas-un-guid", ""), null);
+        Assert.Equal((NatureDeLIssue.Refusee, ContratDuSupport.CodeEnvoiInvalide), (sansId.Nature, sansId.Code));
+
+        SupportIssue chezNous = await auth.EnvoyerUneDemandeAuSupportAsync(
+            Demande(Guid.NewGuid().ToString(), "moi@" + FormulaireDuSupport.NosDomaines[0]), null);
+        Assert.Equal((NatureDeLIssue.Refusee, ContratDuSupport.CodeAdresseDeReponseDeNosDomaines), (chezNous.Nature, chezNous.Code));
     }
 }
