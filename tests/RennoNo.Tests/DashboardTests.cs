@@ -262,6 +262,43 @@ public class DashboardTests
     }
 
     [AvaloniaFact]
+    public async Task SignIn_TheTextsAcceptedAResumedSessionReachesTheDashboard()
+    {
+        using var p = await Poste.ConnecteAsync();
+        var demarrage = new LauncherUpdater(p.Installation,
+            new UpdateService(ContentReader.ForLauncher(), new FileStore2(ContentReader.ForFileStore()), KeyRing.EnTransition)
+            { DossierDuLauncher = p.Donnees }, () => true);
+        // One text to accept before the session (in the store's fallback language, a hidden string).
+        var textes = new AcceptanceStore(p.Donnees, [LegalTextCatalog.Courants[0] with { Langue = Resources.StringTable.StringSlot819() }]);
+        var contexte = new LauncherContext(p.Auth, p.Magasin, new UserSession(), p.Installation, demarrage,
+            new CatalogClient(ContentReader.ForCatalog()), new ReportUploader(ContentReader.ForReports(), p.Session),
+            new LanguageFile(p.Donnees), textes);
+        var fenetre = new MainWindowViewModel(contexte);
+
+        async Task AttendreLEcran(Func<object?, bool> ecran)
+        {
+            for (var i = 0; i < 250 && !ecran(fenetre.ContentVm); i++)
+            {
+                await Task.Delay(20);
+                Dispatcher.UIThread.RunJobs();
+            }
+        }
+
+        await AttendreLEcran(e => e is TextesAAccepterViewModel);
+        Assert.IsType<TextesAAccepterViewModel>(fenetre.ContentVm).AccepterCommand.Execute(null);
+        await AttendreLEcran(e => e is DashboardViewModel or AccordDeTestViewModel);
+        if (fenetre.ContentVm is AccordDeTestViewModel accord)
+        {
+            accord.PlusTardCommand.Execute(null);
+        }
+
+        var tableau = Assert.IsType<DashboardViewModel>(fenetre.ContentVm);
+        Assert.Equal(p.Session.Email, tableau.Email);
+        Assert.Equal(EtatJeu.NonInstalle, tableau.Etat);
+        tableau.Dispose();
+    }
+
+    [AvaloniaFact]
     public async Task View_ShowsTheDashboardsNamedPiecesBoundToItsViewModel()
     {
         using var p = await Poste.ConnecteAsync();
