@@ -1,11 +1,13 @@
 using System.Security.Cryptography;
 using System.Text.Json;
 using Auth;
+using Avalonia.Headless.XUnit;
 using Launcher;
 using Launcher.Core;
 using Microsoft.Extensions.DependencyInjection;
 using RennoNo.Services;
 using RennoNo.StandIn;
+using RennoNo.ViewModels;
 using Xunit;
 
 namespace RennoNo.Tests;
@@ -43,7 +45,29 @@ public sealed class LauncherUpdateTests : IDisposable
     }
 
     [Fact]
-    public async Task AtStart_WithAnUnreadableRing_ANewerLauncherIsRefused_TheRunningOneStays_AndAPreviousFailureIsAnnouncedOnce()
+    public async Task AtStart_WithAnUnreadableRing_ANewerLauncherIsRefused_AndNothingIsDownloadedBesideTheRunningOne()
+    {
+        var serveur = await StandInServer.Shared();
+        var publication = serveur.Services.GetRequiredService<LauncherPublication>();
+        publication.Version = "9.9.9";
+        publication.Executable = "RennoNo 9.9.9"u8.ToArray();
+        string executable = LauncherEnPlace("RennoNo en place"u8.ToArray());
+        KeyRing trousseau = TrousseauDuTest();
+        LauncherUpdater demarrage = await AuDemarrageAsync(trousseau);
+
+        Launcher.Core.UpdateResult bilan = await demarrage.UpdateAsync(null);
+        await demarrage.NettoyageEnCours;
+
+        Assert.Equal(EtatDesCles.Illisible, trousseau.Etat);
+        Assert.Null(bilan.ErreurDeMiseAJour);
+        Assert.Equal(UpdateStatus.ShaMismatch, bilan.MiseAJour?.Status);
+        Assert.Equal("9.9.9", bilan.MiseAJour?.Manifest?.Version);
+        Assert.Equal("RennoNo en place"u8.ToArray(), File.ReadAllBytes(executable));
+        Assert.Equal([executable], Directory.GetFiles(dossier));
+    }
+
+    [AvaloniaFact]
+    public async Task Boot_RunsTheUpdateFirst_AndWithTheUpdateRefusedTheLauncherStaysAndGoesOn()
     {
         var serveur = await StandInServer.Shared();
         var publication = serveur.Services.GetRequiredService<LauncherPublication>();
@@ -52,20 +76,22 @@ public sealed class LauncherUpdateTests : IDisposable
         string executable = LauncherEnPlace("RennoNo en place"u8.ToArray());
         string note = Path.Combine(dossier, UpdateService.FailureNoteName);
         File.WriteAllText(note, "échec précédent");
-        KeyRing trousseau = TrousseauDuTest();
-        LauncherUpdater demarrage = await AuDemarrageAsync(trousseau);
+        LauncherUpdater demarrage = await AuDemarrageAsync(TrousseauDuTest());
+        var session = new UserSession();
+        // The store's fallback language is a hidden (empty) string: the text to accept is given in it.
+        var contexte = new LauncherContext(new AuthService(ContentReader.ForAuth()), new LastEmailStore(dossier), session,
+            new GameInstaller(ContentReader.ForInstaller(), new FileStore2(ContentReader.ForFileStore()), Path.Combine(dossier, "donnees")),
+            demarrage, new CatalogClient(ContentReader.ForCatalog()), new ReportUploader(ContentReader.ForReports(), session),
+            new LanguageFile(dossier), new AcceptanceStore(Path.Combine(dossier, "textes"),
+                [LegalTextCatalog.Courants[0] with { Langue = Resources.StringTable.StringSlot819() }]));
 
-        Launcher.Core.UpdateResult bilan = await demarrage.UpdateAsync(null);
-        await demarrage.NettoyageEnCours;
+        var fenetre = new MainWindowViewModel(contexte);
+        for (int i = 0; i < 400 && fenetre.ContentVm is null; i++) await Task.Delay(10);
 
-        Assert.Equal(EtatDesCles.Illisible, trousseau.Etat);
-        Assert.Equal("échec précédent", bilan.EchecPrecedent);
+        Assert.Equal("échec précédent", fenetre.BootWarning);
         Assert.False(File.Exists(note));
-        Assert.Null(bilan.ErreurDeMiseAJour);
-        Assert.Equal(UpdateStatus.ShaMismatch, bilan.MiseAJour?.Status);
-        Assert.Equal("9.9.9", bilan.MiseAJour?.Manifest?.Version);
+        Assert.IsType<TextesAAccepterViewModel>(fenetre.ContentVm);
         Assert.Equal("RennoNo en place"u8.ToArray(), File.ReadAllBytes(executable));
-        Assert.Equal([executable], Directory.GetFiles(dossier));
     }
 
     [Fact]
