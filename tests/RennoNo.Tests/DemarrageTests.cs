@@ -107,7 +107,10 @@ public class DemarrageTests
     }
 }
 
-/// <summary>Runs Program.Main as a second copy of the launcher (a first one holds the lock), in a data folder of its own.</summary>
+/// <summary>
+/// Program.Main run as a second copy of the launcher (a first one holds the lock), each time in a data folder
+/// of its own (XDG_DATA_HOME), one test at a time.
+/// </summary>
 [CollectionDefinition(nameof(MainDuLauncher), DisableParallelization = true)]
 public class MainDuLauncherCollection;
 
@@ -138,13 +141,7 @@ public class MainDuLauncher
 
     private static void CommeSecondeCopie(Action verifier, PreferenceDeLangue? preference = null)
     {
-        string donnees = Directory.CreateTempSubdirectory().FullName;
-        string? xdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-        Logger journalAvant = Logger.Courant;
-        PreferenceDeLangue preferenceAvant = Localizer.Preference;
-        string dossierAvant = Environment.CurrentDirectory;
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", donnees);
-        try
+        DansUnDossierDeDonnees(() =>
         {
             if (preference is { } p)
             {
@@ -155,6 +152,20 @@ public class MainDuLauncher
                 Program.Main([]);
             }
             verifier();
+        });
+    }
+
+    private static void DansUnDossierDeDonnees(Action action)
+    {
+        string donnees = Directory.CreateTempSubdirectory().FullName;
+        string? xdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        Logger journalAvant = Logger.Courant;
+        PreferenceDeLangue preferenceAvant = Localizer.Preference;
+        string dossierAvant = Environment.CurrentDirectory;
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", donnees);
+        try
+        {
+            action();
         }
         finally
         {
