@@ -33,23 +33,30 @@ public static class FileStore
 
     /// <summary>
     /// Écrit <paramref name="texte"/> dans <paramref name="nom"/> du dossier : d'abord dans un fichier
-    /// voisin, qui prend ensuite sa place, pour qu'une écriture coupée ne laisse pas un fichier à moitié écrit.
+    /// provisoire du même dossier, qui prend ensuite sa place, pour qu'une écriture coupée ne laisse
+    /// pas un fichier à moitié écrit ; le provisoire est effacé si la place n'est pas prise.
     /// </summary>
     /// <returns>Vrai quand le fichier est en place ; faux sinon (la panne est notée au journal).</returns>
     public static bool WriteAtomically(string dossier, string nom, string texte, string contexte)
     {
+        string provisoire = Path.Combine(dossier, "." + nom + "." + Guid.NewGuid().ToString("N") + ".tmp");
         try
         {
             Directory.CreateDirectory(dossier);
-            string chemin = Path.Combine(dossier, nom);
-            string provisoire = chemin + ".tmp";
             File.WriteAllText(provisoire, texte, new UTF8Encoding(false));
-            File.Move(provisoire, chemin, overwrite: true);
+            File.Move(provisoire, Path.Combine(dossier, nom), overwrite: true);
             return true;
         }
-        catch (Exception e) when (e is IOException or UnauthorizedAccessException or ArgumentException)
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
             Logger.Courant.A(contexte, e);
+            try
+            {
+                File.Delete(provisoire);
+            }
+            catch (Exception effacement) when (effacement is IOException or UnauthorizedAccessException)
+            {
+            }
             return false;
         }
     }
