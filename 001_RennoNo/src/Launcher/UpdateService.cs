@@ -41,9 +41,10 @@ public sealed class UpdateService
     /// <summary>Le dossier de l'exécutable à remplacer ; nul : celui du processus courant.</summary>
     public string? DossierDuLauncher { get; init; }
 
-    public TimeProvider Horloge { get; init; } = TimeProvider.System;
+    private static readonly TimeProvider Horloge = TimeProvider.System;
 
-    public TimeSpan DelaiDInactivite { get; init; } = TimeSpan.FromSeconds(30);
+    /// <summary>Le téléchargement qui ne reçoit plus rien pendant ce délai est abandonné.</summary>
+    private static readonly TimeSpan DelaiDInactivite = TimeSpan.FromSeconds(30);
 
     /// <summary>La variable d'essai qui coupe la mise à jour automatique.</summary>
     public static bool AutoMiseAJourDesactivee =>
@@ -131,8 +132,7 @@ public sealed class UpdateService
         var remplacant = new ExecutableReplacer(executable, manifest.Sha256)
         {
             LibererLaPlace = LibererLaPlace,
-            ReprendreLaPlace = ReprendreLaPlace,
-            Horloge = Horloge
+            ReprendreLaPlace = ReprendreLaPlace
         };
         try
         {
