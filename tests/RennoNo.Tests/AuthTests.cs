@@ -67,7 +67,7 @@ public class AuthTests
     }
 
     [Fact]
-    public async Task Resume_OpensWithStoredToken_AndDropsARefusedOne()
+    public async Task Resume_OpensWithTheStoredToken_AndKeepsTheRotatedOne()
     {
         var serveur = await ServeurAsync();
         string email = Courriel();
@@ -78,14 +78,7 @@ public class AuthTests
         p.Magasin.TryWriteToken(ancien.Session.RefreshToken!);
         Assert.Equal(IssueDeReprise.Ouverte, await new SessionResumeService(p.Auth, p.Magasin, p.Session).ResumeAsync());
         Assert.Equal(email, p.Session.Email);
-        Assert.True(p.Magasin.TryReadToken(out var tourne) && tourne == p.Session.RefreshToken);
-
-        // The first token was rotated away: the server refuses it and the store forgets it.
-        var refuse = new Poste();
-        refuse.Magasin.TryWriteToken(ancien.Session.RefreshToken!);
-        Assert.Equal(IssueDeReprise.Refusee, await new SessionResumeService(refuse.Auth, refuse.Magasin, refuse.Session).ResumeAsync());
-        Assert.False(refuse.Magasin.TryReadToken(out _));
-        Assert.False(refuse.Session.IsLoggedIn);
+        Assert.True(p.Magasin.TryReadToken(out var tourne) && tourne == p.Session.RefreshToken && tourne != ancien.Session.RefreshToken);
     }
 
     [AvaloniaFact]
@@ -350,5 +343,59 @@ public class AuthTests
         Assert.Null(await refus.GetAccessTokenAsync());
         Assert.False(p.Magasin.TryReadToken(out _));
         Assert.Equal(1, perdue);
+    }
+
+    [AvaloniaFact]
+    public async Task AtStart_ARefusedStoredToken_IsDropped_LoginShows_AndTheAccountScreensAreReached()
+    {
+        var serveur = await ServeurAsync();
+        string email = Courriel();
+        serveur.Creer(email, "mot-de-passe", verifie: true);
+        var p = new Poste();
+        p.Magasin.TryWriteToken("jeton-revoque");
+        string donnees = Directory.CreateTempSubdirectory().FullName;
+        var installation = new GameInstaller(ContentReader.ForInstaller(), new FileStore2(ContentReader.ForFileStore()), donnees);
+        var demarrage = new LauncherUpdater(installation,
+            new UpdateService(ContentReader.ForLauncher(), new FileStore2(ContentReader.ForFileStore()), KeyRing.EnTransition)
+            { DossierDuLauncher = donnees }, () => true);
+        var textes = new AcceptanceStore(donnees, [LegalTextCatalog.Courants[0] with { Langue = Resources.StringTable.StringSlot819() }]);
+        var fenetre = new MainWindowViewModel(new LauncherContext(p.Auth, p.Magasin, p.Session, installation, demarrage,
+            new CatalogClient(ContentReader.ForCatalog()), new ReportUploader(ContentReader.ForReports(), p.Session),
+            new LanguageFile(donnees), textes));
+
+        async Task<T> Ecran<T>() where T : class
+        {
+            for (var i = 0; i < 250 && fenetre.ContentVm is not T; i++)
+            {
+                await Task.Delay(20);
+                Dispatcher.UIThread.RunJobs();
+            }
+            return Assert.IsType<T>(fenetre.ContentVm);
+        }
+
+        (await Ecran<TextesAAccepterViewModel>()).AccepterCommand.Execute(null);
+        var login = await Ecran<LoginViewModel>();
+        Assert.False(p.Magasin.TryReadToken(out _));
+
+        login.ForgotPasswordCommand.Execute(null);
+        (await Ecran<ForgotPasswordViewModel>()).BackToLoginCommand.Execute(null);
+        (await Ecran<LoginViewModel>()).GoToRegisterCommand.Execute(null);
+        (await Ecran<RegisterViewModel>()).BackToLoginCommand.Execute(null);
+
+        login = await Ecran<LoginViewModel>();
+        login.Email = email;
+        login.Password = "mot-de-passe";
+        await login.LoginAsync();
+        for (var i = 0; i < 250 && fenetre.ContentVm is not (DashboardViewModel or AccordDeTestViewModel); i++)
+        {
+            await Task.Delay(20);
+            Dispatcher.UIThread.RunJobs();
+        }
+        (fenetre.ContentVm as AccordDeTestViewModel)?.PlusTardCommand.Execute(null);
+        (await Ecran<DashboardViewModel>()).OpenSettingsCommand.Execute(null);
+        (await Ecran<AccountSettingsViewModel>()).EnrollTotpCommand.Execute(null);
+        (await Ecran<TotpEnrollViewModel>()).CancelCommand.Execute(null);
+        await Ecran<AccountSettingsViewModel>();
+        Assert.True(p.Magasin.TryReadToken(out _));
     }
 }
