@@ -71,6 +71,35 @@ public class DemarrageTests
     }
 
     [Fact]
+    public void LegacyProfileData_IsReadWhereItStillIs_ThenMigratedWithoutOverwritingTheCurrentProfile()
+    {
+        string racine = Directory.CreateTempSubdirectory().FullName;
+        try
+        {
+            var dossiers = new ProfileFolders(Path.Combine(racine, "local"), "RennoNo", Path.Combine(racine, "itinerant"));
+            Directory.CreateDirectory(Path.Combine(dossiers.Ancien, "jeu"));
+            File.WriteAllText(Path.Combine(dossiers.Ancien, "langue.txt"), "en");
+            File.WriteAllText(Path.Combine(dossiers.Ancien, "fenetre.txt"), "ancienne");
+            Directory.CreateDirectory(dossiers.Racine);
+            File.WriteAllText(Path.Combine(dossiers.Racine, "fenetre.txt"), "courante");
+
+            Assert.Equal(dossiers.Ancien, dossiers.ChooseExistingFolder("langue.txt"));
+            Assert.Equal(dossiers.Racine, dossiers.ChooseExistingFolder("fenetre.txt"));
+
+            dossiers.MigrateLegacyData(Logger.Courant);
+            Assert.Equal("en", File.ReadAllText(Path.Combine(dossiers.Racine, "langue.txt")));
+            Assert.True(Directory.Exists(Path.Combine(dossiers.Racine, "jeu")));
+            Assert.Equal("courante", File.ReadAllText(Path.Combine(dossiers.Racine, "fenetre.txt")));
+            Assert.Equal("ancienne", File.ReadAllText(Path.Combine(dossiers.Ancien, "fenetre.txt")));
+            Assert.Equal(dossiers.Racine, dossiers.ChooseExistingFolder("langue.txt"));
+        }
+        finally
+        {
+            Directory.Delete(racine, true);
+        }
+    }
+
+    [Fact]
     public void InstallationCheck_LetsAnUnpackagedLauncherGoOn_AndAtHomeWritesOrMendsTheStartMenuShortcut()
     {
         string racine = Directory.CreateTempSubdirectory().FullName;
