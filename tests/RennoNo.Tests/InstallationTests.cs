@@ -110,7 +110,7 @@ public sealed class InstallationTests : IDisposable
 
         Assert.False(GameLauncher.Start(jeu, "a b"));
         Assert.True(GameLauncher.Start(jeu, "eyJhbGciOi.eyJzdWIi.c2ln-_"));
-        for (var i = 0; i < 100 && !File.Exists(recu); i++) await Task.Delay(20);
+        for (var i = 0; i < 500 && !(File.Exists(recu) && new FileInfo(recu).Length > 0); i++) await Task.Delay(20);
         Assert.Equal("1|eyJhbGciOi.eyJzdWIi.c2ln-_", File.ReadAllText(recu));
     }
 }
