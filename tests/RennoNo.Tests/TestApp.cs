@@ -9,9 +9,6 @@ using Avalonia.Themes.Fluent;
 using CompiledAvaloniaXaml;
 
 [assembly: AvaloniaTestApplication(typeof(RennoNo.Tests.TestApp))]
-// The program's own code posts to Avalonia's dispatcher from plain tests too; run beside the headless session,
-// that now and then leaves the session's dispatcher unable to push a frame (PlatformNotSupportedException).
-[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace RennoNo.Tests;
 
