@@ -8,6 +8,9 @@ using Xunit;
 
 namespace RennoNo.Tests;
 
+// The first copy answers a signal by posting to Avalonia's dispatcher from its channel thread: these tests run
+// apart from the headless view tests, whose dispatcher that post would otherwise meet between two tests.
+[Collection(nameof(MainDuLauncher))]
 public class DemarrageTests
 {
     [Fact]
