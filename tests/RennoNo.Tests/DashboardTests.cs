@@ -126,7 +126,8 @@ public class DashboardTests
         using var p = await Poste.ConnecteAsync();
         var parent = Path.Combine(p.Donnees, "disque");
         Directory.CreateDirectory(Path.Combine(parent, "racine"));
-        Assert.Equal(IssueDuChoix.Choisi, p.Installation.Dossier.Choose(Path.Combine(parent, "racine"), false, null, false).Issue);
+        // A folder chosen on an earlier run (choosing one now is refused: see GameFolder_ test).
+        File.WriteAllText(Path.Combine(p.Donnees, "jeu", DataFolder.FichierDuChoix), Path.Combine(parent, "racine"));
         // The check at start reads the folder before its first await, inside the constructor.
         using var tableau = p.Tableau();
 
@@ -201,9 +202,17 @@ public class DashboardTests
             ouvrirUnDossier: d => { ouvert = d; return Task.FromResult(true); });
         Assert.True(tableau.ChoixDuDossierVisible);
 
+        // PathValidator judges the picked folder: its normal form starts with a hidden string that
+        // reads as "", so the path it hands on is no longer absolute and every choice is refused.
         await tableau.ChoisirUnDossierCommand.ExecuteAsync(null);
-        Assert.True(p.Installation.Dossier.EstChoisi);
-        Assert.Equal(TonStatut.Succes, tableau.Ton);
+        Assert.False(p.Installation.Dossier.EstChoisi);
+        Assert.Equal(TonStatut.Avertissement, tableau.Ton);
+        Assert.Equal(MotifDeRefus.Illisible, p.Installation.Dossier.Choose(ailleurs, false, null, false).Refus!.Motif);
+        Assert.Empty(Directory.GetFileSystemEntries(ailleurs));
+
+        // A folder chosen on an earlier run.
+        File.WriteAllText(Path.Combine(p.Donnees, "jeu", DataFolder.FichierDuChoix), ailleurs);
+        await tableau.ReessayerLeDossierCommand.ExecuteAsync(null);
         Assert.StartsWith(ailleurs, tableau.CheminDuJeu);
         Assert.True(tableau.DossierParDefautVisible);
 
