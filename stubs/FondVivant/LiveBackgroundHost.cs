@@ -14,14 +14,16 @@ namespace RennoNo.FondVivant;
 /// <summary>L'hôte du fond vivant, sans page : l'image fixe reste le fond.</summary>
 public sealed class LiveBackgroundHost
 {
+    private readonly Window _fenetre;
     private readonly Control _imageFixe;
     private readonly Action<bool> _vivant;
     private readonly Func<bool> _imageFixeExigee;
     private readonly Func<bool> _dansLeJeu;
 
-    private LiveBackgroundHost(WebViewStatus sorties, Control imageFixe, Action<bool> vivant, Func<bool> imageFixeExigee, Func<bool> dansLeJeu)
+    private LiveBackgroundHost(WebViewStatus sorties, Window fenetre, Control imageFixe, Action<bool> vivant, Func<bool> imageFixeExigee, Func<bool> dansLeJeu)
     {
         Sorties = sorties;
+        _fenetre = fenetre;
         _imageFixe = imageFixe;
         _vivant = vivant;
         _imageFixeExigee = imageFixeExigee;
@@ -52,15 +54,18 @@ public sealed class LiveBackgroundHost
         WebViewStatus sorties = WebViewStatus.Create(OperatingSystem.IsWindows(), Environment.OSVersion.Version,
             WebViewStatus.CollectVariables(variables, Array.Empty<(string, string)>(), Environment.ProcessPath ?? string.Empty),
             () => string.Empty);
-        LiveBackgroundHost hote = new(sorties, imageFixe, vivant, imageFixeExigee, dansLeJeu);
+        LiveBackgroundHost hote = new(sorties, fenetre, imageFixe, vivant, imageFixeExigee, dansLeJeu);
         fenetre.Opened += (_, _) => hote.RefreshState();
         return hote;
     }
 
-    /// <summary>Relit l'état : la page ne se montre que si elle est là et que rien n'exige l'image fixe.</summary>
+    /// <summary>Relit l'état : le bilan de la page (ici, sans page ni fenêtre du fond) décide du fond.</summary>
     public void RefreshState()
     {
-        Montre = Sorties.Vivant && !_imageFixeExigee() && !_dansLeJeu();
+        Montre = BackdropCalculator.ComputeBackdrop(new PageRenderState(
+            PageChargee: Sorties.Vivant, Echec: false, EffetEnCours: _imageFixeExigee(), EnJeu: _dansLeJeu(),
+            FenetreALEcran: _fenetre.IsVisible,
+            TransparenceObtenue: _fenetre.ActualTransparencyLevel != WindowTransparencyLevel.None)).Vivant;
         _imageFixe.IsVisible = !Montre;
         _vivant(Montre);
     }

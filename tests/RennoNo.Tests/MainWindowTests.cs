@@ -239,4 +239,49 @@ public class MainWindowTests
         menu.Hide();
         fenetre.Close();
     }
+
+    [AvaloniaFact]
+    public async Task Sans_page_le_fond_de_la_fenetre_reste_l_image_fixe_et_le_cockpit_le_sait()
+    {
+        var (fenetre, _, temps, _) = await Ouvrir();
+        Attendre(temps, FrameRules.OpeningEnd + 0.1);
+
+        Assert.False(fenetre.FondVivant!.Montre);
+        Assert.True(fenetre.ImageFixe!.IsVisible);
+        Assert.False(fenetre.Cockpit!.FondVivant);
+        fenetre.Close();
+    }
+
+    [Fact]
+    public void Le_bilan_de_la_page_decide_du_fond_vivant_de_sa_transparence_et_de_sa_fenetre()
+    {
+        PageRenderState tout = new(PageChargee: true, Echec: false, EffetEnCours: false, EnJeu: false, FenetreALEcran: true, TransparenceObtenue: true);
+        Assert.Equal(new BackdropState(true, true, true), BackdropCalculator.ComputeBackdrop(tout));
+        Assert.Equal(default, BackdropCalculator.ComputeBackdrop(tout with { Echec = true }));
+        Assert.Equal(new BackdropState(false, false, true), BackdropCalculator.ComputeBackdrop(tout with { PageChargee = false }));
+        Assert.Equal(new BackdropState(false, true, true), BackdropCalculator.ComputeBackdrop(tout with { EffetEnCours = true }));
+        Assert.Equal(new BackdropState(false, true, true), BackdropCalculator.ComputeBackdrop(tout with { TransparenceObtenue = false }));
+        Assert.Equal(new BackdropState(false, true, false), BackdropCalculator.ComputeBackdrop(tout with { EnJeu = true }));
+        Assert.Equal(new BackdropState(false, true, false), BackdropCalculator.ComputeBackdrop(tout with { FenetreALEcran = false }));
+    }
+
+    /// <remarks>
+    /// La serrure ramène la fenêtre principale de la vie de bureau par IFrontWindow ; l'application sans tête
+    /// n'en prend pas après son initialisation (Avalonia le refuse) : le test appelle la fenêtre par la même interface.
+    /// </remarks>
+    [AvaloniaFact]
+    public async Task La_fenetre_reduite_qu_une_seconde_copie_rappelle_revient_devant()
+    {
+        var (fenetre, _, _, _) = await Ouvrir();
+        IFrontWindow devant = fenetre;
+        Assert.True(devant.CanLower());
+        devant.Lower();
+        Dispatcher.UIThread.RunJobs();
+        Assert.False(devant.CanLower());
+
+        devant.Raise();
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(Avalonia.Controls.WindowState.Normal, fenetre.WindowState);
+        fenetre.Close();
+    }
 }

@@ -2,7 +2,6 @@ using System.IO.Pipes;
 using System.Security.Cryptography;
 using System.Text;
 using Avalonia;
-using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Threading;
 
@@ -164,15 +163,10 @@ public sealed class AppShutdownService : IDisposable
         }
         Dispatcher.UIThread.Post(() =>
         {
-            if (Application.Current?.ApplicationLifetime is not IClassicDesktopStyleApplicationLifetime { MainWindow: { } fenetre })
+            if (Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime { MainWindow: Localization.IFrontWindow fenetre })
             {
-                return;
+                fenetre.Raise();
             }
-            if (fenetre.WindowState == WindowState.Minimized)
-            {
-                fenetre.WindowState = WindowState.Normal;
-            }
-            fenetre.Activate();
         });
     }
 }
