@@ -43,10 +43,10 @@ public class MainWindowTests
     }
 
     /// <summary>
-    /// La fenêtre du programme avec son modèle, comme App les crée, sur un contexte dont les fichiers
-    /// vont dans un dossier du test et dont le serveur est la doublure ; la mise à jour automatique est coupée.
+    /// Le contexte du programme, comme <see cref="LauncherContext.Create"/> le bâtit, mais dont les fichiers vont
+    /// dans un dossier du test et dont le serveur est la doublure ; la mise à jour automatique est coupée.
     /// </summary>
-    private static async Task<(MainWindow Fenetre, MainWindowViewModel Modele, TempsALaMain Temps, string Dossier)> Ouvrir()
+    internal static async Task<(LauncherContext Contexte, string Dossier)> Contexte()
     {
         await StandInServer.Shared();
         string dossier = Directory.CreateTempSubdirectory().FullName;
@@ -61,7 +61,15 @@ public class MainWindowTests
         LauncherContext contexte = new(new AuthService(ContentReader.ForAuth()), new LastEmailStore(dossier), session,
             installation, demarrage, new CatalogClient(ContentReader.ForCatalog()), new ReportUploader(ContentReader.ForReports(), session),
             new LanguageFile(dossier), new AcceptanceStore(dossier, [texte]));
+        return (contexte, dossier);
+    }
 
+    /// <summary>
+    /// La fenêtre du programme avec son modèle, comme App les crée, sur le <see cref="Contexte"/> du test.
+    /// </summary>
+    private static async Task<(MainWindow Fenetre, MainWindowViewModel Modele, TempsALaMain Temps, string Dossier)> Ouvrir()
+    {
+        (LauncherContext contexte, string dossier) = await Contexte();
         TempsALaMain temps = new();
         RenderContext.Horloge = new EffectScheduler(temps);
         MainWindowViewModel modele = new(contexte);
