@@ -4,7 +4,9 @@ using App.Effects;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media;
+using Avalonia.Skia;
 using RennoNo.Effets;
+using SkiaSharp;
 
 namespace RennoNo.Controls;
 
@@ -67,12 +69,26 @@ public sealed class TitreVivant : Control, IEffetVivant
     public static TitleLayout Disposition(Size fenetre)
         => TitleLayout.Create(Fini(fenetre.Width), Fini(fenetre.Height), LongueurDesLiaisons, 0);
 
-    /// <summary>Le cadre que le titre prend dans une fenêtre de cette taille : la bande du haut.</summary>
-    public Rect Cadre(Size fenetre)
+    /// <summary>Le titre posé dans une fenêtre de cette taille : sa géométrie, son sous-titre mesuré, la place
+    /// de sa pastille, son cadre (la bande du haut) et la bande de la pastille avec ses losanges et ses filets.</summary>
+    public TitleLine Ligne(Size fenetre)
     {
         TitleLayout disposition = Disposition(fenetre);
         double hauteur = disposition.TitreLargeur <= 0 ? 0 : disposition.Bottom + TitleLayout.BottomPadding;
-        return new Rect(0, 0, Fini(fenetre.Width), Math.Min(Fini(fenetre.Height), hauteur));
+        float corps = (float)disposition.CorpsPastille;
+        BadgeLayout pastille = BadgeLayout.FromTitle(disposition, string.IsNullOrEmpty(Pastille) ? 0 : (float)Texte(Pastille, corps).Width + corps, 1);
+        float x = (float)(disposition.TitreX + disposition.TitreLargeur / 2), y = (float)disposition.BasDeLaPastille - corps;
+        return new TitleLine(disposition, new TextMetrics(string.IsNullOrEmpty(SousTitre) ? 0 : (float)Texte(SousTitre, disposition.CorpsSousTitre).Width),
+            SousTitre ?? "", Pastille ?? "", new SKRect(x - pastille.DemiLargeur, y, x + pastille.DemiLargeur, y + corps + 4),
+            0, 0, Fini(fenetre.Width), Math.Min(Fini(fenetre.Height), hauteur),
+            new SKRect(x - pastille.DemiEtendue, y, x + pastille.DemiEtendue, y + corps + 4));
+    }
+
+    /// <summary>Le cadre que le titre prend dans une fenêtre de cette taille : la bande du haut.</summary>
+    public Rect Cadre(Size fenetre)
+    {
+        TitleLine ligne = Ligne(fenetre);
+        return new Rect(ligne.CadreX, ligne.CadreY, ligne.CadreLargeur, ligne.CadreHauteur);
     }
 
     /// <summary>Le titre suit le pointeur de la fenêtre ; <c>null</c> quand il l'a quittée.</summary>
@@ -126,25 +142,22 @@ public sealed class TitreVivant : Control, IEffetVivant
     protected override Size ArrangeOverride(Size finalSize)
     {
         Size fenetre = Parent is Visual parent ? parent.Bounds.Size : finalSize;
-        TitleLayout disposition = Disposition(fenetre.Width > 0 ? fenetre : finalSize);
-        double corps = disposition.CorpsPastille;
-        double largeur = string.IsNullOrEmpty(Pastille) ? 0 : Texte(Pastille, corps).Width + corps;
-        BandeDeLaPastille = new Rect(disposition.TitreX + (disposition.TitreLargeur - largeur) / 2,
-            disposition.BasDeLaPastille - corps, largeur, corps + 4);
+        BandeDeLaPastille = Ligne(fenetre.Width > 0 ? fenetre : finalSize).PlaceDeLaPastille.ToAvaloniaRect();
         return finalSize;
     }
 
     public override void Render(DrawingContext context)
     {
-        TitleLayout disposition = Disposition(Bounds.Size.Width > 0 ? new Size(Bounds.Width, Parent is Visual p ? p.Bounds.Height : Bounds.Height) : Bounds.Size);
-        if (disposition.TitreLargeur <= 0)
+        TitleLine ligne = Ligne(Bounds.Size.Width > 0 ? new Size(Bounds.Width, Parent is Visual p ? p.Bounds.Height : Bounds.Height) : Bounds.Size);
+        if (ligne.Vide)
             return;
+        TitleLayout disposition = ligne.Disposition;
 
         double apparition = Math.Clamp(_effets.Apparition, 0, 1);
         if (!string.IsNullOrEmpty(SousTitre))
         {
             FormattedText texte = Texte(SousTitre, disposition.CorpsSousTitre);
-            Point ou = new((Bounds.Width - texte.Width) / 2, disposition.SousTitreCentreY - texte.Height / 2);
+            Point ou = new((Bounds.Width - ligne.Ligne.Largeur) / 2, disposition.SousTitreCentreY - texte.Height / 2);
             using (context.PushOpacity(apparition * Math.Clamp(_effets.Halo, 0, 1)))
             {
                 FormattedText halo = Texte(SousTitre, disposition.CorpsSousTitre, Color.FromArgb(120, 255, 170, 70));
@@ -163,6 +176,25 @@ public sealed class TitreVivant : Control, IEffetVivant
                 FormattedText texte = Texte(Pastille, disposition.CorpsPastille);
                 context.DrawText(texte, new Point(bande.X + (bande.Width - texte.Width) / 2, bande.Y + (bande.Height - texte.Height) / 2));
             }
+            Ornements(context, ligne, apparition);
+        }
+    }
+
+    /// <summary>De part et d'autre de la pastille, un losange puis un filet (<see cref="BadgeLayout"/>), selon
+    /// les forces <see cref="TitleEffects.Losanges"/> et <see cref="TitleEffects.Filets"/> de l'image.</summary>
+    private void Ornements(DrawingContext context, TitleLine ligne, double apparition)
+    {
+        BadgeLayout pastille = BadgeLayout.FromTitle(ligne.Disposition, ligne.PlaceDeLaPastille.Width, 1);
+        SKPoint centre = new(ligne.PlaceDeLaPastille.MidX, ligne.PlaceDeLaPastille.MidY);
+        foreach (int sens in new[] { -1, 1 })
+        {
+            float losange = centre.X + sens * pastille.CentreDuLosange, d = pastille.DemiLosange;
+            using (context.PushOpacity(apparition * Math.Clamp(_effets.Losanges, 0, 1)))
+                context.DrawGeometry(new SolidColorBrush(Or), null, new PolylineGeometry(new Point[] { new(losange - d, centre.Y),
+                    new(losange, centre.Y - d), new(losange + d, centre.Y), new(losange, centre.Y + d) }, true));
+            using (context.PushOpacity(apparition * Math.Clamp(_effets.Filets, 0, 1)))
+                context.DrawLine(new Pen(new SolidColorBrush(Or), 1), new Point(centre.X + sens * pastille.DebutDuFilet, centre.Y),
+                    new Point(centre.X + sens * (pastille.DebutDuFilet + pastille.Filet), centre.Y));
         }
     }
 
