@@ -3,7 +3,6 @@ using App.Effects;
 using Avalonia;
 using Avalonia.Media;
 using Avalonia.Platform;
-using Avalonia.Rendering.SceneGraph;
 using Avalonia.Skia;
 using Localization;
 using SkiaSharp;
@@ -43,32 +42,19 @@ public sealed class ImageDuFond : IImage
     private static SKImage Monter(SKImage image, object palier)
         => palier is GRContext carte ? image.ToTextureImage(carte) ?? image : image;
 
-    private sealed class Operation(ImageDuFond fond, Rect source, Rect destination) : ICustomDrawOperation
+    private sealed class Operation(ImageDuFond fond, Rect source, Rect destination) : OperationSkia(destination)
     {
-        public Rect Bounds => destination;
-
-        public bool HitTest(Point p) => false;
-
-        public bool Equals(ICustomDrawOperation? other) => false;
-
-        public void Render(ImmediateDrawingContext context)
+        protected override void Peindre(ISkiaSharpApiLease bail)
         {
-            if (context.TryGetFeature<ISkiaSharpApiLeaseFeature>() is not { } support)
-                return;
-            using ISkiaSharpApiLease bail = support.Lease();
             SKImage? image = fond.Reserve.GetImage(bail.GrContext, TimeSpan.FromMilliseconds(50));
             if (image is null)
                 return;
             double ex = image.Width / fond.Size.Width;
             double ey = image.Height / fond.Size.Height;
             SKRect depuis = new((float)(source.X * ex), (float)(source.Y * ey), (float)(source.Right * ex), (float)(source.Bottom * ey));
-            SKRect vers = new((float)destination.X, (float)destination.Y, (float)destination.Right, (float)destination.Bottom);
+            SKRect vers = new((float)Bounds.X, (float)Bounds.Y, (float)Bounds.Right, (float)Bounds.Bottom);
             using SKPaint peinture = new() { FilterQuality = SKFilterQuality.Medium };
             bail.SkCanvas.DrawImage(image, depuis, vers, peinture);
-        }
-
-        public void Dispose()
-        {
         }
     }
 }

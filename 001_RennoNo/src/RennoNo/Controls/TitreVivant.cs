@@ -33,7 +33,7 @@ public sealed class TitreVivant : Control, IEffetVivant
 
     private readonly TitleAnimator _animateur = new();
     private TitleEffects _effets = TitleEffects.Finale;
-    private EffectScheduler? _horloge;
+    private readonly LienALHorloge _lien;
     private LumiereDuCockpit? _lumiere;
     private int _images;
 
@@ -43,6 +43,8 @@ public sealed class TitreVivant : Control, IEffetVivant
         AffectsRender<TitreVivant>(SousTitreProperty, PastilleProperty);
         AffectsArrange<TitreVivant>(PastilleProperty);
     }
+
+    public TitreVivant() => _lien = new(this, this, horloge => _animateur.Anime = !horloge.MouvementReduit);
 
     public string? SousTitre { get => GetValue(SousTitreProperty); set => SetValue(SousTitreProperty, value); }
 
@@ -95,7 +97,7 @@ public sealed class TitreVivant : Control, IEffetVivant
     public void SuivreLePointeur(Point? pointeur, Size fenetre)
     {
         _animateur.Pointeur = pointeur is { } p && fenetre.Width > 0 ? Math.Clamp(p.X / fenetre.Width, 0, 1) : null;
-        _horloge?.RequestRedraw();
+        _lien.Horloge?.RequestRedraw();
     }
 
     /// <summary>Un bilan court pour le journal.</summary>
@@ -122,21 +124,6 @@ public sealed class TitreVivant : Control, IEffetVivant
     {
         _effets = TitleEffects.Finale;
         InvalidateVisual();
-    }
-
-    protected override void OnAttachedToVisualTree(VisualTreeAttachmentEventArgs e)
-    {
-        base.OnAttachedToVisualTree(e);
-        _horloge = RenderContext.Horloge;
-        _animateur.Anime = !_horloge.MouvementReduit;
-        _horloge.AddEffect(this);
-    }
-
-    protected override void OnDetachedFromVisualTree(VisualTreeAttachmentEventArgs e)
-    {
-        _horloge?.RemoveEffect(this);
-        _horloge = null;
-        base.OnDetachedFromVisualTree(e);
     }
 
     protected override Size ArrangeOverride(Size finalSize)

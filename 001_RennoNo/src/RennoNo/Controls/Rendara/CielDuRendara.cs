@@ -1,6 +1,5 @@
 using App.Effects;
 using Avalonia;
-using Avalonia.Controls;
 using Avalonia.Media;
 using RennoNo.Effets.Rendara;
 
@@ -10,34 +9,10 @@ namespace RennoNo.Controls.Rendara;
 /// Le ciel du rendara, sur le paysage : une nuit qui s'assombrit vers les bords et s'ouvre autour
 /// du trou noir de l'écran courant (<see cref="BlackHoleLayout"/>).
 /// </summary>
-public sealed class CielDuRendara : Control
+public sealed class CielDuRendara : CoucheDuRendara
 {
-    private EcranDuRendara? _ecran;
-
-    static CielDuRendara()
+    protected override void Peindre(DrawingContext context, BlackHoleLayout place)
     {
-        IsHitTestVisibleProperty.OverrideDefaultValue<CielDuRendara>(false);
-        AffectsRender<CielDuRendara>(BoundsProperty);
-    }
-
-    public EcranDuRendara? Ecran
-    {
-        get => _ecran;
-        set
-        {
-            if (_ecran != value)
-            {
-                _ecran = value;
-                InvalidateVisual();
-            }
-        }
-    }
-
-    public override void Render(DrawingContext context)
-    {
-        if (Bounds.Width <= 0 || Bounds.Height <= 0)
-            return;
-        BlackHoleLayout place = BlackHoleLayout.CreateLayout(Bounds.Width, Bounds.Height, _ecran.GetValueOrDefault());
         double etendue = System.Math.Max(Bounds.Width, Bounds.Height);
         RadialGradientBrush nuit = new()
         {

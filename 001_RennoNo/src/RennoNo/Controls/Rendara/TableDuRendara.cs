@@ -1,6 +1,5 @@
 using App.Effects;
 using Avalonia;
-using Avalonia.Controls;
 using Avalonia.Media;
 using RennoNo.Effets.Rendara;
 using SkiaSharp;
@@ -11,31 +10,10 @@ namespace RennoNo.Controls.Rendara;
 /// La table du rendara : l'horizon d'or qui passe sous l'anneau. Sa lueur, peinte hors du fil par
 /// <see cref="LueurDeLaTable"/>, se place et se peint d'après les deux méthodes statiques.
 /// </summary>
-public sealed class TableDuRendara : Control
+public sealed class TableDuRendara : CoucheDuRendara
 {
     /// <summary>La lueur s'étend de ce multiple du rayon de l'anneau autour de son centre.</summary>
     public const double EtendueDeLaLueur = 2.4;
-
-    private EcranDuRendara? _ecran;
-
-    static TableDuRendara()
-    {
-        IsHitTestVisibleProperty.OverrideDefaultValue<TableDuRendara>(false);
-        AffectsRender<TableDuRendara>(BoundsProperty);
-    }
-
-    public EcranDuRendara? Ecran
-    {
-        get => _ecran;
-        set
-        {
-            if (_ecran != value)
-            {
-                _ecran = value;
-                InvalidateVisual();
-            }
-        }
-    }
 
     /// <summary>Où se pose la lueur de la table pour cette géométrie.</summary>
     public static Rect PlaceDeLaLueur(BlackHoleLayout rendara)
@@ -62,11 +40,8 @@ public sealed class TableDuRendara : Control
         canvas.DrawRect(new SKRect((float)place.Left, (float)place.Top, (float)place.Right, (float)place.Bottom), peinture);
     }
 
-    public override void Render(DrawingContext context)
+    protected override void Peindre(DrawingContext context, BlackHoleLayout rendara)
     {
-        if (Bounds.Width <= 0 || Bounds.Height <= 0)
-            return;
-        BlackHoleLayout rendara = BlackHoleLayout.CreateLayout(Bounds.Width, Bounds.Height, _ecran.GetValueOrDefault());
         double y = rendara.CentreDeLAnneau.Y;
         LinearGradientBrush horizon = new()
         {
