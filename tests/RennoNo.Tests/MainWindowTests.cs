@@ -292,4 +292,28 @@ public class MainWindowTests
         Assert.Equal(Avalonia.Controls.WindowState.Normal, fenetre.WindowState);
         fenetre.Close();
     }
+    /// <summary>La couleur d'un point de l'image que la fenêtre rend à présent.</summary>
+    private static Avalonia.Media.Color PointRendu(MainWindow fenetre, Point point)
+    {
+        using Avalonia.Media.Imaging.WriteableBitmap image = Avalonia.Headless.HeadlessWindowExtensions.CaptureRenderedFrame(fenetre)!;
+        using Avalonia.Platform.ILockedFramebuffer pixels = image.Lock();
+        return Avalonia.Media.Color.FromUInt32((uint)System.Runtime.InteropServices.Marshal.ReadInt32(pixels.Address,
+            (int)point.Y * pixels.RowBytes + (int)point.X * 4));
+    }
+
+    [AvaloniaFact]
+    public async Task L_embleme_se_peint_autour_du_logo_de_marque()
+    {
+        var (fenetre, _, temps, _) = await Ouvrir();
+        Attendre(temps, FrameRules.OpeningEnd + 0.1);
+        EmblemeDuRendara embleme = Trouver<EmblemeDuRendara>(fenetre, _ => true);
+        Point centre = embleme.TranslatePoint(new Point(embleme.Bounds.Width / 2, embleme.Bounds.Height / 2), fenetre)!.Value;
+        PointRendu(fenetre, centre);
+        Avalonia.Media.Color peint = PointRendu(fenetre, centre);
+
+        embleme.IsVisible = false;
+        Dispatcher.UIThread.RunJobs();
+        Assert.NotEqual(PointRendu(fenetre, centre), peint);
+        fenetre.Close();
+    }
 }
