@@ -292,6 +292,7 @@ public class MainWindowTests
         Assert.Equal(Avalonia.Controls.WindowState.Normal, fenetre.WindowState);
         fenetre.Close();
     }
+
     /// <summary>La couleur d'un point de l'image que la fenêtre rend à présent.</summary>
     private static Avalonia.Media.Color PointRendu(MainWindow fenetre, Point point)
     {
@@ -308,7 +309,7 @@ public class MainWindowTests
         Attendre(temps, FrameRules.OpeningEnd + 0.1);
         EmblemeDuRendara embleme = Trouver<EmblemeDuRendara>(fenetre, _ => true);
         Point centre = embleme.TranslatePoint(new Point(embleme.Bounds.Width / 2, embleme.Bounds.Height / 2), fenetre)!.Value;
-        PointRendu(fenetre, centre);
+        PointRendu(fenetre, centre); // la première capture ne rend pas encore la scène à jour
         Avalonia.Media.Color peint = PointRendu(fenetre, centre);
 
         embleme.IsVisible = false;
