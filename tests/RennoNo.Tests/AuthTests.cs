@@ -22,7 +22,9 @@ public class AuthTests
     private sealed class Poste
     {
         public readonly AuthService Auth = new(ContentReader.ForAuth());
-        public readonly LastEmailStore Magasin = new(Directory.CreateTempSubdirectory().FullName);
+        public readonly string Dossier = Directory.CreateTempSubdirectory().FullName;
+        public readonly LastEmailStore Magasin;
+        public Poste() => Magasin = new(Dossier);
         public readonly UserSession Session = new();
     }
 
@@ -79,6 +81,7 @@ public class AuthTests
         Assert.Equal(IssueDeReprise.Ouverte, await new SessionResumeService(p.Auth, p.Magasin, p.Session).ResumeAsync());
         Assert.Equal(email, p.Session.Email);
         Assert.True(p.Magasin.TryReadToken(out var tourne) && tourne == p.Session.RefreshToken && tourne != ancien.Session.RefreshToken);
+        Assert.Equal(tourne, File.ReadAllText(Path.Combine(p.Dossier, LauncherConstants.RefreshTokenFileName)));
     }
 
     [AvaloniaFact]

@@ -94,6 +94,13 @@ public class MainWindowTests
         => racine.GetVisualDescendants().OfType<T>().First(choix);
 
     [AvaloniaFact]
+    public void La_collection_de_polices_du_launcher_s_enregistre_sous_sa_cle()
+    {
+        // Ce que Program.BuildAvaloniaApp passe à ConfigureFonts : le gestionnaire refuse une clé hors du schéma fonts:.
+        LauncherFontCollection.Register(Avalonia.Media.FontManager.Current);
+    }
+
+    [AvaloniaFact]
     public async Task Les_transitions_menent_l_ecran_des_effets_de_l_ouverture_au_plongeon_de_connexion_puis_au_repos()
     {
         var (fenetre, _, temps, _) = await Ouvrir();

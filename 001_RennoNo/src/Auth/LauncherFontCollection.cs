@@ -30,7 +30,7 @@ public sealed class LauncherFontCollection : EmbeddedFontCollection
 
     /// <summary>Socle de la collection embarquée.</summary>
     public LauncherFontCollection()
-        : base(new Uri(FontsAssetPath), new Uri(LauncherFontKey))
+        : base(new Uri(LauncherFontKey), new Uri(FontsAssetPath))
     {
     }
 

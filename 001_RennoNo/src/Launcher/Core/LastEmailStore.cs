@@ -12,7 +12,7 @@ namespace Launcher.Core;
 /// <summary>Jeton de rafraîchissement et dernier courriel conservés sur le poste.</summary>
 public sealed class LastEmailStore
 {
-    private const string FichierDuJeton = "session.jeton";
+    private const string FichierDuJeton = LauncherConstants.RefreshTokenFileName;
     private const string FichierDuCourriel = "dernier-courriel.txt";
 
     private readonly string _dossier;
