@@ -30,7 +30,7 @@ namespace App.Effects;
   public bool Vide=>Largeur<=0||Hauteur<=0;
   public ShutterGeometry GetShutter(SensDuVolet d)=>_volets[(int)d];
 
-  public static ShutterLayout Create(double d,double e,TileLayout f,IReadOnlyList<CardEdgeBounds>? g=null,IReadOnlyList<CardEdgeBounds>? h=null)
+  public static ShutterLayout Create(double d,double e,TileLayout f,IReadOnlyList<CardEdgeBounds>? g=null,IReadOnlyList<CardEdgeSpan>? h=null)
   {
    if(!double.IsFinite(d)||!double.IsFinite(e)||d<=0||e<=0)return new ShutterLayout(0,0,0,0);
    float i=(float)d,j=(float)e,k=f.Vide?i/2:(float)f.CentreX,l=f.Vide?j*.22f:(float)f.BarreY;ShutterLayout m=new ShutterLayout(i,j,k,l);
@@ -69,7 +69,7 @@ namespace App.Effects;
    if(h!=null&&h.Count>0)AjouterVoiles(m,h);
    return m;
   }
-  private static void AjouterVoiles(ShutterLayout d,IReadOnlyList<CardEdgeBounds> e)
+  private static void AjouterVoiles(ShutterLayout d,IReadOnlyList<CardEdgeSpan> e)
   {
    var t=new HashCode();foreach(var u in e){t.Add(u.Cote);t.Add(MathF.Round(u.Bornes.Left*2));t.Add(MathF.Round(u.Bornes.Top*2));t.Add(MathF.Round(u.Bornes.Right*2));t.Add(MathF.Round(u.Bornes.Bottom*2));}d.SignatureDesLignes=t.ToHashCode();
    var limite=new SKRect(0,0,d.Largeur,d.Hauteur);
