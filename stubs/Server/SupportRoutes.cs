@@ -1,7 +1,10 @@
 // Stand-in server (stubs/): the support routes of 003 ContratDuSupport. GET /support/etat reports how many
 // messages it took; POST /support/demandes reads the body (16 KB at most), judges it with the shared
-// FormulaireDuSupport and keeps the cleaned request in memory, or answers the refusal code.
+// FormulaireDuSupport and keeps the cleaned request in memory, or answers the refusal code. An address
+// that already sent EnvoisParAdresse accepted requests within Fenetre gets 429 trop_de_messages with a
+// Retry-After of the seconds until its oldest one leaves the window.
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.Text.Json;
 using Melvato.Shared.Juridique.Support;
 using Microsoft.AspNetCore.Builder;
@@ -14,6 +17,15 @@ public sealed class SupportRoutes : IRoutes
 {
     /// <summary>The accepted requests, by their sending id (a repeated id is taken once).</summary>
     public ConcurrentDictionary<Guid, DemandeNettoyee> Recues { get; } = new();
+
+    /// <summary>Accepted sendings per address within <see cref="Fenetre"/>, at most.</summary>
+    public const int EnvoisParAdresse = 3;
+
+    /// <summary>The window an address's sendings are counted in.</summary>
+    private static readonly TimeSpan Fenetre = TimeSpan.FromMinutes(10);
+
+    /// <summary>When each address's accepted sendings came, the oldest first.</summary>
+    private readonly ConcurrentDictionary<string, List<DateTimeOffset>> _envois = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>Tests reach this instance (and what it received) through the server's services.</summary>
     public void AddServices(IServiceCollection services) => services.AddSingleton(this);
@@ -45,6 +57,20 @@ public sealed class SupportRoutes : IRoutes
             if (verdict.Demande is not { } nettoyee)
             {
                 return Refus(verdict.Code, StatusCodes.Status422UnprocessableEntity);
+            }
+
+            DateTimeOffset maintenant = DateTimeOffset.UtcNow;
+            List<DateTimeOffset> envois = _envois.GetOrAdd(nettoyee.Adresse, _ => new());
+            lock (envois)
+            {
+                envois.RemoveAll(t => t <= maintenant - Fenetre);
+                if (envois.Count >= EnvoisParAdresse)
+                {
+                    double secondes = Math.Ceiling((envois[0] + Fenetre - maintenant).TotalSeconds);
+                    http.Response.Headers.RetryAfter = secondes.ToString(CultureInfo.InvariantCulture);
+                    return Refus(ContratDuSupport.CodeTropDeMessages, StatusCodes.Status429TooManyRequests);
+                }
+                envois.Add(maintenant);
             }
 
             Recues.TryAdd(nettoyee.IdDeLEnvoi, nettoyee);

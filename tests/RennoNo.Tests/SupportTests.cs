@@ -1,5 +1,6 @@
 using Auth;
 using Launcher;
+using Localization;
 using Melvato.Shared.Juridique;
 using Melvato.Shared.Juridique.Support;
 using Microsoft.Extensions.DependencyInjection;
@@ -13,7 +14,7 @@ namespace RennoNo.Tests;
 public class SupportTests
 {
     [Fact]
-    public async Task TheSupportForm_ProbesRefusesSendsCopiesAndStartsAnother()
+    public async Task TheSupportForm_ProbesRefusesSendsCopiesStartsAnotherAndShowsTheWaitOfTooMany()
     {
         var serveur = await StandInServer.Shared();
         string? copie = null;
@@ -57,6 +58,19 @@ public class SupportTests
         Assert.True(fiche.EnSaisie);
         Assert.Equal(string.Empty, fiche.TexteDuMessage);
         Assert.Null(fiche.Sujet);
+
+        // The stand-in takes EnvoisParAdresse sendings from an address in 10 minutes, then answers 429 with a
+        // Retry-After of about 600 s, which must reach the fallback's text: the key with a wait, not the one without.
+        for (int envoi = 1; envoi <= SupportRoutes.EnvoisParAdresse; envoi++)
+        {
+            fiche.EcrireUnAutreMessageCommand.Execute(null);
+            fiche.Adresse = "joueur@exemple.fr";
+            fiche.Sujet = SujetsDuSupport.Bogue;
+            fiche.TexteDuMessage = message;
+            await fiche.EnvoyerCommand.ExecuteAsync(null);
+        }
+        Assert.Equal(RaisonDuRepli.TropDeMessages, fiche.Raison);
+        Assert.Equal(Localizer.TranslateFormat(Loc.DemandesSupportTropDeMessages, DurationFormatter.FormatDuration(600)), fiche.TexteDuRepli);
     }
 
     [Fact]

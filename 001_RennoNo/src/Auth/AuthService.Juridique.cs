@@ -54,7 +54,7 @@ public sealed partial class AuthService
         {
             return refus switch
             {
-                { Code: ContratDuSupport.CodeTropDeMessages } or { StatusCode: HttpStatusCode.TooManyRequests } => new(NatureDeLIssue.TropDeMessages, refus.Code),
+                { Code: ContratDuSupport.CodeTropDeMessages } or { StatusCode: HttpStatusCode.TooManyRequests } => new(NatureDeLIssue.TropDeMessages, refus.Code, Attente: refus.Attente),
                 { Code: ContratDuSupport.CodeSupportSature } => new(NatureDeLIssue.Saturee, refus.Code),
                 { StatusCode: HttpStatusCode.NotFound or HttpStatusCode.Gone } => new(NatureDeLIssue.Fermee, refus.Code),
                 { StatusCode: >= HttpStatusCode.InternalServerError or HttpStatusCode.Unauthorized } => new(NatureDeLIssue.ErreurDuServeur, refus.Code),

@@ -2,7 +2,7 @@
  * Client of the game's sign-in server: accounts, email verification, password reset, sessions
  * (access and refresh tokens), TOTP, account state, data export and deletion, faction and game tickets.
  * Calls that need the session take the access token as a Bearer header. A refused call throws an
- * ApiException carrying the status and the server's {code, detail}; TOTP confirmation and code
+ * ApiException carrying the status, the server's {code, detail} and its Retry-After wait; TOTP confirmation and code
  * regeneration answer a refusal with a VerificationResult instead, since their screens show it.
  */
 using System.Net;
@@ -167,7 +167,7 @@ public sealed partial class AuthService
             {
                 // Un corps qui n'est pas un refus lisible : seul le statut parle.
             }
-            throw new ApiException(reponse.StatusCode, refus?.Code, refus?.Detail);
+            throw new ApiException(reponse.StatusCode, refus?.Code, refus?.Detail) { Attente = reponse.Headers.RetryAfter?.Delta };
         }
     }
 

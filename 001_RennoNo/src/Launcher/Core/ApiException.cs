@@ -11,6 +11,9 @@ public sealed class ApiException : HttpRequestException
 
     public string? Detail { get; }
 
+    /// <summary>L'attente demandee par le serveur (Retry-After), s'il en a donne une.</summary>
+    public TimeSpan? Attente { get; init; }
+
     public ApiException()
         : base("[API/launcher-modern.api-request-failed]")
     {
