@@ -87,8 +87,6 @@ public sealed class SessionDeSubstitution : IPlaybackSession
 
     public bool EnLecture => enLecture;
 
-    public bool Fermee => fermee;
-
     public void Start(IAudioSource source, Action<Exception> quandElleSArrete)
     {
         ArgumentNullException.ThrowIfNull(source);

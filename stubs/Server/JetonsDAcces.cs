@@ -24,7 +24,7 @@ public sealed class JetonsDAcces
     public TokenValidationParameters Validation { get; }
 
     /// <summary>Access token lifetime.</summary>
-    public TimeSpan Duree { get; set; } = TimeSpan.FromMinutes(15);
+    public TimeSpan Duree { get; } = TimeSpan.FromMinutes(15);
 
     /// <summary>Signs an access token for the account; roles are space-separated in one claim.</summary>
     public string Emettre(string sub, string email, string roles)

@@ -13,6 +13,7 @@ using Xunit;
 
 namespace RennoNo.Tests;
 
+[Collection(nameof(ValeursDuProcessus))]
 public class AudioTests
 {
     private static readonly FadeSettings Courts = new(0.5f, TimeSpan.Zero, TimeSpan.FromMilliseconds(50),
@@ -85,7 +86,14 @@ public class AudioTests
         sons.Prepare();
         horloge.Avancer(TimeSpan.FromSeconds(1.5));
 
-        new Button().RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        try
+        {
+            new Button().RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        }
+        finally
+        {
+            ControlFlags.Initialize(() => null);
+        }
 
         Assert.Equal(1, sons.SonsPartis);
         var session = sortie.Sessions.Single();

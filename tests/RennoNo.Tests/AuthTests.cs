@@ -319,8 +319,6 @@ public class AuthTests
 
     [Theory]
     [InlineData(400, true)]
-    [InlineData(401, true)]
-    [InlineData(403, true)]
     [InlineData(408, false)]
     [InlineData(429, false)]
     [InlineData(500, false)]

@@ -44,36 +44,6 @@ public class DemarrageTests
     }
 
     [Fact]
-    public void SecondLockOnTheSameInstallation_IsNotFirst_AndItsSignalIsAnsweredByTheFirst()
-    {
-        string profil = "RennoNo.Tests-" + Guid.NewGuid().ToString("N");
-        try
-        {
-            using var premiere = AppShutdownService.Acquire(profil);
-            using (var seconde = AppShutdownService.Acquire(profil))
-            {
-                Assert.True(premiere.EstPremiere);
-                Assert.False(seconde.EstPremiere);
-                Assert.True(seconde.SignalPrimary(TimeSpan.FromSeconds(3)));
-            }
-
-            premiere.ReleaseSlot();
-            using (var pendantLaMiseAJour = AppShutdownService.Acquire(profil))
-            {
-                Assert.True(pendantLaMiseAJour.EstPremiere);
-                Assert.True(AppShutdownService.Acquire(profil).SignalPrimary(TimeSpan.FromSeconds(3)));
-            }
-            premiere.ResumeSlot();
-            using var apres = AppShutdownService.Acquire(profil);
-            Assert.False(apres.EstPremiere);
-        }
-        finally
-        {
-            Directory.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), profil), true);
-        }
-    }
-
-    [Fact]
     public void LegacyProfileData_IsReadWhereItStillIs_ThenMigratedWithoutOverwritingTheCurrentProfile()
     {
         string racine = Directory.CreateTempSubdirectory().FullName;

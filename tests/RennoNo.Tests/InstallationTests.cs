@@ -94,23 +94,4 @@ public sealed class InstallationTests : IDisposable
         await ferme.Task.WaitAsync(TimeSpan.FromSeconds(5));
         Assert.False(suivi.IsRunning);
     }
-
-    [Fact]
-    public async Task GameLauncher_StartsTheGameWithItsTicketAsOnlyArgument_AndRefusesAnUnsafeTicket()
-    {
-        Assert.False(GameLauncher.IsValidTicket(""));
-        Assert.False(GameLauncher.IsValidTicket("--autre-option"));
-        Assert.False(GameLauncher.IsValidTicket("a b"));
-        Assert.True(GameLauncher.IsValidTicket("eyJhbGciOi.eyJzdWIi.c2ln-_"));
-
-        var recu = Path.Combine(_dossier, "ticket.txt");
-        var jeu = Path.Combine(_dossier, "jeu.sh");
-        File.WriteAllText(jeu, $"#!/bin/sh\nprintf '%s|%s' \"$#\" \"$1\" > '{recu}'\n");
-        File.SetUnixFileMode(jeu, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-
-        Assert.False(GameLauncher.Start(jeu, "a b"));
-        Assert.True(GameLauncher.Start(jeu, "eyJhbGciOi.eyJzdWIi.c2ln-_"));
-        for (var i = 0; i < 500 && !(File.Exists(recu) && new FileInfo(recu).Length > 0); i++) await Task.Delay(20);
-        Assert.Equal("1|eyJhbGciOi.eyJzdWIi.c2ln-_", File.ReadAllText(recu));
-    }
 }

@@ -5,6 +5,7 @@ using Xunit;
 
 namespace RennoNo.Tests;
 
+[Collection(nameof(ValeursDuProcessus))]
 public class LiensExternesTests
 {
     [AvaloniaFact]

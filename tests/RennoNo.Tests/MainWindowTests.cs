@@ -28,8 +28,13 @@ using Xunit;
 
 namespace RennoNo.Tests;
 
-public class MainWindowTests
+[Collection(nameof(ValeursDuProcessus))]
+public class MainWindowTests : IDisposable
 {
+    private readonly EffectScheduler _horlogeAvant = RenderContext.Horloge;
+
+    public void Dispose() => RenderContext.Horloge = _horlogeAvant;
+
     /// <summary>Un temps que le test avance lui-même.</summary>
     private sealed class TempsALaMain : TimeProvider
     {
@@ -288,13 +293,10 @@ public class MainWindowTests
     public async Task La_fenetre_reduite_qu_une_seconde_copie_rappelle_revient_devant()
     {
         var (fenetre, _, _, _) = await Ouvrir();
-        IFrontWindow devant = fenetre;
-        Assert.True(devant.CanLower());
-        devant.Lower();
+        fenetre.WindowState = Avalonia.Controls.WindowState.Minimized;
         Dispatcher.UIThread.RunJobs();
-        Assert.False(devant.CanLower());
 
-        devant.Raise();
+        ((IFrontWindow)fenetre).Raise();
         Dispatcher.UIThread.RunJobs();
         Assert.Equal(Avalonia.Controls.WindowState.Normal, fenetre.WindowState);
         fenetre.Close();

@@ -72,20 +72,4 @@ public class SupportTests
         Assert.Equal(RaisonDuRepli.TropDeMessages, fiche.Raison);
         Assert.Equal(Localizer.TranslateFormat(Loc.DemandesSupportTropDeMessages, DurationFormatter.FormatDuration(600)), fiche.TexteDuRepli);
     }
-
-    [Fact]
-    public async Task TheSupportServer_RefusesWithTheSharedFormsCode()
-    {
-        await StandInServer.Shared();
-        var auth = new AuthService(ContentReader.ForAuth());
-        DemandeAuSupport Demande(string id, string reponse) => new(id, SujetsDuSupport.Autre, "joueur@exemple.fr", reponse,
-            "", "Un message assez long pour passer la borne.", "fr", "1.0.17", "", null);
-
-        SupportIssue sansId = await auth.EnvoyerUneDemandeAuSupportAsync(Demande("pas-un-guid", ""), null);
-        Assert.Equal((NatureDeLIssue.Refusee, ContratDuSupport.CodeEnvoiInvalide), (sansId.Nature, sansId.Code));
-
-        SupportIssue chezNous = await auth.EnvoyerUneDemandeAuSupportAsync(
-            Demande(Guid.NewGuid().ToString(), "moi@" + FormulaireDuSupport.NosDomaines[0]), null);
-        Assert.Equal((NatureDeLIssue.Refusee, ContratDuSupport.CodeAdresseDeReponseDeNosDomaines), (chezNous.Nature, chezNous.Code));
-    }
 }

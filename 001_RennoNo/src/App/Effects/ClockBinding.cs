@@ -47,9 +47,6 @@ public sealed class ClockBinding : IDisposable
 
     public ProbeSource Source { get; }
 
-    /// <summary>Vrai tant qu'un battement est prévu.</summary>
-    public bool EnMarche => _minuteur.IsEnabled;
-
     public void Dispose()
     {
         if (_libere)

@@ -29,13 +29,13 @@ public sealed class ApiException : HttpRequestException
     }
 
     public ApiException(HttpStatusCode statut, string? code, string? detail)
-        : base(Texte(statut, code, detail), null, statut)
+        : base(Message(statut, code, detail), null, statut)
     {
         Code = code;
         Detail = detail;
     }
 
-    private static string Texte(HttpStatusCode statut, string? code, string? detail)
+    private static string Message(HttpStatusCode statut, string? code, string? detail)
     {
         return $"[API/launcher-modern.api-request-failed-status] {(int)statut}" +
                (string.IsNullOrEmpty(code) ? string.Empty : $" code={code}") +
