@@ -1,33 +1,30 @@
-// Stand-in server (stubs/): the game's news file on the CDN, GET /nouvelles-du-jeu.json (002
-// FichierDesNouvelles.Chemin), schema 1, each item in French and English.
+// Stand-in server (stubs/): the game's news on the CDN, built from what is published through the
+// NouvellesPubliees service (nothing until a run or a test publishes): GET /nouvelles-du-jeu.json (002
+// FichierDesNouvelles.Chemin), the news file {schemaVersion:1, nouvelles:[…]}, and GET /flux-des-nouvelles.json
+// (Launcher.AdressesPubliques.FluxNouvellesJeu), the launcher's feed: the same items as a JSON list.
+using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace RennoNo.StandIn;
 
+/// <summary>
+/// The published news, in order, each item as the news file writes it ({date, fr:{titre, phrase}, en:{…}});
+/// any JSON is served as given, a malformed item too.
+/// </summary>
+public sealed class NouvellesPubliees
+{
+    public IReadOnlyList<JsonNode?> Nouvelles { get; set; } = [];
+}
+
 public sealed class NouvellesDuJeuRoutes : IRoutes
 {
-    public sealed record Nouvelle(string Date, string TitreFr, string PhraseFr, string TitreEn, string PhraseEn);
-
-    private readonly IReadOnlyList<Nouvelle> nouvelles =
-    [
-        new("2026-12-15", "Serveur alpha ouvert", "Les testeurs peuvent rejoindre la partie.",
-            "Alpha server open", "Testers can join the game."),
-        new("2026-12-08", "Nouvelle version", "Corrections de la carte et du son.",
-            "New build", "Map and sound fixes."),
-    ];
+    public void AddServices(IServiceCollection services) => services.AddSingleton<NouvellesPubliees>();
 
     public void Map(WebApplication app)
     {
-        app.MapGet("/nouvelles-du-jeu.json", () => Results.Json(new
-        {
-            schemaVersion = 1,
-            nouvelles = nouvelles.Select(n => new
-            {
-                date = n.Date,
-                fr = new { titre = n.TitreFr, phrase = n.PhraseFr },
-                en = new { titre = n.TitreEn, phrase = n.PhraseEn },
-            }),
-        }));
+        app.MapGet("/nouvelles-du-jeu.json", (NouvellesPubliees p) => Results.Json(new { schemaVersion = 1, nouvelles = p.Nouvelles }));
+        app.MapGet("/flux-des-nouvelles.json", (NouvellesPubliees p) => Results.Json(p.Nouvelles));
     }
 }

@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using System.Text.Json.Nodes;
 using Auth;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
@@ -94,7 +95,18 @@ public class DashboardTests
                 : base.SendAsync(request, cancellationToken);
     }
 
-    private static async Task Attendre(Func<bool> condition)
+    /// <summary>Publishes the game's news on the stand-in: each item as the news file writes it.</summary>
+    internal static async Task Publier(params string[] nouvelles) =>
+        (await StandInServer.Shared()).Services.GetRequiredService<NouvellesPubliees>().Nouvelles = [.. nouvelles.Select(n => JsonNode.Parse(n))];
+
+    internal static readonly string[] TroisNouvelles =
+    [
+        """{"date":"2026-12-15","fr":{"titre":"Serveur alpha ouvert","phrase":"Les testeurs peuvent rejoindre la partie."},"en":{"titre":"Alpha server open","phrase":"Testers can join the game."}}""",
+        """{"date":"2026-12-08","fr":{"titre":"Nouvelle version","phrase":"Corrections de la carte et du son."},"en":{"titre":"New build","phrase":"Map and sound fixes."}}""",
+        """{"date":"2026-12-01","fr":{"titre":"Carte agrandie","phrase":"Une nouvelle région est ouverte."},"en":{"titre":"Bigger map","phrase":"A new region is open."}}""",
+    ];
+
+    internal static async Task Attendre(Func<bool> condition)
     {
         for (var i = 0; i < 250 && !condition(); i++)
         {
@@ -311,6 +323,7 @@ public class DashboardTests
     public async Task View_ShowsTheDashboardsNamedPiecesBoundToItsViewModel()
     {
         using var p = await Poste.ConnecteAsync();
+        await Publier(TroisNouvelles);
         using var tableau = p.Tableau();
         await tableau.LireLesNouvellesAsync(new NewsClient(ContentReader.ForLauncher()));
         var vue = new DashboardView { DataContext = tableau };
@@ -336,16 +349,24 @@ public class DashboardTests
 public class DashboardLanguageTests
 {
     [Fact]
-    public async Task News_TheDashboardShowsTheNewsFileInTheChosenLanguage()
+    public async Task News_TheDashboardShowsTheNewsFileInTheChosenLanguage_AndItsJournalTheFeed()
     {
         using var p = await DashboardTests.Poste.ConnecteAsync();
+        await DashboardTests.Publier(DashboardTests.TroisNouvelles);
         using var tableau = p.Tableau();
         await tableau.LireLesNouvellesAsync(new NewsClient(ContentReader.ForLauncher()));
+        // The journal counts the launcher's feed, fetched once the dashboard is built (its count text,
+        // NombreEntrees, is formatted from hidden strings and reads as "").
+        await DashboardTests.Attendre(() => tableau.HasNews);
+        Assert.Equal(3, tableau.News.Count);
+        // One malformed item spoils the whole feed: the journal gets nothing from it.
+        await DashboardTests.Publier([.. DashboardTests.TroisNouvelles, "3"]);
+        Assert.Empty(await new CatalogClient(ContentReader.ForCatalog()).FetchAsync());
         var avant = Localizer.Preference;
         try
         {
             Localizer.SetPreference(PreferenceDeLangue.Anglais);
-            Assert.Equal(["Alpha server open", "New build"], tableau.Nouvelles.Select(n => n.Titre));
+            Assert.Equal(["Alpha server open", "New build", "Bigger map"], tableau.Nouvelles.Select(n => n.Titre));
             Localizer.SetPreference(PreferenceDeLangue.Francais);
             Assert.Equal("Serveur alpha ouvert", tableau.Nouvelles[0].Titre);
             Assert.Equal(new DateOnly(2026, 12, 15), tableau.Nouvelles[0].Date);
