@@ -1,7 +1,8 @@
 // Stand-in for the game's sign-in/API server and CDN, which can't be had: a small ASP.NET Core app bound
 // to 127.0.0.1 only. Routes come from the IRoutes classes beside this file. Bearer JWTs (HS256, key made
 // per server) carry the claims sub, email and role; JetonsDAcces issues them.
-//   Run:   dotnet run --project stubs/Server -- 5080      (port from the first argument, else RENNONO_STUB_PORT, else 5080)
+//   Run:   dotnet run --project stubs/Server -- 5080      (port from the first argument, else RENNONO_STUB_PORT, else 5080;
+//          RENNONO_STUB_ALPHA_KEYS: comma-separated alpha keys the server holds, see CleAlphaRoutes)
 //   Tests: await StandInServer.StartAsync(0) (free port), or StandInServer.Shared() (one per process,
 //          which also sets RENNONO_BASE_ADDRESS so the launcher's HTTP clients point at it).
 using System.Reflection;
@@ -33,6 +34,8 @@ public static class StandInServer
         int port = args.Length > 0 ? int.Parse(args[0])
             : int.TryParse(Environment.GetEnvironmentVariable("RENNONO_STUB_PORT"), out int p) ? p : 5080;
         WebApplication app = await StartAsync(port);
+        app.Services.GetRequiredService<ClesAlpha>().Donner((Environment.GetEnvironmentVariable("RENNONO_STUB_ALPHA_KEYS") ?? "")
+            .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
         Console.WriteLine($"Stand-in server on {AddressOf(app)} (set {BaseAddressVariable}={AddressOf(app)})");
         await app.WaitForShutdownAsync();
     }

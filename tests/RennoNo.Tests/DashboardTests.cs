@@ -186,9 +186,11 @@ public class DashboardTests
     }
 
     [Fact]
-    public async Task Play_ATicketRefusedWith403ShowsTheAccessState_WhereAKeyTheServerNeverIssuedIsRefused()
+    public async Task Play_ATicketRefusedWith403ShowsTheAccessState_WhereAKeyTheServerNeverIssuedIsRefused_AndOneItHoldsIsAccepted()
     {
         using var p = await Poste.ConnecteAsync();
+        var cle = $"ALPHA-{Guid.NewGuid():N}";
+        (await StandInServer.Shared()).Services.GetRequiredService<ClesAlpha>().Donner([cle]);
         p.Installer();
         var auth = new AuthService(new HttpClient(new TicketRefuse()) { BaseAddress = ContentReader.ForAuth().BaseAddress });
         using var tableau = p.Tableau(auth: auth);
@@ -202,6 +204,12 @@ public class DashboardTests
         Assert.Equal(TonStatut.Avertissement, tableau.Ton);
         Assert.Equal(EtatJeu.AccesRequis, tableau.Etat);
         Assert.False(tableau.ActivationEnCours);
+
+        tableau.CleAlpha = cle;
+        await tableau.PrimaryActionCommand.ExecuteAsync(null);
+        Assert.Equal(TonStatut.Succes, tableau.Ton);
+        Assert.Equal(EtatJeu.AJour, tableau.Etat);
+        Assert.Empty(tableau.CleAlpha);
     }
 
     [Fact]
