@@ -377,8 +377,8 @@ public sealed class ColumnAnimator
         public override string ToString()
         {
             var stringBuilder = new System.Text.StringBuilder();
-            stringBuilder.Append(" ");
             stringBuilder.Append(nameof(SideState));
+            stringBuilder.Append(" {");
             if (PrintMembers(stringBuilder))
                 stringBuilder.Append(' ');
             stringBuilder.Append('}');
