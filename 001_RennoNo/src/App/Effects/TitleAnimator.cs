@@ -49,7 +49,7 @@ public sealed class TitleAnimator
     public bool Lumiere { get; set; }
     public double? Pointeur { get; set; }
 
-    public double Ecoule => !double.IsNaN(lastTime) ? lastTime - start : 0;
+    public double Ecoule => !double.IsNaN(lastTime) && !double.IsNaN(start) ? lastTime - start : 0;
 
     public double Presence => presence;
 
