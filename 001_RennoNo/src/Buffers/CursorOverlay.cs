@@ -207,7 +207,7 @@ namespace Buffers
             double scaling = _window.RenderScaling;
             int pixels = CZ.A(scaling, LireLaTailleDeWindows(scaling));
 
-            _stopwatch.Start();
+            _stopwatch.Restart();
 
             CursorCache set;
 
@@ -251,7 +251,7 @@ namespace Buffers
             }
 
             global::Launcher.Logger log = global::Launcher.Logger.Courant;
-            string message = Dore ? $"taille {pixels} px (echelle {scaling * 100:0}%% — {timing})" : $"taille imposee : {_settings.RaisonLisible}";
+            string message = Dore ? $"taille {pixels} px (echelle {scaling * 100:0}% — {timing})" : $"taille imposee : {_settings.RaisonLisible}";
             log.a(message);
         }
 
@@ -307,7 +307,7 @@ namespace Buffers
                 return;
             }
 
-            _stopwatch.Start();
+            _stopwatch.Restart();
             Cursor cursor = _current!.GetFrame(_targetForm, frame);
             _stopwatch.Stop();
 
