@@ -133,6 +133,13 @@ public sealed class LauncherUpdateTests : IDisposable
         Assert.Equal(IssueDuRemplacement.EmpreinteFausse, await Remplacant(new string('0', 64), new Processus(false, 0)).ReplaceAsync());
         Assert.Empty(journal);
 
+        // A new launcher that stays locked for every try is never read, so never taken as the right one.
+        using (new FileStream(executable, FileMode.Open, FileAccess.Read, FileShare.None))
+        {
+            Assert.Equal(IssueDuRemplacement.EmpreinteFausse, await Remplacant(empreinte, new Processus(false, 0)).ReplaceAsync());
+        }
+        Assert.Empty(journal);
+
         Assert.Equal(IssueDuRemplacement.NouvelleVersionArretee, await Remplacant(empreinte, new Processus(true, 1)).ReplaceAsync());
         Assert.Equal(["libere", "lance " + Path.GetFileName(executable), "reprise"], journal);
 

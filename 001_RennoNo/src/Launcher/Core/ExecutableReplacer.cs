@@ -241,7 +241,7 @@ public sealed class ExecutableReplacer
             }
         }
 
-        return true;
+        return false;
     }
 
     private static async Task<bool> EffacerFichierAsync(string chemin, int tentatives, TimeSpan pause, TimeProvider horloge, CancellationToken jeton)
