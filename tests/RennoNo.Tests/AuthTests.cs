@@ -82,6 +82,11 @@ public class AuthTests
         Assert.Equal(email, p.Session.Email);
         Assert.True(p.Magasin.TryReadToken(out var tourne) && tourne == p.Session.RefreshToken && tourne != ancien.Session.RefreshToken);
         Assert.Equal(tourne, File.ReadAllText(Path.Combine(p.Dossier, LauncherConstants.RefreshTokenFileName)));
+
+        // A token whose roles come as a list keeps nothing of the identity read before it.
+        p.Session.StoreTokens("e30." + Convert.ToBase64String("{\"role\":[\"pilote\"]}"u8) + ".signature", tourne, 60);
+        Assert.Equal(Guid.Empty, p.Session.UserId);
+        Assert.Null(p.Session.Email);
     }
 
     [AvaloniaFact]

@@ -67,7 +67,8 @@ public sealed class UserSession
             // base64url → base64 (RFC 4648) avant décodage.
             string Supra = parts[1].Replace('-', '+').Replace('_', '/');
             byte[] payloadBytes = Convert.FromBase64String(Supra.PadRight((Supra.Length + 3) / 4 * 4, '='));
-            System.Text.Json.JsonElement root = System.Text.Json.JsonDocument.Parse(payloadBytes).RootElement;
+            using System.Text.Json.JsonDocument payloadDocument = System.Text.Json.JsonDocument.Parse(payloadBytes);
+            System.Text.Json.JsonElement root = payloadDocument.RootElement;
             if (root.TryGetProperty("sub", out System.Text.Json.JsonElement subElement)
                 && Guid.TryParse(subElement.GetString(), out Guid userGuid))
             {
@@ -88,6 +89,9 @@ public sealed class UserSession
         catch
         {
             // Pas d'identité extraite si le format du jeton n'est pas conforme à l'attendu
+            UserId = Guid.Empty;
+            Email = null;
+            Roles = Array.Empty<string>();
         }
     }
 }
