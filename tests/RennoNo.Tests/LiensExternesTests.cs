@@ -20,7 +20,8 @@ public class LiensExternesTests
         {
             Assert.False(await ExternalLinkLauncher.OpenLinkAsync(new Uri("http://game-site.example/fr/cgu")));
             Assert.False(await ExternalLinkLauncher.OpenLinkAsync(new Uri("https://game-site.example:8443/fr/cgu")));
-            Assert.Equal(2, File.ReadAllText(journal.Chemin).Split(Protocoles.LienRefusSchema).Length - 1);
+            Assert.False(await ExternalLinkLauncher.OpenLinkAsync(new Uri("/fr/cgu", UriKind.Relative)));
+            Assert.Equal(3, File.ReadAllText(journal.Chemin).Split(Protocoles.LienRefusSchema).Length - 1);
 
             // A safe link passes the guard and goes to the window; the test app has no main window to route it.
             var page = new Uri("https://game-site.example/fr/cgu");

@@ -89,7 +89,7 @@ public static class ExternalLinkLauncher
 
         if (IsSafeHttpsUri(adresse) is false)
         {
-            Logger.Courant.Avertir(Protocoles.LienRefusSchema + adresse.Scheme + Protocoles.SeparateurListes);
+            Logger.Courant.Avertir(Protocoles.LienRefusSchema + (adresse.IsAbsoluteUri ? adresse.Scheme : string.Empty) + Protocoles.SeparateurListes);
             return false;
         }
 
