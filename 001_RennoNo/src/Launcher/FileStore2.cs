@@ -30,6 +30,7 @@ public sealed class FileStore2 : IDisposable
     /// </summary>
     public const int BufferSize = 65536;
     private readonly SemaphoreSlim _verrou = new(1, 1);
+    private readonly List<RSA> _anciennesCles = new();
     private DateTimeOffset _expiration = DateTimeOffset.MinValue;
 
     public FileStore2(HttpClient authHttp)
@@ -47,6 +48,8 @@ public sealed class FileStore2 : IDisposable
         _verrou.Dispose();
         _cle?.Dispose();
         _cle = null;
+        foreach (var ancienne in _anciennesCles) ancienne.Dispose();
+        _anciennesCles.Clear();
     }
 
     public async Task<bool> VerifyAsync(byte[] payload, string signatureBase64, CancellationToken ct = default)
@@ -133,7 +136,8 @@ public sealed class FileStore2 : IDisposable
                 Modulus = DecodeBase64Url(jwk.Modulus),
                 Exponent = DecodeBase64Url(jwk.Exponent),
             });
-            _cle?.Dispose();
+            // The previous key may still be in use by another caller, so it is kept until Dispose.
+            if (_cle != null) _anciennesCles.Add(_cle);
             _cle = rsa;
             // A null return earlier leaves the expiry unchanged, so the next call downloads again.
             _expiration = DateTimeOffset.UtcNow.AddMinutes(5);
