@@ -236,7 +236,7 @@ public static partial class MarkdownParser
     {
         var resultat = Lien().Replace(texte, "$1");
         resultat = AdresseNue().Replace(resultat, "$1");
-        resultat = resultat.Replace("*", string.Empty, StringComparison.Ordinal);
+        resultat = resultat.Replace("**", string.Empty, StringComparison.Ordinal);
         resultat = resultat.Replace("_", string.Empty, StringComparison.Ordinal);
         resultat = ItaliqueEtoile().Replace(resultat, "$1");
         return resultat.Trim();
