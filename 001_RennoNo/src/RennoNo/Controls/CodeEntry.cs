@@ -77,7 +77,7 @@ public class CodeEntry : TemplatedControl
     {
         List<TextBox> boites = Boites();
         int indexInitial = boites.IndexOf(modifiee);
-        if (indexInitial < 0)
+        if (indexInitial < 0 || _misAJourInterne)
         {
             return;
         }
@@ -141,9 +141,17 @@ public class CodeEntry : TemplatedControl
         List<TextBox> boites = Boites();
         string chiffres = new([.. code.Where(char.IsDigit).Take(boites.Count)]);
 
-        for (int i = 0; i < boites.Count; i++)
+        _misAJourInterne = true;
+        try
         {
-            boites[i].Text = i < chiffres.Length ? chiffres[i].ToString() : string.Empty;
+            for (int i = 0; i < boites.Count; i++)
+            {
+                boites[i].Text = i < chiffres.Length ? chiffres[i].ToString() : string.Empty;
+            }
+        }
+        finally
+        {
+            _misAJourInterne = false;
         }
 
         Recomposer();
