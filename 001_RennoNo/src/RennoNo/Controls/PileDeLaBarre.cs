@@ -22,26 +22,26 @@ public sealed class PileDeLaBarre : Panel
 {
     /// <summary>L'ordre de preference d'une piece : les rangs 0 et moins sont toujours montres, les autres par rang croissant.</summary>
     public static readonly AttachedProperty<int> RangProperty =
-        AvaloniaProperty.RegisterAttached<PileDeLaBarre, Control, int>(nameof(GetRang), 0);
+        AvaloniaProperty.RegisterAttached<PileDeLaBarre, Control, int>("Rang", 0);
 
     /// <summary>La piece s'allonge jusqu'a sa largeur maximale au lieu de garder sa largeur mesuree.</summary>
     public static readonly AttachedProperty<bool> ExtensibleProperty =
-        AvaloniaProperty.RegisterAttached<PileDeLaBarre, Control, bool>(nameof(GetExtensible));
+        AvaloniaProperty.RegisterAttached<PileDeLaBarre, Control, bool>("Extensible");
 
     /// <summary>La piece ne se montre que si la precedente est montree.</summary>
     public static readonly AttachedProperty<bool> AvecLaPrecedenteProperty =
-        AvaloniaProperty.RegisterAttached<PileDeLaBarre, Control, bool>(nameof(GetAvecLaPrecedente));
+        AvaloniaProperty.RegisterAttached<PileDeLaBarre, Control, bool>("AvecLaPrecedente");
 
     /// <summary>
     /// La largeur minimale de la piece quand les places sont donnees.
     /// Une piece plus large garde sa propre largeur.
     /// </summary>
     public static readonly AttachedProperty<double> PlaceFixeProperty =
-        AvaloniaProperty.RegisterAttached<PileDeLaBarre, Control, double>(nameof(GetPlaceFixe));
+        AvaloniaProperty.RegisterAttached<PileDeLaBarre, Control, double>("PlaceFixe");
 
     /// <summary>La piece est un trait de separation.</summary>
     public static readonly AttachedProperty<bool> SeparateurProperty =
-        AvaloniaProperty.RegisterAttached<PileDeLaBarre, Control, bool>(nameof(GetSeparateur));
+        AvaloniaProperty.RegisterAttached<PileDeLaBarre, Control, bool>("Separateur");
 
     /// <summary>L'ecart entre deux pieces montrees. Voyez <see cref="EcartDuSeparateur"/> pour le trait.</summary>
     public static readonly StyledProperty<double> EcartProperty =
@@ -60,6 +60,9 @@ public sealed class PileDeLaBarre : Panel
     private const int Loin = 100_000;
 
     private readonly Dictionary<Control, (double X, double L)> _montrees = new();
+
+    // Les pieces mises hors de la navigation au clavier, avec de quoi les y remettre.
+    private readonly Dictionary<Control, IDisposable?> _horsTab = new();
 
     static PileDeLaBarre()
     {
@@ -212,12 +215,16 @@ public sealed class PileDeLaBarre : Panel
             {
                 enfant.Arrange(new Rect(geo.X, 0, geo.L, finalSize.Height));
                 KeyboardNavigation.SetTabNavigation(enfant, KeyboardNavigationMode.Continue);
+                if (_horsTab.Remove(enfant, out var jeton))
+                    jeton?.Dispose();
             }
             else
             {
                 // Hors de la surface, et hors de la navigation au clavier.
                 enfant.Arrange(new Rect(finalSize.Width + Loin, 0, enfant.DesiredSize.Width, finalSize.Height));
                 KeyboardNavigation.SetTabNavigation(enfant, KeyboardNavigationMode.None);
+                if (!_horsTab.ContainsKey(enfant))
+                    _horsTab[enfant] = enfant.SetValue(KeyboardNavigation.IsTabStopProperty, false, BindingPriority.Animation);
             }
         }
         return finalSize;
