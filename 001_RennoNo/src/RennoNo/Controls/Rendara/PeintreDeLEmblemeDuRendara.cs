@@ -96,6 +96,7 @@ public sealed partial class PeintreDeLEmblemeDuRendara : IDisposable
         }
 
         _preparation = new PreparationDeLEmblemeDuRendara(cote, logo, demi, lueurs, marges);
+        Liberer(preparation);
         Preparations++;
         return _preparation;
     }
@@ -310,5 +311,24 @@ public sealed partial class PeintreDeLEmblemeDuRendara : IDisposable
 
     private static byte Octet(double opacite) => (byte)Math.Round(Math.Clamp(opacite, 0, 1) * 255);
 
-    public void Dispose() => _source.Dispose();
+    private static void Liberer(PreparationDeLEmblemeDuRendara? preparation)
+    {
+        if (preparation is null)
+        {
+            return;
+        }
+
+        preparation.Logo.Dispose();
+        foreach (var lueur in preparation.Lueurs)
+        {
+            lueur.Dispose();
+        }
+    }
+
+    public void Dispose()
+    {
+        _source.Dispose();
+        Liberer(_preparation);
+        _preparation = null;
+    }
 }
