@@ -53,7 +53,7 @@ public static class CodesDeSecoursAuLauncher
     /// Le nombre de codes restants, annoncé au pilote juste après un code accepté.
     /// </summary>
     public static string AvisApresUnCode(int restants) =>
-        restants > 0
+        restants != 1
             ? Localizer.TranslateFormat("launcher.codes.reste-plusieurs", new object[] { restants })
             : Localizer.Translate("launcher.codes.reste-un");
 }
