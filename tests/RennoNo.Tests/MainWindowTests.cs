@@ -22,6 +22,7 @@ using RennoNo.Controls.Rendara;
 using RennoNo.Localization;
 using RennoNo.StandIn;
 using RennoNo.Effets;
+using RennoNo.Effets.Rendara;
 using RennoNo.ViewModels;
 using RennoNo.Views;
 using Xunit;
@@ -206,6 +207,12 @@ public class MainWindowTests : IDisposable
         Dispatcher.UIThread.RunJobs();
 
         Assert.Equal("LoginErrorFieldsRequired", connexion.ErrorMessage);
+
+        // The step of the login screen sets the scene behind it.
+        TableDuRendara table = Trouver<TableDuRendara>(fenetre, _ => true);
+        Assert.Equal(EcranDuRendara.EnJeu, table.Ecran);
+        connexion.RequiresTotpCode = true;
+        Assert.Equal(EcranDuRendara.Identifiants, table.Ecran);
         fenetre.Close();
     }
 

@@ -302,7 +302,7 @@ public partial class MainWindow : Window
 
     private void QuandLEtapeChange(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
-        if (e.PropertyName == nameof(MainWindowViewModel.ContentVm))
+        if (e.PropertyName == nameof(LoginViewModel.EtapeDesIdentifiants))
         {
             PoserLEcranDuRendara();
         }
