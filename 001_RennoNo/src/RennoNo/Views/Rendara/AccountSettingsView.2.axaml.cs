@@ -9,6 +9,8 @@ namespace RennoNo.Views.Rendara;
 
 public partial class AccountSettingsView : UserControl
 {
+    private AccountSettingsViewModel? _modeleAbonne;
+
     public AccountSettingsView()
     {
         InitializeComponent();
@@ -18,25 +20,38 @@ public partial class AccountSettingsView : UserControl
     {
         base.OnDataContextChanged(e);
 
+        if (_modeleAbonne != null)
+        {
+            _modeleAbonne.CodesTotpRevealed -= SurCodesReveles;
+            _modeleAbonne.PropertyChanged -= SurProprieteChangee;
+            _modeleAbonne = null;
+        }
+
         if (DataContext is AccountSettingsViewModel modele)
         {
-            modele.CodesTotpRevealed += (_, _) =>
-                Dispatcher.UIThread.Post(
-                    () => Maj_saison(nameof(AccountSettingsViewModel.AfficheLesCodes)),
-                    DispatcherPriority.Loaded);
+            _modeleAbonne = modele;
+            modele.CodesTotpRevealed += SurCodesReveles;
+            modele.PropertyChanged += SurProprieteChangee;
+        }
+    }
 
-            modele.PropertyChanged += (_, argsProp) =>
-            {
-                switch (argsProp.PropertyName)
-                {
-                    case nameof(AccountSettingsViewModel.ShowDisableTotpConfirm):
-                    case nameof(AccountSettingsViewModel.ShowRegenererLesCodes):
-                    case nameof(AccountSettingsViewModel.AfficheLesCodes):
-                    case nameof(AccountSettingsViewModel.ShowDeleteConfirm):
-                        Maj_saison(argsProp.PropertyName);
-                        break;
-                }
-            };
+    private void SurCodesReveles(object? sender, EventArgs e)
+    {
+        Dispatcher.UIThread.Post(
+            () => Maj_saison(nameof(AccountSettingsViewModel.AfficheLesCodes)),
+            DispatcherPriority.Loaded);
+    }
+
+    private void SurProprieteChangee(object? sender, System.ComponentModel.PropertyChangedEventArgs argsProp)
+    {
+        switch (argsProp.PropertyName)
+        {
+            case nameof(AccountSettingsViewModel.ShowDisableTotpConfirm):
+            case nameof(AccountSettingsViewModel.ShowRegenererLesCodes):
+            case nameof(AccountSettingsViewModel.AfficheLesCodes):
+            case nameof(AccountSettingsViewModel.ShowDeleteConfirm):
+                Maj_saison(argsProp.PropertyName);
+                break;
         }
     }
 
