@@ -31,7 +31,7 @@ public sealed class ProcessWrapper : IProcessExit, System.IDisposable
             ?? throw new System.InvalidOperationException(StringTable.GetString4069());
         if (System.OperatingSystem.IsWindows())
         {
-            Localization.bP.A(process.Id);
+            Localization.ForegroundPermission.Allow(process.Id);
         }
         return new ProcessWrapper(process);
     }
