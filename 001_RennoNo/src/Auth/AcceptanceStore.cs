@@ -225,12 +225,12 @@ namespace Auth
                 // file, so a failure while writing leaves the previous file in place.
                 File.Move(tempPath, filePath, overwrite: true);
                 writeFailed = false;
-                Logger.Courant.a(StringTable.StringSlot911() + string.Join(StringTable.StringSlot878(), accepted.Select(text => text.Id + StringTable.StringAt505() + text.Version + StringTable.CachedString68() + text.Langue + StringTable.StringSlot877())) + StringTable.StringSlot912() + StringTable.StringSlot905() + StringTable.CachedString17());
+                Logger.Courant.Informer(StringTable.StringSlot911() + string.Join(StringTable.StringSlot878(), accepted.Select(text => text.Id + StringTable.StringAt505() + text.Version + StringTable.CachedString68() + text.Langue + StringTable.StringSlot877())) + StringTable.StringSlot912() + StringTable.StringSlot905() + StringTable.CachedString17());
                 return true;
             }
             catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) {
                 writeFailed = true;
-                Logger.Courant.A(StringTable.StringSlot913(), exception);
+                Logger.Courant.Signaler(StringTable.StringSlot913(), exception);
                 try {
                     // Removing the temporary file is best effort. An error here is ignored so that
                     // the original failure decides the result.
@@ -273,7 +273,7 @@ namespace Auth
                 // For example, a 4097-byte file fills the buffer and is treated as absent, while a
                 // file of exactly 4096 bytes is accepted.
                 if (length > MaxFileBytes) {
-                    Logger.Courant.A(StringTable.StringSlot905() + StringTable.StringSlot914() + MaxFileBytes + StringTable.StringSlot915(), null);
+                    Logger.Courant.Signaler(StringTable.StringSlot905() + StringTable.StringSlot914() + MaxFileBytes + StringTable.StringSlot915(), null);
                     return Array.Empty<AcceptedText>();
                 }
 
@@ -284,7 +284,7 @@ namespace Auth
                 return Array.Empty<AcceptedText>();
             }
             catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) {
-                Logger.Courant.A(StringTable.StringSlot916(), exception);
+                Logger.Courant.Signaler(StringTable.StringSlot916(), exception);
                 return Array.Empty<AcceptedText>();
             }
 

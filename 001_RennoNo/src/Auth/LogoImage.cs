@@ -40,7 +40,7 @@ public static class LogoImage
         }
         catch (Exception exc) when (exc is IOException or InvalidOperationException or ArgumentException or NotSupportedException)
         {
-            global::Launcher.Logger.Courant.A("Marque : logo de marque illisible, je déclare l'emblème absent", exc);
+            global::Launcher.Logger.Courant.Signaler("Marque : logo de marque illisible, je déclare l'emblème absent", exc);
             return null;
         }
     }

@@ -252,7 +252,7 @@ namespace Buffers
 
             global::Launcher.Logger log = global::Launcher.Logger.Courant;
             string message = Dore ? $"taille {pixels} px (echelle {scaling * 100:0}% — {timing})" : $"taille imposee : {_settings.RaisonLisible}";
-            log.a(message);
+            log.Informer(message);
         }
 
         private bool CanAnimate()

@@ -58,7 +58,7 @@ public sealed class PointerController
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
-            Logger.Courant.A("pointeur : choix illisible, curseurs dores", e);
+            Logger.Courant.Signaler("pointeur : choix illisible, curseurs dores", e);
         }
         return new PointerController(chemin, dore);
     }
@@ -79,7 +79,7 @@ public sealed class PointerController
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException)
             {
-                Logger.Courant.A("pointeur : choix non garde", e);
+                Logger.Courant.Signaler("pointeur : choix non garde", e);
             }
         }
         Change?.Invoke(this, EventArgs.Empty);

@@ -269,16 +269,16 @@ public sealed class SoundPlayer
                     {
                         if (task.Result.Avertir)
                         {
-                            Logger.Courant.A(task.Result.Phrase, null);
+                            Logger.Courant.Signaler(task.Result.Phrase, null);
                         }
                         else
                         {
-                            Logger.Courant.a(task.Result.Phrase);
+                            Logger.Courant.Informer(task.Result.Phrase);
                         }
                     }
                     else
                     {
-                        Logger.Courant.A("Sons : les tons n'ont pas préparé", task.Exception);
+                        Logger.Courant.Signaler("Sons : les tons n'ont pas préparé", task.Exception);
                     }
                 },
                 System.Threading.CancellationToken.None,
@@ -329,7 +329,7 @@ public sealed class SoundPlayer
         if (SonsPartis > 0)
         {
             var journal = Logger.Courant;
-            journal.a(
+            journal.Informer(
                     $"Sons : {SonsPartis} son(s), {Ouvertures} ouverture(s) deTon, plus lente {slowestOpenMs:0.0} ms");
         }
     }
@@ -378,7 +378,7 @@ public sealed class SoundPlayer
             slowestOpenMs = Math.Max(slowestOpenMs, elapsed);
             if (Ouvertures == 1)
             {
-                Logger.Courant.a($"Sons : sortie de tons prête en {elapsed:0.0} ms");
+                Logger.Courant.Informer($"Sons : sortie de tons prête en {elapsed:0.0} ms");
             }
 
             return true;
@@ -442,7 +442,7 @@ public sealed class SoundPlayer
         CloseSession();
         if (first)
         {
-            Logger.Courant.A(Resources.StringTable.CachedString3894(), error);
+            Logger.Courant.Signaler(Resources.StringTable.CachedString3894(), error);
             onFailure?.Invoke();
         }
     }

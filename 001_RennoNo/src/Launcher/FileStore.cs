@@ -26,7 +26,7 @@ public static class FileStore
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
-            Logger.Courant.A(contexte, e);
+            Logger.Courant.Signaler(contexte, e);
             return string.Empty;
         }
     }
@@ -49,7 +49,7 @@ public static class FileStore
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
-            Logger.Courant.A(contexte, e);
+            Logger.Courant.Signaler(contexte, e);
             try
             {
                 File.Delete(provisoire);

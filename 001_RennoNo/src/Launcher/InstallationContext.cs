@@ -326,7 +326,7 @@ public sealed class InstallationContext
 
             if (!acquis)
             {
-                Logger.Courant.A(StringTable.mo(), null);
+                Logger.Courant.Signaler(StringTable.mo(), null);
 
                 return IssueDeLInstallation.Echec;
             }
@@ -465,7 +465,7 @@ public sealed class InstallationContext
             return;
 
         bool f = creer(raccourci, ExecutableCourant, StringTable.CachedString76());
-        Logger.Courant.a(f ? StringTable.mW() : StringTable.mv());
+        Logger.Courant.Informer(f ? StringTable.mW() : StringTable.mv());
     }
 
     public static string QuoteArgument(string valeur)
@@ -636,7 +636,7 @@ public sealed class InstallationContext
 
             if (observation == ExecutableReplacer.Observation.ArreteeEnErreur)
             {
-                Logger.Courant.A(StringTable.GetString4022(), null);
+                Logger.Courant.Signaler(StringTable.GetString4022(), null);
 
                 return false;
             }
@@ -688,7 +688,7 @@ public sealed class InstallationContext
 
         TryDelete(copieTemporaire);
 
-        Logger.Courant.A($"{StringTable.GetString4019()}{issue}{StringTable.GetString4020()}", null);
+        Logger.Courant.Signaler($"{StringTable.GetString4019()}{issue}{StringTable.GetString4020()}", null);
 
         return false;
     }

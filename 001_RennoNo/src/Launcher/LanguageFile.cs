@@ -40,7 +40,7 @@ public sealed class LanguageFile
             using FileStream fileStream = new FileStream(Chemin, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Write | FileShare.Delete);
             if (fileStream.Length > 64)
             {
-                Logger.Courant.A($"{"langue.txt"} depasse {64} octets; preference automatique appliquee.", null);
+                Logger.Courant.Signaler($"{"langue.txt"} depasse {64} octets; preference automatique appliquee.", null);
                 return PreferenceDeLangue.Automatique;
             }
 
@@ -64,7 +64,7 @@ public sealed class LanguageFile
         }
         catch (Exception ex2) when (ex2 is IOException || ex2 is UnauthorizedAccessException)
         {
-            Logger.Courant.A("Unable to read the saved language preference. Automatic preference applied.", ex2);
+            Logger.Courant.Signaler("Unable to read the saved language preference. Automatic preference applied.", ex2);
             return PreferenceDeLangue.Automatique;
         }
     }
@@ -78,12 +78,12 @@ public sealed class LanguageFile
             Directory.CreateDirectory(Dossier);
             File.WriteAllText(text, LanguagePreference.ToCode(preference), new UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
             File.Move(text, Chemin, overwrite: true);
-            Logger.Courant.a($"Language preference recorded: {LanguagePreference.ToCode(preference)} to {"langue.txt"}.");
+            Logger.Courant.Informer($"Language preference recorded: {LanguagePreference.ToCode(preference)} to {"langue.txt"}.");
             return true;
         }
         catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
         {
-            Logger.Courant.A("Unable to save the language preference.", ex);
+            Logger.Courant.Signaler("Unable to save the language preference.", ex);
             try
             {
                 File.Delete(text);

@@ -36,12 +36,12 @@ public sealed class Logger
 
     public void Log(string message, Exception? exception = null) => Ecrire("INFO", message, exception);
     public void Info(string message, Exception? exception = null) => Ecrire("INFO", message, exception);
-    public void a(string message, Exception? exception = null) => Ecrire("INFO", message, exception);
+    public void Informer(string message, Exception? exception = null) => Ecrire("INFO", message, exception);
     public void Debug(string message, Exception? exception = null) => Ecrire("DEBUG", message, exception);
     public void Warn(string message, Exception? exception = null) => Ecrire("WARN", message, exception);
     public void Warning(string message, Exception? exception = null) => Ecrire("WARN", message, exception);
     public void Avertir(string message, Exception? exception = null) => Ecrire("WARN", message, exception);
-    public void A(string message, Exception? exception) => Ecrire("WARN", message, exception);
+    public void Signaler(string message, Exception? exception) => Ecrire("WARN", message, exception);
     public void LogError(string message, Exception? exception) => Ecrire("ERROR", message, exception);
     public void Erreur(string message, Exception? exception) => Ecrire("ERROR", message, exception);
 

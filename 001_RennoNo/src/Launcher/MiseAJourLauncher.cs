@@ -45,7 +45,7 @@ public static class StreamCopier
                     message.AppendLiteral(" > ");
                     message.AppendFormatted(num);
                     message.AppendLiteral(" octet(s).");
-                    f.A(message.ToStringAndClear(), null);
+                    f.Signaler(message.ToStringAndClear(), null);
                     throw new InvalidDataException(Localizer.Translate("Le corps reçu est plus long que la charge utile annoncée par HTTP."));
                 }
             }

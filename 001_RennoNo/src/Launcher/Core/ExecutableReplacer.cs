@@ -107,7 +107,7 @@ public sealed class ExecutableReplacer
         if (aRemplacementTermine)
         {
             if (await EffacerFichierAsync(Executable, Tentatives, PauseEntreTentatives, horloge, jeton).ConfigureAwait(false)) return true;
-            Logger.Courant.A(StringTable.GetString4071(), null);
+            Logger.Courant.Signaler(StringTable.GetString4071(), null);
             return false;
         }
 
@@ -130,7 +130,7 @@ public sealed class ExecutableReplacer
             {
                 File.Copy(Ancien, temporaire, overwrite: true);
                 File.Move(temporaire, Executable, overwrite: true);
-                Logger.Courant.A(StringTable.GetString4073() + Path.GetFileName(Ancien) + StringTable.StringSlot1017(), erreur);
+                Logger.Courant.Signaler(StringTable.GetString4073() + Path.GetFileName(Ancien) + StringTable.StringSlot1017(), erreur);
                 return true;
             }
             catch (Exception exception) when (EstErreurFichierRemplacement(exception))
@@ -141,7 +141,7 @@ public sealed class ExecutableReplacer
             }
         }
 
-        Logger.Courant.a(StringTable.GetString4074() + Path.GetFileName(Ancien) + StringTable.CachedString70(), erreur);
+        Logger.Courant.Informer(StringTable.GetString4074() + Path.GetFileName(Ancien) + StringTable.CachedString70(), erreur);
         return false;
     }
 
@@ -286,7 +286,7 @@ public sealed class ExecutableReplacer
             }
             catch (Exception exception) when (exception is InvalidOperationException or Win32Exception or NotSupportedException)
             {
-                Logger.Courant.A(StringTable.GetString4070(), exception);
+                Logger.Courant.Signaler(StringTable.GetString4070(), exception);
                 return Observation.DelaiDepasse;
             }
             if (horloge.GetElapsedTime(debut) >= delaiDeDemarrage) return Observation.DelaiDepasse;

@@ -61,7 +61,7 @@ public sealed class GameMonitor
     } catch( Exception erreur ) {
       // Une demande de fermeture en échec laisse le jeu intact, mais
       // ne doit pas figer l'interface.
-      Logger.Courant.A( Resources.StringTable.GetString4084(),
+      Logger.Courant.Signaler( Resources.StringTable.GetString4084(),
         erreur );
       ferme = false;
     }
@@ -167,7 +167,7 @@ public sealed class GameMonitor
       try {
         ouvert = await Task.Run( () => verifierOuverture( chemin ) ).ConfigureAwait( true );
       } catch( Exception erreur ) {
-        Logger.Courant.A( Resources.StringTable.GetString4085(), erreur );
+        Logger.Courant.Signaler( Resources.StringTable.GetString4085(), erreur );
         ouvert = false;
       }
       if( Volatile.Read( ref generation ) != jeton ) {

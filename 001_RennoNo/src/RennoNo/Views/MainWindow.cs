@@ -154,7 +154,7 @@ public partial class MainWindow : Window
         _curseurs = new CursorOverlay(this, RenderContext.Horloge, () => Lumiere?.Eteint == true);
         Closed += (_, _) =>
         {
-            Logger.Courant.a($"images {RenderContext.Horloge.ImagesDonnees}, battements {RenderContext.Horloge.BattementsRecus} {Titre?.Bilan()} {Embleme?.Bilan()} {Cockpit?.Bilan()} {_curseurs.DescribeState()} {ImageDuFond.DeLaFenetre.Reserve.Describe()} {_sommeil?.DescribeState()}");
+            Logger.Courant.Informer($"images {RenderContext.Horloge.ImagesDonnees}, battements {RenderContext.Horloge.BattementsRecus} {Titre?.Bilan()} {Embleme?.Bilan()} {Cockpit?.Bilan()} {_curseurs.DescribeState()} {ImageDuFond.DeLaFenetre.Reserve.Describe()} {_sommeil?.DescribeState()}");
         };
         Closed += (_, _) => _curseurs.Dispose();
         Opened += (_, _) => Dispatcher.UIThread.Post(

@@ -178,7 +178,7 @@ public sealed class LueurDeLaTable : Control, IEffetVivant
             // Un décor qu'on n'arrive pas à peindre se RETIENT : le relancer
             // à chaque rendu noierait le journal sous la même faute.
             _enPanne = true;
-            Logger.Courant.A(
+            Logger.Courant.Signaler(
                 StringTable.GetString4189(), panne);
 
             return;
@@ -288,7 +288,7 @@ public sealed class LueurDeLaTable : Control, IEffetVivant
             // Une lueur qu’on n’arrive pas à peindre se retient : la repeindre
             // à chaque rendu noierait le journal sous la même faute.
             _enPanne = true;
-            Logger.Courant.A(StringTable.GetString4189(), e);
+            Logger.Courant.Signaler(StringTable.GetString4189(), e);
         }
     }
 
