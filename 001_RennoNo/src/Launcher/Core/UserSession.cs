@@ -65,8 +65,8 @@ public sealed class UserSession
                 return;
             }
             // base64url → base64 (RFC 4648) avant décodage.
-            string Supra = parts[1].Replace('-', '+').Replace('_', '/');
-            byte[] payloadBytes = Convert.FromBase64String(Supra.PadRight((Supra.Length + 3) / 4 * 4, '='));
+            string payloadBase64 = parts[1].Replace('-', '+').Replace('_', '/');
+            byte[] payloadBytes = Convert.FromBase64String(payloadBase64.PadRight((payloadBase64.Length + 3) / 4 * 4, '='));
             using System.Text.Json.JsonDocument payloadDocument = System.Text.Json.JsonDocument.Parse(payloadBytes);
             System.Text.Json.JsonElement root = payloadDocument.RootElement;
             if (root.TryGetProperty("sub", out System.Text.Json.JsonElement subElement)
