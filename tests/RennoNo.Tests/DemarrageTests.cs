@@ -95,12 +95,12 @@ public class DemarrageTests
             IssueDeLInstallation issue = chezLui.CheckInstallation();
             Assert.Equal(IssueDeLInstallation.ChezLui, issue);
             Assert.NotNull(chezLui.HandleArguments(issue, [InstallationContext.InstalledArgument], () => menu, ShortcutReader.IsShortcutTo));
-            Assert.Equal(chezLui.ExecutableCourant, ShortcutReader.A(raccourci));
+            Assert.Equal(chezLui.ExecutableCourant, ShortcutReader.LireLaCible(raccourci));
 
             // Renamed from the relay: a shortcut still aiming at the relay is pointed at this launcher.
             Assert.True(ShortcutReader.IsShortcutTo(raccourci, chezLui.ExecutableDuRelais, "relais"));
             Assert.Null(chezLui.HandleArguments(issue, [InstallationContext.RenamedArgument], () => menu, ShortcutReader.IsShortcutTo));
-            Assert.Equal(chezLui.ExecutableCourant, ShortcutReader.A(raccourci));
+            Assert.Equal(chezLui.ExecutableCourant, ShortcutReader.LireLaCible(raccourci));
         }
         finally
         {

@@ -140,7 +140,7 @@ public sealed class InstallationContext
     {
         get;
         init;
-    } = DiskSpaceProbe.A;
+    } = DiskSpaceProbe.MesurerLaPlaceLibre;
 
     /// <summary>
     /// La source du temps.
@@ -203,7 +203,7 @@ public sealed class InstallationContext
     {
         get;
         init;
-    } = ShortcutReader.A;
+    } = ShortcutReader.LireLaCible;
 
     /// <summary>
     /// Vrai si l'instance se trouve chez elle.
@@ -702,7 +702,7 @@ public sealed class InstallationContext
 
         await using (source.ConfigureAwait(false))
         {
-            DiskSpaceProbe.A(DossierDInstallation, source.Length, MesurerEspaceLibre);
+            DiskSpaceProbe.ExigerLaPlaceLibre(DossierDInstallation, source.Length, MesurerEspaceLibre);
 
             byte[] empreinte = await SHA256.HashDataAsync(source, arret).ConfigureAwait(false);
             string hexadecimal = Convert.ToHexString(empreinte);

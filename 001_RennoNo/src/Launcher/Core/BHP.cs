@@ -139,7 +139,7 @@ public sealed record InstallContext
         bool temoinAuDessus=false;
         try
         {
-            resolu=PathResolver.a(chemin);
+            resolu=PathResolver.ResoudreLesLiens(chemin);
             for(DirectoryInfo?dossier=Directory.GetParent(chemin);
                 dossier!=null;
                 dossier=dossier.Parent)

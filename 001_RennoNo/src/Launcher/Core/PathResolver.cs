@@ -7,7 +7,7 @@ internal static class PathResolver
     /// Résout chaque dossier lié du chemin, de la racine vers la feuille, jusqu'à sa cible finale ;
     /// null quand le chemin ne traverse aucun lien (aucun point de réanalyse).
     /// </summary>
-    public static string? a(string chemin)
+    public static string? ResoudreLesLiens(string chemin)
     {
         string complet = Path.GetFullPath(chemin);
         string racine = Path.GetPathRoot(complet) ?? string.Empty;

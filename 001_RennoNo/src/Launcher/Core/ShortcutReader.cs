@@ -15,7 +15,7 @@ public static class ShortcutReader
     private static readonly Guid ClasseDuLien = new("00021401-0000-0000-C000-000000000046");
 
     /// <summary>La cible du raccourci <paramref name="raccourci"/> ; vide s'il n'en porte aucune de locale.</summary>
-    public static string A(string raccourci)
+    public static string LireLaCible(string raccourci)
     {
         byte[] octets = File.ReadAllBytes(raccourci);
         if (octets.Length < TailleDEnTete || BitConverter.ToInt32(octets, 0) != TailleDEnTete || new Guid(octets.AsSpan(4, 16)) != ClasseDuLien)
