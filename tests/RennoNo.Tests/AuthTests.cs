@@ -248,7 +248,7 @@ public class AuthTests
         int sorties = 0;
         string racine = Directory.CreateTempSubdirectory().FullName;
         using var tableau = new DashboardViewModel(p.Session, p.Magasin,
-            new GameInstaller(ContentReader.ForInstaller(), new FileStore2(ContentReader.ForFileStore()), racine),
+            new GameInstaller(ContentReader.ForInstaller(), new JwksSignatureVerifier(ContentReader.ForKeySet()), racine),
             p.Auth, new CatalogClient(ContentReader.ForCatalog()), () => sorties++, () => { }, suiviDuJeu: suivi)
         {
             TextesAcceptes = () => true,
@@ -360,9 +360,9 @@ public class AuthTests
         var p = new Poste();
         p.Magasin.TryWriteToken("jeton-revoque");
         string donnees = Directory.CreateTempSubdirectory().FullName;
-        var installation = new GameInstaller(ContentReader.ForInstaller(), new FileStore2(ContentReader.ForFileStore()), donnees);
+        var installation = new GameInstaller(ContentReader.ForInstaller(), new JwksSignatureVerifier(ContentReader.ForKeySet()), donnees);
         var demarrage = new LauncherUpdater(installation,
-            new UpdateService(ContentReader.ForLauncher(), new FileStore2(ContentReader.ForFileStore()), KeyRing.EnTransition)
+            new UpdateService(ContentReader.ForLauncher(), new JwksSignatureVerifier(ContentReader.ForKeySet()), KeyRing.EnTransition)
             { DossierDuLauncher = donnees }, () => true);
         var textes = new AcceptanceStore(donnees, [LegalTextCatalog.Courants[0] with { Langue = Resources.StringTable.StringSlot819() }]);
         var fenetre = new MainWindowViewModel(new LauncherContext(p.Auth, p.Magasin, p.Session, installation, demarrage,

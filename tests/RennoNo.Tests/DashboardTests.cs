@@ -38,7 +38,7 @@ public class DashboardTests
         public Poste()
         {
             Magasin = new LastEmailStore(Path.Combine(Donnees, "profil"));
-            Installation = new GameInstaller(ContentReader.ForInstaller(), new FileStore2(ContentReader.ForFileStore()),
+            Installation = new GameInstaller(ContentReader.ForInstaller(), new JwksSignatureVerifier(ContentReader.ForKeySet()),
                 Path.Combine(Donnees, "jeu"));
             Suivi = new GameMonitor(_ => JeuOuvert, Horloge, _ => Task.FromResult(true));
         }
@@ -295,7 +295,7 @@ public class DashboardTests
     {
         using var p = await Poste.ConnecteAsync();
         var demarrage = new LauncherUpdater(p.Installation,
-            new UpdateService(ContentReader.ForLauncher(), new FileStore2(ContentReader.ForFileStore()), KeyRing.EnTransition)
+            new UpdateService(ContentReader.ForLauncher(), new JwksSignatureVerifier(ContentReader.ForKeySet()), KeyRing.EnTransition)
             { DossierDuLauncher = p.Donnees }, () => true);
         // One text to accept before the session (in the store's fallback language, a hidden string).
         var textes = new AcceptanceStore(p.Donnees, [LegalTextCatalog.Courants[0] with { Langue = Resources.StringTable.StringSlot819() }]);

@@ -30,7 +30,7 @@ public sealed class InstallationTests : IDisposable
     public async Task EnvelopeCheck_RefusesMalformedOrUnsignedEnvelopesOffline_AndWrapsAKeySetFailure()
     {
         var reseau = new Repondeur(HttpStatusCode.NotFound);
-        using var verificateur = new FileStore2(new HttpClient(reseau) { BaseAddress = new Uri("http://127.0.0.1/") });
+        using var verificateur = new JwksSignatureVerifier(new HttpClient(reseau) { BaseAddress = new Uri("http://127.0.0.1/") });
         var manifeste = "{\"version\":\"1.0\"}"u8.ToArray();
 
         Assert.False(await verificateur.VerifyEnvelopeAsync(manifeste, "pas du JSON"));

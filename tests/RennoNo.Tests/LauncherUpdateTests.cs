@@ -39,7 +39,7 @@ public sealed class LauncherUpdateTests : IDisposable
     private async Task<LauncherUpdater> AuDemarrageAsync(KeyRing trousseau, Func<bool>? desactivee = null)
     {
         await StandInServer.Shared();
-        var cles = new FileStore2(ContentReader.ForFileStore());
+        var cles = new JwksSignatureVerifier(ContentReader.ForKeySet());
         var service = new UpdateService(ContentReader.ForLauncher(), cles, trousseau) { DossierDuLauncher = dossier };
         return new LauncherUpdater(new GameInstaller(ContentReader.ForInstaller(), cles, Path.Combine(dossier, "donnees")), service, desactivee);
     }
@@ -80,7 +80,7 @@ public sealed class LauncherUpdateTests : IDisposable
         var session = new UserSession();
         // The store's fallback language is a hidden (empty) string: the text to accept is given in it.
         var contexte = new LauncherContext(new AuthService(ContentReader.ForAuth()), new LastEmailStore(dossier), session,
-            new GameInstaller(ContentReader.ForInstaller(), new FileStore2(ContentReader.ForFileStore()), Path.Combine(dossier, "donnees")),
+            new GameInstaller(ContentReader.ForInstaller(), new JwksSignatureVerifier(ContentReader.ForKeySet()), Path.Combine(dossier, "donnees")),
             demarrage, new CatalogClient(ContentReader.ForCatalog()), new ReportUploader(ContentReader.ForReports(), session),
             new LanguageFile(dossier), new AcceptanceStore(Path.Combine(dossier, "textes"),
                 [LegalTextCatalog.Courants[0] with { Langue = Resources.StringTable.StringSlot819() }]));

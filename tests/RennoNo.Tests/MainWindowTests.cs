@@ -56,7 +56,7 @@ public class MainWindowTests : IDisposable
     {
         await StandInServer.Shared();
         string dossier = Directory.CreateTempSubdirectory().FullName;
-        FileStore2 cles = new(ContentReader.ForFileStore());
+        JwksSignatureVerifier cles = new(ContentReader.ForKeySet());
         GameInstaller installation = new(ContentReader.ForInstaller(), cles, Path.Combine(dossier, "donnees"));
         LauncherUpdater demarrage = new(installation,
             new UpdateService(ContentReader.ForLauncher(), cles, KeyRing.EnTransition) { DossierDuLauncher = dossier }, () => true);

@@ -54,14 +54,14 @@ public sealed partial class GameInstaller
     public FileRemover Disque { get; init; } = FileRemover.DuPoste;
     public TimeSpan PauseEntreTentatives { get; init; } = TimeSpan.FromMilliseconds(500);
     private readonly HttpClient http;
-    private readonly FileStore2 verifier;
+    private readonly JwksSignatureVerifier verifier;
     private readonly string storageDirectory;
     private readonly string versionFile;
     private readonly string shaFile;
     private readonly string exePathFile;
     private readonly DataFolder dossier;
 
-    public GameInstaller(HttpClient http, FileStore2 verifier, string? storageDirectory = null, DataFolder? dossier = null)
+    public GameInstaller(HttpClient http, JwksSignatureVerifier verifier, string? storageDirectory = null, DataFolder? dossier = null)
     {
         this.http = http ?? throw new ArgumentNullException(nameof(http));
         this.verifier = verifier ?? throw new ArgumentNullException(nameof(verifier));

@@ -54,7 +54,7 @@ public static class ContentReader
     }
 
     /// Client à timeout intermédiaire : jeu de clés publiques.
-    public static HttpClient ForFileStore()
+    public static HttpClient ForKeySet()
     {
         return Creer(StringTable.StringSlot1107(), MediumTimeout);
     }

@@ -25,7 +25,7 @@ public sealed class UpdateService
     private readonly KeyRing _cles;
 
     /// <remarks>Les clés publiées par le serveur (<paramref name="verifier"/>) ne jugent pas le launcher : seul le trousseau épinglé le fait.</remarks>
-    public UpdateService(HttpClient http, FileStore2 verifier, KeyRing cles)
+    public UpdateService(HttpClient http, JwksSignatureVerifier verifier, KeyRing cles)
     {
         _http = http ?? throw new ArgumentNullException(nameof(http));
         ArgumentNullException.ThrowIfNull(verifier);

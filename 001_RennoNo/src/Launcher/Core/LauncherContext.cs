@@ -44,7 +44,7 @@ public sealed record LauncherContext(
         UserSession sessionJeu = new();
         ReportUploader rapporteur = new ReportUploader(ContentReader.ForReports(), sessionJeu);
         rapporteur.Register();
-        FileStore2 confidentialite = new FileStore2(ContentReader.ForFileStore());
+        JwksSignatureVerifier confidentialite = new JwksSignatureVerifier(ContentReader.ForKeySet());
         string racineDonnees = GameInstaller.GetDefaultStorageDirectory();
         Directory.CreateDirectory(racineDonnees);
         DataFolder epaveLauncher = new DataFolder(racineDonnees)

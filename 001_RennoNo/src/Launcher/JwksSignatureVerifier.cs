@@ -17,7 +17,7 @@ namespace Launcher;
 /// <summary>Vérifie une signature RS256/PKCS#1 v1.5 (Base64 standard) contre la clé
 /// publique publiée par le serveur. Le jeu de clés est téléchargé puis gardé en cache
 /// cinq minutes.</summary>
-public sealed class FileStore2 : IDisposable
+public sealed class JwksSignatureVerifier : IDisposable
 {
     private readonly HttpClient _http;
     /// <summary>
@@ -33,7 +33,7 @@ public sealed class FileStore2 : IDisposable
     private readonly List<RSA> _anciennesCles = new();
     private DateTimeOffset _expiration = DateTimeOffset.MinValue;
 
-    public FileStore2(HttpClient authHttp)
+    public JwksSignatureVerifier(HttpClient authHttp)
     {
         _http = authHttp ?? throw new ArgumentNullException(nameof(authHttp));
     }
