@@ -44,20 +44,20 @@ public sealed record LauncherContext(
         UserSession sessionJeu = new();
         ReportUploader rapporteur = new ReportUploader(ContentReader.ForReports(), sessionJeu);
         rapporteur.Register();
-        JwksSignatureVerifier confidentialite = new JwksSignatureVerifier(ContentReader.ForKeySet());
+        JwksSignatureVerifier verificateur = new JwksSignatureVerifier(ContentReader.ForKeySet());
         string racineDonnees = GameInstaller.GetDefaultStorageDirectory();
         Directory.CreateDirectory(racineDonnees);
-        DataFolder epaveLauncher = new DataFolder(racineDonnees)
+        DataFolder dossierDuJeu = new DataFolder(racineDonnees)
         {
             AnnoncerLaRacine = d => PathRedactor.DossierDuJeuChoisi = d
         };
-        GameInstaller installation = new GameInstaller(ContentReader.ForInstaller(), confidentialite, racineDonnees, epaveLauncher);
-        UpdateService televersements = new UpdateService(ContentReader.ForLauncher(), confidentialite, KeyRing.DuLauncher)
+        GameInstaller installation = new GameInstaller(ContentReader.ForInstaller(), verificateur, racineDonnees, dossierDuJeu);
+        UpdateService misesAJour = new UpdateService(ContentReader.ForLauncher(), verificateur, KeyRing.DuLauncher)
         {
             LibererLaPlace = () => Program.Instance?.ReleaseSlot(),
             ReprendreLaPlace = () => Program.Instance?.ResumeSlot()
         };
-        LauncherUpdater demarrage = new LauncherUpdater(installation, televersements);
+        LauncherUpdater demarrage = new LauncherUpdater(installation, misesAJour);
         MusicPlayer musique = MusicPlayer.Create();
 
         return new LauncherContext(
