@@ -202,13 +202,13 @@ public sealed class ThroughputEstimator
 }
 public sealed record RefusalRecord(
     IssueDuChoix Issue,
-    RefusalRecord2? Refus,
+    RefusalReason? Refus,
     string? Chemin,
     string? AncienneGardee)
 {
     internal static RefusalRecord Refused(MotifDeRefus motif, params string[] arguments) =>
-        new(IssueDuChoix.Refuse, RefusalRecord2.Create(motif, arguments), null, null);
+        new(IssueDuChoix.Refuse, RefusalReason.Create(motif, arguments), null, null);
 
-    internal static RefusalRecord FromReason(RefusalRecord2 refus) =>
+    internal static RefusalRecord FromReason(RefusalReason refus) =>
         new(IssueDuChoix.Refuse, refus, null, null);
 }

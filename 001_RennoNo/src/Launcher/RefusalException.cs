@@ -8,13 +8,13 @@ namespace Launcher;
 /// </summary>
 /// <param name="Motif">Motif du refus.</param>
 /// <param name="Arguments">Paramètres du message.</param>
-public sealed record RefusalRecord2(
+public sealed record RefusalReason(
     MotifDeRefus Motif,
     IReadOnlyList<string> Arguments)
 {
-    public static RefusalRecord2 Create(MotifDeRefus motif, params string[] arguments)
+    public static RefusalReason Create(MotifDeRefus motif, params string[] arguments)
     {
-        return new RefusalRecord2(motif, arguments);
+        return new RefusalReason(motif, arguments);
     }
 
     /// <inheritdoc />
@@ -35,30 +35,30 @@ public sealed record RefusalRecord2(
 /// </summary>
 public sealed partial class RefusalException : IOException
 {
-    private readonly RefusalRecord2 _refus;
+    private readonly RefusalReason _refus;
 
-    public RefusalException() : this(RefusalRecord2.Create(MotifDeRefus.Illisible, Array.Empty<string>()))
+    public RefusalException() : this(RefusalReason.Create(MotifDeRefus.Illisible, Array.Empty<string>()))
     {
     }
 
     public RefusalException(string message) : base(message)
     {
-        _refus = RefusalRecord2.Create(MotifDeRefus.Illisible, Array.Empty<string>());
+        _refus = RefusalReason.Create(MotifDeRefus.Illisible, Array.Empty<string>());
     }
 
     public RefusalException(string message, Exception innerException) : base(message, innerException)
     {
-        _refus = RefusalRecord2.Create(MotifDeRefus.Illisible, Array.Empty<string>());
+        _refus = RefusalReason.Create(MotifDeRefus.Illisible, Array.Empty<string>());
     }
 
-    public RefusalException(RefusalRecord2 refus) : base(refus.ToString())
+    public RefusalException(RefusalReason refus) : base(refus.ToString())
     {
         _refus = refus;
     }
 
-    public RefusalException(MotifDeRefus motif, params string[] arguments) : this(RefusalRecord2.Create(motif, arguments))
+    public RefusalException(MotifDeRefus motif, params string[] arguments) : this(RefusalReason.Create(motif, arguments))
     {
     }
 
-    public RefusalRecord2 Refus => _refus;
+    public RefusalReason Refus => _refus;
 }

@@ -281,7 +281,7 @@ public sealed record InstallContext
         };
     }
 }
-public sealed record PathAcceptance(string Chemin,RefusalRecord2 Refus)
+public sealed record PathAcceptance(string Chemin,RefusalReason Refus)
 {
     public bool Accepte
     {

@@ -58,14 +58,14 @@ public static class PathValidator
         }
         if (racine.Length == 0)
         {
-            return new PathAcceptance(null, RefusalRecord2.Create(MotifDeRefus.Illisible, []));
+            return new PathAcceptance(null, RefusalReason.Create(MotifDeRefus.Illisible, []));
         }
         return CheckLaunchPermission(racine, lireCapacites(racine)!);
     }
 
     public static PathAcceptance NormalizePath(string? brut, bool cheminsWindows)
     {
-        PathAcceptance refus = new(null, RefusalRecord2.Create(MotifDeRefus.Illisible, []));
+        PathAcceptance refus = new(null, RefusalReason.Create(MotifDeRefus.Illisible, []));
         if (string.IsNullOrEmpty(brut) || brut.Any(static c => c < ' '))
         {
             return refus;
@@ -102,7 +102,7 @@ public static class PathValidator
         }
         if (cheminW.StartsWith(StringTable.Mi(), System.StringComparison.Ordinal))
         {
-            return new PathAcceptance(null, RefusalRecord2.Create(MotifDeRefus.Reseau, []));
+            return new PathAcceptance(null, RefusalReason.Create(MotifDeRefus.Reseau, []));
         }
         if (cheminW.Length < 3 || !char.IsAsciiLetter(cheminW[0])
             || cheminW[1] != ':' || cheminW[2] != '\\')
@@ -158,7 +158,7 @@ public static class PathValidator
     public static PathAcceptance CheckLaunchPermission(string? racine, InstallContext capacites)
     {
         System.Func<MotifDeRefus, string[], PathAcceptance> refuser =
-            (d, v) => new PathAcceptance(racine, RefusalRecord2.Create(d, v));
+            (d, v) => new PathAcceptance(racine, RefusalReason.Create(d, v));
         System.ArgumentNullException.ThrowIfNull(capacites, StringTable.pH());
         char sep = capacites.CheminsWindows ? '\\' : '/';
         if (!NormalizePath(racine, capacites.CheminsWindows).Accepte)

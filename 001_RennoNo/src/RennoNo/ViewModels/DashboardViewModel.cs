@@ -1929,7 +1929,7 @@ public partial class DashboardViewModel : ViewModelBase, IDisposable, IActionDeL
     /// <summary>
     /// La phrase d'un refus : chaque motif nomme ses grandeurs avant de dire quoi faire.
     /// </summary>
-    public static string PhraseDuRefus(RefusalRecord2 refus)
+    public static string PhraseDuRefus(RefusalReason refus)
     {
         // Throws on null. Each motif selects its own text, and the formatted ones take the
         // refusal's arguments by position.
