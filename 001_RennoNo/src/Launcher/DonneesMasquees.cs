@@ -7,11 +7,11 @@ namespace Launcher;
 internal static class DonneesMasquees
 {
     /// <summary>Les dossiers de données du launcher sous un profil (Windows, Linux, macOS).</summary>
-    public const string PersonnelJetons =
+    public const string DonneesDuLauncher =
         @"(?i)(?:[A-Z]:\\Users\\[^\\/:*?""<>|\r\n]+\\AppData\\(?:Local|Roaming)\\RennoNo|/home/[^/\s]+/\.local/share/RennoNo|/Users/[^/\s]+/Library/Application Support/RennoNo)";
 
     /// <summary>Une adresse IPv4, ou IPv6 complète.</summary>
-    public const string ReseauJetons =
+    public const string AdressesIp =
         @"\b(?:(?:25[0-5]|2[0-4]\d|1?\d?\d)\.){3}(?:25[0-5]|2[0-4]\d|1?\d?\d)\b|\b(?:[0-9A-Fa-f]{1,4}:){7}[0-9A-Fa-f]{1,4}\b";
 
     /// <summary>Un dossier de profil, quel que soit le poste d'où vient la trace.</summary>
@@ -22,7 +22,7 @@ internal static class DonneesMasquees
     public const string UncHotes = @"\\\\[^\\/\s""']+";
 
     /// <summary>L'hôte d'une adresse web : le schéma reste.</summary>
-    public const string ChemineDomaines = @"(?i)(?<prefixe>\b(?:https?|wss?|ftp)://)[^/\s:?#""']+";
+    public const string HotesDesAdresses = @"(?i)(?<prefixe>\b(?:https?|wss?|ftp)://)[^/\s:?#""']+";
 
     /// <summary>Un nom d'hôte de réseau local, hors de toute adresse.</summary>
     public const string DomainesNus =
@@ -40,5 +40,5 @@ internal static class DonneesMasquees
         @"[A-Za-z0-9._%+-]+@[A-Za-z0-9-]+(?:\.[A-Za-z0-9-]+)*\.[A-Za-z]{2,}|\b[A-Z][A-Z0-9-]{1,14}\\[A-Za-z][A-Za-z0-9._-]{0,19}(?![\\A-Za-z0-9._-])";
 
     /// <summary>L'identifiant de sécurité d'un compte Windows, tel qu'il nomme les racines DPAPI.</summary>
-    public const string DpapiRacinesAbsentes = @"\bS-1-5-21(?:-\d+){1,4}\b";
+    public const string SidDeCompte = @"\bS-1-5-21(?:-\d+){1,4}\b";
 }

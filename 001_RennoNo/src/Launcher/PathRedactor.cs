@@ -28,13 +28,13 @@ public static class PathRedactor
     /// </summary>
     private static readonly TimeSpan Limite_patience = TimeSpan.FromMilliseconds(250);
 
-    private static readonly Regex PersonnelJetons = new(
-        DonneesMasquees.PersonnelJetons,
+    private static readonly Regex DonneesDuLauncher = new(
+        DonneesMasquees.DonneesDuLauncher,
         RegexOptions.CultureInvariant,
         Limite_patience);
 
-    private static readonly Regex ReseauJetons = new(
-        DonneesMasquees.ReseauJetons,
+    private static readonly Regex AdressesIp = new(
+        DonneesMasquees.AdressesIp,
         RegexOptions.CultureInvariant,
         Limite_patience);
 
@@ -48,8 +48,8 @@ public static class PathRedactor
         RegexOptions.CultureInvariant,
         Limite_patience);
 
-    private static readonly Regex ChemineDomaines = new(
-        DonneesMasquees.ChemineDomaines,
+    private static readonly Regex HotesDesAdresses = new(
+        DonneesMasquees.HotesDesAdresses,
         RegexOptions.CultureInvariant,
         Limite_patience);
 
@@ -73,8 +73,8 @@ public static class PathRedactor
         RegexOptions.CultureInvariant,
         Limite_patience);
 
-    private static readonly Regex DpapiRacinesAbsentes = new(
-        DonneesMasquees.DpapiRacinesAbsentes,
+    private static readonly Regex SidDeCompte = new(
+        DonneesMasquees.SidDeCompte,
         RegexOptions.CultureInvariant,
         Limite_patience);
 
@@ -100,12 +100,12 @@ public static class PathRedactor
 
         try
         {
-            var resultat = MasquerErrances(texte, dossierDuJeu);
-            resultat = PersonnelJetons.Replace(resultat, GameFolderPlaceholder);
+            var resultat = MasquerJeuEtProfil(texte, dossierDuJeu);
+            resultat = DonneesDuLauncher.Replace(resultat, GameFolderPlaceholder);
             resultat = JetonsDomainesComptes.Replace(resultat, Etiquette_masquee);
-            resultat = ReseauJetons.Replace(resultat, Etiquette_masquee);
-            resultat = DpapiRacinesAbsentes.Replace(resultat, Etiquette_masquee);
-            resultat = ChemineDomaines.Replace(
+            resultat = AdressesIp.Replace(resultat, Etiquette_masquee);
+            resultat = SidDeCompte.Replace(resultat, Etiquette_masquee);
+            resultat = HotesDesAdresses.Replace(
                 resultat, m => (m.Groups["prefixe"].Success ? m.Groups["prefixe"].Value : string.Empty) + Etiquette_masquee);
             resultat = DomainesNus.Replace(
                 resultat, m => (m.Groups["prefixe"].Success ? m.Groups["prefixe"].Value : string.Empty) + Etiquette_masquee);
@@ -121,7 +121,7 @@ public static class PathRedactor
         }
     }
 
-    private static string MasquerErrances(string texte, string? dossierDuJeu)
+    private static string MasquerJeuEtProfil(string texte, string? dossierDuJeu)
     {
         // Le dossier du jeu d'abord : il surmonte les jetons communs du poste.
         string resultat;
