@@ -53,57 +53,57 @@ public sealed class ShutterGeometry
 	public System.Collections.Generic.IReadOnlyList<SkiaSharp.SKRect> ZonesDuBord => edgeZones;
 
 	/// <summary>Ajoute un tracé extérieur qui touche le bord.</summary>
-	internal void AddOutlineWithEdge(SkiaSharp.SKPoint[] d)
+	internal void AddOutlineWithEdge(SkiaSharp.SKPoint[] trace)
 	{
-		outlines.Add(d);
-		edgeOutlines.Add(d);
+		outlines.Add(trace);
+		edgeOutlines.Add(trace);
 	}
 
 	/// <summary>Ajoute le tracé extérieur d'une colonne.</summary>
-	internal void AddOutlineSingleColumn(SkiaSharp.SKPoint[] d)
+	internal void AddOutlineSingleColumn(SkiaSharp.SKPoint[] trace)
 	{
-		outlines.Add(d);
+		outlines.Add(trace);
 		AUneColonne = true;
 	}
 
 	/// <summary>Ajoute une face.</summary>
-	internal void AddFace(SkiaSharp.SKPoint[] d) => faces.Add(d);
+	internal void AddFace(SkiaSharp.SKPoint[] face) => faces.Add(face);
 
 	/// <summary>Ajoute un filet.</summary>
-	internal void AddFillet(SkiaSharp.SKPoint d, SkiaSharp.SKPoint e, System.Single f) => fillets.Add((d, e, f));
+	internal void AddFillet(SkiaSharp.SKPoint debut, SkiaSharp.SKPoint fin, System.Single force) => fillets.Add((debut, fin, force));
 
 	/// <summary>Ajoute un losange gravé.</summary>
-	internal void AddGraveDiamond(SkiaSharp.SKPoint[] d) => graveDiamonds.Add(d);
+	internal void AddGraveDiamond(SkiaSharp.SKPoint[] losange) => graveDiamonds.Add(losange);
 
 	/// <summary>Ajoute un joint.</summary>
-	internal void AddJoint(SkiaSharp.SKPoint d, SkiaSharp.SKPoint e) => joints.Add((d, e));
+	internal void AddJoint(SkiaSharp.SKPoint debut, SkiaSharp.SKPoint fin) => joints.Add((debut, fin));
 
 	/// <summary>Ajoute une zone qui touche le bord, bornée par la surface donnée.</summary>
-	internal void AddZone(System.Single d, System.Single e, System.Single f, System.Single g, System.Single h, System.Single i)
+	internal void AddZone(System.Single gauche, System.Single haut, System.Single droite, System.Single bas, System.Single largeur, System.Single hauteur)
 	{
-		SkiaSharp.SKRect j = new(
-			System.Math.Max(0f, d),
-			System.Math.Max(0f, e),
-			System.Math.Min(h, f),
-			System.Math.Min(i, g));
-		if (j.Width > 0f && j.Height > 0f)
+		SkiaSharp.SKRect zone = new(
+			System.Math.Max(0f, gauche),
+			System.Math.Max(0f, haut),
+			System.Math.Min(largeur, droite),
+			System.Math.Min(hauteur, bas));
+		if (zone.Width > 0f && zone.Height > 0f)
 		{
-			zones.Add(j);
-			edgeZones.Add(j);
+			zones.Add(zone);
+			edgeZones.Add(zone);
 		}
 	}
 
 	/// <summary>Ajoute une zone, bornée par la surface donnée.</summary>
-	internal void AddZoneWithoutEdge(System.Single d, System.Single e, System.Single f, System.Single g, System.Single h, System.Single i)
+	internal void AddZoneWithoutEdge(System.Single gauche, System.Single haut, System.Single droite, System.Single bas, System.Single largeur, System.Single hauteur)
 	{
-		SkiaSharp.SKRect j = new(
-			System.Math.Max(0f, d),
-			System.Math.Max(0f, e),
-			System.Math.Min(h, f),
-			System.Math.Min(i, g));
-		if (j.Width > 0f && j.Height > 0f)
+		SkiaSharp.SKRect zone = new(
+			System.Math.Max(0f, gauche),
+			System.Math.Max(0f, haut),
+			System.Math.Min(largeur, droite),
+			System.Math.Min(hauteur, bas));
+		if (zone.Width > 0f && zone.Height > 0f)
 		{
-			zones.Add(j);
+			zones.Add(zone);
 		}
 	}
 }

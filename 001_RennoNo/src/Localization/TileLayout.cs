@@ -90,62 +90,62 @@ public readonly record struct TileLayout(double ToileX, double ToileY, double To
 	public bool Vide => Toile <= 0;
 
 	/// <summary>Retourne le retrait correspondant à une largeur.</summary>
-	public static double InsetFor(double d) => ScaleFactor * d + ScaleOffset;
+	public static double InsetFor(double largeur) => ScaleFactor * largeur + ScaleOffset;
 
 	/// <summary>Le point de fuite de la perspective, à partir des bords de la toile.</summary>
-	public static (double, double) ComputeOffset(double d, double e)
+	public static (double, double) ComputeOffset(double largeur, double hauteur)
 	{
-		Viewport f = Viewport.Fit(d, e);
-		if (f.Vide)
+		Viewport emprise = Viewport.Fit(largeur, hauteur);
+		if (emprise.Vide)
 		{
-			return (HalfOrZero(d), HalfOrZero(e));
+			return (HalfOrZero(largeur), HalfOrZero(hauteur));
 		}
-		return (f.X + 0.5074 * f.Largeur, f.Y + 0.1915 * f.Hauteur);
+		return (emprise.X + 0.5074 * emprise.Largeur, emprise.Y + 0.1915 * emprise.Hauteur);
 	}
 
 	/// <summary>
 	/// Ajuste la toile à la surface donnée.
 	/// </summary>
-	public static TileLayout Fit(double d, double e, double f)
+	public static TileLayout Fit(double largeur, double hauteur, double echelle)
 	{
-		Viewport g = Viewport.Fit(d, e);
-		if (g.Vide)
+		Viewport emprise = Viewport.Fit(largeur, hauteur);
+		if (emprise.Vide)
 		{
 			return default;
 		}
-		double h = g.Hauteur;
-		double r = g.Y;
-		double i = 0.3064516129032258 * h;
-		double j = r + 0.0064516129032258064 * h;
-		double k = i;
-		if (f > 0.0)
+		double hauteurRendue = emprise.Hauteur;
+		double hautRendu = emprise.Y;
+		double toileParDefaut = 0.3064516129032258 * hauteurRendue;
+		double hautParDefaut = hautRendu + 0.0064516129032258064 * hauteurRendue;
+		double toile = toileParDefaut;
+		if (echelle > 0.0)
 		{
-			k = System.Math.Min(k, MaxFitHeight / f);
+			toile = System.Math.Min(toile, MaxFitHeight / echelle);
 		}
-		double l = 0.9509803921568627;
-		double m = (InsetFor(d) - 16.0 - d / 2.0) / l;
-		if (m > 0.0 && m < k)
+		double rapportDeLargeur = 0.9509803921568627;
+		double toileSelonLaLargeur = (InsetFor(largeur) - 16.0 - largeur / 2.0) / rapportDeLargeur;
+		if (toileSelonLaLargeur > 0.0 && toileSelonLaLargeur < toile)
 		{
-			k = m;
+			toile = toileSelonLaLargeur;
 		}
-		double s = r + 0.1915 * h;
-		double t = s - (s - j) / i * k;
-		double n = k / 204.0;
-		double o = 0.0732421875 * k;
-		double p = System.Math.Max(t, 4.0 + 5.368421052631579 * n - o);
+		double fuiteY = hautRendu + 0.1915 * hauteurRendue;
+		double hautEnPerspective = fuiteY - (fuiteY - hautParDefaut) / toileParDefaut * toile;
+		double unite = toile / 204.0;
+		double retrait = 0.0732421875 * toile;
+		double toileY = System.Math.Max(hautEnPerspective, 4.0 + 5.368421052631579 * unite - retrait);
 
-		return new TileLayout((d - k) / 2.0, p, k);
+		return new TileLayout((largeur - toile) / 2.0, toileY, toile);
 	}
 
 	/// <summary>
 	/// Retourne la moitié d'une valeur positive et finie, sinon zéro.
 	/// </summary>
-	internal static double HalfOrZero(double d)
+	internal static double HalfOrZero(double valeur)
 	{
-		if (!(d > 0) || !double.IsFinite(d))
+		if (!(valeur > 0) || !double.IsFinite(valeur))
 		{
 			return 0;
 		}
-		return d / 2;
+		return valeur / 2;
 	}
 }
