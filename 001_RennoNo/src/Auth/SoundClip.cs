@@ -14,8 +14,8 @@ public sealed record SoundClip(
     /// <summary>
     /// Le support du son d'un geste
     /// </summary>
-    public float[] SamplesFor(SonDuLauncher aa)
-        => aa == SonDuLauncher.Clic ? Clic : Survol;
+    public float[] SamplesFor(SonDuLauncher son)
+        => son == SonDuLauncher.Clic ? Clic : Survol;
 
     /// <summary>
     /// Le son rendu au survol

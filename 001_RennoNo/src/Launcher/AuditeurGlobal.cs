@@ -170,9 +170,9 @@ public sealed class ThroughputEstimator
     public double OctetsParSeconde { get; private set; }
     /// <summary>Secondes restantes estimées, -1 si indisponible ou au-delà de <see cref="MaxEstimate"/>.</summary>
     public double SecondesRestantes { get; private set; } = -1;
-    /// <summary>Enregistre un offset ou un cumul d'octets. <paramref name="totalOcteis"/> sert au
+    /// <summary>Enregistre un offset ou un cumul d'octets. <paramref name="totalOctets"/> sert au
     /// calcul du temps restant.</summary>
-    public void RecordSample(long offsetOuCumule, long totalOcteis)
+    public void RecordSample(long offsetOuCumule, long totalOctets)
     {
         if (offsetOuCumule < dernierOctets)
             Reset();
@@ -186,10 +186,10 @@ public sealed class ThroughputEstimator
         OctetsParSeconde = dt >= MinElapsed && offsetOuCumule > octetsAncien
             ? (offsetOuCumule - octetsAncien) / dt.TotalSeconds
             : 0;
-        double ratioRestant = OctetsParSeconde > 0 && totalOcteis > offsetOuCumule
-            ? (totalOcteis - offsetOuCumule) / OctetsParSeconde
+        double secondesRestantes = OctetsParSeconde > 0 && totalOctets > offsetOuCumule
+            ? (totalOctets - offsetOuCumule) / OctetsParSeconde
             : -1;
-        SecondesRestantes = ratioRestant > MaxEstimate.TotalSeconds ? -1 : ratioRestant;
+        SecondesRestantes = secondesRestantes > MaxEstimate.TotalSeconds ? -1 : secondesRestantes;
     }
     /// <summary>Reset à la valeur de réinitialisation (fenêtre, dernier, OctetsParSeconde=0, ETA=-1).</summary>
     public void Reset()

@@ -464,8 +464,8 @@ public sealed class InstallationContext
         if (!LauncherPlacement.IsSameInstallPath(cible, ExecutableDuRelais))
             return;
 
-        bool f = creer(raccourci, ExecutableCourant, StringTable.CachedString76());
-        Logger.Courant.Informer(f ? StringTable.mW() : StringTable.mv());
+        bool fait = creer(raccourci, ExecutableCourant, StringTable.CachedString76());
+        Logger.Courant.Informer(fait ? StringTable.mW() : StringTable.mv());
     }
 
     public static string QuoteArgument(string valeur)

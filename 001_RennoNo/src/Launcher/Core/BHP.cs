@@ -240,8 +240,8 @@ public sealed record InstallContext
         ];
         bool admin;
         {
-            using WindowsIdentity juton=WindowsIdentity.GetCurrent();
-            admin=new WindowsPrincipal(juton).IsInRole(
+            using WindowsIdentity identite=WindowsIdentity.GetCurrent();
+            admin=new WindowsPrincipal(identite).IsInRole(
                 WindowsBuiltInRole.Administrator);
         }
         return new InstallContext
