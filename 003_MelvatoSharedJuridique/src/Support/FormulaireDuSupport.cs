@@ -138,34 +138,34 @@ public static class FormulaireDuSupport
         string? reponse,
         IReadOnlyCollection<string>? domainesInterditsEnPlus = null)
     {
-        var detaillee = SansBlanc(reponse);
+        var reponseNette = SansBlanc(reponse);
 
-        if (detaillee is not null)
+        if (reponseNette is not null)
         {
-            if (!AdresseStricte(detaillee))
+            if (!AdresseStricte(reponseNette))
             {
                 return RefusDuFormulaire.AdresseDeReponseInvalide;
             }
 
-            return EstDeNosDomaines(detaillee, domainesInterditsEnPlus)
+            return EstDeNosDomaines(reponseNette, domainesInterditsEnPlus)
                 ? RefusDuFormulaire.AdresseDeReponseDeNosDomaines
                 : RefusDuFormulaire.Aucun;
         }
 
-        var detaillee2 = SansBlanc(adresse);
-        var trebuche = detaillee2 is null
-            || !AdresseStricte(detaillee2)
-            || EstDeNosDomaines(detaillee2, domainesInterditsEnPlus);
+        var adresseNette = SansBlanc(adresse);
+        var inutilisable = adresseNette is null
+            || !AdresseStricte(adresseNette)
+            || EstDeNosDomaines(adresseNette, domainesInterditsEnPlus);
 
-        return trebuche ? RefusDuFormulaire.AdresseDeReponseRequise : RefusDuFormulaire.Aucun;
+        return inutilisable ? RefusDuFormulaire.AdresseDeReponseRequise : RefusDuFormulaire.Aucun;
     }
 
     /// <summary>Le pseudo : rien s'il n'y en a pas, sinon un pseudo valide.</summary>
     public static RefusDuFormulaire JugerLePseudo(string? pseudo)
     {
-        var detaille = SansBlanc(pseudo);
+        var net = SansBlanc(pseudo);
 
-        return detaille is null || PseudoValide(detaille)
+        return net is null || PseudoValide(net)
             ? RefusDuFormulaire.Aucun
             : RefusDuFormulaire.PseudoInvalide;
     }
@@ -173,9 +173,9 @@ public static class FormulaireDuSupport
     /// <summary>Le numero du compte : rien s'il n'y en a pas, sinon les huit premiers caracteres hexadecimaux.</summary>
     public static RefusDuFormulaire JugerLIdentifiantDuCompte(string? identifiant)
     {
-        var detaille = SansBlanc(identifiant);
+        var net = SansBlanc(identifiant);
 
-        return detaille is null || IdentifiantDuCompteLisible(detaille) is not null
+        return net is null || IdentifiantDuCompteLisible(net) is not null
             ? RefusDuFormulaire.Aucun
             : RefusDuFormulaire.IdentifiantDuCompteInvalide;
     }
@@ -185,14 +185,14 @@ public static class FormulaireDuSupport
     /// </summary>
     public static string? IdentifiantDuCompteLisible(string? identifiant)
     {
-        var detaille = SansBlanc(identifiant);
+        var net = SansBlanc(identifiant);
 
-        if (detaille is null || detaille.Length != IdentifiantDuCompteLongueur)
+        if (net is null || net.Length != IdentifiantDuCompteLongueur)
         {
             return null;
         }
 
-        foreach (var c in detaille)
+        foreach (var c in net)
         {
             if (!char.IsAsciiHexDigit(c))
             {
@@ -200,7 +200,7 @@ public static class FormulaireDuSupport
             }
         }
 
-        return detaille.ToUpperInvariant();
+        return net.ToUpperInvariant();
     }
 
     /// <summary>Le numero court du compte : les huit premiers caracteres de l'UUID, majuscules, sans tirets.</summary>
@@ -213,23 +213,23 @@ public static class FormulaireDuSupport
     /// <summary>Verifie une adresse de compte, plus largement qu'une adresse de reponse : un seul arobas, rien d'invisible, un point dans le domaine.</summary>
     public static bool AdresseDeCompteValide(string? adresse)
     {
-        var detaillee = SansBlanc(adresse);
+        var nette = SansBlanc(adresse);
 
-        if (detaillee is null || detaillee.Length < AdresseLongueurMinimale || detaillee.Length > AdresseLongueurMaximale)
+        if (nette is null || nette.Length < AdresseLongueurMinimale || nette.Length > AdresseLongueurMaximale)
         {
             return false;
         }
 
         // Un seul arobas, ni en tete ni en queue.
-        var separateur = detaillee.IndexOf('@', StringComparison.Ordinal);
+        var separateur = nette.IndexOf('@', StringComparison.Ordinal);
 
-        if (separateur <= 0 || separateur != detaillee.LastIndexOf('@') || separateur == detaillee.Length - 1)
+        if (separateur <= 0 || separateur != nette.LastIndexOf('@') || separateur == nette.Length - 1)
         {
             return false;
         }
 
         // Pas de blanc ni d'invisible.
-        foreach (var c in detaillee)
+        foreach (var c in nette)
         {
             if (EstInvisibleOuBlanc(c))
             {
@@ -237,7 +237,7 @@ public static class FormulaireDuSupport
             }
         }
 
-        var domaine = detaillee.AsSpan(separateur + 1);
+        var domaine = nette.AsSpan(separateur + 1);
 
         for (var i = 1; i < domaine.Length - 1; i++)
         {
@@ -255,19 +255,19 @@ public static class FormulaireDuSupport
     /// </summary>
     public static bool AdresseStricte(string? adresse)
     {
-        var detaillee = SansBlanc(adresse);
+        var nette = SansBlanc(adresse);
 
-        if (detaillee is null || detaillee.Length < AdresseLongueurMinimale || detaillee.Length > AdresseLongueurMaximale)
+        if (nette is null || nette.Length < AdresseLongueurMinimale || nette.Length > AdresseLongueurMaximale)
         {
             return false;
         }
 
-        var separateur = detaillee.IndexOf('@', StringComparison.Ordinal);
+        var separateur = nette.IndexOf('@', StringComparison.Ordinal);
 
         return separateur > 0
-            && separateur == detaillee.LastIndexOf('@')
-            && PartieLocaleStricte(detaillee.AsSpan(0, separateur))
-            && DomaineStrict(detaillee.AsSpan(separateur + 1));
+            && separateur == nette.LastIndexOf('@')
+            && PartieLocaleStricte(nette.AsSpan(0, separateur))
+            && DomaineStrict(nette.AsSpan(separateur + 1));
     }
 
     /// <summary>Dit si l'adresse est sous l'un de nos domaines, ou de ceux donnes en plus, sous-domaines compris.</summary>
@@ -327,25 +327,25 @@ public static class FormulaireDuSupport
     /// <summary>Rend la version sans blancs autour si elle a la forme attendue, nul sinon : ce sont des valeurs ecrites, jamais comparees.</summary>
     public static string? VersionLisible(string? version)
     {
-        var detaillee = version?.Trim();
+        var nette = version?.Trim();
 
-        if (string.IsNullOrEmpty(detaillee) || detaillee.Length > VersionLongueurMaximale)
+        if (string.IsNullOrEmpty(nette) || nette.Length > VersionLongueurMaximale)
         {
             return null;
         }
 
         // Trois nombres au plus, separes de points.
-        var curseur = ApresDesChiffres(detaillee, 0);
+        var curseur = ApresDesChiffres(nette, 0);
         var nombres = 1;
 
-        while (curseur > 0 && curseur < detaillee.Length && detaillee[curseur] == '.')
+        while (curseur > 0 && curseur < nette.Length && nette[curseur] == '.')
         {
             if (++nombres > VersionNombresAuPlus)
             {
                 return null;
             }
 
-            curseur = ApresDesChiffres(detaillee, curseur + 1);
+            curseur = ApresDesChiffres(nette, curseur + 1);
         }
 
         if (curseur < 0)
@@ -354,9 +354,9 @@ public static class FormulaireDuSupport
         }
 
         // Puis des suffixes, ouverts chacun par + ou - et un mot de lettres, chiffres ou traits bas.
-        while (curseur < detaillee.Length)
+        while (curseur < nette.Length)
         {
-            var c = detaillee[curseur];
+            var c = nette[curseur];
 
             if (c != '+' && c != '-')
             {
@@ -366,8 +366,8 @@ public static class FormulaireDuSupport
             var debut = curseur + 1;
             curseur = debut;
 
-            while (curseur < detaillee.Length
-                && (char.IsAsciiLetterOrDigit(detaillee[curseur]) || detaillee[curseur] == '_'))
+            while (curseur < nette.Length
+                && (char.IsAsciiLetterOrDigit(nette[curseur]) || nette[curseur] == '_'))
             {
                 curseur++;
             }
@@ -378,9 +378,9 @@ public static class FormulaireDuSupport
             }
 
             // Un nombre apres chaque point qui suit le mot.
-            while (curseur < detaillee.Length && detaillee[curseur] == '.')
+            while (curseur < nette.Length && nette[curseur] == '.')
             {
-                curseur = ApresDesChiffres(detaillee, curseur + 1);
+                curseur = ApresDesChiffres(nette, curseur + 1);
 
                 if (curseur < 0)
                 {
@@ -389,7 +389,7 @@ public static class FormulaireDuSupport
             }
         }
 
-        return detaillee;
+        return nette;
     }
 
     /// <summary>Replie la langue en trois cas : fr, en, sinon autre.</summary>
@@ -532,11 +532,11 @@ public static class FormulaireDuSupport
         var videDeSuite = 0;
         var premiere = true;
 
-        foreach (var l in lignes)
+        foreach (var brute in lignes)
         {
-            var l2 = l.TrimEnd();
+            var ligne = brute.TrimEnd();
 
-            videDeSuite = l2.Length == 0 ? videDeSuite + 1 : 0;
+            videDeSuite = ligne.Length == 0 ? videDeSuite + 1 : 0;
 
             if (videDeSuite > LignesVidesDeSuiteAuPlus)
             {
@@ -548,7 +548,7 @@ public static class FormulaireDuSupport
                 rangees.Append('\n');
             }
 
-            rangees.Append(l2);
+            rangees.Append(ligne);
             premiere = false;
         }
 
