@@ -118,9 +118,9 @@ public class AudioTests
         sons.Prepare();
         horloge.Avancer(TimeSpan.FromSeconds(2));
 
-        Assert.False(sons.Validate(SonDuLauncher.Clic, new object()));
+        Assert.False(sons.Play(SonDuLauncher.Clic, new object()));
         horloge.Avancer(TimeSpan.FromSeconds(1));
-        Assert.False(sons.Validate(SonDuLauncher.Clic, new object()));
+        Assert.False(sons.Play(SonDuLauncher.Clic, new object()));
         Assert.True(sons.EnPanne);
         Assert.Equal(1, pannes);
         Assert.Equal(0, sons.SonsPartis);

@@ -2,7 +2,7 @@
  * Wires hover and click sounds onto every Button and MenuItem through class handlers that
  * Initialize installs once, and it also stores the accessor used to reach the sound service. Each
  * handler filters the event with IsRealPointerEvent and IsSoundTarget, and click handlers also
- * check the source and the attached property. A handler that passes asks the service to Validate
+ * check the source and the attached property. A handler that passes asks the service to Play
  * the matching SonDuLauncher value for the control. If Initialize was never called, or the
  * accessor returns null, the handlers do nothing.
  */
@@ -26,7 +26,7 @@ public static class ControlFlags
     /// L'accès au service des sons, enregistré au démarrage.
     /// Il peut rendre <see langword="null"/>, et le son alors ne joue pas
     /// </summary>
-    private static Func<ILauncherCheck?>? soundService;
+    private static Func<ISoundService?>? soundService;
 
     /// <summary>
     /// La propriété attachée du son au survol (faux par défaut).
@@ -58,7 +58,7 @@ public static class ControlFlags
     /// tout le launcher les écoutes du survol et du clic des boutons et des menus
     /// </summary>
     /// <param name="sons">L'accès au service des sons</param>
-    public static void Initialize(Func<ILauncherCheck?> sons)
+    public static void Initialize(Func<ISoundService?> sons)
     {
         ArgumentNullException.ThrowIfNull(sons);
 
@@ -139,7 +139,7 @@ public static class ControlFlags
     {
         if (IsRealPointerEvent(args) && IsSoundTarget(control))
         {
-            soundService?.Invoke()?.Validate(SonDuLauncher.Survol, control);
+            soundService?.Invoke()?.Play(SonDuLauncher.Survol, control);
         }
     }
 
@@ -153,7 +153,7 @@ public static class ControlFlags
         // skip only the click sound, not the hover sound.
         if (ReferenceEquals(args.Source, control) && !GetSoundEnabled(control) && IsSoundTarget(control))
         {
-            soundService?.Invoke()?.Validate(SonDuLauncher.Clic, control);
+            soundService?.Invoke()?.Play(SonDuLauncher.Clic, control);
         }
     }
 }

@@ -1,7 +1,7 @@
 /*
  * Plays one short hover or click sound per gesture through an output session that Open creates on
  * the first sound. CloseSession tears the session down when the mixer goes idle, when the session
- * ends or when a failure occurs. Validate checks disposal, failure, a missing session source, the
+ * ends or when a failure occurs. Play checks disposal, failure, a missing session source, the
  * allowed predicate and the throttle before mixing the samples chosen by SelectSamples. Prepare
  * sets the throttle's start time and loads the bundled clips on a worker thread; until that task
  * succeeds, synthesised tones are used. Mixer and session callbacks are routed through toUi, a
@@ -27,7 +27,7 @@ using Launcher.Core;
 /// L'ouverture de la sortie a lieu au premier son, pas au démarrage
 /// </remarks>
 public sealed class SoundPlayer
-        : ILauncherCheck,
+        : ISoundService,
           IDisposable
 {
     /// <summary>
@@ -132,7 +132,7 @@ public sealed class SoundPlayer
     /// l'interface, l'horloge, l'action de panne et les préparatifs des tons
     /// </summary>
     /// <remarks>
-    /// Sans moteur : aucun son, et <see cref="Validate(SonDuLauncher, object)" /> n'est jamais vrai
+    /// Sans moteur : aucun son, et <see cref="Play(SonDuLauncher, object)" /> n'est jamais vrai
     /// </remarks>
     public SoundPlayer(
             ISessionSource moteur,
@@ -203,7 +203,7 @@ public sealed class SoundPlayer
     public static SoundPlayer Create(Launcher.Core.MusicPlayer d)
     {
         System.ArgumentNullException.ThrowIfNull(d);
-        // The session source is created only on Windows; elsewhere it is null and Validate always
+        // The session source is created only on Windows; elsewhere it is null and Play always
         // returns false. toUi posts callbacks to the Avalonia UI thread, and the first failure
         // calls MarkSoundUnavailable on the player.
         return new(
@@ -289,7 +289,7 @@ public sealed class SoundPlayer
     /// <summary>
     /// Joue le son d'un geste s'il est permis et passe le filtre, en ouvrant la sortie au besoin
     /// </summary>
-    public bool Validate(SonDuLauncher d, object e)
+    public bool Play(SonDuLauncher d, object e)
     {
         // The throttle is asked last, so it is consulted only when nothing else blocks the sound.
         // The allowed predicate is re-read on every call, so a settings change applies at once.

@@ -404,7 +404,7 @@ public class App : Application
         /// The value is read on every call, so callers see the view model's current value and not a
         /// copy taken earlier.
         /// </summary>
-        internal global::Auth.ILauncherCheck GetNavigationItems()
+        internal global::Auth.ISoundService GetNavigationItems()
         {
             return viewModel.Sons;
         }

@@ -90,7 +90,7 @@ public partial class MainWindowViewModel : ViewModelBase
     public void BasculerLaMusique()
     {
         Musique.Sync();
-        Sons.Validate(SonDuLauncher.Clic, HautParleur);
+        Sons.Play(SonDuLauncher.Clic, HautParleur);
     }
 
     /// <summary>Le bouton et son info-bulle se redessinent quand l'état de la musique change.</summary>

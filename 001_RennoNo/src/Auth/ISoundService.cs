@@ -3,7 +3,7 @@ using RennoNo.Sons;
 namespace Auth;
 
 /// <summary>Le service qui joue le son d'un geste sur un contrôle ; vrai si le son part.</summary>
-public interface ILauncherCheck
+public interface ISoundService
 {
-    bool Validate(SonDuLauncher son, object source);
+    bool Play(SonDuLauncher son, object source);
 }
