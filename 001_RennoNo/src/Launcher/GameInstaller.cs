@@ -406,7 +406,7 @@ public sealed partial class GameInstaller
                 null);
             throw new InvalidDataException(Localizer.Translate(StringTable.CleExecutableAbsent()));
         }
-        var traces = EcrireLesTracesEssentielles(manifest, EssayerUntemps(() => CalculerLaSHA256DuFichier(exe)));
+        var traces = EcrireLesTracesEssentielles(manifest, EssayerUnTemps(() => CalculerLaSHA256DuFichier(exe)));
         try
         {
             DirectoryReplacer.Replace(jeu, extraction, ancienne, DeplacerUnDossier, Patienter, effacer,
@@ -500,7 +500,7 @@ public sealed partial class GameInstaller
     private void AvancerLesTracesEssentielles(
         (string temporaire, string cible)[] traces)
     {
-        foreach (var t in traces) EssayerUntemps(() => { File.Move(t.temporaire, t.cible, true); return true; });
+        foreach (var t in traces) EssayerUnTemps(() => { File.Move(t.temporaire, t.cible, true); return true; });
     }
 
     private static string CalculerLaSHA256DuFichier(string fichier)
@@ -513,7 +513,7 @@ public sealed partial class GameInstaller
     /// Rejoue jusqu'à cinq fois une opération sur des fichiers qui échoue sur une
     /// erreur d'entrée-sortie ou un accès refusé passager.
     /// </summary>
-    private T EssayerUntemps<T>(Func<T> essayer)
+    private T EssayerUnTemps<T>(Func<T> essayer)
     {
         for (int t = 1; ; t++)
         {
