@@ -44,19 +44,19 @@ public sealed class LanguageFile
                 return PreferenceDeLangue.Automatique;
             }
 
-            byte[] array = new byte[64];
+            byte[] octets = new byte[64];
             int i;
-            int num;
-            for (i = 0; i < array.Length; i += num)
+            int lus;
+            for (i = 0; i < octets.Length; i += lus)
             {
-                num = fileStream.Read(array, i, array.Length - i);
-                if (num <= 0)
+                lus = fileStream.Read(octets, i, octets.Length - i);
+                if (lus <= 0)
                 {
                     break;
                 }
             }
 
-            return LanguagePreference.ParsePreference(Encoding.UTF8.GetString(array, 0, i));
+            return LanguagePreference.ParsePreference(Encoding.UTF8.GetString(octets, 0, i));
         }
         catch (Exception ex) when (ex is FileNotFoundException || ex is DirectoryNotFoundException)
         {
@@ -72,12 +72,12 @@ public sealed class LanguageFile
     public bool WriteLanguagePreference(PreferenceDeLangue preference)
     {
         string dossier = Dossier;
-        string text = Path.Combine(dossier, "." + "langue.txt" + "." + Guid.NewGuid().ToString("N") + ".tmp");
+        string temporaire = Path.Combine(dossier, "." + "langue.txt" + "." + Guid.NewGuid().ToString("N") + ".tmp");
         try
         {
             Directory.CreateDirectory(Dossier);
-            File.WriteAllText(text, LanguagePreference.ToCode(preference), new UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
-            File.Move(text, Chemin, overwrite: true);
+            File.WriteAllText(temporaire, LanguagePreference.ToCode(preference), new UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
+            File.Move(temporaire, Chemin, overwrite: true);
             Logger.Courant.Informer($"Language preference recorded: {LanguagePreference.ToCode(preference)} to {"langue.txt"}.");
             return true;
         }
@@ -86,7 +86,7 @@ public sealed class LanguageFile
             Logger.Courant.Signaler("Unable to save the language preference.", ex);
             try
             {
-                File.Delete(text);
+                File.Delete(temporaire);
             }
             catch (Exception ex2) when (ex2 is IOException || ex2 is UnauthorizedAccessException)
             {

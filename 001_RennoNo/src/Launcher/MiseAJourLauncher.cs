@@ -35,17 +35,17 @@ public static class StreamCopier
             }
             if (maxBytes.HasValue)
             {
-                long num = maxBytes.GetValueOrDefault();
-                if (copies + nombreOctetsLus > num)
+                long plafond = maxBytes.GetValueOrDefault();
+                if (copies + nombreOctetsLus > plafond)
                 {
-                    Journal f = Journal.Courant;
+                    Journal journal = Journal.Courant;
                     DefaultInterpolatedStringHandler message = new DefaultInterpolatedStringHandler(72, 2);
                     message.AppendLiteral("Le corps reçu dépasse la longueur annoncée: ");
                     message.AppendFormatted(copies + nombreOctetsLus);
                     message.AppendLiteral(" > ");
-                    message.AppendFormatted(num);
+                    message.AppendFormatted(plafond);
                     message.AppendLiteral(" octet(s).");
-                    f.Signaler(message.ToStringAndClear(), null);
+                    journal.Signaler(message.ToStringAndClear(), null);
                     throw new InvalidDataException(Localizer.Translate("Le corps reçu est plus long que la charge utile annoncée par HTTP."));
                 }
             }

@@ -158,7 +158,7 @@ public static class PathValidator
     public static PathAcceptance CheckLaunchPermission(string? racine, InstallContext capacites)
     {
         System.Func<MotifDeRefus, string[], PathAcceptance> refuser =
-            (d, v) => new PathAcceptance(racine, RefusalReason.Create(d, v));
+            (motif, arguments) => new PathAcceptance(racine, RefusalReason.Create(motif, arguments));
         System.ArgumentNullException.ThrowIfNull(capacites, StringTable.pH());
         char sep = capacites.CheminsWindows ? '\\' : '/';
         if (!NormalizePath(racine, capacites.CheminsWindows).Accepte)

@@ -79,8 +79,8 @@ public static class SignatureVerifier
                 continue;
             }
 
-            PublicKey? motif = cles.FindKey(kid);
-            if (motif == null)
+            PublicKey? clePublique = cles.FindKey(kid);
+            if (clePublique == null)
             {
                 continue;
             }
@@ -101,7 +101,7 @@ public static class SignatureVerifier
                 continue;
             }
 
-            using RSA cle = KeyRing.CreateRsa(motif);
+            using RSA cle = KeyRing.CreateRsa(clePublique);
             if (cle.VerifyData(payload, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1))
             {
                 return new SignatureVerification(IssueDeSignature.Valide, kid, null);
