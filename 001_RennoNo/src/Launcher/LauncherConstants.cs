@@ -40,11 +40,11 @@ public static class LauncherConstants
 
     public const string DefaultChannel = "alpha";
 
-    public static bool IsTrustedUri(Uri? d)
+    public static bool IsTrustedUri(Uri? adresse)
     {
-        if (d != null && ExternalLinkLauncher.IsSafeHttpsUri(d))
+        if (adresse != null && ExternalLinkLauncher.IsSafeHttpsUri(adresse))
         {
-            return string.Equals(d.Host, "cdn.game-publisher.example", StringComparison.OrdinalIgnoreCase);
+            return string.Equals(adresse.Host, "cdn.game-publisher.example", StringComparison.OrdinalIgnoreCase);
         }
         return false;
     }

@@ -11,9 +11,9 @@ namespace Localization
         /// <summary>
         /// Le temps en images de quarante-huit mille.
         /// </summary>
-        public static long ToSamples(TimeSpan d)
+        public static long ToSamples(TimeSpan duree)
         {
-            return (long)Math.Round(d.TotalSeconds * 48000.0);
+            return (long)Math.Round(duree.TotalSeconds * 48000.0);
         }
     }
 }
