@@ -61,7 +61,7 @@ public static class ExternalLinkLauncher
     {
         if (Application.Current?.ApplicationLifetime is not IClassicDesktopStyleApplicationLifetime { MainWindow: { } fenetre })
         {
-            Logger.Courant.Avertir(Protocoles.LienIgnoreFenetreAbsente + libelle + Protocoles.DeuxPointsEOL);
+            Logger.Courant.Avertir(Protocoles.LienIgnoreFenetreAbsente + libelle + Protocoles.PointFinal);
             return false;
         }
 
@@ -72,12 +72,12 @@ public static class ExternalLinkLauncher
                 return true;
             }
 
-            Logger.Courant.Avertir(Protocoles.LienRoutageRepli + libelle + Protocoles.DeuxPointsEOL);
+            Logger.Courant.Avertir(Protocoles.LienRoutageRepli + libelle + Protocoles.PointFinal);
             return false;
         }
         catch (Exception exception) when (exception is Win32Exception or InvalidOperationException or NotSupportedException or UnauthorizedAccessException or IOException)
         {
-            Logger.Courant.Avertir(prefixeErreur + Protocoles.LienRoutageEchec + libelle + Protocoles.DeuxPointsEOL, exception);
+            Logger.Courant.Avertir(prefixeErreur + Protocoles.LienRoutageEchec + libelle + Protocoles.PointFinal, exception);
             return false;
         }
     }
@@ -89,7 +89,7 @@ public static class ExternalLinkLauncher
 
         if (IsSafeHttpsUri(adresse) is false)
         {
-            Logger.Courant.Avertir(Protocoles.LienRefusSchema + (adresse.IsAbsoluteUri ? adresse.Scheme : string.Empty) + Protocoles.SeparateurListes);
+            Logger.Courant.Avertir(Protocoles.LienRefusSchema + (adresse.IsAbsoluteUri ? adresse.Scheme : string.Empty) + Protocoles.PointFinalDuSchema);
             return false;
         }
 

@@ -7,6 +7,6 @@ internal static class Protocoles
     public const string LienRoutageRepli = "Le système n'a pas ouvert le lien : ";
     public const string LienRoutageEchec = "échec de l'ouverture du lien : ";
     public const string LienRefusSchema = "Lien refusé, seul https sur son port par défaut s'ouvre ; schéma reçu : ";
-    public const string DeuxPointsEOL = ".";
-    public const string SeparateurListes = ".";
+    public const string PointFinal = ".";
+    public const string PointFinalDuSchema = ".";
 }
