@@ -140,7 +140,7 @@ public sealed class InstallationContext
     {
         get;
         init;
-    } = DiskSpaceProbe.A;
+    } = DiskSpaceProbe.MesurerLaPlaceLibre;
 
     /// <summary>
     /// La source du temps.
@@ -203,7 +203,7 @@ public sealed class InstallationContext
     {
         get;
         init;
-    } = ShortcutReader.A;
+    } = ShortcutReader.LireLaCible;
 
     /// <summary>
     /// Vrai si l'instance se trouve chez elle.
@@ -326,7 +326,7 @@ public sealed class InstallationContext
 
             if (!acquis)
             {
-                Logger.Courant.A(StringTable.mo(), null);
+                Logger.Courant.Signaler(StringTable.mo(), null);
 
                 return IssueDeLInstallation.Echec;
             }
@@ -464,8 +464,8 @@ public sealed class InstallationContext
         if (!LauncherPlacement.IsSameInstallPath(cible, ExecutableDuRelais))
             return;
 
-        bool f = creer(raccourci, ExecutableCourant, StringTable.CachedString76());
-        Logger.Courant.a(f ? StringTable.mW() : StringTable.mv());
+        bool fait = creer(raccourci, ExecutableCourant, StringTable.CachedString76());
+        Logger.Courant.Informer(fait ? StringTable.mW() : StringTable.mv());
     }
 
     public static string QuoteArgument(string valeur)
@@ -636,7 +636,7 @@ public sealed class InstallationContext
 
             if (observation == ExecutableReplacer.Observation.ArreteeEnErreur)
             {
-                Logger.Courant.A(StringTable.GetString4022(), null);
+                Logger.Courant.Signaler(StringTable.GetString4022(), null);
 
                 return false;
             }
@@ -688,7 +688,7 @@ public sealed class InstallationContext
 
         TryDelete(copieTemporaire);
 
-        Logger.Courant.A($"{StringTable.GetString4019()}{issue}{StringTable.GetString4020()}", null);
+        Logger.Courant.Signaler($"{StringTable.GetString4019()}{issue}{StringTable.GetString4020()}", null);
 
         return false;
     }
@@ -702,7 +702,7 @@ public sealed class InstallationContext
 
         await using (source.ConfigureAwait(false))
         {
-            DiskSpaceProbe.A(DossierDInstallation, source.Length, MesurerEspaceLibre);
+            DiskSpaceProbe.ExigerLaPlaceLibre(DossierDInstallation, source.Length, MesurerEspaceLibre);
 
             byte[] empreinte = await SHA256.HashDataAsync(source, arret).ConfigureAwait(false);
             string hexadecimal = Convert.ToHexString(empreinte);

@@ -139,7 +139,7 @@ public sealed record InstallContext
         bool temoinAuDessus=false;
         try
         {
-            resolu=PathResolver.a(chemin);
+            resolu=PathResolver.ResoudreLesLiens(chemin);
             for(DirectoryInfo?dossier=Directory.GetParent(chemin);
                 dossier!=null;
                 dossier=dossier.Parent)
@@ -240,8 +240,8 @@ public sealed record InstallContext
         ];
         bool admin;
         {
-            using WindowsIdentity juton=WindowsIdentity.GetCurrent();
-            admin=new WindowsPrincipal(juton).IsInRole(
+            using WindowsIdentity identite=WindowsIdentity.GetCurrent();
+            admin=new WindowsPrincipal(identite).IsInRole(
                 WindowsBuiltInRole.Administrator);
         }
         return new InstallContext
@@ -281,7 +281,7 @@ public sealed record InstallContext
         };
     }
 }
-public sealed record PathAcceptance(string Chemin,RefusalRecord2 Refus)
+public sealed record PathAcceptance(string Chemin,RefusalReason Refus)
 {
     public bool Accepte
     {
