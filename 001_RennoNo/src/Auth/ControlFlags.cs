@@ -26,7 +26,7 @@ public static class ControlFlags
     /// L'accès au service des sons, enregistré au démarrage.
     /// Il peut rendre <see langword="null"/>, et le son alors ne joue pas
     /// </summary>
-    private static Func<ISoundService?>? soundService;
+    private static Func<ILauncherCheck?>? soundService;
 
     /// <summary>
     /// La propriété attachée du son au survol (faux par défaut).
@@ -58,7 +58,7 @@ public static class ControlFlags
     /// tout le launcher les écoutes du survol et du clic des boutons et des menus
     /// </summary>
     /// <param name="sons">L'accès au service des sons</param>
-    public static void Initialize(Func<ISoundService?> sons)
+    public static void Initialize(Func<ILauncherCheck?> sons)
     {
         ArgumentNullException.ThrowIfNull(sons);
 

@@ -27,7 +27,7 @@ using Launcher.Core;
 /// L'ouverture de la sortie a lieu au premier son, pas au démarrage
 /// </remarks>
 public sealed class SoundPlayer
-        : ISoundService,
+        : ILauncherCheck,
           IDisposable
 {
     /// <summary>

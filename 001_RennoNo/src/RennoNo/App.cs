@@ -404,7 +404,7 @@ public class App : Application
         /// The value is read on every call, so callers see the view model's current value and not a
         /// copy taken earlier.
         /// </summary>
-        internal global::Auth.ISoundService GetNavigationItems()
+        internal global::Auth.ILauncherCheck GetNavigationItems()
         {
             return viewModel.Sons;
         }
