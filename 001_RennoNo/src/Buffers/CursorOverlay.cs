@@ -25,9 +25,9 @@ namespace Buffers
 
         public const int MaxVisualDescendants = 64;
 
-        private static Func<cB> s_readSettings = cB.A;
+        private static Func<CursorSettings> s_readSettings = CursorSettings.LireLesReglagesDuPoste;
 
-        private static Func<double, int?> s_readWindowsSize = cB.A;
+        private static Func<double, int?> s_readWindowsSize = CursorSettings.LireLaTailleDuPoste;
 
         private static readonly IReadOnlyList<string> s_keys = [CursorArrowKey, CursorHandKey, CursorTextKey, CursorForbiddenKey];
 
@@ -47,7 +47,7 @@ namespace Buffers
 
         private CursorCache? _current;
 
-        private cB _settings;
+        private CursorSettings _settings;
 
         private InputElement? _target;
 
@@ -84,7 +84,7 @@ namespace Buffers
             horloge.AddEffect(this);
         }
 
-        public static Func<cB> LireLesReglages
+        public static Func<CursorSettings> LireLesReglages
         {
             get => s_readSettings;
             set => s_readSettings = value;
@@ -100,7 +100,7 @@ namespace Buffers
 
         public int Pixels => _current?.Pixels ?? 0;
 
-        public cB Reglages => _settings;
+        public CursorSettings Reglages => _settings;
 
         public PointerController? ChoixDuJoueur
         {
@@ -205,7 +205,7 @@ namespace Buffers
 
             bool first = _current is null;
             double scaling = _window.RenderScaling;
-            int pixels = CZ.A(scaling, LireLaTailleDeWindows(scaling));
+            int pixels = CursorPainter.TailleEnPixels(scaling, LireLaTailleDeWindows(scaling));
 
             _stopwatch.Restart();
 
@@ -271,7 +271,7 @@ namespace Buffers
             if (_current is null
                 || _window.GetValue(TopLevel.PointerOverElementProperty) is not InputElement hovered
                 || _current.FormOf(hovered.Cursor) is not FormeDuCurseur hoveredForm
-                || !CZ.A(hoveredForm)
+                || !CursorPainter.JoueLeReflet(hoveredForm)
                 || Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(hovered).Take(65).Count() > MaxVisualDescendants)
             {
                 return false;
@@ -369,9 +369,9 @@ namespace Buffers
 
         private void RefreshSettings()
         {
-            cB settings;
-            cB current = LireLesReglages();
-            settings = current.A(_choice?.Dore ?? true);
+            CursorSettings settings;
+            CursorSettings current = LireLesReglages();
+            settings = current.AvecLeChoixDuJoueur(_choice?.Dore ?? true);
 
             if (settings != _settings)
             {

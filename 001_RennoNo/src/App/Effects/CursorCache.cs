@@ -31,8 +31,8 @@ namespace App.Effects
             _frames = new Cursor[forms.Length][];
             foreach (FormeDuCurseur form in forms)
             {
-                _cursors[(int)form] = this.Bake(CZ.A(form, pixels, -1));
-                _frames[(int)form] = new Cursor[CZ.A(form) ? 14 : 0];
+                _cursors[(int)form] = this.Bake(CursorPainter.Dessiner(form, pixels, -1));
+                _frames[(int)form] = new Cursor[CursorPainter.JoueLeReflet(form) ? 14 : 0];
             }
         }
 
@@ -92,7 +92,7 @@ namespace App.Effects
                 return this.CursorFor(form);
             }
 
-            return frames[frame] ??= this.Bake(CZ.A(form, Pixels, frame));
+            return frames[frame] ??= this.Bake(CursorPainter.Dessiner(form, Pixels, frame));
         }
 
         public void Dispose()

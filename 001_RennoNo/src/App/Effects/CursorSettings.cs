@@ -8,7 +8,7 @@ namespace App.Effects;
 /// Les réglages du pointeur : les curseurs dorés du lanceur, ou ceux de Windows quand le poste
 /// (contraste élevé, pointeur agrandi ou inversé) ou le joueur les imposent.
 /// </summary>
-public sealed record cB(RaisonDuPointeurDeWindows Raison)
+public sealed record CursorSettings(RaisonDuPointeurDeWindows Raison)
 {
     /// <summary>Les curseurs dorés sont permis.</summary>
     public bool Dore => Raison == RaisonDuPointeurDeWindows.None;
@@ -24,25 +24,25 @@ public sealed record cB(RaisonDuPointeurDeWindows Raison)
     };
 
     /// <summary>Ces réglages, le choix du joueur en plus : sans l'or, ce sont les curseurs du poste.</summary>
-    public cB A(bool doreChoisi) => doreChoisi || !Dore ? this : this with { Raison = RaisonDuPointeurDeWindows.ChoixDuJoueur };
+    public CursorSettings AvecLeChoixDuJoueur(bool doreChoisi) => doreChoisi || !Dore ? this : this with { Raison = RaisonDuPointeurDeWindows.ChoixDuJoueur };
 
     /// <summary>Lit les réglages d'accessibilité du poste.</summary>
-    public static cB A()
+    public static CursorSettings LireLesReglagesDuPoste()
     {
         if (!OperatingSystem.IsWindows())
-            return new cB(RaisonDuPointeurDeWindows.None);
+            return new CursorSettings(RaisonDuPointeurDeWindows.None);
 
         if (LireEntier(@"Control Panel\Accessibility\HighContrast", "Flags") is { } contraste && (contraste & 1) != 0)
-            return new cB(RaisonDuPointeurDeWindows.ContrasteEleve);
+            return new CursorSettings(RaisonDuPointeurDeWindows.ContrasteEleve);
         if (LireEntier(@"Software\Microsoft\Accessibility", "CursorColor") is { } couleur && couleur != 0)
-            return new cB(RaisonDuPointeurDeWindows.PointeurInverse);
+            return new CursorSettings(RaisonDuPointeurDeWindows.PointeurInverse);
         if (LireEntier(@"Software\Microsoft\Accessibility", "CursorSize") is > 1)
-            return new cB(RaisonDuPointeurDeWindows.PointeurAgrandi);
-        return new cB(RaisonDuPointeurDeWindows.None);
+            return new CursorSettings(RaisonDuPointeurDeWindows.PointeurAgrandi);
+        return new CursorSettings(RaisonDuPointeurDeWindows.None);
     }
 
     /// <summary>La taille des curseurs que Windows donne à cette échelle, si le poste la fixe.</summary>
-    public static int? A(double echelle)
+    public static int? LireLaTailleDuPoste(double echelle)
     {
         if (!OperatingSystem.IsWindows())
             return null;
@@ -73,7 +73,7 @@ public sealed record cB(RaisonDuPointeurDeWindows Raison)
 }
 
 /// <summary>Le dessin des curseurs dorés, et de leurs images de reflet.</summary>
-public static class CZ
+public static class CursorPainter
 {
     /// <summary>Le nombre d'images d'un reflet.</summary>
     public const int ImagesDuReflet = 14;
@@ -87,14 +87,14 @@ public static class CZ
     private static readonly SKColor Contour = new(22, 12, 4);
 
     /// <summary>Les formes qui jouent le reflet : la flèche et la main.</summary>
-    public static bool A(FormeDuCurseur forme) => forme is FormeDuCurseur.Fleche or FormeDuCurseur.Main;
+    public static bool JoueLeReflet(FormeDuCurseur forme) => forme is FormeDuCurseur.Fleche or FormeDuCurseur.Main;
 
     /// <summary>La taille des curseurs en pixels : celle du poste, sinon la taille de base à l'échelle.</summary>
-    public static int A(double echelle, int? tailleDuPoste)
+    public static int TailleEnPixels(double echelle, int? tailleDuPoste)
         => tailleDuPoste is > 0 ? tailleDuPoste.Value : Math.Max(TailleDeBase, (int)Math.Round(TailleDeBase * (echelle > 0 ? echelle : 1)));
 
     /// <summary>Dessine une forme à la taille donnée ; <paramref name="image"/> est l'image du reflet, -1 sans reflet.</summary>
-    public static CursorImage A(FormeDuCurseur forme, int pixels, int image)
+    public static CursorImage Dessiner(FormeDuCurseur forme, int pixels, int image)
     {
         int cote = Math.Max(8, pixels);
         SKBitmap bitmap = new(new SKImageInfo(cote, cote, SKColorType.Bgra8888, SKAlphaType.Premul));
