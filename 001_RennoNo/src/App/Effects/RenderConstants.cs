@@ -373,7 +373,7 @@ public sealed class SleepController
     }
 
     /// <summary>La pression sur la mémoire du poste : le rendu s'allège dès qu'elle est haute.</summary>
-    public static readonly Func<bool> B = () =>
+    public static readonly Func<bool> PressionDeLaMemoire = () =>
     {
         GCMemoryInfo memoire = GC.GetGCMemoryInfo();
         return memoire.HighMemoryLoadThresholdBytes > 0 && memoire.MemoryLoadBytes >= memoire.HighMemoryLoadThresholdBytes;
@@ -409,13 +409,13 @@ public sealed class SleepController
         fenetre.PropertyChanged += (_, e) =>
         {
             if (e.Property == Avalonia.Controls.Window.WindowStateProperty || e.Property == Avalonia.Visual.IsVisibleProperty)
-                A();
+                Reevaluer();
         };
         fenetre.Closed += (_, _) => minuteur?.Stop();
     }
 
     /// <summary>Réévalue le sommeil de la fenêtre et fait les gestes qui en découlent.</summary>
-    public void A()
+    public void Reevaluer()
     {
         if (fenetre is null || allegement is null || reserve is null || dansLeJeu is null || pression is null)
             return;
@@ -424,9 +424,9 @@ public sealed class SleepController
         GestesDuSommeil gestes = Evaluate(sansEtat, pression(), !allegement.EnAttente);
 
         if ((gestes & GestesDuSommeil.Endormir) != 0)
-            allegement.Demander(new RennoNo.Controls.DemandeDAllegement(true, reserve, A, reserve.Reveils));
+            allegement.Demander(new RennoNo.Controls.DemandeDAllegement(true, reserve, Reevaluer, reserve.Reveils));
         else if ((gestes & GestesDuSommeil.Alleger) != 0)
-            allegement.Demander(new RennoNo.Controls.DemandeDAllegement(false, null, A));
+            allegement.Demander(new RennoNo.Controls.DemandeDAllegement(false, null, Reevaluer));
         if ((gestes & GestesDuSommeil.Reveiller) != 0)
         {
             reserve.StartDecode();
@@ -448,7 +448,7 @@ public sealed class SleepController
     private void AuTerme(object? sender, EventArgs e)
     {
         minuteur?.Stop();
-        A();
+        Reevaluer();
     }
 
     /// <summary>L'état du sommeil, pour le journal.</summary>

@@ -66,7 +66,7 @@ public partial class MainWindow : Window
                 this, RenderContext.Horloge,
                 () => Modele?.Scene == EtatDeLaScene.DansLeJeu,
                 Allegement, ImageDuFond.DeLaFenetre.Reserve,
-                SleepController.B);
+                SleepController.PressionDeLaMemoire);
         }
         DataContextChanged += (_, _) => SuivreLaScene();
         if (ImageFixe is not null)
@@ -191,7 +191,7 @@ public partial class MainWindow : Window
             _curseurs.ChoixDuJoueur = Modele?.Pointeur;
         }
 
-        _sommeil?.A();
+        _sommeil?.Reevaluer();
         PoserLEmblemeDuMetal();
         PoserLEcranDuRendara();
         SuivreLeJeuPourLaLueur();
@@ -201,7 +201,7 @@ public partial class MainWindow : Window
     {
         if (e.PropertyName == nameof(MainWindowViewModel.Scene))
         {
-            _sommeil?.A();
+            _sommeil?.Reevaluer();
             _fondVivant?.RefreshState();
         }
 
