@@ -38,7 +38,7 @@ public partial class AccountSettingsView : UserControl
     private void SurCodesReveles(object? sender, EventArgs e)
     {
         Dispatcher.UIThread.Post(
-            () => Maj_saison(nameof(AccountSettingsViewModel.AfficheLesCodes)),
+            () => PlacerLeFocus(nameof(AccountSettingsViewModel.AfficheLesCodes)),
             DispatcherPriority.Loaded);
     }
 
@@ -50,12 +50,12 @@ public partial class AccountSettingsView : UserControl
             case nameof(AccountSettingsViewModel.ShowRegenererLesCodes):
             case nameof(AccountSettingsViewModel.AfficheLesCodes):
             case nameof(AccountSettingsViewModel.ShowDeleteConfirm):
-                Maj_saison(argsProp.PropertyName);
+                PlacerLeFocus(argsProp.PropertyName);
                 break;
         }
     }
 
-    private void Maj_saison(string? propriete)
+    private void PlacerLeFocus(string? propriete)
     {
         if (DataContext is not AccountSettingsViewModel modele) return;
 
