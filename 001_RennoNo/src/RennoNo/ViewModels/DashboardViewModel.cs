@@ -1940,32 +1940,32 @@ public partial class DashboardViewModel : ViewModelBase, IDisposable, IActionDeL
             MotifDeRefus.Reseau => Localizer.Translate(StringTable.StringEntry2583()),
             MotifDeRefus.Amovible => Localizer.Translate(StringTable.StringEntry2585()),
             MotifDeRefus.Lecteur => Localizer.Translate(StringTable.StringEntry2587()),
-            MotifDeRefus.Format => Localizer.TranslateFormat(StringTable.StringEntry2589(), new object[] { Eq(0) }),
+            MotifDeRefus.Format => Localizer.TranslateFormat(StringTable.StringEntry2589(), new object[] { Argument(0) }),
             MotifDeRefus.Lien => Localizer.Translate(StringTable.StringEntry2591()),
-            MotifDeRefus.LienDedans => Localizer.TranslateFormat(StringTable.StringEntry2593(), new object[] { Eq(0) }),
+            MotifDeRefus.LienDedans => Localizer.TranslateFormat(StringTable.StringEntry2593(), new object[] { Argument(0) }),
             MotifDeRefus.Systeme => Localizer.Translate(StringTable.StringEntry2595()),
             MotifDeRefus.Synchronise => Localizer.Translate(StringTable.StringEntry2597()),
             MotifDeRefus.Launcher => Localizer.Translate(StringTable.StringEntry2599()),
             MotifDeRefus.LauncherDedans => Localizer.Translate(StringTable.StringEntry2601()),
             MotifDeRefus.DejaLa => Localizer.Translate(StringTable.StringEntry2603()),
-            MotifDeRefus.TropLong => Localizer.TranslateFormat(StringTable.StringEntry2605(), new object[] { Eq(0) }),
+            MotifDeRefus.TropLong => Localizer.TranslateFormat(StringTable.StringEntry2605(), new object[] { Argument(0) }),
             MotifDeRefus.Admin => Localizer.Translate(StringTable.StringEntry2607()),
-            MotifDeRefus.Existe => Localizer.TranslateFormat(StringTable.StringEntry2609(), new object[] { Eq(0) }),
+            MotifDeRefus.Existe => Localizer.TranslateFormat(StringTable.StringEntry2609(), new object[] { Argument(0) }),
             MotifDeRefus.AncienDossier => Localizer.Translate(StringTable.StringEntry2611()),
             MotifDeRefus.Ecriture => Localizer.Translate(StringTable.StringEntry2613()),
-            MotifDeRefus.Place => Localizer.TranslateFormat(StringTable.StringEntry2615(), new object[] { Eq(0), Eq(1), Eq(2) }),
-            MotifDeRefus.Installe => Localizer.TranslateFormat(StringTable.StringEntry2617(), new object[] { Eq(0) }),
+            MotifDeRefus.Place => Localizer.TranslateFormat(StringTable.StringEntry2615(), new object[] { Argument(0), Argument(1), Argument(2) }),
+            MotifDeRefus.Installe => Localizer.TranslateFormat(StringTable.StringEntry2617(), new object[] { Argument(0) }),
             MotifDeRefus.OperationEnCours => Localizer.Translate(StringTable.StringEntry2619()),
-            MotifDeRefus.DossierIntrouvable => Localizer.TranslateFormat(StringTable.StringEntry2621(), new object[] { Eq(0) }),
-            MotifDeRefus.Etranger => Localizer.TranslateFormat(StringTable.StringEntry2623(), new object[] { Eq(0) }),
-            MotifDeRefus.JeuPerdu => Localizer.TranslateFormat(StringTable.StringEntry2625(), new object[] { Eq(0) }),
-            MotifDeRefus.Reglage => Localizer.TranslateFormat(StringTable.StringEntry2627(), new object[] { Eq(0) }),
+            MotifDeRefus.DossierIntrouvable => Localizer.TranslateFormat(StringTable.StringEntry2621(), new object[] { Argument(0) }),
+            MotifDeRefus.Etranger => Localizer.TranslateFormat(StringTable.StringEntry2623(), new object[] { Argument(0) }),
+            MotifDeRefus.JeuPerdu => Localizer.TranslateFormat(StringTable.StringEntry2625(), new object[] { Argument(0) }),
+            MotifDeRefus.Reglage => Localizer.TranslateFormat(StringTable.StringEntry2627(), new object[] { Argument(0) }),
             _ => Localizer.Translate(StringTable.StringEntry2581()),
         };
 
         // Missing arguments become empty: a Place refusal with only two arguments fills its third
         // slot with an empty string.
-        string Eq(int i) => i < arguments.Count ? arguments[i] : string.Empty;
+        string Argument(int i) => i < arguments.Count ? arguments[i] : string.Empty;
     }
 
     /// <summary>
