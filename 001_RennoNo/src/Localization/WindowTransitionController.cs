@@ -39,7 +39,7 @@ public sealed class WindowTransitionController : IDisposable
     private double startTime = double.NaN;
     private double firstImageWait = double.NaN;
     private double lastTick = double.NaN;
-    private EasingCurve frozenCurve = EasingCurve.le;
+    private EasingCurve frozenCurve = EasingCurve.ImageNette;
 
     /// <param name="temps">Le fournisseur de temps de l'interface.</param>
     /// <param name="versLInterface">Poste une action sur le fil de l'interface.</param>
@@ -271,7 +271,7 @@ public sealed class WindowTransitionController : IDisposable
     {
         if (effect == RennoNo.Effets.EffetDeLaFenetre.Aucun)
         {
-            return EasingCurve.le;
+            return EasingCurve.ImageNette;
         }
 
         var elapsed = double.IsNaN(startTime) ? 0 : Math.Max(0, secondes - startTime);
@@ -331,14 +331,14 @@ public sealed class WindowTransitionController : IDisposable
     {
         if (effect == RennoNo.Effets.EffetDeLaFenetre.Aucun)
         {
-            return EasingCurve.le;
+            return EasingCurve.ImageNette;
         }
 
         if (sansAnimation && effect != RennoNo.Effets.EffetDeLaFenetre.Fermeture)
         {
             Clear();
 
-            return EasingCurve.le;
+            return EasingCurve.ImageNette;
         }
 
         if (double.IsNaN(startTime))
@@ -423,7 +423,7 @@ public sealed class WindowTransitionController : IDisposable
                 {
                     Clear();
 
-                    return EasingCurve.le;
+                    return EasingCurve.ImageNette;
                 }
 
                 return GetCurrentCurve(secondes);
@@ -435,7 +435,7 @@ public sealed class WindowTransitionController : IDisposable
                 {
                     Clear();
 
-                    return EasingCurve.le;
+                    return EasingCurve.ImageNette;
                 }
 
                 return GetCurrentCurve(secondes);
@@ -571,7 +571,7 @@ public sealed class WindowTransitionController : IDisposable
         firstImageWait = double.NaN;
         absorbStalls = false;
         lastTick = double.NaN;
-        frozenCurve = EasingCurve.le;
+        frozenCurve = EasingCurve.ImageNette;
     }
 
     /// <summary>

@@ -2,12 +2,12 @@ namespace App.Effects;
 
 /// <summary>
 /// Les niveaux visuels d'une image de transition de la fenêtre, que <see cref="FrameRules"/> calcule
-/// et que <see cref="EclipseRenderer"/> peint. <see cref="le"/> est l'image nette, sans effet.
+/// et que <see cref="EclipseRenderer"/> peint. <see cref="ImageNette"/> est l'image nette, sans effet.
 /// </summary>
 public record struct EasingCurve
 {
     /// <summary>L'image nette : aucun voile, la scène à sa place, les cartes et le décor pleins.</summary>
-    public static readonly EasingCurve le = new();
+    public static readonly EasingCurve ImageNette = new();
 
     public EasingCurve()
     {

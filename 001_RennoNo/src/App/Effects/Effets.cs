@@ -1,7 +1,7 @@
 /*
  * Turns a window effect and a progression value into one frame of visual levels. GetEffectStrength
  * gives how far progression runs for each effect, and BuildStateForEffect sends it to the matching
- * builder. Every builder starts from EasingCurve.le and overrides only the members it drives. A
+ * builder. Every builder starts from EasingCurve.ImageNette and overrides only the members it drives. A
  * full transition is a set of overlapping SmoothStep windows on one progression axis, so a single
  * value moves many members at staggered moments, while each light variant only ramps Voile over 0
  * to VoileEnd. ReturnState replays DivingState backward and BuildNoirState replays BuildDecorState
@@ -119,15 +119,15 @@ public static class FrameRules
     /// <see langword="true"/> pour utiliser une transition plus légère.
     /// </param>
     /// <returns>
-    /// Une version de la frame <see cref="EasingCurve.le"/> de cette animation à la progression spécifié.
+    /// Une version de la frame <see cref="EasingCurve.ImageNette"/> de cette animation à la progression spécifié.
     /// </returns>
     public static EasingCurve OpeningState(double progression, bool transitionLegere)
     {
         // The light opening only lifts the veil: Voile goes from 1 at progression 0 to 0 at
-        // VoileEnd, and every other member keeps its EasingCurve.le value.
+        // VoileEnd, and every other member keeps its EasingCurve.ImageNette value.
         if (transitionLegere)
         {
-            return EasingCurve.le with
+            return EasingCurve.ImageNette with
             {
                 Voile = 1 - SmoothStep(0, VoileEnd, progression)
             };
@@ -152,7 +152,7 @@ public static class FrameRules
         // at 3.6 and eases to 1 by 0.354. The shake added to it is a sine with period 0.1 and
         // amplitude 0.1 that fades in over 0.265–0.3 and out over 0.42–0.465, so it is 0 outside
         // 0.265 to 0.465.
-        return EasingCurve.le with
+        return EasingCurve.ImageNette with
         {
             Noir = 1,
             Scene = progression < 0.126 ? 0 : 1,
@@ -189,7 +189,7 @@ public static class FrameRules
     /// <see langword="true"/> pour utiliser une transition plus légère.
     /// </param>
     /// <returns>
-    /// Une version de la frame <see cref="EasingCurve.le"/> de cette animation à la progression spécifié.
+    /// Une version de la frame <see cref="EasingCurve.ImageNette"/> de cette animation à la progression spécifié.
     /// </returns>
     public static EasingCurve ClosingState(double progression, bool transitionLegere)
     {
@@ -197,7 +197,7 @@ public static class FrameRules
         // VoileEnd.
         if (transitionLegere)
         {
-            return EasingCurve.le with { Voile = SmoothStep(0, VoileEnd, progression) };
+            return EasingCurve.ImageNette with { Voile = SmoothStep(0, VoileEnd, progression) };
         }
 
         // Cubing makes the collapse start slowly: at 0.124, SmoothStep gives 0.5 and the cube
@@ -211,7 +211,7 @@ public static class FrameRules
         // Scene drops to 0 at 0.214, exactly when apparitionDuDecor reaches 1 and EchelleY sits at
         // its 0.004 floor. The point then appears over 0.326–0.369 and fades over 0.403–0.6 while
         // TailleDuPoint shrinks from 1.3 to 0.4.
-        return EasingCurve.le with
+        return EasingCurve.ImageNette with
         {
             Noir = 1,
             Scene = progression < 0.214 ? 1 : 0,
@@ -245,7 +245,7 @@ public static class FrameRules
     /// <see langword="true"/> pour utiliser une transition plus légère.
     /// </param>
     /// <returns>
-    /// Une version de la frame <see cref="EasingCurve.le"/> de cette animation à la progression spécifié.
+    /// Une version de la frame <see cref="EasingCurve.ImageNette"/> de cette animation à la progression spécifié.
     /// </returns>
     public static EasingCurve DivingState(double progression, bool transitionLegere)
     {
@@ -253,7 +253,7 @@ public static class FrameRules
         // to 0.5, the light duration GetEffectStrength reports for Plongee.
         if (transitionLegere)
         {
-            return EasingCurve.le with
+            return EasingCurve.ImageNette with
             {
                 Voile = SmoothStep(0, VoileEnd, progression),
                 Message = SmoothStep(VoileEnd, 0.5, progression)
@@ -268,7 +268,7 @@ public static class FrameRules
         // and fades over 0.25–0.7 while Decor leaves over 0.25–0.65. Fantome peaks at 0.34 between
         // 0.6 and 0.95. The ring shows from 0.9 and fades by 1.3 while growing to 4.5. Eclat peaks
         // at 1 and is gone by 1.25. Voile covers by 1.2, then Message rises until 1.45.
-        return EasingCurve.le with
+        return EasingCurve.ImageNette with
         {
             Noir = 1,
             Scene = 1,
@@ -299,14 +299,14 @@ public static class FrameRules
     /// <see langword="true"/> pour utiliser une transition plus légère.
     /// </param>
     /// <returns>
-    /// Une version de la frame <see cref="EasingCurve.le"/> de cette animation à la progression spécifié.
+    /// Une version de la frame <see cref="EasingCurve.ImageNette"/> de cette animation à la progression spécifié.
     /// </returns>
     public static EasingCurve ReturnState(double progression, bool transitionLegere)
     {
         // The light return lifts the veil exactly as the light opening does.
         if (transitionLegere)
         {
-            return EasingCurve.le with
+            return EasingCurve.ImageNette with
             {
                 Voile = 1 - SmoothStep(0, VoileEnd, progression)
             };
@@ -375,7 +375,7 @@ public static class FrameRules
     /// <see langword="true"/> pour utiliser une transition plus légère.
     /// </param>
     /// <returns>
-    /// Une version de la frame <see cref="EasingCurve.le"/> de cette animation à la progression spécifié.
+    /// Une version de la frame <see cref="EasingCurve.ImageNette"/> de cette animation à la progression spécifié.
     /// </returns>
     public static EasingCurve BuildDecorState(double progression, SceneTiming parametres, bool transitionLegere)
     {
@@ -385,15 +385,15 @@ public static class FrameRules
 
         if (transitionLegere)
         {
-            return EasingCurve.le with
+            return EasingCurve.ImageNette with
             {
                 Voile = SmoothStep(0, VoileEnd, progression)
             };
         }
 
         // Cartes fade from 1 to 0 over 0 to parametres.Cartes, and Decor over DebutDuDecor to
-        // FinDuDecor. All other members keep their EasingCurve.le values.
-        return EasingCurve.le with
+        // FinDuDecor. All other members keep their EasingCurve.ImageNette values.
+        return EasingCurve.ImageNette with
         {
             Cartes = 1 - SmoothStep(0, parametres.Cartes, progression),
             Decor = 1 - SmoothStep(parametres.DebutDuDecor, parametres.FinDuDecor, progression)
@@ -413,7 +413,7 @@ public static class FrameRules
     /// <see langword="true"/> pour utiliser une transition plus légère.
     /// </param>
     /// <returns>
-    /// Une version de la frame <see cref="EasingCurve.le"/> de cette animation à la progression spécifié.
+    /// Une version de la frame <see cref="EasingCurve.ImageNette"/> de cette animation à la progression spécifié.
     /// </returns>
     public static EasingCurve BuildNoirState(double progression, SceneTiming parametres, bool transitionLegere)
     {
@@ -421,7 +421,7 @@ public static class FrameRules
 
         if (transitionLegere)
         {
-            return EasingCurve.le with { Voile = 1 - SmoothStep(0, VoileEnd, progression) };
+            return EasingCurve.ImageNette with { Voile = 1 - SmoothStep(0, VoileEnd, progression) };
         }
 
         // Normalised exit progress, clamped to 0..1, is mapped onto decor progression running from
@@ -497,7 +497,7 @@ public static class FrameRules
     public static bool ShouldAnimate(RennoNo.Effets.EffetDeLaFenetre effet)
     {
         // Only Aucun, Minimisation and Restauration count as not animated; every other value
-        // returns true, including effects BuildStateForEffect maps to EasingCurve.le.
+        // returns true, including effects BuildStateForEffect maps to EasingCurve.ImageNette.
         return effet is not (RennoNo.Effets.EffetDeLaFenetre.Aucun
             or RennoNo.Effets.EffetDeLaFenetre.Minimisation
             or RennoNo.Effets.EffetDeLaFenetre.Restauration);
@@ -516,11 +516,11 @@ public static class FrameRules
     /// <see langword="true"/> pour utiliser une transition plus légère.
     /// </param>
     /// <returns>
-    /// La frame de l'effet, ou <see cref="EasingCurve.le"/> pour un effet sans animation dédiée.
+    /// La frame de l'effet, ou <see cref="EasingCurve.ImageNette"/> pour un effet sans animation dédiée.
     /// </returns>
     public static EasingCurve BuildStateForEffect(RennoNo.Effets.EffetDeLaFenetre effet, double progression, bool transitionLegere)
     {
-        // Only the four timed transitions have builders here; any other effect gets EasingCurve.le
+        // Only the four timed transitions have builders here; any other effect gets EasingCurve.ImageNette
         // unchanged, whatever the progression.
         return effet switch
         {
@@ -528,7 +528,7 @@ public static class FrameRules
             RennoNo.Effets.EffetDeLaFenetre.Fermeture => ClosingState(progression, transitionLegere),
             RennoNo.Effets.EffetDeLaFenetre.Plongee => DivingState(progression, transitionLegere),
             RennoNo.Effets.EffetDeLaFenetre.Retour => ReturnState(progression, transitionLegere),
-            _ => EasingCurve.le
+            _ => EasingCurve.ImageNette
         };
     }
 

@@ -25,7 +25,7 @@ public sealed class EclipseRenderer : IDisposable
 
     static EclipseRenderer()
     {
-        EasingCurve settings = EasingCurve.le;
+        EasingCurve settings = EasingCurve.ImageNette;
         settings.Scene = 0.00392156862745098;
         settings.EchelleX = 1.05;
         settings.EchelleY = 0.5;
