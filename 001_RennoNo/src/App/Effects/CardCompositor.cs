@@ -29,9 +29,9 @@ public sealed partial class CardCompositor : IDisposable
     private readonly List<(SKImage Image, SKRect Zone)>?[] voilesReplies = new List<(SKImage, SKRect)>?[2];
     private readonly int[] numeros = [-1, -1];
     private readonly Stopwatch chronoDuVoile = new();
-    private (float w, float h, float cx, float k) bordSignature;
-    private (float w, float h, float cx, float horizon, int s, SizedImage? f, float k) sceneSignature;
-    private (float w, float h, int s, int v, float k) voileSignature;
+    private (float largeur, float hauteur, float centre, float echelle) bordSignature;
+    private (float largeur, float hauteur, float centre, float horizon, int cartes, SizedImage? fond, float echelle) sceneSignature;
+    private (float largeur, float hauteur, int lignes, int voiles, float echelle) voileSignature;
     private bool bordValide, sceneValide, voileValide;
     private volatile int dernierMouvement = -1;
     private long octetsDuBord, octetsDeLaScene, octetsDesVoiles, octetsDesColonnes, octetsDesVoilesReplies;
@@ -56,214 +56,214 @@ public sealed partial class CardCompositor : IDisposable
     /// <summary>Octets retenus par les surfaces en cache.</summary>
     public long OctetsGardes => this.octetsDuBord + this.octetsDeLaScene + this.octetsDesVoiles + this.octetsDesColonnes + this.octetsDesVoilesReplies;
 
-    public void Paint(SKCanvas g, ShutterLayout h, float i, bool j) => this.PaintWithState(g, h, i, j, ColumnTransition.Repos);
+    public void Paint(SKCanvas canvas, ShutterLayout volets, float echelle, bool lampe) => this.PaintWithState(canvas, volets, echelle, lampe, ColumnTransition.Repos);
 
-    public void PaintWithState(SKCanvas g, ShutterLayout h, float i, bool j, ColumnTransition k)
+    public void PaintWithState(SKCanvas canvas, ShutterLayout volets, float echelle, bool lampe, ColumnTransition transition)
     {
-        ArgumentNullException.ThrowIfNull(g); ArgumentNullException.ThrowIfNull(h);
-        if (h.Vide || !float.IsFinite(i) || i <= 0) return;
-        var l = this.fond; var m = (h.Largeur, h.Hauteur, h.Centre, i); var n = (h.Largeur, h.Hauteur, h.Centre, h.Horizon, h.SignatureDesCartes, l, i);
-        var bordChange = !this.bordValide || !m.Equals(this.bordSignature);
-        if (bordChange || !this.sceneValide || !n.Equals(this.sceneSignature))
+        ArgumentNullException.ThrowIfNull(canvas); ArgumentNullException.ThrowIfNull(volets);
+        if (volets.Vide || !float.IsFinite(echelle) || echelle <= 0) return;
+        var fond = this.fond; var signatureDuBord = (volets.Largeur, volets.Hauteur, volets.Centre, echelle); var signatureDeLaScene = (volets.Largeur, volets.Hauteur, volets.Centre, volets.Horizon, volets.SignatureDesCartes, fond, echelle);
+        var bordChange = !this.bordValide || !signatureDuBord.Equals(this.bordSignature);
+        if (bordChange || !this.sceneValide || !signatureDeLaScene.Equals(this.sceneSignature))
         {
             this.chronoDeComposition.Start();
             try
             {
                 if (bordChange)
-                { this.ViderColonnes(); this.ViderBord(); this.ComposerBord(h, i); this.bordSignature = m; this.bordValide = true; this.CompositionsDuBord++; }
-                this.SuivreLesNumeros(k, !bordChange);
+                { this.ViderColonnes(); this.ViderBord(); this.ComposerBord(volets, echelle); this.bordSignature = signatureDuBord; this.bordValide = true; this.CompositionsDuBord++; }
+                this.SuivreLesNumeros(transition, !bordChange);
                 this.ViderScene();
-                this.ComposerScene(h, i, l);
-                this.sceneSignature = n; this.sceneValide = true; this.Compositions++;
+                this.ComposerScene(volets, echelle, fond);
+                this.sceneSignature = signatureDeLaScene; this.sceneValide = true; this.Compositions++;
             }
             finally { this.chronoDeComposition.Stop(); }
         }
-        var o = (h.Largeur, h.Hauteur, h.SignatureDesLignes, h.Voiles.Count, i);
-        if (!this.voileValide || !o.Equals(this.voileSignature)) { this.ViderVoiles(); this.chronoDuVoile.Start(); try { this.ComposerVoiles(h, i); this.CompositionsDuVoile++; } finally { this.chronoDuVoile.Stop(); } this.voileSignature = o; this.voileValide = true; }
-        for (int r = 0; r < 2; r++)
-            if (Sortie(k, r) >= 1) { this.LibererColonne(r); if (Ouverture(k, Cote(r)) >= 1) this.LibererVoileReplie(r); }
-        using SKColorFilter? p = j ? LampRenderer.CreateSaturationFilter(1f, LowFilterValue, HighFilterValue, 1f) : null;
-        foreach (var (o2, q, s) in this.verres) if (!this.SeRetaille(k, Indice(s))) DessinerVerre(g, o2, q, OpaciteDesVerres(k, Indice(s)), p);
-        for (int v = 0; v < this.colonnes.Length; v++) { var w = this.colonnes[v]; if (w != null && !this.SeRetaille(k, v)) foreach (var (o2, q) in w.Verres) DessinerVerre(g, o2, q, OuvertureSortante(k, v), p); }
-        for (int x = 0; x < this.colonnes.Length; x++) if (this.SeRetaille(k, x)) this.CroiserLesVerres(g, x, OuvertureDuCote(k, x), p);
-        foreach (var (A, B, b) in this.voiles) if (this.voilesReplies[Indice(b)] is null) DessinerEnFondu(g, A, B, OpaciteDesVerres(k, Indice(b)));
-        for (int y = 0; y < this.voilesReplies.Length; y++) { var z = this.voilesReplies[y]; if (z != null) this.CroiserLesVoiles(g, y, z, OpaciteDesColonnes(k, y)); }
-        using var F = new SKPaint { ColorFilter = p };
-        for (int I = 0; I < this.zonesDuBord.Length; I++) this.DessinerVolet(g, (SensDuVolet)I, k, F, p);
-        var J = Math.Max(k.NumeroGauche, k.NumeroDroite); if (J > this.dernierMouvement) this.dernierMouvement = J;
+        var signatureDesVoiles = (volets.Largeur, volets.Hauteur, volets.SignatureDesLignes, volets.Voiles.Count, echelle);
+        if (!this.voileValide || !signatureDesVoiles.Equals(this.voileSignature)) { this.ViderVoiles(); this.chronoDuVoile.Start(); try { this.ComposerVoiles(volets, echelle); this.CompositionsDuVoile++; } finally { this.chronoDuVoile.Stop(); } this.voileSignature = signatureDesVoiles; this.voileValide = true; }
+        for (int colonne = 0; colonne < 2; colonne++)
+            if (Sortie(transition, colonne) >= 1) { this.LibererColonne(colonne); if (Ouverture(transition, Cote(colonne)) >= 1) this.LibererVoileReplie(colonne); }
+        using SKColorFilter? filtre = lampe ? LampRenderer.CreateSaturationFilter(1f, LowFilterValue, HighFilterValue, 1f) : null;
+        foreach (var (image, zone, cote) in this.verres) if (!this.SeRetaille(transition, Indice(cote))) DessinerVerre(canvas, image, zone, OpaciteDesVerres(transition, Indice(cote)), filtre);
+        for (int colonne = 0; colonne < this.colonnes.Length; colonne++) { var cache = this.colonnes[colonne]; if (cache != null && !this.SeRetaille(transition, colonne)) foreach (var (image, zone) in cache.Verres) DessinerVerre(canvas, image, zone, OuvertureSortante(transition, colonne), filtre); }
+        for (int colonne = 0; colonne < this.colonnes.Length; colonne++) if (this.SeRetaille(transition, colonne)) this.CroiserLesVerres(canvas, colonne, OuvertureDuCote(transition, colonne), filtre);
+        foreach (var (image, zone, cote) in this.voiles) if (this.voilesReplies[Indice(cote)] is null) DessinerEnFondu(canvas, image, zone, OpaciteDesVerres(transition, Indice(cote)));
+        for (int colonne = 0; colonne < this.voilesReplies.Length; colonne++) { var anciens = this.voilesReplies[colonne]; if (anciens != null) this.CroiserLesVoiles(canvas, colonne, anciens, OpaciteDesColonnes(transition, colonne)); }
+        using var peinture = new SKPaint { ColorFilter = filtre };
+        for (int volet = 0; volet < this.zonesDuBord.Length; volet++) this.DessinerVolet(canvas, (SensDuVolet)volet, transition, peinture, filtre);
+        var mouvement = Math.Max(transition.NumeroGauche, transition.NumeroDroite); if (mouvement > this.dernierMouvement) this.dernierMouvement = mouvement;
     }
 
     public void Dispose() { this.ViderBord(); this.ViderScene(); this.ViderVoiles(); this.ViderColonnes(); }
-    private static double Ouverture(ColumnTransition g, CoteDUneCarte h) => h == CoteDUneCarte.Gauche ? g.Gauche : h == CoteDUneCarte.Droite ? g.Droite : 1;
-    private static double Sortie(ColumnTransition g, int h) => h == 0 ? g.SortieGauche : g.SortieDroite;
-    private static double OuvertureSortante(ColumnTransition g, int h) => g.SideOf(Cote(h)).OuvertureSortante;
-    private static int Indice(CoteDUneCarte g) => g == CoteDUneCarte.Gauche ? 0 : 1;
-    private static CoteDUneCarte Cote(int g) => g == 0 ? CoteDUneCarte.Gauche : CoteDUneCarte.Droite;
-    private static MouvementDUneColonne Nature(ColumnTransition g, int h) => h == 0 ? g.NatureGauche : g.NatureDroite;
-    private static bool Repli(ColumnTransition g, int h) => h == 0 ? g.RepliGauche : g.RepliDroite;
-    private static double OpaciteDesColonnes(ColumnTransition g, int h) => Nature(g, h) switch { MouvementDUneColonne.Apparait => Ouverture(g, Cote(h)), MouvementDUneColonne.Aucun => 1, MouvementDUneColonne.SeRetire or MouvementDUneColonne.CedeSaPlace => 1 - OuvertureSortante(g, h), _ => Sortie(g, h) };
-    private static double OpaciteDesVerres(ColumnTransition g, int h) => Nature(g, h) is MouvementDUneColonne.Retaille ? 1 : Ouverture(g, Cote(h));
-    private static double OuvertureDuCote(ColumnTransition g, int h) => h == 0 ? g.Gauche : g.Droite;
-    private bool SeRetaille(ColumnTransition g, int h) => Nature(g, h) is MouvementDUneColonne.Retaille && this.colonnes[h] is not null;
-    private static byte Alpha(double g) => (byte)Math.Round(Math.Clamp(g, 0, 1) * 255);
-    private static void DessinerEnFondu(SKCanvas g, SKImage h, SKRect i, double j) { if (j <= 0) return; if (j >= 1) { g.DrawImage(h, i.Left, i.Top); return; } using var k = new SKPaint { Color = SKColors.White.WithAlpha(Alpha(j)) }; g.DrawImage(h, i.Left, i.Top, k); }
+    private static double Ouverture(ColumnTransition transition, CoteDUneCarte cote) => cote == CoteDUneCarte.Gauche ? transition.Gauche : cote == CoteDUneCarte.Droite ? transition.Droite : 1;
+    private static double Sortie(ColumnTransition transition, int colonne) => colonne == 0 ? transition.SortieGauche : transition.SortieDroite;
+    private static double OuvertureSortante(ColumnTransition transition, int colonne) => transition.SideOf(Cote(colonne)).OuvertureSortante;
+    private static int Indice(CoteDUneCarte cote) => cote == CoteDUneCarte.Gauche ? 0 : 1;
+    private static CoteDUneCarte Cote(int colonne) => colonne == 0 ? CoteDUneCarte.Gauche : CoteDUneCarte.Droite;
+    private static MouvementDUneColonne Nature(ColumnTransition transition, int colonne) => colonne == 0 ? transition.NatureGauche : transition.NatureDroite;
+    private static bool Repli(ColumnTransition transition, int colonne) => colonne == 0 ? transition.RepliGauche : transition.RepliDroite;
+    private static double OpaciteDesColonnes(ColumnTransition transition, int colonne) => Nature(transition, colonne) switch { MouvementDUneColonne.Apparait => Ouverture(transition, Cote(colonne)), MouvementDUneColonne.Aucun => 1, MouvementDUneColonne.SeRetire or MouvementDUneColonne.CedeSaPlace => 1 - OuvertureSortante(transition, colonne), _ => Sortie(transition, colonne) };
+    private static double OpaciteDesVerres(ColumnTransition transition, int colonne) => Nature(transition, colonne) is MouvementDUneColonne.Retaille ? 1 : Ouverture(transition, Cote(colonne));
+    private static double OuvertureDuCote(ColumnTransition transition, int colonne) => colonne == 0 ? transition.Gauche : transition.Droite;
+    private bool SeRetaille(ColumnTransition transition, int colonne) => Nature(transition, colonne) is MouvementDUneColonne.Retaille && this.colonnes[colonne] is not null;
+    private static byte Alpha(double opacite) => (byte)Math.Round(Math.Clamp(opacite, 0, 1) * 255);
+    private static void DessinerEnFondu(SKCanvas canvas, SKImage image, SKRect zone, double opacite) { if (opacite <= 0) return; if (opacite >= 1) { canvas.DrawImage(image, zone.Left, zone.Top); return; } using var peinture = new SKPaint { Color = SKColors.White.WithAlpha(Alpha(opacite)) }; canvas.DrawImage(image, zone.Left, zone.Top, peinture); }
 
     /// <summary>Ne jamais ajouter les alphas séparément : 8 bits d'entrée peuvent saturer l'image masquée à 255 et effacer le décor.</summary>
-    public static (byte Image, byte Masque) SplitAlpha(double g, double h) { var a = Alpha(g); var j = Math.Min(a, Alpha(g * Math.Clamp(h, 0, 1))); return ((byte)(a - j), j); }
-    private static void Croiser(SKCanvas g, SKRect h, double i, Action<SKPaint> j, Action<SKPaint> k, float l, SKColorFilter? filtre)
+    public static (byte Image, byte Masque) SplitAlpha(double opacite, double part) { var total = Alpha(opacite); var masque = Math.Min(total, Alpha(opacite * Math.Clamp(part, 0, 1))); return ((byte)(total - masque), masque); }
+    private static void Croiser(SKCanvas canvas, SKRect zone, double part, Action<SKPaint> dessinerLesAnciens, Action<SKPaint> dessinerLesNouveaux, float opacite, SKColorFilter? filtre)
     {
-        if (h.IsEmpty) return;
-        var (m, n) = SplitAlpha(l, i); g.SaveLayer(h, null);
-        try { using var f = new SKPaint { ColorFilter = filtre, Color = SKColors.White.WithAlpha(m) }; j(f); using var o = new SKPaint { ColorFilter = filtre, Color = SKColors.White.WithAlpha(n), BlendMode = SKBlendMode.Plus }; k(o); }
-        finally { g.Restore(); }
+        if (zone.IsEmpty) return;
+        var (alphaDesAnciens, alphaDesNouveaux) = SplitAlpha(opacite, part); canvas.SaveLayer(zone, null);
+        try { using var peintureDesAnciens = new SKPaint { ColorFilter = filtre, Color = SKColors.White.WithAlpha(alphaDesAnciens) }; dessinerLesAnciens(peintureDesAnciens); using var peintureDesNouveaux = new SKPaint { ColorFilter = filtre, Color = SKColors.White.WithAlpha(alphaDesNouveaux), BlendMode = SKBlendMode.Plus }; dessinerLesNouveaux(peintureDesNouveaux); }
+        finally { canvas.Restore(); }
     }
-    private static SKRect Englober(IEnumerable<SKRect> g) { var h = SKRect.Empty; foreach (var r in g) h = h.IsEmpty ? r : SKRect.Union(h, r); return h; }
-    private void CroiserLesVerres(SKCanvas g, int h, double i, SKColorFilter? filtre)
+    private static SKRect Englober(IEnumerable<SKRect> zones) { var union = SKRect.Empty; foreach (var zone in zones) union = union.IsEmpty ? zone : SKRect.Union(union, zone); return union; }
+    private void CroiserLesVerres(SKCanvas canvas, int colonne, double part, SKColorFilter? filtre)
     {
-        var k = Cote(h); var nouveaux = this.verres.Where(v => v.Cote == k).Select(v => (v.Image, v.Zone)).ToList(); var anciens = this.colonnes[h]?.Verres ?? [];
-        Croiser(g, Englober(anciens.Select(v => v.Zone).Concat(nouveaux.Select(v => v.Zone))), i, a => anciens.ForEach(v => g.DrawImage(v.Image, v.Zone.Left, v.Zone.Top, a)), a => nouveaux.ForEach(v => g.DrawImage(v.Image, v.Zone.Left, v.Zone.Top, a)), 0.65f, filtre);
+        var cote = Cote(colonne); var nouveaux = this.verres.Where(v => v.Cote == cote).Select(v => (v.Image, v.Zone)).ToList(); var anciens = this.colonnes[colonne]?.Verres ?? [];
+        Croiser(canvas, Englober(anciens.Select(v => v.Zone).Concat(nouveaux.Select(v => v.Zone))), part, peinture => anciens.ForEach(v => canvas.DrawImage(v.Image, v.Zone.Left, v.Zone.Top, peinture)), peinture => nouveaux.ForEach(v => canvas.DrawImage(v.Image, v.Zone.Left, v.Zone.Top, peinture)), 0.65f, filtre);
     }
-    private void CroiserLesVoiles(SKCanvas g, int h, List<(SKImage Image, SKRect Zone)> anciens, double i)
+    private void CroiserLesVoiles(SKCanvas canvas, int colonne, List<(SKImage Image, SKRect Zone)> anciens, double part)
     {
-        var k = Cote(h); var nouveaux = this.voiles.Where(v => v.Cote == k).Select(v => (v.Image, v.Zone)).ToList();
-        Croiser(g, Englober(anciens.Select(v => v.Zone).Concat(nouveaux.Select(v => v.Zone))), i, a => anciens.ForEach(v => g.DrawImage(v.Image, v.Zone.Left, v.Zone.Top, a)), a => nouveaux.ForEach(v => g.DrawImage(v.Image, v.Zone.Left, v.Zone.Top, a)), 1f, filtre: null);
+        var cote = Cote(colonne); var nouveaux = this.voiles.Where(v => v.Cote == cote).Select(v => (v.Image, v.Zone)).ToList();
+        Croiser(canvas, Englober(anciens.Select(v => v.Zone).Concat(nouveaux.Select(v => v.Zone))), part, peinture => anciens.ForEach(v => canvas.DrawImage(v.Image, v.Zone.Left, v.Zone.Top, peinture)), peinture => nouveaux.ForEach(v => canvas.DrawImage(v.Image, v.Zone.Left, v.Zone.Top, peinture)), 1f, filtre: null);
     }
-    private static CoteDUneCarte CoteDuVerre(GlowStyle g) => g.Plein > g.Vide ? CoteDUneCarte.Droite : CoteDUneCarte.Gauche;
-    private static void DessinerVerre(SKCanvas g, SKImage h, SKRect i, double j, SKColorFilter? filtre) { if (j <= 0) return; using var k = new SKPaint { ColorFilter = filtre, Color = SKColors.White.WithAlpha(Alpha(0.65f * j)) }; g.DrawImage(h, i.Left, i.Top, k); }
-    private void DessinerVolet(SKCanvas g, SensDuVolet h, ColumnTransition i, SKPaint j, SKColorFilter? filtre)
+    private static CoteDUneCarte CoteDuVerre(GlowStyle verre) => verre.Plein > verre.Vide ? CoteDUneCarte.Droite : CoteDUneCarte.Gauche;
+    private static void DessinerVerre(SKCanvas canvas, SKImage image, SKRect zone, double opacite, SKColorFilter? filtre) { if (opacite <= 0) return; using var peinture = new SKPaint { ColorFilter = filtre, Color = SKColors.White.WithAlpha(Alpha(0.65f * opacite)) }; canvas.DrawImage(image, zone.Left, zone.Top, peinture); }
+    private void DessinerVolet(SKCanvas canvas, SensDuVolet sens, ColumnTransition transition, SKPaint peinture, SKColorFilter? filtre)
     {
-        var l = h switch { SensDuVolet.Gauche => CoteDUneCarte.Gauche, SensDuVolet.Droite => CoteDUneCarte.Droite, _ => CoteDUneCarte.Aucune };
-        var m = this.zonesDuBord[(int)h];
-        var n = l == CoteDUneCarte.Gauche ? 0 : 1;
-        var bord = l == CoteDUneCarte.Aucune ? null : this.zonesDesColonnes[n];
-        var colonne = l == CoteDUneCarte.Aucune ? null : this.colonnes[n];
-        if (l != CoteDUneCarte.Aucune && bord != null && colonne != null && this.SeRetaille(i, n))
+        var cote = sens switch { SensDuVolet.Gauche => CoteDUneCarte.Gauche, SensDuVolet.Droite => CoteDUneCarte.Droite, _ => CoteDUneCarte.Aucune };
+        var zones = this.zonesDuBord[(int)sens];
+        var indice = cote == CoteDUneCarte.Gauche ? 0 : 1;
+        var bord = cote == CoteDUneCarte.Aucune ? null : this.zonesDesColonnes[indice];
+        var colonne = cote == CoteDUneCarte.Aucune ? null : this.colonnes[indice];
+        if (cote != CoteDUneCarte.Aucune && bord != null && colonne != null && this.SeRetaille(transition, indice))
         {
-            Croiser(g, Englober(colonne.Zones.Select(v => v.Destination).Concat(bord.Select(v => v.Destination))), OuvertureDuCote(i, n), a => DessinerZones(g, colonne.Zones, a), a => DessinerZones(g, bord, a), 1f, filtre);
+            Croiser(canvas, Englober(colonne.Zones.Select(v => v.Destination).Concat(bord.Select(v => v.Destination))), OuvertureDuCote(transition, indice), calque => DessinerZones(canvas, colonne.Zones, calque), calque => DessinerZones(canvas, bord, calque), 1f, filtre);
             return;
         }
-        var o = l == CoteDUneCarte.Aucune ? 1 : OpaciteDesVerres(i, n);
-        if (m != null && (bord == null || o < 1)) DessinerZones(g, m, j);
+        var opacite = cote == CoteDUneCarte.Aucune ? 1 : OpaciteDesVerres(transition, indice);
+        if (zones != null && (bord == null || opacite < 1)) DessinerZones(canvas, zones, peinture);
         if (colonne != null)
         {
-            var q = OuvertureSortante(i, n);
-            var r = q > 0 && Nature(i, n) is MouvementDUneColonne.SeRetire or MouvementDUneColonne.CedeSaPlace;
-            if (r) DessinerZonesEnOuverture(g, colonne.Zones, l, q, i.Fondu, filtre);
-            else if (q > 0) { using var u = new SKPaint { ColorFilter = filtre, Color = SKColors.White.WithAlpha(Alpha(q)) }; DessinerZones(g, colonne.Zones, u); }
+            var ouverture = OuvertureSortante(transition, indice);
+            var seRetire = ouverture > 0 && Nature(transition, indice) is MouvementDUneColonne.SeRetire or MouvementDUneColonne.CedeSaPlace;
+            if (seRetire) DessinerZonesEnOuverture(canvas, colonne.Zones, cote, ouverture, transition.Fondu, filtre);
+            else if (ouverture > 0) { using var peintureSortante = new SKPaint { ColorFilter = filtre, Color = SKColors.White.WithAlpha(Alpha(ouverture)) }; DessinerZones(canvas, colonne.Zones, peintureSortante); }
         }
         if (bord == null) return;
-        if (o >= 1) { DessinerZones(g, bord, j); return; }
-        DessinerZonesEnOuverture(g, bord, l, o, i.Fondu, filtre);
+        if (opacite >= 1) { DessinerZones(canvas, bord, peinture); return; }
+        DessinerZonesEnOuverture(canvas, bord, cote, opacite, transition.Fondu, filtre);
     }
-    private static void DessinerZonesEnOuverture(SKCanvas g, List<ZoneTile> h, CoteDUneCarte i, double j, bool k, SKColorFilter? filtre) { if (j <= 0) return; using var l = new SKPaint { ColorFilter = filtre, Color = SKColors.White.WithAlpha(Alpha(ColumnAnimator.ClampedProgress(j, k))) }; g.Save(); if (!k && h.Count > 0) { var m = h.Min(v => v.Destination.Left); var n = h.Max(v => v.Destination.Right); var o = h.Min(v => v.Destination.Top); var p = h.Max(v => v.Destination.Bottom); var q = (float)ColumnAnimator.EaseOutCubic(j) * (n - m); g.ClipRect(i == CoteDUneCarte.Gauche ? new SKRect(m, o, m + q, p) : new SKRect(n - q, o, n, p), SKClipOperation.Intersect, false); } DessinerZones(g, h, l); g.Restore(); }
+    private static void DessinerZonesEnOuverture(SKCanvas canvas, List<ZoneTile> zones, CoteDUneCarte cote, double ouverture, bool fondu, SKColorFilter? filtre) { if (ouverture <= 0) return; using var peinture = new SKPaint { ColorFilter = filtre, Color = SKColors.White.WithAlpha(Alpha(ColumnAnimator.ClampedProgress(ouverture, fondu))) }; canvas.Save(); if (!fondu && zones.Count > 0) { var gauche = zones.Min(v => v.Destination.Left); var droite = zones.Max(v => v.Destination.Right); var haut = zones.Min(v => v.Destination.Top); var bas = zones.Max(v => v.Destination.Bottom); var largeur = (float)ColumnAnimator.EaseOutCubic(ouverture) * (droite - gauche); canvas.ClipRect(cote == CoteDUneCarte.Gauche ? new SKRect(gauche, haut, gauche + largeur, bas) : new SKRect(droite - largeur, haut, droite, bas), SKClipOperation.Intersect, false); } DessinerZones(canvas, zones, peinture); canvas.Restore(); }
 
-    private static void DessinerZones(SKCanvas g, List<ZoneTile> h, SKPaint i)
+    private static void DessinerZones(SKCanvas canvas, List<ZoneTile> zones, SKPaint peinture)
     {
-        foreach (var j in h) g.DrawImage(j.Image, j.Source, j.Destination, i);
+        foreach (var zone in zones) canvas.DrawImage(zone.Image, zone.Source, zone.Destination, peinture);
     }
-    private static int Arrondir(float g) => (int)MathF.Round(g);
+    private static int Arrondir(float valeur) => (int)MathF.Round(valeur);
 
-    private static SKImageFilter CreerRelief(float g)
+    private static SKImageFilter CreerRelief(float echelle)
     {
-        var h = MargeHors * g; var i = FloutePanneau * g;
-        using var c = SKColorFilter.CreateBlendMode(SKColors.Black, SKBlendMode.SrcIn);
-        using var a = SKImageFilter.CreateColorFilter(c);
-        using var b = SKImageFilter.CreateBlur(h, h, a);
-        using var e = SKImageFilter.CreateDistantLitSpecular(Direction(305f, 40f), Eclat, i, 1.05f, 20, b);
-        using var n = SKImageFilter.CreateBlendMode(SKBlendMode.SrcIn, a, e);
-        using var d = SKImageFilter.CreateDistantLitDiffuse(Direction(305f, 48f), SKColors.White, i, 1.12f, b);
-        using var j = SKImageFilter.CreateBlendMode(SKBlendMode.Multiply, d, null);
-        using var k = SKImageFilter.CreateArithmetic(0, 1, .9f, 0, true, n, j);
-        return SKImageFilter.CreateBlendMode(SKBlendMode.SrcIn, a, k);
+        var flou = MargeHors * echelle; var relief = FloutePanneau * echelle;
+        using var noir = SKColorFilter.CreateBlendMode(SKColors.Black, SKBlendMode.SrcIn);
+        using var silhouette = SKImageFilter.CreateColorFilter(noir);
+        using var silhouetteFloue = SKImageFilter.CreateBlur(flou, flou, silhouette);
+        using var speculaire = SKImageFilter.CreateDistantLitSpecular(Direction(305f, 40f), Eclat, relief, 1.05f, 20, silhouetteFloue);
+        using var eclatDansLaForme = SKImageFilter.CreateBlendMode(SKBlendMode.SrcIn, silhouette, speculaire);
+        using var diffuse = SKImageFilter.CreateDistantLitDiffuse(Direction(305f, 48f), SKColors.White, relief, 1.12f, silhouetteFloue);
+        using var ombrage = SKImageFilter.CreateBlendMode(SKBlendMode.Multiply, diffuse, null);
+        using var lumiere = SKImageFilter.CreateArithmetic(0, 1, .9f, 0, true, eclatDansLaForme, ombrage);
+        return SKImageFilter.CreateBlendMode(SKBlendMode.SrcIn, silhouette, lumiere);
     }
-    private static SKPoint3 Direction(float g, float h) { float i = g * MathF.PI / 180, j = h * MathF.PI / 180; return new(MathF.Cos(i) * MathF.Cos(j), MathF.Sin(i) * MathF.Cos(j), MathF.Sin(j)); }
-    private static SKPaint CreerPeintureDuMetal(ShutterLayout g, float h)
+    private static SKPoint3 Direction(float azimut, float elevation) { float azimutEnRadians = azimut * MathF.PI / 180, elevationEnRadians = elevation * MathF.PI / 180; return new(MathF.Cos(azimutEnRadians) * MathF.Cos(elevationEnRadians), MathF.Sin(azimutEnRadians) * MathF.Cos(elevationEnRadians), MathF.Sin(elevationEnRadians)); }
+    private static SKPaint CreerPeintureDuMetal(ShutterLayout volets, float echelle)
     {
-        using var a = SKShader.CreateLinearGradient(new SKPoint(g.Largeur * h, 0), new SKPoint(0, g.Hauteur * h), Ors, PositionsDesOrs, SKShaderTileMode.Mirror);
-        using var b = CreerRelief(h); return new SKPaint { Shader = a, ImageFilter = b, IsAntialias = true };
+        using var degrade = SKShader.CreateLinearGradient(new SKPoint(volets.Largeur * echelle, 0), new SKPoint(0, volets.Hauteur * echelle), Ors, PositionsDesOrs, SKShaderTileMode.Mirror);
+        using var relief = CreerRelief(echelle); return new SKPaint { Shader = degrade, ImageFilter = relief, IsAntialias = true };
     }
 
-    private void ComposerBord(ShutterLayout h, float i)
+    private void ComposerBord(ShutterLayout volets, float echelle)
     {
-        using var peinture = CreerPeintureDuMetal(h, i);
-        foreach (var j in h.Volets)
-            this.zonesDuBord[(int)j.Sens] = Decouper(j, j.OrDuBord, j.ZonesDuBord, i, peinture, ref this.octetsDuBord);
+        using var peinture = CreerPeintureDuMetal(volets, echelle);
+        foreach (var volet in volets.Volets)
+            this.zonesDuBord[(int)volet.Sens] = Decouper(volet, volet.OrDuBord, volet.ZonesDuBord, echelle, peinture, ref this.octetsDuBord);
     }
-    private void ComposerScene(ShutterLayout h, float i, SizedImage? fond)
+    private void ComposerScene(ShutterLayout volets, float echelle, SizedImage? fond)
     {
-        if (fond is not null) foreach (var z in h.Verres) if (GlowRenderer.ComposeGlowImage(fond.Image, fond.Taille, z, h.Largeur, h.Hauteur, i) is { } p) { this.verres.Add((p.Item1, p.Item2, CoteDuVerre(z))); this.octetsDeLaScene += (long)p.Item1.Width * p.Item1.Height * 4; }
-        using var j = CreerPeintureDuMetal(h, i);
-        foreach (var k in new[] { SensDuVolet.Gauche, SensDuVolet.Droite })
-        { var v = h.GetShutter(k); this.zonesDesColonnes[(int)k] = v.AUneColonne ? Decouper(v, v.Outlines, v.Zones, i, j, ref this.octetsDeLaScene) : null; }
+        if (fond is not null) foreach (var verre in volets.Verres) if (GlowRenderer.ComposeGlowImage(fond.Image, fond.Taille, verre, volets.Largeur, volets.Hauteur, echelle) is { } compose) { this.verres.Add((compose.Item1, compose.Item2, CoteDuVerre(verre))); this.octetsDeLaScene += (long)compose.Item1.Width * compose.Item1.Height * 4; }
+        using var peinture = CreerPeintureDuMetal(volets, echelle);
+        foreach (var sens in new[] { SensDuVolet.Gauche, SensDuVolet.Droite })
+        { var volet = volets.GetShutter(sens); this.zonesDesColonnes[(int)sens] = volet.AUneColonne ? Decouper(volet, volet.Outlines, volet.Zones, echelle, peinture, ref this.octetsDeLaScene) : null; }
     }
-    private static List<ZoneTile> Decouper(ShutterGeometry g, IReadOnlyList<SKPoint[]> h, IReadOnlyList<SKRect> i, float j, SKPaint k, ref long l)
+    private static List<ZoneTile> Decouper(ShutterGeometry volet, IReadOnlyList<SKPoint[]> contours, IReadOnlyList<SKRect> zones, float echelle, SKPaint peinture, ref long octets)
     {
-        var m = new List<ZoneTile>(i.Count); using var c = new SKPath { FillType = SKPathFillType.Winding }; foreach (var p in h) c.AddPoly(p, true); c.Transform(SKMatrix.CreateScale(j, j));
-        foreach (var r in i)
+        var tuiles = new List<ZoneTile>(zones.Count); using var chemin = new SKPath { FillType = SKPathFillType.Winding }; foreach (var contour in contours) chemin.AddPoly(contour, true); chemin.Transform(SKMatrix.CreateScale(echelle, echelle));
+        foreach (var zone in zones)
         {
-            var z = new SKRectI(Arrondir(r.Left * j), Arrondir(r.Top * j), Arrondir(r.Right * j), Arrondir(r.Bottom * j));
-            if (z.Width <= 0 || z.Height <= 0) continue;
-            var u = new SKImageInfo(z.Width + 6, z.Height + 6, SKColorType.Rgba8888, SKAlphaType.Premul);
-            using var s = SKSurface.Create(u); var t = s.Canvas; t.Clear(SKColors.Transparent);
-            t.Translate(3 - z.Left, 3 - z.Top); t.DrawPath(c, k);
-            t.Scale(j); DessinerDetails(t, g);
-            var a = s.Snapshot(); m.Add(new ZoneTile(a, new SKRect(3, 3, 3 + z.Width, 3 + z.Height), new SKRect(z.Left, z.Top, z.Right, z.Bottom)));
-            l += (long)u.Width * u.Height * 4;
+            var place = new SKRectI(Arrondir(zone.Left * echelle), Arrondir(zone.Top * echelle), Arrondir(zone.Right * echelle), Arrondir(zone.Bottom * echelle));
+            if (place.Width <= 0 || place.Height <= 0) continue;
+            var info = new SKImageInfo(place.Width + 6, place.Height + 6, SKColorType.Rgba8888, SKAlphaType.Premul);
+            using var surface = SKSurface.Create(info); var canvas = surface.Canvas; canvas.Clear(SKColors.Transparent);
+            canvas.Translate(3 - place.Left, 3 - place.Top); canvas.DrawPath(chemin, peinture);
+            canvas.Scale(echelle); DessinerDetails(canvas, volet);
+            var image = surface.Snapshot(); tuiles.Add(new ZoneTile(image, new SKRect(3, 3, 3 + place.Width, 3 + place.Height), new SKRect(place.Left, place.Top, place.Right, place.Bottom)));
+            octets += (long)info.Width * info.Height * 4;
         }
-        return m;
+        return tuiles;
     }
-    private void SuivreLesNumeros(ColumnTransition g, bool h)
+    private void SuivreLesNumeros(ColumnTransition transition, bool bordInchange)
     {
         for (int i = 0; i < 2; i++)
         {
-            var j = i == 0 ? g.NumeroGauche : g.NumeroDroite;
-            if (j == this.numeros[i]) continue;
-            this.numeros[i] = j;
-            if (!h) continue;
-            var k = Cote(i);
-            var m = Nature(g, i) == MouvementDUneColonne.CedeSaPlace && this.colonnes[i] != null;
-            if (Repli(g, i) && (!m || this.voilesReplies[i] == null)) this.ReplierVoile(i, k);
-            if (!(Sortie(g, i) >= 1 || m))
+            var numero = i == 0 ? transition.NumeroGauche : transition.NumeroDroite;
+            if (numero == this.numeros[i]) continue;
+            this.numeros[i] = numero;
+            if (!bordInchange) continue;
+            var cote = Cote(i);
+            var cedeSaPlace = Nature(transition, i) == MouvementDUneColonne.CedeSaPlace && this.colonnes[i] != null;
+            if (Repli(transition, i) && (!cedeSaPlace || this.voilesReplies[i] == null)) this.ReplierVoile(i, cote);
+            if (!(Sortie(transition, i) >= 1 || cedeSaPlace))
             {
                 this.LibererColonne(i);
-                if (this.zonesDesColonnes[i] is { } y)
+                if (this.zonesDesColonnes[i] is { } zones)
                 {
-                    var gg = this.verres.Where(v => v.Cote == k).Select(v => (v.Image, v.Zone)).ToList();
-                    this.verres.RemoveAll(v => v.Cote == k);
-                    this.zonesDesColonnes[i] = null; var bg = new ColumnCache(y, gg);
-                    this.octetsDesColonnes += bg.Octets; this.colonnes[i] = bg;
+                    var verresDuCote = this.verres.Where(v => v.Cote == cote).Select(v => (v.Image, v.Zone)).ToList();
+                    this.verres.RemoveAll(v => v.Cote == cote);
+                    this.zonesDesColonnes[i] = null; var cache = new ColumnCache(zones, verresDuCote);
+                    this.octetsDesColonnes += cache.Octets; this.colonnes[i] = cache;
                 }
             }
         }
     }
-    private void ReplierVoile(int g, CoteDUneCarte h)
+    private void ReplierVoile(int colonne, CoteDUneCarte cote)
     {
-        this.LibererVoileReplie(g);
-        var voile = this.voiles.Where(v => v.Cote == h).Select(v => (v.Image, v.Zone)).ToList();
-        this.voiles.RemoveAll(v => v.Cote == h);
-        this.voilesReplies[g] = voile;
+        this.LibererVoileReplie(colonne);
+        var voile = this.voiles.Where(v => v.Cote == cote).Select(v => (v.Image, v.Zone)).ToList();
+        this.voiles.RemoveAll(v => v.Cote == cote);
+        this.voilesReplies[colonne] = voile;
         var octets = voile.Sum(v => (long)v.Image.Width * v.Image.Height * 4);
         this.octetsDesVoilesReplies += octets; this.octetsDesVoiles -= octets; this.voileValide = false;
     }
-    private void LibererVoileReplie(int g)
+    private void LibererVoileReplie(int colonne)
     {
-        var d = this.voilesReplies[g]; if (d == null) return;
-        foreach (var v in d) { var im = v.Image; this.octetsDesVoilesReplies -= (long)im.Width * im.Height * 4; im.Dispose(); }
-        this.voilesReplies[g] = null;
+        var voiles = this.voilesReplies[colonne]; if (voiles == null) return;
+        foreach (var v in voiles) { var image = v.Image; this.octetsDesVoilesReplies -= (long)image.Width * image.Height * 4; image.Dispose(); }
+        this.voilesReplies[colonne] = null;
     }
-    private void LibererColonne(int g)
+    private void LibererColonne(int colonne)
     {
-        var d = this.colonnes[g]; if (d == null) return;
-        this.octetsDesColonnes -= d.Octets; d.DisposeImages();
-        this.colonnes[g] = null;
+        var cache = this.colonnes[colonne]; if (cache == null) return;
+        this.octetsDesColonnes -= cache.Octets; cache.DisposeImages();
+        this.colonnes[colonne] = null;
     }
     private void ViderColonnes() { this.LibererColonne(0); this.LibererColonne(1); this.LibererVoileReplie(0); this.LibererVoileReplie(1); }
     private void ViderBord()
     {
         for (int i = 0; i < this.zonesDuBord.Length; i++)
         {
-            foreach (var (o, m, f) in this.zonesDuBord[i] ?? [])
-                o.Dispose();
+            foreach (var (image, source, destination) in this.zonesDuBord[i] ?? [])
+                image.Dispose();
             this.zonesDuBord[i] = null;
         }
         this.octetsDuBord = 0; this.bordValide = false;
@@ -272,24 +272,24 @@ public sealed partial class CardCompositor : IDisposable
     {
         for (int i = 0; i < this.zonesDesColonnes.Length; i++)
         {
-            foreach (var (o, m, f) in this.zonesDesColonnes[i] ?? [])
-                o.Dispose();
+            foreach (var (image, source, destination) in this.zonesDesColonnes[i] ?? [])
+                image.Dispose();
             this.zonesDesColonnes[i] = null;
         }
-        foreach (var (o, m, f) in this.verres) o.Dispose();
+        foreach (var (image, zone, cote) in this.verres) image.Dispose();
         this.verres.Clear();
         this.octetsDeLaScene = 0; this.sceneValide = false;
     }
-    private void ComposerVoiles(ShutterLayout h, float i)
+    private void ComposerVoiles(ShutterLayout volets, float echelle)
     {
-        foreach (var v in h.Voiles)
+        foreach (var carte in volets.Voiles)
         {
-            if (RenderConstants.RenderShape(v, h.Largeur, h.Hauteur, i) is { } p) { this.voiles.Add((p.Item1, p.Item2, v.Cote)); this.octetsDesVoiles += (long)p.Item1.Width * p.Item1.Height * 4; }
+            if (RenderConstants.RenderShape(carte, volets.Largeur, volets.Hauteur, echelle) is { } compose) { this.voiles.Add((compose.Item1, compose.Item2, carte.Cote)); this.octetsDesVoiles += (long)compose.Item1.Width * compose.Item1.Height * 4; }
         }
     }
     private void ViderVoiles()
     {
-        foreach (var (o, m, f) in this.voiles) o.Dispose();
+        foreach (var (image, zone, cote) in this.voiles) image.Dispose();
         this.voiles.Clear();
         this.octetsDesVoiles = 0; this.voileValide = false;
     }
