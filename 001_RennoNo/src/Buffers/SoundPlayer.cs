@@ -224,7 +224,7 @@ public sealed class SoundPlayer
     /// <summary>
     /// Le support d'un son : celui des tons préparés s'ils sont prêts, sinon le ton synthétisé
     /// </summary>
-    private float[] SelectSamples(SonDuLauncher d)
+    private float[] SelectSamples(SonDuLauncher son)
     {
         var prepared = preparation;
         // A preparation that is still running, has faulted or was cancelled is ignored. The
@@ -232,12 +232,12 @@ public sealed class SoundPlayer
         // loading failed.
         if (prepared is { IsCompletedSuccessfully: true })
         {
-            return prepared.Result.SamplesFor(d);
+            return prepared.Result.SamplesFor(son);
         }
 
         // Each synthesised tone is built on the first request for it and then reused from its
         // field.
-        return d == SonDuLauncher.Clic
+        return son == SonDuLauncher.Clic
                    ? clickSamples ??= SoundGenerator.BuildClick()
                    : hoverSamples ??= SoundGenerator.BuildChime();
     }
@@ -289,11 +289,11 @@ public sealed class SoundPlayer
     /// <summary>
     /// Joue le son d'un geste s'il est permis et passe le filtre, en ouvrant la sortie au besoin
     /// </summary>
-    public bool Validate(SonDuLauncher d, object e)
+    public bool Validate(SonDuLauncher son, object source)
     {
         // The throttle is asked last, so it is consulted only when nothing else blocks the sound.
         // The allowed predicate is re-read on every call, so a settings change applies at once.
-        if (disposed || failed || sessionSource is null || !soundsAllowed() || !throttle.ShouldPlay(d, e, Maintenant))
+        if (disposed || failed || sessionSource is null || !soundsAllowed() || !throttle.ShouldPlay(son, source, Maintenant))
         {
             return false;
         }
@@ -306,7 +306,7 @@ public sealed class SoundPlayer
 
         // After a successful Open the mixer is non-null, and SonsPartis counts only sounds handed
         // to the mixer.
-        mixer.Play(SelectSamples(d));
+        mixer.Play(SelectSamples(son));
         SonsPartis++;
         return true;
     }

@@ -9,8 +9,8 @@ namespace App.Effects
         public bool AuRepos => Gauche >= 1 && Droite >= 1 && SortieGauche >= 1 && SortieDroite >= 1;
         
 
-        public ColumnSide SideOf(CoteDUneCarte d) => 
-            d == CoteDUneCarte.Droite
+        public ColumnSide SideOf(CoteDUneCarte cote) => 
+            cote == CoteDUneCarte.Droite
             ? new(NumeroDroite, NatureDroite, Droite, SortieDroite, Fondu)
             : new(NumeroGauche, NatureGauche, Gauche, SortieGauche, Fondu);
         

@@ -100,8 +100,8 @@ public static class CursorPainter
         SKBitmap bitmap = new(new SKImageInfo(cote, cote, SKColorType.Bgra8888, SKAlphaType.Premul));
         using SKCanvas canvas = new(bitmap);
         canvas.Clear(SKColors.Transparent);
-        float e = cote / 32f;
-        canvas.Scale(e);
+        float echelle = cote / 32f;
+        canvas.Scale(echelle);
 
         using SKPath chemin = Forme(forme);
         SKRect bornes = chemin.Bounds;
@@ -132,15 +132,15 @@ public static class CursorPainter
         }
 
         canvas.Flush();
-        return new CursorImage(bitmap, PointChaud(forme, e));
+        return new CursorImage(bitmap, PointChaud(forme, echelle));
     }
 
-    private static SKPointI PointChaud(FormeDuCurseur forme, float e) => forme switch
+    private static SKPointI PointChaud(FormeDuCurseur forme, float echelle) => forme switch
     {
-        FormeDuCurseur.Main => new SKPointI((int)Math.Round(11 * e), (int)Math.Round(2 * e)),
-        FormeDuCurseur.Texte => new SKPointI((int)Math.Round(16 * e), (int)Math.Round(16 * e)),
-        FormeDuCurseur.Interdit => new SKPointI((int)Math.Round(16 * e), (int)Math.Round(16 * e)),
-        _ => new SKPointI((int)Math.Round(2 * e), (int)Math.Round(2 * e)),
+        FormeDuCurseur.Main => new SKPointI((int)Math.Round(11 * echelle), (int)Math.Round(2 * echelle)),
+        FormeDuCurseur.Texte => new SKPointI((int)Math.Round(16 * echelle), (int)Math.Round(16 * echelle)),
+        FormeDuCurseur.Interdit => new SKPointI((int)Math.Round(16 * echelle), (int)Math.Round(16 * echelle)),
+        _ => new SKPointI((int)Math.Round(2 * echelle), (int)Math.Round(2 * echelle)),
     };
 
     private static SKPath Forme(FormeDuCurseur forme)

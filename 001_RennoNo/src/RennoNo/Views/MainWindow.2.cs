@@ -53,14 +53,14 @@ public partial class MainWindow : Window
         }
     }
 
-    private static void Populate(MainWindow d)
+    private static void Populate(MainWindow fenetre)
     {
         if (DeferredAction != null)
         {
-            DeferredAction(d);
+            DeferredAction(fenetre);
             return;
         }
 
-        Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(XamlIlRuntimeHelpers.CreateRootServiceProviderV3(null), d);
+        Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(XamlIlRuntimeHelpers.CreateRootServiceProviderV3(null), fenetre);
     }
 }

@@ -253,31 +253,31 @@ public partial class MainWindow : Window
     }
 
     private bool SceneEstDansLeJeu() => Modele?.Scene == EtatDeLaScene.DansLeJeu;
-    private void AuChangementDeScene( object? d, EventArgs e ) => SuivreLaScene();
+    private void AuChangementDeScene( object? sender, EventArgs e ) => SuivreLaScene();
     private void AppliquerFondVivant( bool vivant ) { if ( Cockpit is not null ) Cockpit.FondVivant = vivant; }
     private bool ImageFixeEstExigee() => Ecran?.ImageFixeExigee ?? false;
     private bool SceneEstEnJeu() => Modele?.Scene == EtatDeLaScene.DansLeJeu;
-    private void AppliquerMouvementReduit( object? d, EventArgs e ) => Classes.Set( StringTable.CachedString126(), RenderContext.Horloge.MouvementReduit );
+    private void AppliquerMouvementReduit( object? sender, EventArgs e ) => Classes.Set( StringTable.CachedString126(), RenderContext.Horloge.MouvementReduit );
 
     private void PlanifierRedessin() => Dispatcher.UIThread.Post( RedessinerALaTaillePosee );
 
-    private void AuRedimensionnementFenetre( object? d, WindowResizedEventArgs e ) => _taillePosee.GesteDuJoueur = e.Reason == WindowResizeReason.User;
+    private void AuRedimensionnementFenetre( object? sender, WindowResizedEventArgs e ) => _taillePosee.GesteDuJoueur = e.Reason == WindowResizeReason.User;
 
-    private void LibererTaillePosee( object? d, EventArgs e ) => _taillePosee.Dispose();
+    private void LibererTaillePosee( object? sender, EventArgs e ) => _taillePosee.Dispose();
 
-    private void AuChangementDeLaBandeDuTitre( object? d, AvaloniaPropertyChangedEventArgs e )
+    private void AuChangementDeLaBandeDuTitre( object? sender, AvaloniaPropertyChangedEventArgs e )
     {
         if ( e.Property == TitreVivant.BandeDeLaPastilleProperty )
             PastilleDuTitre = Titre.BandeDeLaPastille;
     }
 
-    private void AuPointeurDeplace( object? d, PointerEventArgs e )
+    private void AuPointeurDeplace( object? sender, PointerEventArgs e )
     {
         Titre?.SuivreLePointeur( e.GetPosition( this ), Bounds.Size );
         Lumiere?.SuivreLePointeur( e.GetPosition( this ) );
     }
 
-    private void AuPointeurQuitte( object? d, PointerEventArgs e )
+    private void AuPointeurQuitte( object? sender, PointerEventArgs e )
     {
         Titre?.SuivreLePointeur( default, Bounds.Size );
         Lumiere?.SuivreLePointeur( default );
@@ -285,36 +285,36 @@ public partial class MainWindow : Window
 
     private bool LumiereEstEteinte() => Lumiere?.Eteint == true;
 
-    private void JournaliserBilan( object? d, EventArgs e )
+    private void JournaliserBilan( object? sender, EventArgs e )
     {
         Logger.Courant.Info(
             $"{StringTable.CachedString157()}{RenderContext.Horloge.ImagesDonnees}{StringTable.CachedString158()}{RenderContext.Horloge.BattementsRecus}{StringTable.CachedString159()}{Titre?.Bilan()}{StringTable.CachedString160()}{Embleme?.Bilan()}{StringTable.CachedString160()}{Cockpit?.Bilan()}{StringTable.CachedString160()}{_curseurs.DescribeState()}{StringTable.CachedString160()}{RennoNo.Controls.ImageDuFond.DeLaFenetre.Reserve.Describe()}{StringTable.CachedString160()}{_sommeil?.DescribeState()}{StringTable.CachedString17()}" );
     }
 
-    private void LibererCurseurs( object? d, EventArgs e )
+    private void LibererCurseurs( object? sender, EventArgs e )
     {
         _curseurs.Dispose();
     }
 
-    private void RelancerLaMusique( object? d, EventArgs e )
+    private void RelancerLaMusique( object? sender, EventArgs e )
     {
         // On ne prend pas la main pendant que l'ouverture et la scène inaugurale se montrent.
         Dispatcher.UIThread.Post( () => Modele?.Musique.Open(), DispatcherPriority.Background );
     }
 
-    private void AuChangementEtatFenetre( object? d, AvaloniaPropertyChangedEventArgs e )
+    private void AuChangementEtatFenetre( object? sender, AvaloniaPropertyChangedEventArgs e )
     {
         if ( e.Property == Window.WindowStateProperty || e.Property == Visual.IsVisibleProperty )
             Modele?.Musique.SetWindowHidden( WindowState == Avalonia.Controls.WindowState.Minimized || !IsVisible );
     }
 
-    private void LibererMusique( object? d, EventArgs e ) => Modele?.Musique.Dispose();
+    private void LibererMusique( object? sender, EventArgs e ) => Modele?.Musique.Dispose();
 
-    private void MarquerFermee( object? d, EventArgs e ) => _fermee = true;
+    private void MarquerFermee( object? sender, EventArgs e ) => _fermee = true;
 
-    private void AuDemandeDeSons( object? d, EventArgs e ) => Modele?.Sons.Prepare();
+    private void AuDemandeDeSons( object? sender, EventArgs e ) => Modele?.Sons.Prepare();
 
-    private void LibererSons( object? d, EventArgs e ) => Modele?.Sons.Dispose();
+    private void LibererSons( object? sender, EventArgs e ) => Modele?.Sons.Dispose();
 
-    private void AuChangementDeTaille( object? d, SizeChangedEventArgs e ) => PlacerLEmbleme( e.NewSize );
+    private void AuChangementDeTaille( object? sender, SizeChangedEventArgs e ) => PlacerLEmbleme( e.NewSize );
 }

@@ -12,13 +12,13 @@ using CompiledAvaloniaXaml;
 namespace RennoNo.Views.Rendara {
     public partial class FicheDuSupportView : UserControl {
         private class SupportViewBuilder {
-            public static object BuildRootPanel(IServiceProvider d) {
+            public static object BuildRootPanel(IServiceProvider services) {
                 var panel = new WrapPanel();
                 panel.Orientation = Orientation.Horizontal;
                 return panel;
             }
 
-            public static object BuildRadioButton(IServiceProvider d) {
+            public static object BuildRadioButton(IServiceProvider services) {
                 var radio = new RadioButton();
                 radio.Classes.Add("radioTab");
                 radio.GroupName = "crit";
