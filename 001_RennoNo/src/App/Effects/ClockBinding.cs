@@ -37,8 +37,8 @@ public sealed class ClockBinding : IDisposable
 
         horloge.ReveilDemande += QuandLeReveilEstDemande;
         fenetre.PropertyChanged += QuandLaFenetreChange;
-        fenetre.Activated += (_, _) => _horloge.SetFrozen(true);
-        fenetre.Deactivated += (_, _) => _horloge.SetFrozen(false);
+        fenetre.Activated += (_, _) => _horloge.SetActive(true);
+        fenetre.Deactivated += (_, _) => _horloge.SetActive(false);
         fenetre.AddHandler(InputElement.PointerMovedEvent, (_, _) => _horloge.Touch(), RoutingStrategies.Tunnel, true);
         fenetre.AddHandler(InputElement.KeyDownEvent, (_, _) => _horloge.Touch(), RoutingStrategies.Tunnel, true);
         fenetre.Opened += (_, _) => Demander(0);

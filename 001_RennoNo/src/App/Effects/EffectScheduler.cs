@@ -152,7 +152,7 @@ public sealed class EffectScheduler {
   ///
   /// <para>Actif, l'inactivité est oubliée et l'affichage réveillé ; inactif,
   /// le décompte du gel pour inactivité commence.</para></summary>
-  public void SetFrozen(bool Attentif) {
+  public void SetActive(bool Attentif) {
     if (Attentif) {
       DebutInactivite = null;
       DernierExercice = Source.GetTimestamp();
