@@ -210,7 +210,7 @@ public sealed class FrameScheduler
     /// <summary>
     /// Calcule la scène du logo à partir du temps écoulé depuis le début de l'animation.
     /// </summary>
-    /// <param name="augmentationDuTemps">
+    /// <param name="temps">
     /// Le temps écoulé depuis le début de l'animation.
     /// </param>
     /// <param name="horloge">
@@ -219,7 +219,7 @@ public sealed class FrameScheduler
     /// <returns>
     /// Une version de la scène selon les valeurs courantes et les propriétés settables.
     /// </returns>
-    public AnimationFrame Step(double augmentationDuTemps, double horloge)
+    public AnimationFrame Step(double temps, double horloge)
     {
         if (!Anime)
         {
@@ -228,7 +228,7 @@ public sealed class FrameScheduler
 
         // The first Step uses a delta of 0. Later deltas are clamped, so time running backward
         // gives 0 and never moves a level in reverse.
-        double deltaReel = double.IsNaN(lastTime) ? 0 : System.Math.Clamp(augmentationDuTemps - lastTime, 0, MaxFrameDelta);
+        double deltaReel = double.IsNaN(lastTime) ? 0 : System.Math.Clamp(temps - lastTime, 0, MaxFrameDelta);
 
         if (double.IsNaN(lastTime))
         {
@@ -238,7 +238,7 @@ public sealed class FrameScheduler
             presence = PresenceVoulue;
         }
 
-        lastTime = augmentationDuTemps;
+        lastTime = temps;
 
         // Linear approach: a delta of 0.05 moves the hover level by 0.05 / 0.25 = 0.2, so a full
         // hover-in takes 0.25.
@@ -251,47 +251,47 @@ public sealed class FrameScheduler
         // While Logiciel is set, presence drops to 0 at once instead of easing.
         presence = Logiciel ? 0 : Approach(presence, PresenceVoulue, deltaReel / vitesseDePresence);
 
-        double zoom = TitleAnimator.SmoothStep(survoleLevel);
-        double presenceDuZoom = TitleAnimator.SmoothStep(presseLevel);
-        double frequencyDesOmbres = TitleAnimator.SmoothStep(eteintLevel);
-        double presenceDuReflet = TitleAnimator.SmoothStep(presence);
+        double survol = TitleAnimator.SmoothStep(survoleLevel);
+        double pression = TitleAnimator.SmoothStep(presseLevel);
+        double extinction = TitleAnimator.SmoothStep(eteintLevel);
+        double presenceLissee = TitleAnimator.SmoothStep(presence);
 
-        // The breathing period is 8.4 − 5.6 × zoom: 8.4 at rest, 5.6 at half hover, 2.8 at full.
+        // The breathing period is 8.4 − 5.6 × survol: 8.4 at rest, 5.6 at half hover, 2.8 at full.
         // The phase wraps at 1.
-        double cycleDeResiprationDuRepos = BaseFloatPeriod + -5.6000000000000005 * zoom;
-        floatPhase = (floatPhase + deltaReel / cycleDeResiprationDuRepos) % 1;
+        double periodeDuSouffle = BaseFloatPeriod + -5.6000000000000005 * survol;
+        floatPhase = (floatPhase + deltaReel / periodeDuSouffle) % 1;
 
         // A raised cosine from 0 to 1. Through 2x − 1 it swings the halo by ±0.25 and its scale by
-        // ±0.04, both weighted by presenceDuReflet.
-        double frequenceDaspiration = (1 - System.Math.Cos(System.Math.Tau * floatPhase)) / 2;
-        double flottementHorizontal = -5.368421052631579 * presenceDuReflet * (1 - System.Math.Cos(System.Math.Tau * augmentationDuTemps / 6)) / 2;
-        double flottementVertical = -0.6 * presenceDuReflet * System.Math.Cos(System.Math.Tau * augmentationDuTemps / BalancePeriod);
-        double halo = BaseZoom + 0.25 * presenceDuReflet * (2 * frequenceDaspiration - 1);
-        double echelleDuHalo = 1 + HaloAmplitude * presenceDuReflet * (2 * frequenceDaspiration - 1);
+        // ±0.04, both weighted by presenceLissee.
+        double souffle = (1 - System.Math.Cos(System.Math.Tau * floatPhase)) / 2;
+        double flottementHorizontal = -5.368421052631579 * presenceLissee * (1 - System.Math.Cos(System.Math.Tau * temps / 6)) / 2;
+        double flottementVertical = -0.6 * presenceLissee * System.Math.Cos(System.Math.Tau * temps / BalancePeriod);
+        double halo = BaseZoom + 0.25 * presenceLissee * (2 * souffle - 1);
+        double echelleDuHalo = 1 + HaloAmplitude * presenceLissee * (2 * souffle - 1);
 
         // The off level blends the halo toward EteintHalo and its scale toward 1, fully replacing
         // the breathing when it reaches 1.
-        halo += (EteintHalo - halo) * frequencyDesOmbres;
-        echelleDuHalo += (1 - echelleDuHalo) * frequencyDesOmbres;
+        halo += (EteintHalo - halo) * extinction;
+        echelleDuHalo += (1 - echelleDuHalo) * extinction;
 
         double eclair = GetFlashLevel(horloge);
         halo += ShiftAmount * eclair;
 
         // Starts from 1 and rises to 1.03 with hover, then is blended toward PresseZoom by press.
-        // With zoom 1 and press 0.5 it gives 1.03 + (0.955 − 1.03) × 0.5 = 0.9925.
-        double facteurAttro = 1 + 0.030000000000000027 * zoom;
-        facteurAttro += (PresseZoom - facteurAttro) * presenceDuZoom;
+        // With survol 1 and press 0.5 it gives 1.03 + (0.955 − 1.03) × 0.5 = 0.9925.
+        double zoom = 1 + 0.030000000000000027 * survol;
+        zoom += (PresseZoom - zoom) * pression;
         // A negative reflet or impulsion means inactive, which is how pulseActive and
         // GetRedrawInterval test them.
         double reflet = Eteint ? -1 : CycleTiming.BeatPhase(horloge);
-        double impulsion = GetPointerPulse(augmentationDuTemps);
+        double impulsion = GetPointerPulse(temps);
         // Illumination needs hover, while GetFlashLevel needs no hover, so at most one of the two
         // is nonzero.
         double illumination = Lumiere && Survole && !Eteint ? TitleWaveMath.GetGlowAlpha(horloge) : 0;
         pulseActive = reflet >= 0 || impulsion >= 0 || eclair > 0;
 
         // Temps is wrapped at TimeWrap before the float cast.
-        return new AnimationFrame((float)flottementHorizontal, (float)flottementVertical, (float)facteurAttro, (float)System.Math.Clamp(halo, 0, 1), (float)echelleDuHalo, (float)zoom, (float)presenceDuZoom, (float)(augmentationDuTemps % TimeWrap), (float)frequencyDesOmbres, (float)reflet, (float)impulsion, (float)illumination, (float)eclair);
+        return new AnimationFrame((float)flottementHorizontal, (float)flottementVertical, (float)zoom, (float)System.Math.Clamp(halo, 0, 1), (float)echelleDuHalo, (float)survol, (float)pression, (float)(temps % TimeWrap), (float)extinction, (float)reflet, (float)impulsion, (float)illumination, (float)eclair);
     }
 
     private double GetFlashLevel(double horloge)
