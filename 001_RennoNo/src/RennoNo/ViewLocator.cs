@@ -72,10 +72,10 @@ public class ViewLocator : IDataTemplate
 
         // In App.Views.MainView the last dot is at index 9, so the text is inserted between
         // App.Views and .MainView. A name with no dot gets it as a prefix instead.
-        var derniereEpice = nomDeLaVue.LastIndexOf('.');
+        var dernierPoint = nomDeLaVue.LastIndexOf('.');
 
-        return derniereEpice < 0
+        return dernierPoint < 0
             ? global::Resources.StringTable.CachedString87() + nomDeLaVue
-            : string.Concat(nomDeLaVue.AsSpan(0, derniereEpice), global::Resources.StringTable.CachedString86(), nomDeLaVue.AsSpan(derniereEpice));
+            : string.Concat(nomDeLaVue.AsSpan(0, dernierPoint), global::Resources.StringTable.CachedString86(), nomDeLaVue.AsSpan(dernierPoint));
     }
 }

@@ -276,9 +276,9 @@ public sealed partial class FicheDuSupportViewModel : ViewModelBase
                 return string.Empty;
             }
 
-            if (_refusDuServeur.TryGetValue(ChampDeLaFiche.Reponse, out var dureponse))
+            if (_refusDuServeur.TryGetValue(ChampDeLaFiche.Reponse, out var refusDuServeur))
             {
-                return MessageDuRefus(dureponse);
+                return MessageDuRefus(refusDuServeur);
             }
 
             if (!_tentative)
@@ -288,8 +288,8 @@ public sealed partial class FicheDuSupportViewModel : ViewModelBase
 
             if (!string.IsNullOrWhiteSpace(AdresseDeReponse))
             {
-                var duservreponse = FormulaireDuSupport.JugerLaReponse(Adresse, AdresseDeReponse, default);
-                return duservreponse == RefusDuFormulaire.Aucun ? string.Empty : MessageDuRefus(duservreponse);
+                var refus = FormulaireDuSupport.JugerLaReponse(Adresse, AdresseDeReponse, default);
+                return refus == RefusDuFormulaire.Aucun ? string.Empty : MessageDuRefus(refus);
             }
 
             if (ReponseExigee)
@@ -352,9 +352,9 @@ public sealed partial class FicheDuSupportViewModel : ViewModelBase
     {
         get
         {
-            if (_refusDuServeur.TryGetValue(ChampDeLaFiche.Message, out var duservrefus))
+            if (_refusDuServeur.TryGetValue(ChampDeLaFiche.Message, out var refusDuServeur))
             {
-                return MessageDuRefus(duservrefus);
+                return MessageDuRefus(refusDuServeur);
             }
 
             var refus = FormulaireDuSupport.JugerLeMessage(TexteDuMessage);

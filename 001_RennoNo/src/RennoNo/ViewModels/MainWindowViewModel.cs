@@ -234,9 +234,9 @@ public partial class MainWindowViewModel : ViewModelBase
     /// <summary>Se fermer nous-même, en rendant la main à l'hôte.</summary>
     private static void QuitterLeLauncher()
     {
-        if (Avalonia.Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime salle)
+        if (Avalonia.Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime bureau)
         {
-            salle.Shutdown();
+            bureau.Shutdown();
         }
     }
 

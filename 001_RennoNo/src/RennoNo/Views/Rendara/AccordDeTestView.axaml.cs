@@ -29,10 +29,10 @@ public partial class AccordDeTestView : UserControl
         var margin = this.Defilement.Margin;
         var hauteurFixe = margin.Top + margin.Bottom;
 
-        for (var ifixe = 0; ifixe < lignes; ifixe++)
+        for (var rangee = 0; rangee < lignes; rangee++)
         {
-            if (ifixe == index) continue;
-            hauteurFixe += this.Contenu.RowDefinitions[ifixe].ActualHeight;
+            if (rangee == index) continue;
+            hauteurFixe += this.Contenu.RowDefinitions[rangee].ActualHeight;
         }
 
         var estBasse = EstBasse(this.LaConsole.Bounds.Height, hauteurFixe);
