@@ -119,8 +119,8 @@ public sealed class VoiceMixer : global::Launcher.Core.IAudioSource
                     for (var k = 0; k < j; k++)
                     {
                         var l = k / 2;
-                        var vague = (float)(v.Restantes - l) / (this.tramesFondu + 1);
-                        buffer[offset + k] += v.Samples[v.Position + k] * vague;
+                        var gain = (float)(v.Restantes - l) / (this.tramesFondu + 1);
+                        buffer[offset + k] += v.Samples[v.Position + k] * gain;
                     }
 
                     v.Restantes -= j / 2;

@@ -172,11 +172,11 @@ public sealed class ImageDecodeCache
             Endormir();
     }
 
-    public bool SuspendIfUnchanged(int volee)
+    public bool SuspendIfUnchanged(int reveilsConnus)
     {
         lock (verrou)
         {
-            if (reveils != volee)
+            if (reveils != reveilsConnus)
                 return false;
             Endormir();
             return true;
