@@ -106,7 +106,7 @@ public sealed class VoiceMixer : global::Launcher.Core.IAudioSource
             for (var i = this.voix.Count - 1; i >= 0; i--)
             {
                 var v = this.voix[i];
-                var j = Math.Min(count, v.Samples.Length - v.Position);
+                var echantillons = Math.Min(count, v.Samples.Length - v.Position);
 
                 // Une voix en release ne joue que le reste de son enveloppe décroissante.
                 if (v.Restantes >= 0)
@@ -115,26 +115,26 @@ public sealed class VoiceMixer : global::Launcher.Core.IAudioSource
                     // gain falls linearly as (Restantes minus frame index) divided by (tramesFondu
                     // + 1). With tramesFondu at 4 and a fresh release, the frames get 4/5, 3/5,
                     // 2/5 and 1/5. Restantes then reaches 0 and the voice is removed.
-                    j = Math.Min(j, v.Restantes * 2);
-                    for (var k = 0; k < j; k++)
+                    echantillons = Math.Min(echantillons, v.Restantes * 2);
+                    for (var k = 0; k < echantillons; k++)
                     {
-                        var l = k / 2;
-                        var gain = (float)(v.Restantes - l) / (this.tramesFondu + 1);
+                        var trame = k / 2;
+                        var gain = (float)(v.Restantes - trame) / (this.tramesFondu + 1);
                         buffer[offset + k] += v.Samples[v.Position + k] * gain;
                     }
 
-                    v.Restantes -= j / 2;
+                    v.Restantes -= echantillons / 2;
                 }
                 else
                 {
-                    for (var k = 0; k < j; k++)
+                    for (var k = 0; k < echantillons; k++)
                     {
                         buffer[offset + k] += v.Samples[v.Position + k];
                     }
                 }
 
                 // Position advances in samples, not frames, to match the interleaved array.
-                v.Position += j;
+                v.Position += echantillons;
 
                 if (v.Position >= v.Samples.Length || v.Restantes == 0)
                 {
