@@ -262,23 +262,23 @@ public partial class MainWindow : Window
     private void PoserLEcranDuRendara()
     {
         SuivreLEtape(Modele?.ContentVm);
-        EcranDuRendara e = EcranDuRendaraDe(Modele?.ContentVm);
-        if (e == _ecranDuRendara || _ciel is null || _table is null || _lueur is null)
+        EcranDuRendara ecran = EcranDuRendaraDe(Modele?.ContentVm);
+        if (ecran == _ecranDuRendara || _ciel is null || _table is null || _lueur is null)
         {
             return;
         }
 
-        _ecranDuRendara = e;
-        _ciel.Ecran = e;
-        _table.Ecran = e;
-        _lueur.Ecran = e;
+        _ecranDuRendara = ecran;
+        _ciel.Ecran = ecran;
+        _table.Ecran = ecran;
+        _lueur.Ecran = ecran;
         if (_coucheDeLEmblemeDuRendara is not null)
         {
             PlacerLEmbleme(_coucheDeLEmblemeDuRendara.Bounds.Size);
         }
         if (ImageFixe is not null)
         {
-            ImageFixe.RenderTransform = new MatrixTransform(BlackHoleLayout.ViewMatrix(ImageFixe.Bounds.Size, e));
+            ImageFixe.RenderTransform = new MatrixTransform(BlackHoleLayout.ViewMatrix(ImageFixe.Bounds.Size, ecran));
         }
         _fondVivant?.Stop();
     }

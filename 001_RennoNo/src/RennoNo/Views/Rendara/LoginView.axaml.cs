@@ -13,17 +13,17 @@ public partial class LoginView : UserControl
 
     private void Poser(Size taille)
     {
-        var d = LayoutMetrics.ForViewport(taille.Width, taille.Height);
-        Classes.Set("Resserree", d.Resserree);
+        var mesures = LayoutMetrics.ForViewport(taille.Width, taille.Height);
+        Classes.Set("Resserree", mesures.Resserree);
         TitreDesIdentifiants.Margin = new Thickness(
-            0, d.HautDesIdentifiants - d.AirDuTitre, 0, 0);
+            0, mesures.HautDesIdentifiants - mesures.AirDuTitre, 0, 0);
         ConsoleDesIdentifiants.Margin = new Thickness(
-            0, d.HautDesIdentifiants, 0, 0);
-        ConsoleDesIdentifiants.Width = d.LargeurDeLaConsoleDesIdentifiants;
+            0, mesures.HautDesIdentifiants, 0, 0);
+        ConsoleDesIdentifiants.Width = mesures.LargeurDeLaConsoleDesIdentifiants;
         TitreDuCode.Margin = new Thickness(
-            0, d.HautDuCode - d.AirDuTitre, 0, 0);
+            0, mesures.HautDuCode - mesures.AirDuTitre, 0, 0);
         ConsoleDuCode.Margin = new Thickness(
-            0, d.HautDuCode, 0, 0);
-        ConsoleDuCode.Width = d.LargeurDeLaConsoleDuCode;
+            0, mesures.HautDuCode, 0, 0);
+        ConsoleDuCode.Width = mesures.LargeurDeLaConsoleDuCode;
     }
 }
