@@ -537,19 +537,19 @@ public sealed record LayoutMetrics
     {
         double largeur = double.IsFinite(largeurDisponible) ? Math.Max(1d, largeurDisponible) : 1d;
         double hauteur = double.IsFinite(hauteurDisponible) ? Math.Max(1d, hauteurDisponible) : Paliers[0];
-        double[] massesL = resserree ? OrdonneesResserrees : OrdonneesLarges;
-        double[] massesH = resserree ? EchellesResserrees : EchellesLarges;
+        double[] ordonnees = resserree ? OrdonneesResserrees : OrdonneesLarges;
+        double[] echelles = resserree ? EchellesResserrees : EchellesLarges;
         if (hauteur <= WideBreakpoint)
         {
-            double l = Interpoler(massesL, hauteur);
-            double h = Interpoler(massesH, hauteur);
-            return (new Avalonia.Point(largeur / 2d, l), 150d * h);
+            double ordonnee = Interpoler(ordonnees, hauteur);
+            double echelle = Interpoler(echelles, hauteur);
+            return (new Avalonia.Point(largeur / 2d, ordonnee), 150d * echelle);
         }
         else
         {
-            double l = massesL[massesL.Length - 1] * hauteur / WideBreakpoint;
-            double h = massesH[massesH.Length - 1] * hauteur / WideBreakpoint;
-            return (new Avalonia.Point(largeur / 2d, l), 150d * h);
+            double ordonnee = ordonnees[ordonnees.Length - 1] * hauteur / WideBreakpoint;
+            double echelle = echelles[echelles.Length - 1] * hauteur / WideBreakpoint;
+            return (new Avalonia.Point(largeur / 2d, ordonnee), 150d * echelle);
         }
     }
     public required double HautDesIdentifiants { get; init; }
