@@ -452,12 +452,12 @@ public sealed class SoundPlayer
     /// </summary>
     private void CloseSession()
     {
-        var anc = session;
+        var oldSession = session;
         // The fields are cleared before Close, so any end or idle callback for this session finds
         // it no longer current and returns.
         session = null;
         mixer = null;
-        if (anc is null)
+        if (oldSession is null)
         {
             return;
         }
@@ -465,13 +465,13 @@ public sealed class SoundPlayer
         // An exception from Close is swallowed, so Dispose always runs on the old session.
         try
         {
-            anc.Close();
+            oldSession.Close();
         }
 
         catch (Exception)
         {
         }
 
-        anc.Dispose();
+        oldSession.Dispose();
     }
 }
