@@ -25,14 +25,14 @@ public class TestApp : Application
         RequestedThemeVariant = ThemeVariant.Dark;
         DataTemplates.Add(new ViewLocator());
         var resources = new ResourceDictionary();
-        resources.MergedDictionaries.Add((IResourceProvider)AppStyleFactory.LoadResourceDictionary1(services));
-        resources.MergedDictionaries.Add((IResourceProvider)AppStyleFactory.LoadResourceDictionary2(services));
-        resources.MergedDictionaries.Add((IResourceProvider)AppStyleFactory.LoadResourceDictionary3(services));
+        resources.MergedDictionaries.Add((IResourceProvider)AppStyleFactory.LoadCouleurs(services));
+        resources.MergedDictionaries.Add((IResourceProvider)AppStyleFactory.LoadGlyphes(services));
+        resources.MergedDictionaries.Add((IResourceProvider)AppStyleFactory.LoadMesures(services));
         Resources = resources;
         Styles.Add(new FluentTheme(services));
-        Styles.Add((IStyle)AppStyleFactory.LoadStyles1(services));
-        Styles.Add((IStyle)AppStyleFactory.LoadStyles2(services));
-        Styles.Add((IStyle)AppStyleFactory.LoadStyles3(services));
-        Styles.Add((IStyle)AppStyleFactory.LoadStyles4(services));
+        Styles.Add((IStyle)AppStyleFactory.LoadAppStyles(services));
+        Styles.Add((IStyle)AppStyleFactory.LoadFormStyles(services));
+        Styles.Add((IStyle)AppStyleFactory.LoadFenetreStyles(services));
+        Styles.Add((IStyle)AppStyleFactory.LoadBarreStyles(services));
     }
 }

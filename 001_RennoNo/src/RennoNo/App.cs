@@ -112,20 +112,20 @@ public class App : Application
         // A new dictionary is assigned, not merged, so anything placed in Resources before this
         // line is dropped.
         var resources = new ResourceDictionary();
-        resources.MergedDictionaries.Add((IResourceProvider)CompiledAvaloniaXaml.AppStyleFactory.LoadResourceDictionary1(services));
-        resources.MergedDictionaries.Add((IResourceProvider)CompiledAvaloniaXaml.AppStyleFactory.LoadResourceDictionary2(services));
-        resources.MergedDictionaries.Add((IResourceProvider)CompiledAvaloniaXaml.AppStyleFactory.LoadResourceDictionary3(services));
+        resources.MergedDictionaries.Add((IResourceProvider)CompiledAvaloniaXaml.AppStyleFactory.LoadCouleurs(services));
+        resources.MergedDictionaries.Add((IResourceProvider)CompiledAvaloniaXaml.AppStyleFactory.LoadGlyphes(services));
+        resources.MergedDictionaries.Add((IResourceProvider)CompiledAvaloniaXaml.AppStyleFactory.LoadMesures(services));
         Resources = resources;
 
         // FluentTheme comes first so the compiled style sheets and the text styles after it can
-        // override its values. The text styles sit between LoadStyles3 and LoadStyles4, so
-        // LoadStyles4 wins over both.
+        // override its values. The text styles sit between LoadFenetreStyles and LoadBarreStyles, so
+        // LoadBarreStyles wins over both.
         Styles.Add(new FluentTheme(services));
-        Styles.Add((IStyle)CompiledAvaloniaXaml.AppStyleFactory.LoadStyles1(services));
-        Styles.Add((IStyle)CompiledAvaloniaXaml.AppStyleFactory.LoadStyles2(services));
-        Styles.Add((IStyle)CompiledAvaloniaXaml.AppStyleFactory.LoadStyles3(services));
+        Styles.Add((IStyle)CompiledAvaloniaXaml.AppStyleFactory.LoadAppStyles(services));
+        Styles.Add((IStyle)CompiledAvaloniaXaml.AppStyleFactory.LoadFormStyles(services));
+        Styles.Add((IStyle)CompiledAvaloniaXaml.AppStyleFactory.LoadFenetreStyles(services));
         AddTypographyStyles();
-        Styles.Add((IStyle)CompiledAvaloniaXaml.AppStyleFactory.LoadStyles4(services));
+        Styles.Add((IStyle)CompiledAvaloniaXaml.AppStyleFactory.LoadBarreStyles(services));
     }
 
     private void AddTypographyStyles()

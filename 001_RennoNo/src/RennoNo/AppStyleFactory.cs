@@ -13,21 +13,21 @@ public static class AppStyleFactory
     private const string Dossier = "avares://RennoNo/Styles/";
 
     // Brushes.
-    public static object LoadResourceDictionary1(IServiceProvider services) => Charger(services, "Couleurs");
+    public static object LoadCouleurs(IServiceProvider services) => Charger(services, "Couleurs");
 
     // Glyph geometries.
-    public static object LoadResourceDictionary2(IServiceProvider services) => Charger(services, "Glyphes");
+    public static object LoadGlyphes(IServiceProvider services) => Charger(services, "Glyphes");
 
     // Spacing, margins, widths and font families.
-    public static object LoadResourceDictionary3(IServiceProvider services) => Charger(services, "Mesures");
+    public static object LoadMesures(IServiceProvider services) => Charger(services, "Mesures");
 
-    public static object LoadStyles1(IServiceProvider services) => Charger(services, "AppStyles");
+    public static object LoadAppStyles(IServiceProvider services) => Charger(services, "AppStyles");
 
-    public static object LoadStyles2(IServiceProvider services) => Charger(services, "FormStyles");
+    public static object LoadFormStyles(IServiceProvider services) => Charger(services, "FormStyles");
 
-    public static object LoadStyles3(IServiceProvider services) => Charger(services, "FenetreStyles");
+    public static object LoadFenetreStyles(IServiceProvider services) => Charger(services, "FenetreStyles");
 
-    public static object LoadStyles4(IServiceProvider services) => Charger(services, "BarreStyles");
+    public static object LoadBarreStyles(IServiceProvider services) => Charger(services, "BarreStyles");
 
     // The form styles, for views that carry them themselves.
     public static object BuildSharedStyles(IServiceProvider services) => Charger(services, "FormStyles");
