@@ -208,10 +208,10 @@ public sealed class ColumnAnimator
 
     public ColumnTransition Snapshot(double temps)
     {
-        (double Entree1, double Sortie1) = _etats[0].GetProgress(temps, Durees(_etats[0].Nature));
-        (double Entree2, double Sortie2) = _etats[1].GetProgress(temps, Durees(_etats[1].Nature));
+        (double entreeGauche, double sortieGauche) = _etats[0].GetProgress(temps, Durees(_etats[0].Nature));
+        (double entreeDroite, double sortieDroite) = _etats[1].GetProgress(temps, Durees(_etats[1].Nature));
 
-        return new ColumnTransition(Entree1, Entree2, Sortie1, Sortie2,
+        return new ColumnTransition(entreeGauche, entreeDroite, sortieGauche, sortieDroite,
                                     _repli,
                                     _etats[0].Numero, _etats[1].Numero,
                                     _etats[0].Nature, _etats[1].Nature,
