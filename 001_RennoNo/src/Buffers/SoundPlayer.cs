@@ -224,7 +224,7 @@ public sealed class SoundPlayer
     /// <summary>
     /// Le support d'un son : celui des tons préparés s'ils sont prêts, sinon le ton synthétisé
     /// </summary>
-    private float[] SelectSamples(SonDuLauncher d)
+    private float[] SelectSamples(SonDuLauncher son)
     {
         var prepared = preparation;
         // A preparation that is still running, has faulted or was cancelled is ignored. The
@@ -232,12 +232,12 @@ public sealed class SoundPlayer
         // loading failed.
         if (prepared is { IsCompletedSuccessfully: true })
         {
-            return prepared.Result.SamplesFor(d);
+            return prepared.Result.SamplesFor(son);
         }
 
         // Each synthesised tone is built on the first request for it and then reused from its
         // field.
-        return d == SonDuLauncher.Clic
+        return son == SonDuLauncher.Clic
                    ? clickSamples ??= SoundGenerator.BuildClick()
                    : hoverSamples ??= SoundGenerator.BuildChime();
     }
@@ -289,11 +289,11 @@ public sealed class SoundPlayer
     /// <summary>
     /// Joue le son d'un geste s'il est permis et passe le filtre, en ouvrant la sortie au besoin
     /// </summary>
-    public bool Play(SonDuLauncher d, object e)
+    public bool Play(SonDuLauncher son, object source)
     {
         // The throttle is asked last, so it is consulted only when nothing else blocks the sound.
         // The allowed predicate is re-read on every call, so a settings change applies at once.
-        if (disposed || failed || sessionSource is null || !soundsAllowed() || !throttle.ShouldPlay(d, e, Maintenant))
+        if (disposed || failed || sessionSource is null || !soundsAllowed() || !throttle.ShouldPlay(son, source, Maintenant))
         {
             return false;
         }
@@ -306,7 +306,7 @@ public sealed class SoundPlayer
 
         // After a successful Open the mixer is non-null, and SonsPartis counts only sounds handed
         // to the mixer.
-        mixer.Play(SelectSamples(d));
+        mixer.Play(SelectSamples(son));
         SonsPartis++;
         return true;
     }
@@ -452,12 +452,12 @@ public sealed class SoundPlayer
     /// </summary>
     private void CloseSession()
     {
-        var anc = session;
+        var oldSession = session;
         // The fields are cleared before Close, so any end or idle callback for this session finds
         // it no longer current and returns.
         session = null;
         mixer = null;
-        if (anc is null)
+        if (oldSession is null)
         {
             return;
         }
@@ -465,13 +465,13 @@ public sealed class SoundPlayer
         // An exception from Close is swallowed, so Dispose always runs on the old session.
         try
         {
-            anc.Close();
+            oldSession.Close();
         }
 
         catch (Exception)
         {
         }
 
-        anc.Dispose();
+        oldSession.Dispose();
     }
 }

@@ -172,11 +172,11 @@ public sealed class ImageDecodeCache
             Endormir();
     }
 
-    public bool SuspendIfUnchanged(int volee)
+    public bool SuspendIfUnchanged(int reveilsConnus)
     {
         lock (verrou)
         {
-            if (reveils != volee)
+            if (reveils != reveilsConnus)
                 return false;
             Endormir();
             return true;
@@ -373,7 +373,7 @@ public sealed class SleepController
     }
 
     /// <summary>La pression sur la mémoire du poste : le rendu s'allège dès qu'elle est haute.</summary>
-    public static readonly Func<bool> B = () =>
+    public static readonly Func<bool> PressionDeLaMemoire = () =>
     {
         GCMemoryInfo memoire = GC.GetGCMemoryInfo();
         return memoire.HighMemoryLoadThresholdBytes > 0 && memoire.MemoryLoadBytes >= memoire.HighMemoryLoadThresholdBytes;
@@ -409,13 +409,13 @@ public sealed class SleepController
         fenetre.PropertyChanged += (_, e) =>
         {
             if (e.Property == Avalonia.Controls.Window.WindowStateProperty || e.Property == Avalonia.Visual.IsVisibleProperty)
-                A();
+                Reevaluer();
         };
         fenetre.Closed += (_, _) => minuteur?.Stop();
     }
 
     /// <summary>Réévalue le sommeil de la fenêtre et fait les gestes qui en découlent.</summary>
-    public void A()
+    public void Reevaluer()
     {
         if (fenetre is null || allegement is null || reserve is null || dansLeJeu is null || pression is null)
             return;
@@ -424,9 +424,9 @@ public sealed class SleepController
         GestesDuSommeil gestes = Evaluate(sansEtat, pression(), !allegement.EnAttente);
 
         if ((gestes & GestesDuSommeil.Endormir) != 0)
-            allegement.Demander(new RennoNo.Controls.DemandeDAllegement(true, reserve, A, reserve.Reveils));
+            allegement.Demander(new RennoNo.Controls.DemandeDAllegement(true, reserve, Reevaluer, reserve.Reveils));
         else if ((gestes & GestesDuSommeil.Alleger) != 0)
-            allegement.Demander(new RennoNo.Controls.DemandeDAllegement(false, null, A));
+            allegement.Demander(new RennoNo.Controls.DemandeDAllegement(false, null, Reevaluer));
         if ((gestes & GestesDuSommeil.Reveiller) != 0)
         {
             reserve.StartDecode();
@@ -448,7 +448,7 @@ public sealed class SleepController
     private void AuTerme(object? sender, EventArgs e)
     {
         minuteur?.Stop();
-        A();
+        Reevaluer();
     }
 
     /// <summary>L'état du sommeil, pour le journal.</summary>
@@ -537,19 +537,19 @@ public sealed record LayoutMetrics
     {
         double largeur = double.IsFinite(largeurDisponible) ? Math.Max(1d, largeurDisponible) : 1d;
         double hauteur = double.IsFinite(hauteurDisponible) ? Math.Max(1d, hauteurDisponible) : Paliers[0];
-        double[] massesL = resserree ? OrdonneesResserrees : OrdonneesLarges;
-        double[] massesH = resserree ? EchellesResserrees : EchellesLarges;
+        double[] ordonnees = resserree ? OrdonneesResserrees : OrdonneesLarges;
+        double[] echelles = resserree ? EchellesResserrees : EchellesLarges;
         if (hauteur <= WideBreakpoint)
         {
-            double l = Interpoler(massesL, hauteur);
-            double h = Interpoler(massesH, hauteur);
-            return (new Avalonia.Point(largeur / 2d, l), 150d * h);
+            double ordonnee = Interpoler(ordonnees, hauteur);
+            double echelle = Interpoler(echelles, hauteur);
+            return (new Avalonia.Point(largeur / 2d, ordonnee), 150d * echelle);
         }
         else
         {
-            double l = massesL[massesL.Length - 1] * hauteur / WideBreakpoint;
-            double h = massesH[massesH.Length - 1] * hauteur / WideBreakpoint;
-            return (new Avalonia.Point(largeur / 2d, l), 150d * h);
+            double ordonnee = ordonnees[ordonnees.Length - 1] * hauteur / WideBreakpoint;
+            double echelle = echelles[echelles.Length - 1] * hauteur / WideBreakpoint;
+            return (new Avalonia.Point(largeur / 2d, ordonnee), 150d * echelle);
         }
     }
     public required double HautDesIdentifiants { get; init; }
