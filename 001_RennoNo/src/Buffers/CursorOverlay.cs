@@ -234,7 +234,7 @@ namespace Buffers
 
             for (int index = 0; index < s_keys.Count; index++)
             {
-                ((Avalonia.StyledElement)_window).Resources[s_keys[index]] = set.CursorFor((FormeDuCurseur)index);
+                _window.Resources[s_keys[index]] = set.CursorFor((FormeDuCurseur)index);
             }
 
             _window.Cursor = set.CursorFor(FormeDuCurseur.Fleche);

@@ -86,7 +86,7 @@ public sealed class EclipseRenderer : IDisposable
             if (settings.Embrasement > 0d)
             {
                 SKPoint sign = totalMatrix.MapPoint(layout.SigneX, layout.SigneY);
-                DrawGlow(canvas, sign, layout.RayonDuSigne * scale, settings.Embrasement, new SKColor((byte)255, (byte)190, (byte)90), new SKColor((byte)255, (byte)120, (byte)30), 1.4);
+                DrawGlow(canvas, sign, layout.RayonDuSigne * scale, settings.Embrasement, new SKColor(255, 190, 90), new SKColor(255, 120, 30), 1.4);
             }
             if (settings.Anneau > 0d)
             {
@@ -94,7 +94,7 @@ public sealed class EclipseRenderer : IDisposable
             }
             if (settings.Eclat > 0d)
             {
-                DrawGlow(canvas, eye, FlareBaseSize * sizeScale * (float)(1.0 + 0.3 * settings.Eclat), settings.Eclat, new SKColor((byte)255, (byte)226, (byte)150), new SKColor((byte)255, (byte)170, (byte)60), 1.0);
+                DrawGlow(canvas, eye, FlareBaseSize * sizeScale * (float)(1.0 + 0.3 * settings.Eclat), settings.Eclat, new SKColor(255, 226, 150), new SKColor(255, 170, 60), 1.0);
             }
             if (settings.Voile > 0d)
             {
@@ -227,7 +227,7 @@ public sealed class EclipseRenderer : IDisposable
             _scanlineBitmap = new SKBitmap(new SKImageInfo(1, 3 * spacing, SKColorType.Rgba8888, SKAlphaType.Premul));
             for (int y = 0; y < 3 * spacing; y++)
             {
-                _scanlineBitmap.SetPixel(0, y, y < spacing ? new SKColor((byte)0, (byte)0, (byte)0, (byte)140) : SKColors.Transparent);
+                _scanlineBitmap.SetPixel(0, y, y < spacing ? new SKColor(0, 0, 0, 140) : SKColors.Transparent);
             }
             _scanlineShader = SKShader.CreateBitmap(_scanlineBitmap, SKShaderTileMode.Repeat, SKShaderTileMode.Repeat, SKMatrix.CreateTranslation(bounds.Left, bounds.Top));
             _scanlineSpacing = spacing;
@@ -248,8 +248,8 @@ public sealed class EclipseRenderer : IDisposable
         using SKShader shader = SKShader.CreateRadialGradient(center, radius, new SKColor[4]
         {
             SKColors.Transparent,
-            new SKColor((byte)255, (byte)190, (byte)90, ScaleAlpha(alpha, 0.85)),
-            new SKColor((byte)255, (byte)120, (byte)30, ScaleAlpha(alpha, 0.35)),
+            new SKColor(255, 190, 90, ScaleAlpha(alpha, 0.85)),
+            new SKColor(255, 120, 30, ScaleAlpha(alpha, 0.35)),
             SKColors.Transparent
         }, new float[4] { 0.38f, 0.46f, 0.54f, 0.66f }, SKShaderTileMode.Clamp);
         using SKPaint paint = new SKPaint { Shader = shader, IsAntialias = true };
@@ -283,14 +283,14 @@ public sealed class EclipseRenderer : IDisposable
         float halfHeight = TraitThicknessScale * scale;
         SKRect rect = new SKRect(center.X - halfWidth, center.Y - halfHeight, center.X + halfWidth, center.Y + halfHeight);
         byte alpha = ToAlpha(settings.Trait);
-        DrawBlurredRect(canvas, rect, 2f * scale, 5f * scale, new SKColor((byte)255, (byte)232, (byte)170, ScaleAlpha(alpha, 0.9)));
-        DrawBlurredRect(canvas, rect, 8f * scale, 17f * scale, new SKColor((byte)255, (byte)170, (byte)70, ScaleAlpha(alpha, 0.55)));
+        DrawBlurredRect(canvas, rect, 2f * scale, 5f * scale, new SKColor(255, 232, 170, ScaleAlpha(alpha, 0.9)));
+        DrawBlurredRect(canvas, rect, 8f * scale, 17f * scale, new SKColor(255, 170, 70, ScaleAlpha(alpha, 0.55)));
         using SKShader shader = SKShader.CreateLinearGradient(new SKPoint(rect.Left, 0f), new SKPoint(rect.Right, 0f), new SKColor[5]
         {
             SKColors.Transparent,
-            new SKColor((byte)255, (byte)246, (byte)220, alpha),
-            new SKColor((byte)255, (byte)255, (byte)255, alpha),
-            new SKColor((byte)255, (byte)246, (byte)220, alpha),
+            new SKColor(255, 246, 220, alpha),
+            new SKColor(255, 255, 255, alpha),
+            new SKColor(255, 246, 220, alpha),
             SKColors.Transparent
         }, new float[5] { 0f, 0.12f, 0.5f, 0.88f, 1f }, SKShaderTileMode.Clamp);
         using SKPaint paint = new SKPaint { Shader = shader, IsAntialias = true };
@@ -318,10 +318,10 @@ public sealed class EclipseRenderer : IDisposable
         if (!(size <= 0f))
         {
             byte alpha = ToAlpha(settings.Point);
-            DrawSoftDot(canvas, center, 59f * size, new SKColor((byte)255, (byte)170, (byte)70, ScaleAlpha(alpha, 0.6)));
-            DrawSoftDot(canvas, center, 21f * size, new SKColor((byte)255, (byte)240, (byte)200, ScaleAlpha(alpha, 0.95)));
+            DrawSoftDot(canvas, center, 59f * size, new SKColor(255, 170, 70, ScaleAlpha(alpha, 0.6)));
+            DrawSoftDot(canvas, center, 21f * size, new SKColor(255, 240, 200, ScaleAlpha(alpha, 0.95)));
             SKPaint paint = new SKPaint();
-            paint.Color = new SKColor((byte)255, (byte)255, (byte)255, alpha);
+            paint.Color = new SKColor(255, 255, 255, alpha);
             paint.IsAntialias = true;
             using (paint)
             {
