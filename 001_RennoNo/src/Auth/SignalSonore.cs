@@ -96,7 +96,7 @@ public static class SampleProcessor
         var trames = echantillons.Length / 2;
         // The fade length is capped at the number of frames, so a clip shorter than FadeDuration
         // fades over its whole length.
-        var tramesFondu = fondu ? (int)Math.Min((long)trames, global::Localization.AudioConstants.ToSamples(FadeDuration)) : 0;
+        var tramesFondu = fondu ? (int)Math.Min(trames, global::Localization.AudioConstants.ToSamples(FadeDuration)) : 0;
 
         for (var trame = 0; trame < trames; trame++)
         {

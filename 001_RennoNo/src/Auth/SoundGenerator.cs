@@ -41,7 +41,7 @@ namespace Auth
             // below the 24000 Hz cutoff, and decay with time constants from 12 ms down to 2.5 ms.
             AddPartials(samples, 1650.0, amplitudes, decays);
             // At 48000 per second, the 0.8 ms and 5 ms fades round to 38 and 240 samples.
-            return Finish(samples, ChimeVolume, (double)0.0008, (double)0.005);
+            return Finish(samples, ChimeVolume, 0.0008, 0.005);
         }
 
         /// <summary>
@@ -50,16 +50,16 @@ namespace Auth
         public static float[] BuildClick() {
             int count = (int)AudioConstants.ToSamples(ClickDuration);
             double[] samples = new double[count];
-            double phase = (double)0;
+            double phase = 0;
             for (int index = 0; index < count; index++) {
                 double time = (double)index / (double)48000;
                 // The pitch starts at 210 Hz and glides toward 130 Hz with a 25 ms time constant,
                 // reaching about 159 Hz at 25 ms.
-                double frequency = (double)130 + (double)80 * Math.Exp(-time / (double)0.025);
+                double frequency = 130 + 80 * Math.Exp(-time / 0.025);
                 // Phase is accumulated per sample instead of being computed as frequency times
                 // time, so the changing frequency never makes the waveform jump.
-                phase = phase + (double)2 * Math.PI * frequency / (double)48000;
-                samples[index] = samples[index] + (double)0.9 * Math.Exp(-time / (double)0.035) * Math.Sin(phase);
+                phase = phase + 2 * Math.PI * frequency / (double)48000;
+                samples[index] = samples[index] + 0.9 * Math.Exp(-time / 0.035) * Math.Sin(phase);
             }
             AddPartials(samples, 760.0, new double[] {0.55, 0.28, 0.10, 0.03}, new double[] {0.030, 0.016, 0.008, 0.004});
             // This xorshift generator starts from a fixed seed, so the noise and the click are the
@@ -70,14 +70,14 @@ namespace Auth
                 state ^= state << 13;
                 state ^= state >> 17;
                 state ^= state << 5;
-                double noise = (double)state / (double)4294967295L * 2 - 1;
+                double noise = (double)state / 4294967295L * 2 - 1;
                 // Taking the difference of successive noise values tilts the noise toward high
                 // frequencies, and the 3 ms decay below keeps it to a brief initial hiss.
                 double difference = noise - previous;
                 previous = noise;
-                samples[index] = samples[index] + (double)0.35 * Math.Exp(-((double)index / (double)48000) / (double)0.003) * difference;
+                samples[index] = samples[index] + 0.35 * Math.Exp(-((double)index / (double)48000) / 0.003) * difference;
             }
-            return Finish(samples, ClickVolume, (double)0.0005, (double)0.010);
+            return Finish(samples, ClickVolume, 0.0005, 0.010);
         }
 
         private static void AddPartials(double[] samples, double baseFrequency, double[] amplitudes, double[] decays) {
@@ -85,7 +85,7 @@ namespace Auth
                 double frequency = baseFrequency * PartialRatios[partial];
                 // Partials at or above half the sample rate would alias. Because the ratios
                 // ascend, breaking here skips every higher partial too.
-                if (frequency >= (double)24000) {
+                if (frequency >= 24000) {
                     break;
                 }
 
@@ -102,25 +102,25 @@ namespace Auth
             int fadeOutSamples = Math.Max(1, (int)Math.Round(fadeOut * (double)48000));
             for (int index = 0; index < samples.Length; index++) {
                 if (index < fadeInSamples) {
-                    samples[index] = samples[index] * ((double)0.5 - 0.5 * Math.Cos(Math.PI * index / fadeInSamples));
+                    samples[index] = samples[index] * (0.5 - 0.5 * Math.Cos(Math.PI * index / fadeInSamples));
                 }
 
                 // remaining is 0 on the last sample, so the fade-out ends in exact silence. On
                 // very short buffers the two fades can overlap, and their factors then multiply.
                 int remaining = samples.Length - 1 - index;
                 if (remaining < fadeOutSamples) {
-                    samples[index] = samples[index] * ((double)0.5 - 0.5 * Math.Cos(Math.PI * remaining / fadeOutSamples));
+                    samples[index] = samples[index] * (0.5 - 0.5 * Math.Cos(Math.PI * remaining / fadeOutSamples));
                 }
             }
 
-            double peak = (double)0;
+            double peak = 0;
             foreach (double sample in samples) {
                 peak = Math.Max(peak, Math.Abs(sample));
             }
 
             // The gain makes the largest absolute sample equal volume: a 2.4 peak with volume 0.08
             // gives a gain of 1/30. An all-zero buffer stays silent instead of dividing by zero.
-            double gain = peak > (double)0 ? volume / peak : 0.0;
+            double gain = peak > 0 ? volume / peak : 0.0;
             float[] output = new float[samples.Length * 2];
             for (int index = 0; index < samples.Length; index++) {
                 float value = (float)(samples[index] * gain);

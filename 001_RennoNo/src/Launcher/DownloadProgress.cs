@@ -6,7 +6,7 @@ public readonly record struct DownloadProgress(long BytesReceived, long TotalByt
 
     public long TotalBytes { get; init; } = TotalBytes;
 
-    public double Ratio => this.TotalBytes <= 0L ? 0.0 : (double)this.BytesReceived / (double)this.TotalBytes;
+    public double Ratio => this.TotalBytes <= 0L ? 0.0 : (double)this.BytesReceived / this.TotalBytes;
 
     public int Percent => (int)(this.Ratio * 100.0);
 }
