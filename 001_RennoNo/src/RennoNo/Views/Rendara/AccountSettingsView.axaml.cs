@@ -86,7 +86,7 @@ public partial class AccountSettingsView : UserControl
                 => () => modele.ShowDisableTotpConfirm ? ChampDeLaDesactivation : BoutonDesactiver,
             nameof(AccountSettingsViewModel.ShowRegenererLesCodes)
                 => () => modele.ShowRegenererLesCodes
-                    ? (Control?)CasesDesCodes.GetVisualDescendants().OfType<TextBox>().FirstOrDefault()
+                    ? CasesDesCodes.GetVisualDescendants().OfType<TextBox>().FirstOrDefault()
                     : BoutonNouveauxCodes,
             nameof(AccountSettingsViewModel.AfficheLesCodes)
                 => () => modele.AfficheLesCodes ? BoutonCodesNotes : BoutonNouveauxCodes,

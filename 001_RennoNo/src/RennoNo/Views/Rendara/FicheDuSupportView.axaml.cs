@@ -56,9 +56,9 @@ public partial class FicheDuSupportView : UserControl
         var (saisie, ou) = champ switch
         {
             ChampDeLaFiche.Adresse => ((Control?)SaisieDe(ChampDeLAdresse), (Control)ChampDeLAdresse),
-            ChampDeLaFiche.Reponse => (SaisieDe(ChampDeLaReponse), (Control)ChampDeLaReponse),
-            ChampDeLaFiche.Pseudo => (SaisieDe(ChampDuPseudo), (Control)ChampDuPseudo),
-            ChampDeLaFiche.Identifiant => (SaisieDe(ChampDeLIdentifiant), (Control)ChampDeLIdentifiant),
+            ChampDeLaFiche.Reponse => (SaisieDe(ChampDeLaReponse), ChampDeLaReponse),
+            ChampDeLaFiche.Pseudo => (SaisieDe(ChampDuPseudo), ChampDuPseudo),
+            ChampDeLaFiche.Identifiant => (SaisieDe(ChampDeLIdentifiant), ChampDeLIdentifiant),
             ChampDeLaFiche.Sujet => (SujetsDeLaFiche.GetVisualDescendants().OfType<RadioButton>().FirstOrDefault(), ZoneDuSujet),
             _ => (ChampDuMessage, PiedDuMessage)
         };

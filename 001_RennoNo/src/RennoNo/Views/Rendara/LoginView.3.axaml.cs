@@ -43,7 +43,7 @@ public partial class LoginView : UserControl
 			border.Name = name;
 			(services?.GetService(typeof(INameScope)) as INameScope)?.Register(name, border);
 
-			border.SetValue(Border.BackgroundProperty, (IBrush)new ImmutableSolidColorBrush(0x00FFFFFFu), BindingPriority.Template);
+			border.SetValue(Border.BackgroundProperty, new ImmutableSolidColorBrush(0x00FFFFFFu), BindingPriority.Template);
 			border.Bind(Border.BorderBrushProperty, border.GetResourceObservable(StringTable.CachedString219()), BindingPriority.Template);
 			border.SetValue(Border.BorderThicknessProperty, new Thickness(0, 0, 0, 1), BindingPriority.Template);
 			border.SetValue(Decorator.PaddingProperty, new Thickness(0, 0, 0, 1), BindingPriority.Template);
