@@ -5,6 +5,7 @@
 // it. Compiled into the tests only; the program never needs it.
 using System.Diagnostics;
 using Launcher.Core;
+using Localization;
 
 namespace Stubs.Audio;
 
@@ -139,7 +140,7 @@ public sealed class SessionDeSubstitution : IPlaybackSession
                 continue;
             }
 
-            if (tirees >= horloge.ElapsedTicks * 48000 / Stopwatch.Frequency)
+            if (tirees >= horloge.ElapsedTicks * AudioConstants.SampleRate / Stopwatch.Frequency)
             {
                 Thread.Sleep(1);
                 continue;

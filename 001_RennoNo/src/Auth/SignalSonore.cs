@@ -332,7 +332,7 @@ public static class WavDecoder
             }
         }
 
-        return formatAudio is 1 or 3;
+        return formatAudio is FormatPcm or FormatIeeeFloat;
     }
 
     private static string LireBalise(byte[] octets, int i)

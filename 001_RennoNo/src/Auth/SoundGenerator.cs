@@ -52,13 +52,13 @@ namespace Auth
             double[] samples = new double[count];
             double phase = 0;
             for (int index = 0; index < count; index++) {
-                double time = (double)index / (double)48000;
+                double time = (double)index / AudioConstants.SampleRate;
                 // The pitch starts at 210 Hz and glides toward 130 Hz with a 25 ms time constant,
                 // reaching about 159 Hz at 25 ms.
                 double frequency = 130 + 80 * Math.Exp(-time / 0.025);
                 // Phase is accumulated per sample instead of being computed as frequency times
                 // time, so the changing frequency never makes the waveform jump.
-                phase = phase + 2 * Math.PI * frequency / (double)48000;
+                phase = phase + 2 * Math.PI * frequency / AudioConstants.SampleRate;
                 samples[index] = samples[index] + 0.9 * Math.Exp(-time / 0.035) * Math.Sin(phase);
             }
             AddPartials(samples, 760.0, new double[] {0.55, 0.28, 0.10, 0.03}, new double[] {0.030, 0.016, 0.008, 0.004});
@@ -75,7 +75,7 @@ namespace Auth
                 // frequencies, and the 3 ms decay below keeps it to a brief initial hiss.
                 double difference = noise - previous;
                 previous = noise;
-                samples[index] = samples[index] + 0.35 * Math.Exp(-((double)index / (double)48000) / 0.003) * difference;
+                samples[index] = samples[index] + 0.35 * Math.Exp(-((double)index / AudioConstants.SampleRate) / 0.003) * difference;
             }
             return Finish(samples, ClickVolume, 0.0005, 0.010);
         }
@@ -90,7 +90,7 @@ namespace Auth
                 }
 
                 for (int index = 0; index < samples.Length; index++) {
-                    double time = (double)index / (double)48000;
+                    double time = (double)index / AudioConstants.SampleRate;
                     samples[index] = samples[index] + amplitudes[partial] * Math.Exp(-time / decays[partial]) * Math.Sin(2 * Math.PI * frequency * time);
                 }
             }
@@ -98,8 +98,8 @@ namespace Auth
 
         private static float[] Finish(double[] samples, float volume, double fadeIn, double fadeOut) {
             // Max(1, …) keeps the fade divisions away from zero when a fade rounds to no samples.
-            int fadeInSamples = Math.Max(1, (int)Math.Round(fadeIn * (double)48000));
-            int fadeOutSamples = Math.Max(1, (int)Math.Round(fadeOut * (double)48000));
+            int fadeInSamples = Math.Max(1, (int)Math.Round(fadeIn * AudioConstants.SampleRate));
+            int fadeOutSamples = Math.Max(1, (int)Math.Round(fadeOut * AudioConstants.SampleRate));
             for (int index = 0; index < samples.Length; index++) {
                 if (index < fadeInSamples) {
                     samples[index] = samples[index] * (0.5 - 0.5 * Math.Cos(Math.PI * index / fadeInSamples));

@@ -13,7 +13,7 @@ namespace Localization
         /// </summary>
         public static long ToSamples(TimeSpan d)
         {
-            return (long)Math.Round(d.TotalSeconds * 48000.0);
+            return (long)Math.Round(d.TotalSeconds * SampleRate);
         }
     }
 }

@@ -72,6 +72,6 @@ public static class MusicLog
 
     private static string FormatPosition(long position)
     {
-        return string.Format(CultureInfo.InvariantCulture, StringTable.PositionFormat(), (double)position / 48000.0);
+        return string.Format(CultureInfo.InvariantCulture, StringTable.PositionFormat(), (double)position / AudioConstants.SampleRate);
     }
 }

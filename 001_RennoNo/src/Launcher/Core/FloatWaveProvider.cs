@@ -1,3 +1,4 @@
+using Localization;
 using NAudio.Wave;
 using Resources;
 using System;
@@ -14,7 +15,7 @@ public sealed class FloatWaveProvider : IWaveProvider
 
     private float[] samples = Array.Empty<float>();
 
-    private readonly WaveFormat format = WaveFormat.CreateIeeeFloatWaveFormat(48000, 2);
+    private readonly WaveFormat format = WaveFormat.CreateIeeeFloatWaveFormat(AudioConstants.SampleRate, AudioConstants.ChannelCount);
 
     public WaveFormat WaveFormat => format;
 

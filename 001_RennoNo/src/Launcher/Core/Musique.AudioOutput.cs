@@ -1,3 +1,4 @@
+using Localization;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
 
@@ -19,8 +20,8 @@ public static class SampleProviderNormalizer
             throw new NotSupportedException($"Nombre de canaux non pris en charge : {canaux}.");
 
         ISampleProvider resultat = source;
-        if (resultat.WaveFormat.SampleRate != 48000)
-            resultat = new WdlResamplingSampleProvider(resultat, 48000);
+        if (resultat.WaveFormat.SampleRate != AudioConstants.SampleRate)
+            resultat = new WdlResamplingSampleProvider(resultat, AudioConstants.SampleRate);
         if (canaux == 1)
             resultat = new MonoToStereoSampleProvider(resultat);
         return resultat;
