@@ -25,12 +25,12 @@ public sealed class LanguageFile
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(dossier, "dossier");
         dossierValue = dossier;
-        cheminValue = Path.Combine(dossier, "langue.txt");
+        cheminValue = Path.Combine(dossier, LanguageFileName);
     }
 
     public static LanguageFile CreateDefault()
     {
-        return new LanguageFile(ProfileFolders.CreateForCurrentUser().ChooseExistingFolder("langue.txt"));
+        return new LanguageFile(ProfileFolders.CreateForCurrentUser().ChooseExistingFolder(LanguageFileName));
     }
 
     public PreferenceDeLangue ReadLanguagePreference()
@@ -38,13 +38,13 @@ public sealed class LanguageFile
         try
         {
             using FileStream fileStream = new FileStream(Chemin, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Write | FileShare.Delete);
-            if (fileStream.Length > 64)
+            if (fileStream.Length > MaxLanguageFileBytes)
             {
-                Logger.Courant.A($"{"langue.txt"} depasse {64} octets; preference automatique appliquee.", null);
+                Logger.Courant.A($"{LanguageFileName} depasse {MaxLanguageFileBytes} octets; preference automatique appliquee.", null);
                 return PreferenceDeLangue.Automatique;
             }
 
-            byte[] array = new byte[64];
+            byte[] array = new byte[MaxLanguageFileBytes];
             int i;
             int num;
             for (i = 0; i < array.Length; i += num)
@@ -72,13 +72,13 @@ public sealed class LanguageFile
     public bool WriteLanguagePreference(PreferenceDeLangue preference)
     {
         string dossier = Dossier;
-        string text = Path.Combine(dossier, "." + "langue.txt" + "." + Guid.NewGuid().ToString("N") + ".tmp");
+        string text = Path.Combine(dossier, "." + LanguageFileName + "." + Guid.NewGuid().ToString("N") + ".tmp");
         try
         {
             Directory.CreateDirectory(Dossier);
             File.WriteAllText(text, LanguagePreference.ToCode(preference), new UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
             File.Move(text, Chemin, overwrite: true);
-            Logger.Courant.a($"Language preference recorded: {LanguagePreference.ToCode(preference)} to {"langue.txt"}.");
+            Logger.Courant.a($"Language preference recorded: {LanguagePreference.ToCode(preference)} to {LanguageFileName}.");
             return true;
         }
         catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
