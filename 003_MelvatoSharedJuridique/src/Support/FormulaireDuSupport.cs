@@ -450,17 +450,17 @@ public static class FormulaireDuSupport
     public static string CodeDe(RefusDuFormulaire refus) => refus switch
     {
         RefusDuFormulaire.Aucun => string.Empty,
-        RefusDuFormulaire.DemandeIllisible => "demande_illisible",
-        RefusDuFormulaire.EnvoiInvalide => "envoi_invalide",
-        RefusDuFormulaire.AdresseInvalide => "adresse_invalide",
-        RefusDuFormulaire.AdresseDeReponseInvalide => "adresse_de_reponse_invalide",
-        RefusDuFormulaire.AdresseDeReponseDeNosDomaines => "adresse_de_reponse_de_nos_domaines",
-        RefusDuFormulaire.AdresseDeReponseRequise => "adresse_de_reponse_requise",
-        RefusDuFormulaire.PseudoInvalide => "pseudo_invalide",
-        RefusDuFormulaire.IdentifiantDuCompteInvalide => "identifiant_du_compte_invalide",
-        RefusDuFormulaire.MessageTropCourt => "message_trop_court",
-        RefusDuFormulaire.MessageTropLong => "message_trop_long",
-        RefusDuFormulaire.MessageTropDeLignes => "message_trop_de_lignes",
+        RefusDuFormulaire.DemandeIllisible => ContratDuSupport.CodeDemandeIllisible,
+        RefusDuFormulaire.EnvoiInvalide => ContratDuSupport.CodeEnvoiInvalide,
+        RefusDuFormulaire.AdresseInvalide => ContratDuSupport.CodeAdresseInvalide,
+        RefusDuFormulaire.AdresseDeReponseInvalide => ContratDuSupport.CodeAdresseDeReponseInvalide,
+        RefusDuFormulaire.AdresseDeReponseDeNosDomaines => ContratDuSupport.CodeAdresseDeReponseDeNosDomaines,
+        RefusDuFormulaire.AdresseDeReponseRequise => ContratDuSupport.CodeAdresseDeReponseRequise,
+        RefusDuFormulaire.PseudoInvalide => ContratDuSupport.CodePseudoInvalide,
+        RefusDuFormulaire.IdentifiantDuCompteInvalide => ContratDuSupport.CodeIdentifiantDuCompteInvalide,
+        RefusDuFormulaire.MessageTropCourt => ContratDuSupport.CodeMessageTropCourt,
+        RefusDuFormulaire.MessageTropLong => ContratDuSupport.CodeMessageTropLong,
+        RefusDuFormulaire.MessageTropDeLignes => ContratDuSupport.CodeMessageTropDeLignes,
         _ => throw new ArgumentOutOfRangeException(nameof(refus), refus, "Refus inconnu du formulaire du support."),
     };
 

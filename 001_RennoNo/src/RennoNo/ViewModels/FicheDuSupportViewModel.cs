@@ -369,10 +369,10 @@ public sealed partial class FicheDuSupportViewModel : ViewModelBase
     public string CompteDuMessage
     {
         get => Localizer.TranslateFormat(Loc.DemandesSupportMessageCompteur,
-                          new object[] { FormulaireDuSupport.Nettoyer(TexteDuMessage).Length, 2000 });
+                          new object[] { FormulaireDuSupport.Nettoyer(TexteDuMessage).Length, FormulaireDuSupport.MessageLongueurMaximale });
     }
 
-    public bool MessageTropLong => FormulaireDuSupport.Nettoyer(TexteDuMessage).Length > 2000;
+    public bool MessageTropLong => FormulaireDuSupport.Nettoyer(TexteDuMessage).Length > FormulaireDuSupport.MessageLongueurMaximale;
 
     public string TexteDesVersions
     {
@@ -777,12 +777,12 @@ public sealed partial class FicheDuSupportViewModel : ViewModelBase
         RefusDuFormulaire.AdresseDeReponseDeNosDomaines => Localizer.Translate("demandes-support-erreur-reponse-critere-absent"),
         RefusDuFormulaire.AdresseDeReponseRequise => PourquoiLaReponseEstExigee(),
         RefusDuFormulaire.PseudoInvalide => Localizer.TranslateFormat(Loc.DemandesSupportErreurPseudoInvalide,
-            new object[] { 3, 20 }),
+            new object[] { FormulaireDuSupport.PseudoLongueurMinimale, FormulaireDuSupport.PseudoLongueurMaximale }),
         RefusDuFormulaire.IdentifiantDuCompteInvalide => Localizer.TranslateFormat(Loc.DemandesSupportErreurIdentifiantInvalide,
-            new object[] { 8 }),
-        RefusDuFormulaire.MessageTropCourt => Localizer.TranslateFormat("demandes-support-erreur-message-manquant", new object[] { 20 }),
-        RefusDuFormulaire.MessageTropLong => Localizer.TranslateFormat(Loc.DemandesSupportErreurMessageTropLong, new object[] { 2000 }),
-        RefusDuFormulaire.MessageTropDeLignes => Localizer.TranslateFormat(Loc.DemandesSupportErreurMessageTapage, new object[] { 60 }),
+            new object[] { FormulaireDuSupport.IdentifiantDuCompteLongueur }),
+        RefusDuFormulaire.MessageTropCourt => Localizer.TranslateFormat("demandes-support-erreur-message-manquant", new object[] { FormulaireDuSupport.MessageLongueurMinimale }),
+        RefusDuFormulaire.MessageTropLong => Localizer.TranslateFormat(Loc.DemandesSupportErreurMessageTropLong, new object[] { FormulaireDuSupport.MessageLongueurMaximale }),
+        RefusDuFormulaire.MessageTropDeLignes => Localizer.TranslateFormat(Loc.DemandesSupportErreurMessageTapage, new object[] { FormulaireDuSupport.MessageLignesAuPlus }),
         _ => string.Empty,
     };
 

@@ -284,7 +284,7 @@ public partial class FicheDuSupportView : UserControl
         var messageBox = new TextBox
         {
             Classes = { StringTable.StringAt579() },
-            MaxLength = 10000
+            MaxLength = FicheDuSupportViewModel.CaracteresTapesAuPlus
         };
         Register(nameScope, messageBox, StringTable.StringAt556());
         messageBox.BindClass(StringTable.CachedString308(), new Binding("MessageEnErreur"), null);
