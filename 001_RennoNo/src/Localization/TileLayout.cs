@@ -100,7 +100,7 @@ public readonly record struct TileLayout(double ToileX, double ToileY, double To
 		{
 			return (HalfOrZero(d), HalfOrZero(e));
 		}
-		return (f.X + 0.5074 * f.Largeur, f.Y + 0.1915 * f.Hauteur);
+		return (f.X + OffsetXRatio * f.Largeur, f.Y + BarOffsetRatio * f.Hauteur);
 	}
 
 	/// <summary>
@@ -123,14 +123,14 @@ public readonly record struct TileLayout(double ToileX, double ToileY, double To
 			k = System.Math.Min(k, MaxFitHeight / f);
 		}
 		double l = 0.9509803921568627;
-		double m = (InsetFor(d) - 16.0 - d / 2.0) / l;
+		double m = (InsetFor(d) - EdgeMargin - d / 2.0) / l;
 		if (m > 0.0 && m < k)
 		{
 			k = m;
 		}
-		double s = r + 0.1915 * h;
+		double s = r + BarOffsetRatio * h;
 		double t = s - (s - j) / i * k;
-		double n = k / 204.0;
+		double n = k / UnitDivisor;
 		double o = 0.0732421875 * k;
 		double p = System.Math.Max(t, 4.0 + 5.368421052631579 * n - o);
 

@@ -264,7 +264,7 @@ public sealed class FrameScheduler
         // A raised cosine from 0 to 1. Through 2x − 1 it swings the halo by ±0.25 and its scale by
         // ±0.04, both weighted by presenceDuReflet.
         double frequenceDaspiration = (1 - System.Math.Cos(System.Math.Tau * floatPhase)) / 2;
-        double flottementHorizontal = -5.368421052631579 * presenceDuReflet * (1 - System.Math.Cos(System.Math.Tau * augmentationDuTemps / 6)) / 2;
+        double flottementHorizontal = -5.368421052631579 * presenceDuReflet * (1 - System.Math.Cos(System.Math.Tau * augmentationDuTemps / SwayPeriod)) / 2;
         double flottementVertical = -0.6 * presenceDuReflet * System.Math.Cos(System.Math.Tau * augmentationDuTemps / BalancePeriod);
         double halo = BaseZoom + 0.25 * presenceDuReflet * (2 * frequenceDaspiration - 1);
         double echelleDuHalo = 1 + HaloAmplitude * presenceDuReflet * (2 * frequenceDaspiration - 1);

@@ -227,12 +227,12 @@ public sealed class TitleAnimator
         if (PointeurDomine)
         {
             double début = BeatStart(écoulé - PointerLag);
-            prochain = (double.IsNaN(début) ? 0.5 : début + 7) + PointerLag;
+            prochain = (double.IsNaN(début) ? FirstBeat : début + CyclePeriod) + PointerLag;
         }
         else
         {
             double début = BeatStart(écoulé);
-            prochain = double.IsNaN(début) ? 0.5 : début + 7;
+            prochain = double.IsNaN(début) ? FirstBeat : début + CyclePeriod;
         }
 
         if (Regime.HasFlag(RegimeDuTitre.Telechargement) && !Regime.HasFlag(RegimeDuTitre.Erreur) && écoulé > ShimmerDelay)
@@ -265,10 +265,10 @@ public sealed class TitleAnimator
 
     private static double BeatStart(double écoulé)
     {
-        if (écoulé < 0.5)
+        if (écoulé < FirstBeat)
             return double.NaN;
 
-        return 0.5 + Math.Floor((écoulé - 0.5) / 7) * 7;
+        return FirstBeat + Math.Floor((écoulé - FirstBeat) / CyclePeriod) * CyclePeriod;
     }
 
     private static double EdgeMask(double écoulé)

@@ -84,7 +84,7 @@ public static TitleLayout Create(double LargeurFenetre, double HauteurFenetre,
   var EcartSousTitre = CorpsSousTitre * StrokeGapFactor;
   var Ombre = ShadowRatio * HauteurFenetre;
   var TitreY = LineSpacingFactor * HauteurFenetre - 4;
-  var Plafond = HauteurFenetre - BottomPadding - 6;
+  var Plafond = HauteurFenetre - BottomPadding - ExtraPadding;
   var TitreLargeur = Math.Min(Math.Min(UnitScale * HauteurFenetre,
       LargeurFenetre - 48), LongueurMaximaleDuFil);
   var Place = Plafond - TitreY - Ombre - EcartSousTitre;

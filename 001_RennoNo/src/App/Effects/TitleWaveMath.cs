@@ -58,7 +58,7 @@ public static double NextTick(double Instant, bool Survol) {
   double Départ, Cadence;
   if (!Survol) {
     Départ = DebutDesSegments;
-    Cadence = 7;
+    Cadence = DefaultPeriod;
   } else {
     Départ = 0.5;
     Cadence = 1.3;
@@ -94,7 +94,7 @@ public static double NextCycleStart(double Instant) {
   var Départ = 2.6;
   if (Instant < Départ)
     return Départ;
-  return Départ + (Math.Floor((Instant - Départ) / 7) + 1) * 7;
+  return Départ + (Math.Floor((Instant - Départ) / DefaultPeriod) + 1) * DefaultPeriod;
 }
 
 /// <summary>Opacité de la lueur du survol.</summary>
@@ -138,7 +138,7 @@ public static double SinePulse(double Valeur) {
 private static double SegmentStart(double Instant)
   => double.IsNaN(Instant) || Instant < DebutDesSegments
       ? double.NaN
-      : DebutDesSegments + Math.Floor((Instant - DebutDesSegments) / 7) * 7;
+      : DebutDesSegments + Math.Floor((Instant - DebutDesSegments) / DefaultPeriod) * DefaultPeriod;
 
 /// <summary>Transition adoucie de 0 à 1.</summary>
 private static double SmoothStep(double Valeur) {
