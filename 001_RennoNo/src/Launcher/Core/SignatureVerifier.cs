@@ -74,7 +74,7 @@ public static class SignatureVerifier
         bool algoAttendu = false;
         foreach ((string kid, string alg, string sig) in les_signes)
         {
-            if (!string.Equals(alg, "RS256", StringComparison.Ordinal))
+            if (!string.Equals(alg, KeyRing.Algorithm, StringComparison.Ordinal))
             {
                 continue;
             }
@@ -142,7 +142,7 @@ public static class SignatureVerifier
                 || ReadString(element, "kid") is not { Length: > 0 and <= 128 } kid
                 || ReadString(element, "alg") is not { Length: > 0 and <= 32 } alg
                 || ReadString(element, "sig") is not { Length: > 0 } sig
-                || (string.Equals(alg, "RS256", StringComparison.Ordinal)
+                || (string.Equals(alg, KeyRing.Algorithm, StringComparison.Ordinal)
                     && sig.Length > MaxSignatureLength))
             {
                 return (null, $"signe {indice} invalide (champs kid/alg/sig requis, longueurs bornees)");
