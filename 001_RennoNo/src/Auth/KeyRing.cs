@@ -268,8 +268,7 @@ public sealed class KeyRing
     /// <summary>Lecture bornée de la ressource embarquée ; absente ou démesurée → jeu Illisible.</summary>
     private static KeyRing Initialiser()
     {
-        System.Reflection.Assembly assembly = typeof(KeyRing).Assembly;
-        using Stream? flux = assembly.GetManifestResourceStream(StringTable.StringSlot1072());
+        using Stream? flux = typeof(KeyRing).Assembly.GetManifestResourceStream(StringTable.StringSlot1072());
         if (flux is null)
         {
             // A missing resource becomes a refusal rather than an exception, so DuLauncher always

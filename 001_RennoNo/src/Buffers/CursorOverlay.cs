@@ -369,9 +369,7 @@ namespace Buffers
 
         private void RefreshSettings()
         {
-            cB settings;
-            cB current = LireLesReglages();
-            settings = current.A(_choice?.Dore ?? true);
+            cB settings = LireLesReglages().A(_choice?.Dore ?? true);
 
             if (settings != _settings)
             {

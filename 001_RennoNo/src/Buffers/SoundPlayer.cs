@@ -328,8 +328,7 @@ public sealed class SoundPlayer
         // whole time.
         if (SonsPartis > 0)
         {
-            var journal = Logger.Courant;
-            journal.a(
+            Logger.Courant.a(
                     $"Sons : {SonsPartis} son(s), {Ouvertures} ouverture(s) deTon, plus lente {slowestOpenMs:0.0} ms");
         }
     }

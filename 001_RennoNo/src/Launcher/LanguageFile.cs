@@ -71,8 +71,7 @@ public sealed class LanguageFile
 
     public bool WriteLanguagePreference(PreferenceDeLangue preference)
     {
-        string dossier = Dossier;
-        string text = Path.Combine(dossier, "." + LanguageFileName + "." + Guid.NewGuid().ToString("N") + ".tmp");
+        string text = Path.Combine(Dossier, "." + LanguageFileName + "." + Guid.NewGuid().ToString("N") + ".tmp");
         try
         {
             Directory.CreateDirectory(Dossier);

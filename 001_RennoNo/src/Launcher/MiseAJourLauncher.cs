@@ -67,8 +67,7 @@ public static class StreamCopier
                     {
                         return true;
                     }
-                    System.Net.HttpStatusCode statusCode = httpRequestException.StatusCode.Value;
-                    int codeEtat = (int)statusCode;
+                    int codeEtat = (int)httpRequestException.StatusCode.Value;
                     return codeEtat >= 500 || codeEtat == 408 || codeEtat == 429;
                 }
             case System.Net.Http.HttpIOException:

@@ -84,8 +84,7 @@ public sealed class MusicPlayer : IDisposable
     {
         if (!disposed)
         {
-            MusicSessionState etatVise = state with { Ouverte = true };
-            ApplyState(etatVise);
+            ApplyState(state with { Ouverte = true });
         }
     }
 
@@ -105,20 +104,17 @@ public sealed class MusicPlayer : IDisposable
 
     public void SetWindowHidden(bool enCours)
     {
-        MusicSessionState etatVise = state with { FenetreEnRetrait = enCours };
-        ApplyState(etatVise);
+        ApplyState(state with { FenetreEnRetrait = enCours });
     }
 
     public void SetUnderwater(bool plongee)
     {
-        MusicSessionState etatVise = state with { Plongee = plongee };
-        ApplyState(etatVise);
+        ApplyState(state with { Plongee = plongee });
     }
 
     public void ClearGameMute()
     {
-        MusicSessionState next = state with { EteinteParLeJeu = false, Plongee = false };
-        ApplyState(next);
+        ApplyState(state with { EteinteParLeJeu = false, Plongee = false });
     }
 
     public void MuteByGame()
@@ -129,8 +125,7 @@ public sealed class MusicPlayer : IDisposable
             {
                 MusicLog.LogDisabled();
             }
-            MusicSessionState next = state with { EteinteParLeJeu = true };
-            ApplyState(next);
+            ApplyState(state with { EteinteParLeJeu = true });
         }
     }
 
@@ -140,15 +135,13 @@ public sealed class MusicPlayer : IDisposable
     /// </summary>
     public void MarkSoundUnavailable()
     {
-        MusicSessionState next = state with { SonsIndisponibles = true };
-        ApplyState(next);
+        ApplyState(state with { SonsIndisponibles = true });
     }
 
     public void Dispose()
     {
         disposed = true;
-        MusicSessionState etatVise = state with { Ouverte = false };
-        ApplyState(etatVise);
+        ApplyState(state with { Ouverte = false });
     }
 
     /// <summary>
@@ -305,8 +298,7 @@ public sealed class MusicPlayer : IDisposable
                 break;
             case GenreDEvenementDeLaMusique.Epuisee:
                 MusicLog.LogStopped();
-                MusicSessionState next = state with { Indisponible = true };
-                ApplyState(next);
+                ApplyState(state with { Indisponible = true });
                 break;
             case GenreDEvenementDeLaMusique.Eteinte:
                 break;
@@ -355,8 +347,7 @@ public sealed class MusicPlayer : IDisposable
     private void OnSoundLost(Exception erreur)
     {
         MusicLog.LogError(erreur);
-        MusicSessionState next = state with { Indisponible = true };
-        ApplyState(next);
+        ApplyState(state with { Indisponible = true });
     }
 
     /// <summary>

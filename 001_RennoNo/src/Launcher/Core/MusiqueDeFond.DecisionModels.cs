@@ -76,15 +76,13 @@ public static class MusicPolicy
 
         if (!CanResumeMusic(donnees))
         {
-            MusicSessionState normalise = donnees with
+            return donnees with
             {
                 PreferenceActive = true,
                 EteinteParLeJeu = false
             };
-            return normalise;
         }
 
-        MusicSessionState musiqueSeteint = donnees with { PreferenceActive = false };
-        return musiqueSeteint;
+        return donnees with { PreferenceActive = false };
     }
 }
