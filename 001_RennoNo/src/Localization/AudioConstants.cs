@@ -13,7 +13,7 @@ namespace Localization
         /// </summary>
         public static long ToSamples(TimeSpan duree)
         {
-            return (long)Math.Round(duree.TotalSeconds * 48000.0);
+            return (long)Math.Round(duree.TotalSeconds * SampleRate);
         }
     }
 }

@@ -100,7 +100,7 @@ public readonly record struct TileLayout(double ToileX, double ToileY, double To
 		{
 			return (HalfOrZero(largeur), HalfOrZero(hauteur));
 		}
-		return (emprise.X + 0.5074 * emprise.Largeur, emprise.Y + 0.1915 * emprise.Hauteur);
+		return (emprise.X + OffsetXRatio * emprise.Largeur, emprise.Y + BarOffsetRatio * emprise.Hauteur);
 	}
 
 	/// <summary>
@@ -123,14 +123,14 @@ public readonly record struct TileLayout(double ToileX, double ToileY, double To
 			toile = System.Math.Min(toile, MaxFitHeight / echelle);
 		}
 		double rapportDeLargeur = 0.9509803921568627;
-		double toileSelonLaLargeur = (InsetFor(largeur) - 16.0 - largeur / 2.0) / rapportDeLargeur;
+		double toileSelonLaLargeur = (InsetFor(largeur) - EdgeMargin - largeur / 2.0) / rapportDeLargeur;
 		if (toileSelonLaLargeur > 0.0 && toileSelonLaLargeur < toile)
 		{
 			toile = toileSelonLaLargeur;
 		}
-		double fuiteY = hautRendu + 0.1915 * hauteurRendue;
+		double fuiteY = hautRendu + BarOffsetRatio * hauteurRendue;
 		double hautEnPerspective = fuiteY - (fuiteY - hautParDefaut) / toileParDefaut * toile;
-		double unite = toile / 204.0;
+		double unite = toile / UnitDivisor;
 		double retrait = 0.0732421875 * toile;
 		double toileY = System.Math.Max(hautEnPerspective, 4.0 + 5.368421052631579 * unite - retrait);
 

@@ -264,7 +264,7 @@ public sealed class FrameScheduler
         // A raised cosine from 0 to 1. Through 2x − 1 it swings the halo by ±0.25 and its scale by
         // ±0.04, both weighted by presenceLissee.
         double souffle = (1 - System.Math.Cos(System.Math.Tau * floatPhase)) / 2;
-        double flottementHorizontal = -5.368421052631579 * presenceLissee * (1 - System.Math.Cos(System.Math.Tau * temps / 6)) / 2;
+        double flottementHorizontal = -5.368421052631579 * presenceLissee * (1 - System.Math.Cos(System.Math.Tau * temps / SwayPeriod)) / 2;
         double flottementVertical = -0.6 * presenceLissee * System.Math.Cos(System.Math.Tau * temps / BalancePeriod);
         double halo = BaseZoom + 0.25 * presenceLissee * (2 * souffle - 1);
         double echelleDuHalo = 1 + HaloAmplitude * presenceLissee * (2 * souffle - 1);
