@@ -3,8 +3,8 @@
  * JSON key set downloaded from the server. VerifyAsync gets the key through GetPublicKeyAsync,
  * which turns load failures into WrappedErrorException. LoadPublicKeyAsync works under a one-slot
  * semaphore, returns the cached key until it expires, and otherwise downloads, picks and imports a
- * key. The download is bounded by the HTTP client's timeout. Dispose releases the semaphore and
- * the cached key, so it must not run while a verification is in progress.
+ * key. The download is bounded by the HTTP client's timeout. Dispose releases the semaphore, the
+ * cached key and the keys it replaced, so it must not run while a verification is in progress.
  */
 using System.Security.Cryptography;
 using System.Text;
