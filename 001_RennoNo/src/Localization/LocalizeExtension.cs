@@ -79,7 +79,7 @@ public sealed class LocalizeExtension : MarkupExtension
 
     /// <summary>Binding bridé à des pages explicites, même chemin que les bindings simples.</summary>
     public static Binding CreatePagesBinding(string key, IReadOnlyList<PageDuSite> pages)
-        => new(nameof(LanguageNotifier.Instance), BindingMode.Default)
+        => new(nameof(LanguageNotifier.Langue), BindingMode.Default)
         {
             Source = LanguageNotifier.Instance,
             Mode = BindingMode.OneWay,
@@ -92,7 +92,7 @@ public sealed class LocalizeExtension : MarkupExtension
 
     /// <summary>Binding localisé ; <paramref name="capitales"/> met la valeur en capitales.</summary>
     public static Binding CreateCasedBinding(string key, bool capitales)
-        => new(nameof(LanguageNotifier.Instance), BindingMode.Default)
+        => new(nameof(LanguageNotifier.Langue), BindingMode.Default)
         {
             Source = LanguageNotifier.Instance,
             Mode = BindingMode.OneWay,
